@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+
+namespace ObnoRix.GH
+{
+    /// <summary>GUID component của module JaldaTec (đã rút) → GUID component ObnoRix tương ứng.</summary>
+    internal static class ModuleGuidMap
+    {
+        public static readonly IReadOnlyDictionary<Guid, Guid> Map = new Dictionary<Guid, Guid>
+        {
+            [new Guid("78048283-d370-5baa-b946-b67681b0164e")] = new Guid("67752faa-9f10-4054-8b0b-18bbd7a6a35a"),
+            [new Guid("d1f28143-9c0b-5626-a7aa-3496e944a294")] = new Guid("0ece5359-db2e-4239-b21a-f495e14bf87f"),
+            [new Guid("c43456c8-ebc5-5f4f-9435-38cefed6eb3d")] = new Guid("484a80ea-256c-47ae-bbf0-366b019aba79"),
+            [new Guid("cef88c33-c331-54c4-b92f-06639f6b26c5")] = new Guid("55f593f9-33cc-4ceb-85e6-f93a05d01aa6"),
+            [new Guid("eb0c2968-098c-5997-867f-9efe830ea967")] = new Guid("a2e3f4b1-9c23-4e5a-8f10-1c2d3e4f5678"),
+            [new Guid("478f2abb-b1ff-5b99-a853-52a2615493ef")] = new Guid("c7247b33-48fc-4b52-bca3-5dbbf5bb5851"),
+            [new Guid("f1dd541f-c10b-51fc-b04b-4b27718e4c9d")] = new Guid("8aa2df8e-0c86-4edc-af25-0e3df715186f"),
+            [new Guid("e089a6a1-a10e-5146-ac9a-1a6505724d04")] = new Guid("57fb0dff-a9ea-4691-87f9-0e808101c602"),
+            [new Guid("5874fa3f-804d-56d7-8bfa-42f4ff6ad213")] = new Guid("a63f1d5a-3c4b-4c5f-9f77-73c2b6c1a123"),
+            [new Guid("51411cd6-1fe4-5b32-a37d-38402fdd7732")] = new Guid("b8c2b1f2-9b1e-4a13-9f51-7c0c1e4f1234"),
+            [new Guid("b6f97d5a-0f59-510c-abf0-94f2557f73d3")] = new Guid("aa6e6b0b-6d0e-4f2f-9c4b-8e3d0c5f1234"),
+            [new Guid("f855b16e-99cd-526a-a04d-b956ffde7ab9")] = new Guid("f6d3c2c5-0c1c-4a4b-9db7-4c5c3a5d8a77"),
+            [new Guid("508c5ec4-4aed-53ed-94a0-d70bf92b1de7")] = new Guid("8f1c6b6c-89b9-4f5f-a9b5-4b7e4a6e1234"),
+            [new Guid("7c52e555-dd06-5cb7-9c31-d860e28d9ba1")] = new Guid("0e49255c-a865-4a05-93da-8524b0b353b7"),
+            [new Guid("d044f6f1-2530-5cd7-9c93-7fa025e48092")] = new Guid("d23c2a3a-3c66-40b6-99f0-3a702060ff9c"),
+            [new Guid("957c8869-26e4-5656-9c7d-27ead26b394a")] = new Guid("1fb783a3-fdd1-42b7-b415-986d2670b598"),
+            [new Guid("663fa3fc-547f-5f62-8df5-e6dc016d20d7")] = new Guid("9c851d68-ac0c-4fbf-ad35-28de244e599f"),
+            [new Guid("a619b5ee-44fb-5d46-ae72-ca9717c953d5")] = new Guid("e9b71e73-3162-4f88-bd98-5e6f9adb85e1"),
+            [new Guid("ba54173f-b410-56b2-bcc7-275faa4ad7a9")] = new Guid("ebdfa51a-2a1e-45ae-bc2f-f2508f8e9000"),
+            [new Guid("3a122f6b-10ba-5167-83bb-89fac8ab6ff5")] = new Guid("a1dc3afa-9133-43ea-80c2-8c38133d81ac"),
+            [new Guid("11d69add-e422-5d01-9295-328106f551e8")] = new Guid("2608d927-a43a-4828-87da-063f8b741094"),
+            [new Guid("be061873-3d2d-55f0-ba39-3b7519672600")] = new Guid("763404a9-683f-424d-a0d2-68910426ecbb"),
+            [new Guid("e11c9260-88b9-5e61-919f-70c7b657b68c")] = new Guid("c9b503c2-b280-4352-82c9-abf26cd8b998"),
+            [new Guid("f8003c1f-e655-5a67-8223-5d90c4e5e1e8")] = new Guid("3fbb17e5-f22d-4009-93c7-7bd73bc1a81a"),
+            [new Guid("9e8e8b68-deaa-571f-a978-318453eb210f")] = new Guid("6081f173-f3f0-41ab-88d9-52fc6be6b943"),
+            [new Guid("0aa32d09-a512-5333-82e9-0a351c57c3a8")] = new Guid("6b2dfc7c-be87-4cdd-97ad-3ebbc46e6644"),
+            [new Guid("10140a5f-0492-5d1f-8d5a-587c324a7b6e")] = new Guid("9f4a21b3-7f9a-4f88-94c0-11223344abcd"),
+            [new Guid("6c041575-1020-56e8-9a25-5ee5f6c29fe1")] = new Guid("6089f8bb-12d2-465a-85cb-db9aada566ec"),
+            [new Guid("85cf7240-2d57-5ed7-a83b-29cd8cccb1ab")] = new Guid("29201dc6-bb89-4aeb-a06d-7579544babe3"),
+            [new Guid("2dfc70a8-d269-576f-b269-7c0507192c06")] = new Guid("c652b1b5-9f16-4c55-8519-5e48b3ba216a"),
+            [new Guid("f6a1203d-806e-5386-9c1f-a1e3cb567225")] = new Guid("bdf1b847-056c-4d19-8f63-2ec17a68de8a"),
+            [new Guid("2256efb0-6040-592a-98a1-ce3f688a9d61")] = new Guid("ad07e590-1a15-41b5-852d-9b206e3b6a2e"),
+            [new Guid("96e0b9e8-4632-52f4-9c01-3b64baaa6dff")] = new Guid("ce29ebec-2e3b-4664-9894-81b0c8771415"),
+            [new Guid("8b7e8ae1-05e5-5eb4-83b7-c218e31587cd")] = new Guid("911fecef-0361-49e5-bad2-45b16c52b645"),
+            [new Guid("01ae5cd3-2e89-5abf-a189-dfafb7e86c88")] = new Guid("67045279-4be1-4023-acf7-16901021a694"),
+            [new Guid("b3c11bae-45b9-5172-8c4b-8a5e0499e63a")] = new Guid("7577bccb-752b-4391-97e9-d25e82a94289"),
+            [new Guid("88318787-1669-5735-9a56-db9f3d22c2a5")] = new Guid("de9404ad-12ff-4161-a21b-03947144028c"),
+            [new Guid("926c7265-f8d1-58cd-a7eb-b810853a707f")] = new Guid("eb625289-2abd-459d-b5c1-504496ac1031"),
+            [new Guid("08d0cca7-3126-5028-925c-1873d63af762")] = new Guid("aaf0bce3-f22a-41cd-bcb7-732cc9570790"),
+            [new Guid("bc717fa9-026d-55fc-a39b-235e0fe5c046")] = new Guid("c56709bf-ef52-42ae-98d9-339581a0e180"),
+            [new Guid("52872d93-dc5f-52ec-9e13-5e88275c96dd")] = new Guid("cbcf2fed-bc5f-4cdf-b1b8-a408f7a0345b"),
+            [new Guid("2eca878a-c09f-59ef-8d61-7be195fe187b")] = new Guid("44f1c707-0dc9-41bf-b706-8fff6408f3ee"),
+            [new Guid("8e861d61-4130-566e-8dac-42991718ac2a")] = new Guid("d38f7387-7dfe-4213-9a6e-8ad50569de2a"),
+            [new Guid("f9f7ddcc-1350-561c-802e-4bfb5096dddc")] = new Guid("c9b45d4d-76c0-4d23-bd38-5471c212105f"),
+            [new Guid("197d986e-38a1-5d47-a9f6-31e68707eb67")] = new Guid("70b8f193-5c10-47c6-8103-227060f7515e"),
+            [new Guid("92d159d2-ddf1-5838-8fe9-678512462433")] = new Guid("b31fb24f-e45e-422e-8653-062f0e65ae04"),
+            [new Guid("8d2b5724-1fab-59ed-9bd7-5f94224b9106")] = new Guid("88f2a6e3-dac5-4f9c-8f51-b09ac44a92d9"),
+            [new Guid("5fb71cbc-702d-5e38-ac73-2d41d9f3fc46")] = new Guid("fa594623-b4f7-4fe8-b9a6-8c838f92f2df"),
+            [new Guid("4a1b6617-955a-5ba8-a27d-b16c9b4c713b")] = new Guid("5581ab8d-9b74-44f0-ab33-02ad3dd98be6"),
+            [new Guid("28a215a6-f05e-5083-bc8c-cc05e96e8e7e")] = new Guid("2b75a8e0-eac4-4bb6-a9b0-e34f5cd7ae43"),
+            [new Guid("4c6b4fa9-0ea4-57d1-bb6f-9a9565ea036e")] = new Guid("f8ac6527-e383-457f-822d-ef04ff38d3cc"),
+            [new Guid("3b36123d-af5a-51a7-835d-d3832d08c71e")] = new Guid("473d4975-40f5-4078-b7ba-a7de45ec672b"),
+            [new Guid("292ee0aa-18f3-5c2e-a5cc-19ad8c4935e0")] = new Guid("a281b91f-5eeb-45c2-8305-0924d29ac825"),
+            [new Guid("013db4f2-b3db-5781-9abc-dfa4001d4189")] = new Guid("5a0e0b7d-2ad3-4f5b-8f31-2c0f98a4c321"),
+            [new Guid("29cec747-e80d-5784-9fb9-fdfe1e7c5c0d")] = new Guid("7049cf8c-f235-4d2f-9aa1-651a460f51e2"),
+            [new Guid("4744f11e-21f9-58e9-9b34-d4a8fa6e69a6")] = new Guid("e0884f1d-9f58-453c-a665-8d0ec4db4c86"),
+            [new Guid("8e6c63d0-4884-5265-8a99-fc519a42a7cd")] = new Guid("d8f5978b-7392-44a2-9137-70fa58c95016"),
+            [new Guid("33472dec-31ab-59fb-9601-a7901ecba734")] = new Guid("2c3e5920-a908-44a7-9522-f8ad9d583210"),
+            [new Guid("3a4ab50c-8819-5c31-ab1a-6c269e3f5031")] = new Guid("9f8fd3c3-81c2-4e70-a49f-55a1e87a81b3"),
+            [new Guid("00907644-9076-5ccd-8e10-e2097ad861da")] = new Guid("fbebb7a8-36e4-4801-983d-721559c0facd"),
+        };
+    }
+}

@@ -1,0 +1,3 @@
+namespace ObnoRix.Utils.MetalDesign
+{
+}

@@ -1,0 +1,17 @@
+namespace ToolCore.Blank
+{
+    /// <summary>
+    /// These are defaults only. Nothing here checks ranges, so callers must supply sensible values.
+    /// </summary>
+    public sealed class RemeshOptions
+    {
+        public int Iterations = 12;
+        public double FeatureAngleDeg = 30.0;
+        public double CornerAngleDeg = 50.0;
+        public bool Adaptive = true;
+        public double RelaxWeight = 0.6;
+        /// <summary>Giới hạn số đỉnh của lưới khi tách cạnh.</summary>
+        public int MaximumVertices = 400000;
+        public int PolishPasses = 6;
+    }
+}
