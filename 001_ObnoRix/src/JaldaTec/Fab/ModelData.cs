@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace JaldaTec.Fab;
 
 /// <summary>재질 한 행 — 밀도·강도·탄성계수·굽힘 계수·kg당 단가</summary>
-public sealed class MaterialRow
+public sealed class FabMaterial
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

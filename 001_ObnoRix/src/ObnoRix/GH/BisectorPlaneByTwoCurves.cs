@@ -35,7 +35,7 @@ namespace ObnoRix.GH
                 description: "Tạo mặt phẳng phân giác giữa 2 Curve/Line giao nhau tại 1 điểm. "
                            + "X-axis = hướng phân giác, Z-axis = pháp tuyến (t1 × t2).",
                 category: "ObnoRix",
-                subCategory: "Geometry") { }
+                subcategory: "Geometry") { }
 
         protected override void RegisterInputParams(GH_InputParamManager p)
         {

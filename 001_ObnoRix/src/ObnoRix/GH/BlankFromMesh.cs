@@ -543,7 +543,7 @@ namespace ObnoRix.GH
 			var policy = MeshPolicy.Graded(
 				MeshSizing.ChordToleranceFor(minRadius, element),
 				element,
-				minimumElementMm: minimumSize);
+				minElementMm: minimumSize);
 			if (minimumElement > element / 10.0 + 1e-12)
 				AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
 					"Mesh min lớn hơn mức Auto: FEM sẽ nhẹ hơn nhưng có thể bỏ sót vùng cong gắt.");

@@ -352,6 +352,13 @@ namespace ObnoRix.GH
             }
         }
 
+        // The same alignment the bake gives: anything but BottomCenter or MiddleCenter is BottomLeft.
+        private static void Alignment(TextAlign align, out TextHorizontalAlignment horizontal, out TextVerticalAlignment vertical)
+        {
+            horizontal = align is TextAlign.BottomCenter or TextAlign.MiddleCenter ? TextHorizontalAlignment.Center : TextHorizontalAlignment.Left;
+            vertical = align == TextAlign.MiddleCenter ? TextVerticalAlignment.Middle : TextVerticalAlignment.Bottom;
+        }
+
         public override BoundingBox ClippingBox
         {
             get

@@ -44,6 +44,30 @@ internal static class NumberedExportEngine
         return true;
     }
 
+    /// <summary>
+    /// The prefix starts every label and file name: surrounding spaces and trailing dots are
+    /// dropped (Windows drops them from names), and a prefix that is empty or holds a character no
+    /// file name may hold is refused.
+    /// </summary>
+    public static bool TryNormalizePrefix(string raw, out string safePrefix, out string error)
+    {
+        safePrefix = string.Empty;
+        error = string.Empty;
+        string clean = (raw ?? string.Empty).Trim().TrimEnd('.', ' ');
+        if (clean.Length == 0)
+        {
+            error = "Prefix không được để trống.";
+            return false;
+        }
+        if (clean.Any(char.IsControl) || clean.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+        {
+            error = "Prefix \"" + raw + "\" chứa ký tự không đặt tên file được.";
+            return false;
+        }
+        safePrefix = clean;
+        return true;
+    }
+
     public static bool TryPrepareDirectory(string input, out string directory, out string error)
     {
         directory = string.Empty;

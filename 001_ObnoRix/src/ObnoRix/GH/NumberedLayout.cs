@@ -294,11 +294,11 @@ internal static class NumberedLayout
         foreach (var area in FaceAreaVectors(mesh))
         {
             double len = area.Length;
-            double up = area * up0 / len, side = area * side0 / len;
+            double u = area * up0 / len, side = area * side0 / len;
             // Weights each face by its area times the squared part of its normal lying across the
             // axis, so end caps add nothing to the moment.
-            double w = len * (side * side + up * up);
-            double t = Math.Atan2(side, up);
+            double w = len * (side * side + u * u);
+            double t = Math.Atan2(side, u);
             // Multiplying the angle by four folds the four sides of a rectangle onto one
             // direction: normals at 0, 90, 180 and 270 degrees all add to the same moment.
             m4c += w * Math.Cos(4 * t);

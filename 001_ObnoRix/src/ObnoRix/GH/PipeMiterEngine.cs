@@ -1,3 +1,4 @@
+using Rhino;
 using Rhino.Geometry;
 
 namespace ObnoRix.GH;
@@ -194,12 +195,12 @@ internal static class PipeMiterEngine
                             {
                                 if (completed[target.Body][target.End])
                                     continue;
-                                var plane = new Plane(
+                                var endPlane = new Plane(
                                     EndPoint(curves[target.Body]!, target.End),
                                     DirectionAwayFromJoint(curves[target.Body]!, target.End));
-                                var cutter = CreateCutterSurface(plane, cutterSize);
-                                cutPlanes[target.Body].Add((plane, DirectionAwayFromJoint(curves[target.Body]!, target.End)));
-                                result.Cutters.Add(cutter);
+                                var endCutter = CreateCutterSurface(endPlane, cutterSize);
+                                cutPlanes[target.Body].Add((endPlane, DirectionAwayFromJoint(curves[target.Body]!, target.End)));
+                                result.Cutters.Add(endCutter);
                                 completed[target.Body][target.End] = true;
                             }
                             rigidConnections.Add((body, arm));

@@ -163,14 +163,14 @@ namespace ObnoRix.GH
                 }
             }
 
-            // extendIfTooShort lets the engine lengthen lines past Extension when a short member
-            // needs it before mitering.
+            // The engine lengthens lines past Extension itself when a member needs it; ends that no
+            // joint or cope completes are trimmed square at the line's end.
             var result = PipeMiterEngine.Run(
                 lines,
                 radii,
                 walls,
                 extension,
-                extendIfTooShort: true,
+                trimFreeEnds: true,
                 weldGap: weldGap,
                 tolerance: tolerance,
                 angleTolerance: angleTolerance);

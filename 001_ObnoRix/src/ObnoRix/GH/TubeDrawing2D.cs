@@ -10,7 +10,6 @@ using Rhino.Geometry;
 
 using ToolCore.Blank;
 using ToolCore.RhinoAdapters;
-using ToolCore.Roll;
 using ToolCore.Tube;
 
 namespace ObnoRix.GH

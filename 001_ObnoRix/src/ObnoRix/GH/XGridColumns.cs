@@ -267,7 +267,7 @@ public class XGridColumns : LicensedGHComponent
         {
             Row row = rows[j];
             horizontals.Add(row.Horizontal);
-            GH_Path p = this.BranchPath(basePath, j);
+            GH_Path p = basePath.BranchPath(j);
             foreach (var pr in row.RawPts) rawIntersections.Add(pr, p);
             foreach (var ps in row.ShiftPts) intersections.Add(ps, p);
         }

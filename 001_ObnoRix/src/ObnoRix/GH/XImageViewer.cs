@@ -298,7 +298,7 @@ namespace ObnoRix.GH
             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
             graphics.FillRectangle(Brushes.Black, b);
             graphics.DrawImage(thumb, imgRect);
-            graphics.DrawRectangle(Pens.DarkGray, b);
+            graphics.DrawRectangle(Pens.DarkGray, b.X, b.Y, b.Width, b.Height);
             // The interpolation mode is restored because the canvas Graphics is shared with other
             // objects.
             graphics.InterpolationMode = oldInterpolation;

@@ -19,7 +19,7 @@ namespace ObnoRix.GHComponent
               nickname: "DotToCNC",
               description: "[Ngừng phát triển] " + Replacement,
               category: "ObnoRix",
-              subCategory: "Image & IFC")
+              subcategory: "Image & IFC")
         { }
 
         protected override System.Drawing.Bitmap Icon

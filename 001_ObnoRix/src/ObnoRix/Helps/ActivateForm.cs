@@ -1,5 +1,7 @@
 using System.Globalization;
 using Rhino;
+using System.Windows.Forms;
+using System.Drawing;
 
 namespace ObnoRix.Helps;
 

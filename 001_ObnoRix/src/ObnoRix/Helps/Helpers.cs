@@ -205,9 +205,9 @@ namespace ObnoRix.Helps
         /// Parse chuỗi:
         /// - Nếu chứa '~' → min~max (mm), ví dụ "10~20"
         /// - Nếu không → danh sách giá trị cắt phân tách bởi dấu phẩy, chấm phẩy, khoảng trắng, tab hoặc |. Ví dụ "12,16,20,25"
-        /// Trả: (ok, dMin, dMax, refs, error)
+        /// Trả: (IsRange, Min, Max, List, Error)
         /// </summary>
-        public static (bool ok, double dMin, double dMax, List<double> refs, string error) ParseSizes(string sizesRaw)
+        public static (bool IsRange, double Min, double Max, List<double> List, string Error) ParseSizes(string sizesRaw)
         {
             string s = (sizesRaw ?? "").Trim();
             if (string.IsNullOrWhiteSpace(s)) return (false, 0, 0, new List<double>(), "Sizes is empty.");
@@ -246,8 +246,7 @@ namespace ObnoRix.Helps
             //Loại trùng + sort tăng dần
             values = values.Distinct().OrderBy(v => v).ToList();
             if (values.Count == 0) return (false, 0, 0, new List<double>(), "No valid diameters in list.");
-            // List mode returns ok as false even with values; callers tell the modes apart by
-            // refs, and error stays null here.
+            // List mode returns IsRange false with the values in List, and Error stays null here.
             return (false, 0, 0, values, null);
         }
 

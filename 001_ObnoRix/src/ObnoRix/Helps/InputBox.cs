@@ -1,3 +1,6 @@
+using System.Windows.Forms;
+using System.Drawing;
+
 namespace ObnoRix.Helps;
 
 /// <summary>

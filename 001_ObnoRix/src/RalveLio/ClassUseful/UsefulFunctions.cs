@@ -19,7 +19,7 @@ using JaldaTec.Kernel.Profiles;
 namespace RalveLio.ClassUseful
 {
     
-    internal class UsefulFunctions
+    internal static class UsefulFunctions
     {
         internal const double PerpendicularAngleTolerance = 1.0e-9;
         internal const string AngleLabelAcute = "Acute(<90°)";
@@ -55,7 +55,7 @@ namespace RalveLio.ClassUseful
             // colour and the colour argument is then ignored.
             return doc.Layers.FindName(layerName);
         }
-        public static Curve ExtendCurve(Curve curve, double startExtension, double endExtension)
+        public static Curve ExtendCurve(this Curve curve, double startExtension, double endExtension)
         {
             Curve curve2 = curve.DuplicateCurve();
             if (curve2 != null)
@@ -408,7 +408,7 @@ namespace RalveLio.ClassUseful
                 return null;
             }
         }
-        public static List<Curve> ConvertGooToCurve(List<IGH_GeometricGoo> goo)
+        public static List<Curve> ConvertGooToCurve(this List<IGH_GeometricGoo> goo)
         {
             List<Curve> curves = new List<Curve>();
             if (goo == null)
@@ -560,7 +560,7 @@ namespace RalveLio.ClassUseful
                 guids.Add(trimguid);
             }
         }
-        public static void bake(List<Point3d> Geometrys, string layerName, Color color, out List<Guid> guids, RhinoDoc doc)
+        public static void bake(this List<Point3d> Geometrys, string layerName, Color color, out List<Guid> guids, RhinoDoc doc)
         {
 
             guids = new List<Guid>();
@@ -711,7 +711,7 @@ namespace RalveLio.ClassUseful
             // need to tell these apart should use TryKegakiDist.
             return TryKegakiDist(material, thickness, out double distance, out _) ? distance : 0.0;
         }
-        public static void BakeGroup(List<Guid> guids, string GroupName, RhinoDoc doc)
+        public static void BakeGroup(this List<Guid> guids, string GroupName, RhinoDoc doc)
         {
 
             // Creating a group is skipped for an empty id list, so no empty group is added.
@@ -807,7 +807,7 @@ namespace RalveLio.ClassUseful
                 Lengths.Add(lengths[i]);
             }
         }
-        public static List<Point3d> DivideCurveByCout(Curve curve,int segmentCount)
+        public static List<Point3d> DivideCurveByCout(this Curve curve,int segmentCount)
         {
             List<Point3d> points = new List<Point3d>();
             // 等分曲线并获取点集
@@ -847,7 +847,7 @@ namespace RalveLio.ClassUseful
         /// <summary>
         /// 获取树形数据输出的基础路径
         /// </summary>
-        public static GH_Path IterationBasePath(IGH_Component component, IGH_DataAccess da, int outputIndex)
+        public static GH_Path IterationBasePath(this IGH_Component component, IGH_DataAccess da, int outputIndex)
         {
             // 检查是否有超出1条path的数据输入流
             bool hasIteration = component.Params.Input.Any(param => param.VolatileData.PathCount > 1);
@@ -863,7 +863,7 @@ namespace RalveLio.ClassUseful
         /// <summary>
         /// 创建分支路径
         /// </summary>
-        public static GH_Path BranchPath(GH_Path basePath, int k)
+        public static GH_Path BranchPath(this GH_Path basePath, int k)
         {
             if (basePath != null)
             {
@@ -877,7 +877,7 @@ namespace RalveLio.ClassUseful
         /// <summary>
         /// 将字典数据转换为树形结构
         /// </summary>
-        public static DataTree<Point3d> DataTreeOut(Dictionary<int, List<Point3d>> dictionData, GH_Path basePath)
+        public static DataTree<Point3d> DataTreeOut(this Dictionary<int, List<Point3d>> dictionData, GH_Path basePath)
         {
             DataTree<Point3d> outDataTree = new DataTree<Point3d>();
             foreach (var item in dictionData)

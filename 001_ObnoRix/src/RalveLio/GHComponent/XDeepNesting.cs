@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry.Intersect;
 using System.Drawing;
-using BelbeVan.Helps;
+using ObnoRix.Helps;
 
 namespace RalveLio.GHComponent
 {

@@ -80,7 +80,7 @@ namespace RalveLio.GHComponent
             // The latch is evaluated before validation, so the bake toggle state is recorded even
             // when the solve exits early. Baking then happens only when the latch fires, not on
             // every recompute while bake stays true.
-            bool doBakeNow = (_bakeLatch ??= new ActionLatch(GetType(), refire: false))
+            bool doBakeNow = (_bakeLatch ??= CreateLatch())
                 .Fire(DA.Iteration, doBake);
 
             // Breps and JoinLines are paired by index, so their counts must be equal.

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ToolCore.Materials;
-using ToolCore.Units;
 
 namespace ToolCore.Blank
 {

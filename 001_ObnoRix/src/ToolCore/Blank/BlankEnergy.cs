@@ -1,5 +1,4 @@
 using System;
-using ToolCore.Drape;
 
 namespace ToolCore.Blank
 {

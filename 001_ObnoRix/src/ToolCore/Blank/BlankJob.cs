@@ -34,7 +34,7 @@ public static class BlankJob
 
         // A Middle face needs no offset. An empty mesh or a non-positive thickness skips the build
         // so that RunOnce reports the problem itself.
-        if (options.SheetFace != SheetFace.Middle && mesh.TriangleCount > 0 && options.ThicknessMm > 0)
+        if (options.SheetFace != StampingFace.Middle && mesh.TriangleCount > 0 && options.ThicknessMm > 0)
         {
             TriMesh? reference = ReferenceSurface.Build(mesh, options.CornerNormals?.Invoke(mesh), options.SheetFace, options.ThicknessMm, options.FormingDirection,
                 out ReferenceSurfaceReport referenceReport, out string referenceReason);

@@ -1,4 +1,3 @@
-using ToolCore.Flex;
 
 namespace ToolCore.Blank;
 
@@ -11,5 +10,5 @@ public enum BlankQuality
     /// </summary>
     Unknown = 0,    // nothing could be computed
     Developable,    // ruled or single-curvature surface
-    Formed,         // doubly-curved patch - an engineering approximation
+    NeedsForming,   // doubly-curved patch - an engineering approximation
 }

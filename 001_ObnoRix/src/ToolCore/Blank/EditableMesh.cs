@@ -614,7 +614,7 @@ namespace ToolCore.Blank
         /// Each undirected edge is returned once as (min,max), in the order of the first live
         /// triangle that uses it.
         /// </summary>
-        public List<ValueTuple<int, int>> Edges()
+        public List<(int U, int V)> Edges()
         {
             HashSet<ValueTuple<int, int>> seen = new HashSet<ValueTuple<int, int>>();
             List<ValueTuple<int, int>> list = new List<ValueTuple<int, int>>();

@@ -1,4 +1,3 @@
-using ToolCore.Flex;
 
 namespace ToolCore.Blank;
 

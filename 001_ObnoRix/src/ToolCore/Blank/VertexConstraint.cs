@@ -1,4 +1,3 @@
-using ToolCore.Flex;
 
 namespace ToolCore.Blank;
 
@@ -11,4 +10,6 @@ public enum VertexConstraint
     Free = 0,   // interior vertex, moves
     Curve = 1,  // moves along a curve only
     Pinned = 2, // fixed in place
+    Interior = Free, // name used by the remesher
+    Corner = Pinned, // a corner of a feature curve stays in place
 }

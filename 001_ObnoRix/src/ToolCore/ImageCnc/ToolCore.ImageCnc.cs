@@ -31,7 +31,7 @@ public static class ImageCncEngine
         // Sampling runs on the preprocessed copy, so every tone below reflects the options applied
         // in Preprocess.
         GrayImage working = image.Preprocess(options);
-        if (options.Pattern != CncPatternKind.Circle)
+        if (options.Pattern != CncPatternKind.Cells)
         {
             return StripePatternGenerator.Generate(working, options, cancellationToken);
         }
@@ -877,9 +877,9 @@ internal static class LayoutGenerator
         int row = 0;
         for (double y = rowStep * 0.5; y < options.PanelHeightMm; y += rowStep, row++)
         {
-            // Only hexagonal and staggered layouts shift odd rows by half a pitch. Grid and jitter
+            // Only hexagonal and staggered layouts shift odd rows by half a pitch. Rectangular and jitter
             // keep columns aligned.
-            double offset = options.Layout is CncLayoutKind.Grid
+            double offset = options.Layout is CncLayoutKind.Rectangular
                 or CncLayoutKind.RandomJitter
                 || (row & 1) == 0 ? 0 : pitchX * 0.5;
             for (double x = pitchX * 0.5 + offset;

@@ -222,7 +222,7 @@ namespace ToolCore.RhinoAdapters
     {
       var start = new Point3d(segment.Start.X, segment.Start.Y, 0);
       var end = new Point3d(segment.End.X, segment.End.Y, 0);
-      if (segment.Kind == OutlineSegmentKind.Straight) return new LineCurve(start, end);
+      if (segment.Kind == OutlineSegmentKind.Line) return new LineCurve(start, end);
       // A full circle has start equal to end, so a three-point arc cannot describe it.
       if (segment.FullCircle)
       {

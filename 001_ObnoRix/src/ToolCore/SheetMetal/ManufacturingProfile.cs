@@ -273,12 +273,12 @@ namespace ToolCore.SheetMetal
         }
 
         /// <summary>
-        /// Matching ignores case, and "None" is refused even though it parses, so it cannot count
+        /// Matching ignores case, and "Unknown" is refused even though it parses, so it cannot count
         /// as an allowed source.
         /// </summary>
         internal static bool TryParseSource(string value, out BendAllowanceSource source)
         {
-            return Enum.TryParse(value ?? "", true, out source) && source != BendAllowanceSource.None;
+            return Enum.TryParse(value ?? "", true, out source) && source != BendAllowanceSource.Unknown;
         }
     }
 }

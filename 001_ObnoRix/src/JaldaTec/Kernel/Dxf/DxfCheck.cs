@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Text;
-using JaldaTec.Kernel.Text;
+using JaldaTec.Fab;
 
 namespace JaldaTec.Kernel.Dxf;
 

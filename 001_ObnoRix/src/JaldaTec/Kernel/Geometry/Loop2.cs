@@ -123,9 +123,9 @@ public sealed class Loop2
         Polygon(new Vec2(x0, y0), new Vec2(x1, y0), new Vec2(x1, y1), new Vec2(x0, y1));
 
     /// <summary>Vòng tròn qua 2 điểm đối diện, 2 cạnh cung bulge ±1.</summary>
-    public static Loop2 Circle(Vec2 center, double radius, bool counterClockwise = true)
+    public static Loop2 Circle(Vec2 center, double radius, bool ccw = true)
     {
-        var s = counterClockwise ? 1.0 : -1.0;
+        var s = ccw ? 1.0 : -1.0;
         return new Loop2(new[]
         {
             new LoopVertex(center + new Vec2(radius, 0), s),
@@ -175,8 +175,8 @@ public sealed class Loop2
 
     /// <summary>Đạt chiều mong muốn — trả Reversed() nếu chiều hiện tại ngược,
     /// clone nếu khớp (không trả self để caller giữ aliasing an toàn).</summary>
-    public Loop2 Oriented(bool counterClockwise) =>
-        IsCounterClockwise != counterClockwise ? Reversed() : Clone();
+    public Loop2 Oriented(bool ccw) =>
+        IsCounterClockwise != ccw ? Reversed() : Clone();
 
     /// <summary>Xoay/dịch/lật/scale bằng <paramref name="x"/>. Lật (mirror) đổi
     /// dấu bulge (góc θ→−θ) — không thì cạnh cung phình sai phía.</summary>

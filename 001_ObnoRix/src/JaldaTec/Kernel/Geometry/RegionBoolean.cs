@@ -711,8 +711,8 @@ namespace JaldaTec.Kernel.Geometry
                         // ignored it would let the y bins skip a segment a right ray still crosses and
                         // flip a genuine containment to false. The loop bbox carries the exact arc extremes.
                         var bb = new Loop2 (new[] { new LoopVertex (s.Start, s.Bulge), new LoopVertex (s.End, 0.0) }).BoundingBox ();
-                        slo = bb.lo;
-                        shi = bb.hi;
+                        slo = bb.Min;
+                        shi = bb.Max;
                         }
                     double slack = 1e-9 * (1.0 + Math.Abs (slo.Y) + Math.Abs (shi.Y) + Math.Abs (shi.X));
                     lo[i] = slo.Y - slack;
@@ -904,8 +904,8 @@ namespace JaldaTec.Kernel.Geometry
             else
                 {
                 var bb = new Loop2 (new[] { new LoopVertex (s.S, s.Bulge), new LoopVertex (s.E, 0.0) }).BoundingBox ();
-                lo = bb.lo;
-                hi = bb.hi;
+                lo = bb.Min;
+                hi = bb.Max;
                 }
             // Boxes are padded by 2 tol, so segments that only touch within tolerance still reach
             // Intersect.

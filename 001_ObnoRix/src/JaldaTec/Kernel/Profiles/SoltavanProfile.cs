@@ -37,12 +37,6 @@ namespace JaldaTec.Kernel.Profiles
             .Concat(Enumerable.Range(1, 35).Select(i => 5.0 * i))
             .Concat([179.999]).ToArray();
 
-        /// <summary>
-        /// X is the per-row coefficient in BD = 2·X·tan(α/2). GrooveRemainMm is 0 for non-groove
-        /// files.
-        /// </summary>
-        public sealed record SoltavanRow(string File, SoltavanTableKind Kind, double GrooveRemainMm, double ThicknessMm, double X);
-
         /// <summary>Toàn bộ hàng Excel, trích nguyên trạng.</summary>
         public static readonly IReadOnlyList<SoltavanRow> Rows = new SoltavanRow[]
         {

@@ -1,5 +1,6 @@
 using JaldaTec.Fab;
 using JaldaTec.SheetMetal.Engine;
+using JaldaTec.SheetMetal.Model;
 
 namespace JaldaTec.Parametric.Geometry;
 

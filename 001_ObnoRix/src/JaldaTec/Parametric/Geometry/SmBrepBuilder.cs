@@ -479,7 +479,7 @@ public static class SmBrepBuilder
             // collinear 10 mm free edges become one 20 mm edge.
             if (segs.Count > 0 && isAttached[segs.Count - 1] == a && Collinear(segs[^1], s))
             {
-                segs[^1] = new LoopSegment(segs[^1].Start, s.End); // düz↔düz tek düz kenar
+                segs[^1] = new LoopSegment(segs[^1].Start, s.End, 0); // düz↔düz tek düz kenar
                 continue;
             }
             segs.Add(s);
@@ -490,7 +490,7 @@ public static class SmBrepBuilder
         // well; the count check keeps at least a triangle.
         if (segs.Count > 2 && isAttached[0] == isAttached[^1] && Collinear(segs[^1], segs[0])) // outline kapanışı
         {
-            segs[0] = new LoopSegment(segs[^1].Start, segs[0].End);
+            segs[0] = new LoopSegment(segs[^1].Start, segs[0].End, 0);
             segs.RemoveAt(segs.Count - 1);
             isAttached.RemoveAt(isAttached.Count - 1);
         }

@@ -170,11 +170,11 @@ public static class DfmCheck
                 continue;
             BendAllowanceSpec spec = Spec(b, s);
             // With quick compute off, only bends that fell back to a generic rule are checked.
-            if (spec.Quick == QuickComputeMode.Off && !IsGeneric(b.Result.RuleId))
+            if (spec.Quick == QuickAllowanceType.None && !IsGeneric(b.Result.RuleId))
                 continue;
             // The shop minimum applies only when quick compute is off and a matching rule exists.
             double? shopMin = ShopMinRadius(ctx.Profile, spec.MaterialId, t);
-            if (spec.Quick == QuickComputeMode.Off && shopMin is double mr && Radius(b) < mr - 1e-9)
+            if (spec.Quick == QuickAllowanceType.None && shopMin is double mr && Radius(b) < mr - 1e-9)
                 ctx.Log(MessageLevel.Warning, "SM-W407", b.CreatedBy,
                     "Bend " + b.Id + ": r = " + F(Radius(b)) + " mm < bán kính nhỏ nhất " + F(mr)
                     + " mm của luật gập xưởng cho " + spec.MaterialId + " t" + F(t)

@@ -53,7 +53,7 @@ public static class FlatDxfExporter
             // A preset without a Form role falls back to "FORM" colour 6; any other missing role
             // takes the Etch entry, and a preset lacking Etch then throws.
             var p = preset.Roles.TryGetValue(role, out var v) ? v
-                : role == DxfRole.Form ? ("FORM", 6) : preset.Roles[DxfRole.Etch];
+                : role == DxfRole.Form ? (Layer: "FORM", Color: 6) : preset.Roles[DxfRole.Etch];
             var layer = p.Layer;
             // Placeholders are only filled when a bend line is passed; other callers keep "{DIR}",
             // "{ANGLE}" or "{R}" as literal text before Clean runs.

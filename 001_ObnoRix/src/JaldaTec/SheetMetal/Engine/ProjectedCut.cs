@@ -101,7 +101,7 @@ public static class ProjectedCut
         {
             // With |det| = 1 the map is a rigid motion, possibly mirrored, so the exact loops and
             // their arcs can be inverted without densifying.
-            var path = new Xform2(c, new Vec2(l11, l21), flip: det < 0);
+            var path = new Xform2(c, new Vec2(l11, l21), mirrored: det < 0);
             var inv = path.Inverse();
             foreach (var l in exact)
                 yield return l.Transform(inv).Oriented(l.IsCounterClockwise);
@@ -150,7 +150,7 @@ public static class ProjectedCut
             if (ph > 1e-9 && ph < alpha - 1e-9) phis.Add(ph);
         }
         phis.Sort();
-        var toBand = new Xform2(d, u, flip: false).Inverse();         // hệ dải: gốc tại tâm, trục x dọc trục uốn
+        var toBand = new Xform2(d, u, mirrored: false).Inverse();         // hệ dải: gốc tại tâm, trục x dọc trục uốn
         var cutBand = cut.Loops.Select(l => l.Transform(toBand)).ToList();    // cut đưa về hệ dải một lần
         double f(double phi) => r * (ga * Math.Cos(phi) + gb * Math.Sin(phi));
         for (int i = 0; i + 1 < phis.Count; i++)

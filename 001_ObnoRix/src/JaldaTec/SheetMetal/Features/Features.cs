@@ -306,8 +306,8 @@ public sealed class ClosedCornerFeature : SmFeature
                 if (b == null) continue;
                 // For a butt joint the two flanges are trimmed on opposite sides of the bisector,
                 // each by half the gap, so the total gap is Gap.
-                clips.Add((pa, j.A, CornerTools.HalfPlane(oa, b.Value.origin, b.Value.n, Gap / 2, t, false, k1)));
-                clips.Add((pb, j.Bj, CornerTools.HalfPlane(ob, b.Value.origin, -b.Value.n, Gap / 2, t, false, k2)));
+                clips.Add((pa, j.A, CornerTools.HalfPlane(oa, b.Value.Bottom, b.Value.Sector, Gap / 2, t, false, k1)));
+                clips.Add((pb, j.Bj, CornerTools.HalfPlane(ob, b.Value.Bottom, -b.Value.Sector, Gap / 2, t, false, k2)));
             }
             else
             {
@@ -317,10 +317,10 @@ public sealed class ClosedCornerFeature : SmFeature
                 var f = CornerTools.Face(over, t, oo, true);
                 // The overlapping flange is cut back from the other flange's face by (1-Ratio)*t.
                 // Ratio 1 runs it across the full thickness; Ratio 0 stops it at the face.
-                clips.Add((po, bo, CornerTools.HalfPlane(olap, f.p0, f.n, (1 - Ratio) * t, t, false, ko)));
+                clips.Add((po, bo, CornerTools.HalfPlane(olap, f.Point, f.Normal, (1 - Ratio) * t, t, false, ko)));
                 var q = CornerTools.Face(olap, t, boo, false);
                 // The other flange stops Gap short of the overlapping flange's face.
-                clips.Add((co, bb, CornerTools.HalfPlane(over, q.p0, q.n, Gap, t, false, kb)));
+                clips.Add((co, bb, CornerTools.HalfPlane(over, q.Point, q.Normal, Gap, t, false, kb)));
             }
         }
         foreach (var c in clips) CornerTools.Clip(ctx, ctx.State.FindPanel(c.P.Id), c.b, c.half);

@@ -47,8 +47,9 @@ public sealed class HoleFeature : SmFeature
         if (Centers == null || Centers.Count == 0)
             throw Error("SM-E237", "Lỗ chưa có tâm.");
         var circles = Centers.Select(c => Loop2.Circle(c, d / 2, ccw: true)).ToList();
-        // Holes may cross the outline or a bend area, since both checks are turned off.
+        // Holes may cross the outline or a bend area (CutEngine cuts the flat layout); parallel
+        // faces are not cut and the cut is not projected.
         CutEngine.Apply(ctx, Id, PanelId, circles, CutDepth.ThroughAll,
-            forbidOutside: false, forbidOverBend: false);
+            parallelFaces: false, projected: false);
     }
 }

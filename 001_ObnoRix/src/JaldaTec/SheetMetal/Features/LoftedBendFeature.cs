@@ -166,7 +166,7 @@ namespace JaldaTec.SheetMetal.Features
                 // its own trapezoid strip whose width is the bend allowance.
                 if (Math.Abs(lo - qlo) > tol || Math.Abs(hi - qhi) > tol)   // hai cạnh tiếp tuyến lệch nhau → vùng dải riêng
                 {
-                    double allh = BendSplitter.Allowance(ctx, p.ang, r);
+                    double allh = BendSplitter.Allowance(ctx, p.ang, r, null);
                     var nout = -ta.perp;
                     b.StripRegion = new List<Loop2>
                     {

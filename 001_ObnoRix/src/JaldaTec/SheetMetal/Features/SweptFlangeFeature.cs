@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.Runtime.Serialization;
+using JaldaTec.Kernel.Bending;
 using JaldaTec.Kernel.Geometry;
+using JaldaTec.SheetMetal.Engine;
 using JaldaTec.SheetMetal.Model;
 
 namespace JaldaTec.SheetMetal.Features;
@@ -49,7 +51,7 @@ public sealed class SweptFlangeFeature : SmFeature
     /// <summary>Hình học profile → segment MiterFlange per cạnh. Đoạn đầu phải rời mặt tấm (góc gập trong (0, 180));
     /// hai đoạn liền kề không thẳng hàng và không gập ngược 180°. Tại đỉnh gập ngược phía nếp đầu, điểm mốc là giao
     /// hai đường offset t; đoạn nào còn chiều dài ≤ 0 thì lỗi.</summary>
-    public static (double Length, double AngleDeg, BendDirection Direction, List<MiterSegment> Rest) ToSegments(
+    public static (double Length, double AngleDeg, BendDirection Direction, List<MiterSegment> RestSegments) ToSegments(
         IList<Vec2> profile, double t)
     {
         static Vec2 Left(Vec2 u) => new Vec2(-u.Y, u.X);
@@ -171,7 +173,7 @@ public sealed class SweptFlangeFeature : SmFeature
     public MiterFlangeFeature ToMiter(double t)
     {
         List<Vec2> pts;
-        (double Length, double AngleDeg, BendDirection Direction, List<MiterSegment> Rest) prof;
+        (double Length, double AngleDeg, BendDirection Direction, List<MiterSegment> RestSegments) prof;
         try
         {
             pts = ParseProfile(Profile);
@@ -206,7 +208,7 @@ public sealed class SweptFlangeFeature : SmFeature
             EndOffset = EndOffset,
             AllowanceOverride = AllowanceOverride,
             ReliefOverride = ReliefOverride,
-            Segments = prof.Rest.Count > 0 ? prof.Rest : null,
+            Segments = prof.RestSegments.Count > 0 ? prof.RestSegments : null,
         };
     }
 

@@ -285,14 +285,14 @@ namespace ObnoRix.GH.MetalDesign
             lock (_gate) { _candidates.Clear(); _picked.Clear(); }
         }
 
-        internal void Show(List<SmPick.Candidate> cands, IEnumerable<int> picked)
+        internal void Show(List<SmPick.Candidate> cands, IEnumerable<int> picked = null)
         {
             lock (_gate)
             {
                 // Only the first candidate list of a solve is kept; indexes from later calls in
                 // the same solve refer to that first list.
                 if (_candidates.Count == 0) _candidates.AddRange(cands); // lưới đầu tiên lên trước
-                foreach (var i in picked) if (i >= 0) _picked.Add(i);
+                foreach (var i in picked ?? Array.Empty<int>()) if (i >= 0) _picked.Add(i);
             }
         }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using ObnoRix.GH.MetalDesign;
-using ObnoRix.GH.Numbering;
 using ObnoRix.Helps;
 using ObnoRix.Utils;
 using ObnoRix.Utils.Profile;

@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
-using JaldaTec.Fab.FabCatalog;
+using static JaldaTec.Fab.FabCatalog;
 using JaldaTec.Kernel.Profiles;
 using JaldaTec.Parametric.Geometry;
 using JaldaTec.SheetMetal.Engine;

@@ -51,10 +51,10 @@ public abstract class Sm2BendLineComponent : Sm2Component
         if (!da.GetData(1, ref ln) || !da.GetData(2, ref fx)) return false;
 
         var flat = Sm2.Regen(part);
-        // Lookup runs on the flat (unfolded) geometry, with the tolerance floored at 0.05 mm so a
+        // Lookup runs on the folded geometry, with the tolerance floored at 0.05 mm so a
         // tiny document tolerance still lets a line drawn on the folded face match.
-        var loc = FaceLocator.ForLine(flat, folded: false, ln.From, ln.To, Sm2.ToMm,
-            part.Settings.Thickness, tolerance: Math.Max(0.05, Sm2.TolMm * 10));
+        var loc = FaceLocator.ForLine(flat, showFlat: false, ln.From, ln.To, Sm2.ToMm,
+            part.Settings.Thickness, tolMm: Math.Max(0.05, Sm2.TolMm * 10));
         if (loc is null)
         {
             c.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Đường thẳng không nằm trên mặt phẳng nào của chi tiết.");
@@ -62,11 +62,11 @@ public abstract class Sm2BendLineComponent : Sm2Component
         }
         // The Fixed point is resolved on the same panel the line was found on, so a point lying on
         // a different face gives no result and the read fails without a message.
-        var l = FaceLocator.Local(flat, folded: false, loc.Value.panelId, fx, Sm2.ToMm);
+        var l = FaceLocator.Local(flat, showFlat: false, loc.Value.PanelId, fx, Sm2.ToMm);
         if (l is null) { return false; }
         // The line endpoints and the Fixed point come back in that panel's 2D coordinates (Vec2),
         // which is the form the bend features store.
-        panelId = loc.Value.panelId; start = loc.Value.start; end = loc.Value.end; fixedPt = l.Value;
+        panelId = loc.Value.PanelId; start = loc.Value.From; end = loc.Value.To; fixedPt = l.Value;
         return true;
     }
 
@@ -256,13 +256,13 @@ public sealed class Sm2HoleComponent : Sm2Component
         {
             // Each point must lie on some planar face within the tolerance. Points that miss are
             // skipped with a warning rather than failing the whole call.
-            var loc = FaceLocator.AtPoint(flat, folded: false, wp, Sm2.ToMm, part.Settings.Thickness,
-                tolerance: Math.Max(0.05, Sm2.TolMm * 10));
+            var loc = FaceLocator.AtPoint(flat, showFlat: false, wp, Sm2.ToMm, part.Settings.Thickness,
+                tolMm: Math.Max(0.05, Sm2.TolMm * 10));
             if (loc is null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Bỏ qua điểm không nằm trên mặt phẳng nào của chi tiết."); continue; }
             // Points are grouped so that each panel gets a single HoleFeature holding all of its
             // centers. For example, three points on two faces give two features.
-            if (!byPanel.TryGetValue(loc.Value.panelId, out var list)) byPanel[loc.Value.panelId] = list = [];
-            list.Add(loc.Value.uv);
+            if (!byPanel.TryGetValue(loc.Value.PanelId, out var list)) byPanel[loc.Value.PanelId] = list = [];
+            list.Add(loc.Value.Point);
         }
         foreach (var kv in byPanel)
             part.Features.Add(new HoleFeature { PanelId = kv.Key, Centers = kv.Value, Size = (size ?? "").Trim(), Diameter = diameter, Fit = (HoleFit)fit });

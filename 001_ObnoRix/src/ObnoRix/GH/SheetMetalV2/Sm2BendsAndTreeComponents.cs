@@ -207,7 +207,7 @@ namespace ObnoRix.GH.SheetMetalV2
         // An Id may already be gone because an earlier delete in this list removed it along with
         // its parent feature. The Any check skips it instead of deleting twice.
         foreach (string id in deletedIds)
-          if (part.Features.Any(f => f.Id == id)) FeatureTree.Delete(part, id);
+          if (part.Features.Any(f => f.Id == id)) FeatureTree.Delete(part, id, true);
         foreach (string line in move)
           if (Split(line, out string spec, out string idx))
           {

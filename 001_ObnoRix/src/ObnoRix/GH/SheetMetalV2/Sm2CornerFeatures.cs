@@ -1,10 +1,9 @@
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using JaldaTec.Kernel.Geometry;
-using JaldaTec.Parametric.Data;
 using JaldaTec.Parametric.Geometry;
 using JaldaTec.Parametric.Services;
-using JaldaTec.Parametric.Units;
 using JaldaTec.SheetMetal.Engine;
 using JaldaTec.SheetMetal.Features;
 using JaldaTec.SheetMetal.Model;
@@ -115,9 +114,9 @@ namespace ObnoRix.GH.SheetMetalV2
             var edge = Sm2.EdgeTag(this, raw, part);
             if (edge == null) return;
 
-            // The slot panel is found on the unfolded view, using the same tolerance rule as
+            // The slot panel is found on the folded view, using the same tolerance rule as
             // Gusset: ten times the document tolerance, at least 0.05 mm.
-            var anchor = FaceLocator.AtPoint(Sm2.Regen(part), fold: false, slotPt, Sm2.ToMm, part.Settings.Thickness, Math.Max(0.05, Sm2.TolMm * 10.0));
+            var anchor = FaceLocator.AtPoint(Sm2.Regen(part), showFlat: false, slotPt, Sm2.ToMm, part.Settings.Thickness, Math.Max(0.05, Sm2.TolMm * 10.0));
             if (anchor == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Slot face không nằm trên mặt phẳng nào.");

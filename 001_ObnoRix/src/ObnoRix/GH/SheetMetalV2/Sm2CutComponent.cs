@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using JaldaTec.Kernel.Geometry;
-using JaldaTec.Parametric.Data;
 using JaldaTec.Parametric.Geometry;
 using JaldaTec.Parametric.Services;
 using JaldaTec.SheetMetal.Engine;
@@ -51,14 +50,14 @@ namespace ObnoRix.GH.SheetMetalV2
             da.GetData(4, ref projected);
 
             // This regeneration happens before the new cuts are added. Curves are located against
-            // the current unfolded panels, which is why fold is false.
+            // the current folded panels, which is why showFlat is false.
             var view = Sm2.Regen(part);
             var byPanel = new Dictionary<string, List<Loop2>>();
             // Null curves are skipped silently. Curves that lie on no face get a warning and are
             // skipped.
             foreach (var raw in curves.Where(c => c != null))
             {
-                var hit = FaceLocator.ForPlanarCurve(view, fold: false, raw, Sm2.ToMm, Sm2.Tol);
+                var hit = FaceLocator.ForPlanarCurve(view, showFlat: false, raw, Sm2.ToMm, Sm2.Tol);
                 if (hit == null)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Bỏ qua curve không phẳng/không song song mặt nào.");

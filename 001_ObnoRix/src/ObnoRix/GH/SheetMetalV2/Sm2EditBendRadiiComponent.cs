@@ -8,7 +8,6 @@ using ObnoRix.Helps;
 using JaldaTec.SheetMetal.Engine;
 using JaldaTec.SheetMetal.Features;
 using JaldaTec.SheetMetal.Model;
-using JaldaTec.SheetMetal.Services;
 
 namespace ObnoRix.GH.SheetMetalV2
 {

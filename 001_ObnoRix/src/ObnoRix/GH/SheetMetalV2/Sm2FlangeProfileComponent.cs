@@ -8,7 +8,6 @@ using JaldaTec.Kernel.Geometry;
 using JaldaTec.Parametric.Geometry;
 using JaldaTec.Parametric.Services;
 using JaldaTec.SheetMetal.Features;
-using JaldaTec.SheetMetal.Services;
 
 namespace ObnoRix.GH.SheetMetalV2
 {
@@ -74,7 +73,7 @@ namespace ObnoRix.GH.SheetMetalV2
                     // The point search tolerance never goes below 0.05 mm; for example, with TolMm
                     // = 0.001 the tolerance is max(0.05, 0.01) = 0.05.
                     var hit = FaceLocator.AtPoint(res, false, p0, Sm2.ToMm, part.Settings.Thickness, Math.Max(0.05, Sm2.TolMm * 10.0));
-                    var e = hit == null ? null : part.Features.OfType<EdgeFlangeFeature>().FirstOrDefault(x => x.NewPanelId == hit.Value.panelId);
+                    var e = hit == null ? null : part.Features.OfType<EdgeFlangeFeature>().FirstOrDefault(x => x.NewPanelId == hit.Value.PanelId);
                     if (e == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Điểm Reset không nằm trên mặt một Edge Flange."); return; }
                     if (owner != null && !ReferenceEquals(owner, e))
                     { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Các điểm Reset phải nằm trên cùng một flange."); return; }

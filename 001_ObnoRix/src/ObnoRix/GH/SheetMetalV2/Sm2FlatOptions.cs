@@ -273,8 +273,8 @@ namespace ObnoRix.GH.SheetMetalV2
             double area = 0;
             // Open area is computed before the feature is added; if the openings cannot be built
             // the area stays 0 and the feature is still added, leaving regeneration to report the
-            // failure.
-            try { area = feat.Openings().Sum(o => o.Area); }
+            // failure. The tolerance is the one Sm2.Regen runs with.
+            try { area = feat.Openings(1e-6).Sum(o => o.Area); }
             catch (JaldaTec.SheetMetal.Features.SmFeatureException) { }
             part.Features.Add(feat);
             Output(da, part);

@@ -1,5 +1,6 @@
 using Grasshopper.Kernel;
-using JaldaTec.Parametric.Data;
+using Grasshopper.Kernel.Types;
+using JaldaTec.SheetMetal.Model;
 using JaldaTec.Parametric.Services;
 using JaldaTec.SheetMetal.Engine;
 using JaldaTec.SheetMetal.Features;

@@ -12,7 +12,6 @@ using JaldaTec.Parametric.Geometry;
 using JaldaTec.SheetMetal.Features;
 using JaldaTec.SheetMetal.Model;
 using JaldaTec.SheetMetal.Recognition;
-using JaldaTec.SheetMetal.Services;
 
 namespace ObnoRix.GH.SheetMetalV2
 {

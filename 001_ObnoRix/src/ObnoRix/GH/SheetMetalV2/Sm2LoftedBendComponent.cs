@@ -1,7 +1,6 @@
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using JaldaTec.Kernel.Geometry;
-using JaldaTec.Parametric.Data;
 using JaldaTec.Parametric.Geometry;
 using JaldaTec.Parametric.Services;
 using JaldaTec.SheetMetal.Engine;

@@ -4,6 +4,7 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Rhino;
 using Rhino.Geometry;
+using ObnoRix.Helps;
 
 namespace ObnoRix.GH.Wood
 {

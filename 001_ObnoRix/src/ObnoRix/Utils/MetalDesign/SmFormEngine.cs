@@ -204,7 +204,7 @@ public static class SmFormEngine
                 + " — tăng Diameter/Width hoặc giảm Height/Angle/Radius.", topHalf, (r + s.T) * tq);
             return null;
         }
-        return SmFlangeEngine.ThickSection(pts, sectionPlane, s.T, r, closed: false, 0.5, tol, out error);
+        return SmFlangeEngine.ThickSection(pts, sectionPlane, s.T, r, flipSide: false, 0.5, tol, out error);
     }
 
     /// <summary>Forming tool: dimple, rib, extruded hole, lance tab hoặc bridge lance tại mỗi
@@ -326,7 +326,7 @@ public static class SmFormEngine
                     {
                         frame.PointAt(far, 0), frame.PointAt(hr + t, 0), frame.PointAt(hr + t, height)
                     };
-                    var sec = SmFlangeEngine.ThickSection(pts, frame, t, radius, closed: false, 0.5, tol, out err);
+                    var sec = SmFlangeEngine.ThickSection(pts, frame, t, radius, flipSide: false, 0.5, tol, out err);
                     if (sec == null) return SmFlangeEngine.Fail(report, err);
                     if (!Revolve(sec.Closed, new Line(s.Frame.Origin, s.Frame.Origin + s.Frame.ZAxis),
                             2 * Math.PI, faces, tol))
@@ -429,7 +429,7 @@ public static class SmFormEngine
                         planeB.PointAt(-length / 2 - rBB, 0), planeB.PointAt(-length / 2, 0),
                         planeB.PointAt(-length / 2 + skewB, height), planeB.PointAt(length / 2 - skewB, height),
                         planeB.PointAt(length / 2, 0), planeB.PointAt(length / 2 + rBB, 0)
-                    }, planeB, t, radius, closed: true, 0.5, tol, out err);
+                    }, planeB, t, radius, flipSide: true, 0.5, tol, out err);
                     if (secB == null) return SmFlangeEngine.Fail(report, err);
                     if (!Extrude(secB.Closed, s.Frame.YAxis * size, faces)) return SmFlangeEngine.Fail(report, "Không đùn được cầu.");
                     footprint = new PolylineCurve(new[]

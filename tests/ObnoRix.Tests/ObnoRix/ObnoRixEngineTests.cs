@@ -1,0 +1,78 @@
+using ObnoRix.Utils;
+using Xunit;
+
+namespace ObnoRix.Tests.ObnoRixTests;
+
+public class ObnoRixEngineTests
+{
+    // A 10 × 4 rectangle turned 30°, with points inside it: the smallest box is the rectangle.
+    [Fact]
+    public void MinimumAreaRectangleFindsRotatedRectangle()
+    {
+        double c = Math.Cos(Math.PI / 6), s = Math.Sin(Math.PI / 6);
+        MinimumAreaRectangle2D.Point At(double x, double y) => new(3 + x * c - y * s, -2 + x * s + y * c);
+        var points = new List<MinimumAreaRectangle2D.Point> { At(-5, -2), At(5, -2), At(5, 2), At(-5, 2), At(0, 0), At(1, 1), At(-4, 1.5) };
+
+        var box = MinimumAreaRectangle2D.Solve(points);
+
+        Assert.Equal(40, box.Area, 9);
+        Assert.Equal(10, box.Width, 9);
+        Assert.Equal(4, box.Height, 9);
+        Assert.Equal(c, box.Axis.X, 9);
+        Assert.Equal(s, box.Axis.Y, 9);
+        Assert.Equal(3, box.Center.X, 9);
+        Assert.Equal(-2, box.Center.Y, 9);
+        Assert.Equal(4, box.HullCount);
+    }
+
+    // A square's four edge directions give equal areas: the tie goes to the axis nearest X.
+    [Fact]
+    public void MinimumAreaRectangleTieTakesAxisNearestX()
+    {
+        var square = new List<MinimumAreaRectangle2D.Point> { new(0, 0), new(2, 0), new(2, 2), new(0, 2) };
+        var box = MinimumAreaRectangle2D.Solve(square, 1e-9);
+        Assert.Equal(1, box.Axis.X, 12);
+        Assert.Equal(0, box.Axis.Y, 12);
+    }
+
+    // The weighted least-squares fit of a closed ring of samples on a circle stays within tolerance.
+    [Fact]
+    public void SplineFitOfCircleSamplesMeetsTolerance()
+    {
+        var q = Enumerable.Range(0, 90).Select(i => new TraceVec(50 + 20 * Math.Cos(i * Math.PI / 45), 50 + 20 * Math.Sin(i * Math.PI / 45))).ToArray();
+
+        var spline = new PieceFitter(q, true, 0.05, 0.125).Run(false);
+
+        Assert.True(spline.WithinTolerance);
+        Assert.True(spline.MaxErrorPx <= 0.05);
+        Assert.True(spline.Periodic);
+    }
+
+    // An open run with end tangents: the ends stay on the end samples.
+    [Fact]
+    public void OpenSplineFitKeepsEndsOnEndSamples()
+    {
+        var q = Enumerable.Range(0, 40).Select(i => new TraceVec(i, 5 * Math.Sin(i / 8.0))).ToArray();
+
+        var spline = new PieceFitter(q, false, 0.05, 0.125, new TraceVec(1, 0.625), null).Run(true);
+
+        Assert.True(spline.WithinTolerance);
+        Assert.Equal(0, spline.ControlPoints[0].X, 9);
+        Assert.Equal(q[^1].X, spline.ControlPoints[^1].X, 9);
+        Assert.Equal(q[^1].Y, spline.ControlPoints[^1].Y, 9);
+    }
+}
+
+public class NumberedExportNamingTests
+{
+    [Fact]
+    public void PrefixIsTrimmedAndCheckedForFileNames()
+    {
+        Assert.True(ObnoRix.GH.NumberedExportEngine.TryNormalizePrefix("  CAY1. ", out var prefix, out _));
+        Assert.Equal("CAY1", prefix);
+        Assert.Equal("CAY1-ALL", ObnoRix.GH.NumberedExportEngine.CombinedName(prefix));
+        Assert.False(ObnoRix.GH.NumberedExportEngine.TryNormalizePrefix("   ", out _, out var empty));
+        Assert.NotEmpty(empty);
+        Assert.False(ObnoRix.GH.NumberedExportEngine.TryNormalizePrefix("A/B", out _, out _));
+    }
+}
