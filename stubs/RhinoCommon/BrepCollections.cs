@@ -23,18 +23,6 @@ public class BrepFaceList : IEnumerable<BrepFace>
     // Faces here are made one per smooth piece already.
     public bool SplitKinkyFaces(double kinkTolerance, bool compact) => true;
 
-    public Brep ExtractFace(int faceIndex)
-    {
-        var b = brep.faceItems[faceIndex].DuplicateFace(false);
-        RemoveAt(faceIndex);
-        return b;
-    }
-
-    public void Flip(bool onlyReversedFaces)
-    {
-        foreach (var f in brep.faceItems) if (!onlyReversedFaces || f.Reversed) f.Reversed = !f.Reversed;
-    }
-
     public IEnumerator<BrepFace> GetEnumerator() => brep.faceItems.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -26,8 +26,6 @@ public class Unroller
     public Unroller(Brep brep) { this.brep = brep; }
 
     public bool ExplodeOutput { get; set; }
-    public double AbsoluteTolerance { get; set; } = 0.01;
-    public double RelativeTolerance { get; set; } = 0.01;
 
     public void AddFollowingGeometry(IEnumerable<Point3d> points) => this.points.AddRange(points);
     public void AddFollowingGeometry(IEnumerable<Curve> curves) => this.curves.AddRange(curves);
@@ -45,10 +43,8 @@ public class Unroller
 public class SweepOneRail
 {
     public bool ClosedSweep { get; set; }
-    public double SweepTolerance { get; set; }
 
     public Brep[] PerformSweep(Curve rail, Curve crossSection) => Array.Empty<Brep>();
-    public Brep[] PerformSweep(Curve rail, IEnumerable<Curve> crossSections) => Array.Empty<Brep>();
 }
 
 public class RTreeEventArgs : EventArgs
@@ -62,8 +58,6 @@ public class RTreeEventArgs : EventArgs
 public class RTree : IDisposable
 {
     private readonly List<(BoundingBox box, int id)> items = new List<(BoundingBox, int)>();
-
-    public int Count => items.Count;
 
     public static RTree CreateFromPointArray(IEnumerable<Point3d> points)
     {
@@ -165,9 +159,9 @@ public class HiddenLineDrawingParameters
     public bool IncludeHiddenCurves { get; set; }
     public bool IncludeTangentEdges { get; set; }
     public bool IncludeTangentSeams { get; set; }
-    public ViewportInfo Viewport { get; private set; }
+    private ViewportInfo viewport;
 
-    public bool SetViewport(ViewportInfo viewport) { Viewport = viewport; return viewport != null; }
+    public bool SetViewport(ViewportInfo viewport) { this.viewport = viewport; return viewport != null; }
 
     public bool AddGeometry(GeometryBase geometry, Transform xform, object tag)
     {

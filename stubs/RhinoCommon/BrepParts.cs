@@ -1,4 +1,4 @@
-// Stand-in for the Rhino SDK (RhinoCommon): BrepFace, BrepEdge, BrepLoop, BrepTrim, BrepVertex.
+// Stand-in for the Rhino SDK (RhinoCommon): BrepFace, BrepEdge, BrepLoop, BrepTrim, BrepVertex, SurfaceCurvature.
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry;
@@ -15,11 +15,12 @@ public class BrepFace : Surface
 
     internal BrepFace(Brep brep, Surface surface, List<List<Curve>> loops, bool reversed, int piece)
     {
-        Brep = brep; Srf = surface; LoopCurves = loops; Reversed = reversed; Piece = piece;
+        Brep = brep; Srf = surface; LoopCurves = loops; this.reversed = reversed; Piece = piece;
         Loops = new BrepLoopList(loopList);
     }
 
-    internal bool Reversed;
+    private bool reversed;
+    internal bool Reversed { get => reversed; set { reversed = value; integrals = null; } }
 
     public Brep Brep { get; internal set; }
     public int FaceIndex { get; internal set; }
@@ -69,7 +70,6 @@ public class BrepFace : Surface
     public Surface DuplicateSurface() => (Surface)Srf.Duplicate();
 
     public int[] AdjacentEdges() => loopList.SelectMany(l => l.trimList).Select(t => t.edge.EdgeIndex).Distinct().ToArray();
-    public int[] AdjacentFaces() => AdjacentEdges().SelectMany(e => Brep.edgeItems[e].AdjacentFaces()).Where(i => i != FaceIndex).Distinct().ToArray();
 
     // Splitting a face by curves is kernel work; Rhino gives null when it cannot.
     public Brep Split(IEnumerable<Curve> curves, double tolerance) => null;
@@ -158,7 +158,7 @@ public class BrepFace : Surface
     {
         if (integrals.HasValue) return integrals.Value;
         double sign = Reversed ? -1 : 1;
-        if (Srf.TryGetPlane(out Plane plane, Brep?.Tolerance ?? 1e-6) && !Untrimmed)
+        if (Srf.TryGetPlane(out Plane plane, Brep?.Tolerance ?? 1e-6))
         {
             // Shoelace sums over the loops in plane coordinates; arcs are refined (Richardson) to near exact.
             double A = 0, Mx = 0, My = 0;
@@ -183,26 +183,40 @@ public class BrepFace : Surface
         }
         else
         {
-            // Midpoint rule over the surface domain (faces on curved surfaces are untrimmed here).
-            const int N = 64;
-            Interval du = Srf.Domain(0), dv = Srf.Domain(1);
-            double hu = du.Length / N, hv = dv.Length / N, area = 0, pn = 0;
+            // Midpoint rule over the surface domain, span by span between kinks; trimmed faces count
+            // only the cells whose middle lies on the face.
+            var us = Srf.GridParams(0, 64);
+            var vs = Srf.GridParams(1, 64);
+            us = Refine(us, 64); vs = Refine(vs, 64);
+            double area = 0, pn = 0;
             var sum = new Vector3d(0, 0, 0);
-            for (int i = 0; i < N; i++)
-                for (int j = 0; j < N; j++)
+            for (int i = 0; i + 1 < us.Count; i++)
+                for (int j = 0; j + 1 < vs.Count; j++)
                 {
-                    double u = du.T0 + (i + 0.5) * hu, v = dv.T0 + (j + 0.5) * hv;
+                    double u = 0.5 * (us[i] + us[i + 1]), v = 0.5 * (vs[j] + vs[j + 1]);
+                    if (!Untrimmed && IsPointOnFace(u, v) == PointFaceRelation.Exterior) continue;
                     Srf.Partials(u, v, out var su, out var sv);
-                    var cr = Vector3d.CrossProduct(su, sv) * (hu * hv);
+                    var cr = Vector3d.CrossProduct(su, sv) * ((us[i + 1] - us[i]) * (vs[j + 1] - vs[j]));
                     var p = Srf.PointAt(u, v);
                     double dA = cr.Length;
                     area += dA;
                     sum += new Vector3d(p) * dA;
                     pn += new Vector3d(p) * cr;
                 }
+            Interval du = Srf.Domain(0), dv = Srf.Domain(1);
             integrals = (area, area > 0 ? new Point3d(sum / area) : Srf.PointAt(du.Mid, dv.Mid), pn * sign);
         }
         return integrals.Value;
+    }
+
+    // At least n cells in all, split evenly inside each span.
+    private static List<double> Refine(List<double> ps, int n)
+    {
+        int per = Math.Max(1, n / Math.Max(1, ps.Count - 1));
+        var r = new List<double> { ps[0] };
+        for (int i = 0; i + 1 < ps.Count; i++)
+            for (int k = 1; k <= per; k++) r.Add(ps[i] + (ps[i + 1] - ps[i]) * k / per);
+        return r;
     }
 
     private static (double a, double mx, double my) Shoelace(CurvePiece piece, Plane plane, int n)
@@ -222,7 +236,7 @@ public class BrepFace : Surface
     internal Mesh ToMesh(MeshingParameters mp)
     {
         var mesh = new Mesh();
-        if (!Untrimmed && Srf.TryGetPlane(out Plane plane, Brep?.Tolerance ?? 1e-6))
+        if (Srf.TryGetPlane(out Plane plane, Brep?.Tolerance ?? 1e-6))
         {
             var loops = LoopCurves.Select(l => l.SelectMany(c => Sample(c, 32)).ToList()).ToList();
             var pts = loops.SelectMany(l => l).ToList();
@@ -236,15 +250,16 @@ public class BrepFace : Surface
         }
         else
         {
-            const int N = 32;
-            Interval du = Srf.Domain(0), dv = Srf.Domain(1);
-            for (int j = 0; j <= N; j++)
-                for (int i = 0; i <= N; i++)
-                    mesh.Vertices.Add(Srf.PointAt(du.ParameterAt(i / (double)N), dv.ParameterAt(j / (double)N)));
-            for (int j = 0; j < N; j++)
-                for (int i = 0; i < N; i++)
+            var us = Srf.GridParams(0, 32);
+            var vs = Srf.GridParams(1, 32);
+            foreach (double v in vs)
+                foreach (double u in us)
+                    mesh.Vertices.Add(Srf.PointAt(u, v));
+            int nu = us.Count;
+            for (int j = 0; j + 1 < vs.Count; j++)
+                for (int i = 0; i + 1 < nu; i++)
                 {
-                    int a = j * (N + 1) + i, b = a + 1, c = a + N + 2, d = a + N + 1;
+                    int a = j * nu + i, b = a + 1, c = a + nu + 1, d = a + nu;
                     if (Reversed) mesh.Faces.AddFace(a, d, c, b); else mesh.Faces.AddFace(a, b, c, d);
                 }
             mesh.Faces.CullDegenerateFaces();
@@ -259,23 +274,18 @@ public class BrepEdge : Curve
     internal Curve EdgeCurve;
     internal int Piece;
     internal readonly List<BrepTrim> trimList = new List<BrepTrim>();
-    private readonly Brep brep;
-
-    internal BrepEdge(Brep owner, int index, Curve curve) { brep = owner; EdgeIndex = index; EdgeCurve = curve; }
+    internal BrepEdge(int index, Curve curve) { EdgeIndex = index; EdgeCurve = curve; }
 
     public int EdgeIndex { get; }
-    public Brep Brep => brep;
     public BrepVertex StartVertex { get; internal set; }
     public BrepVertex EndVertex { get; internal set; }
     public double Tolerance => 0.0;
-    public int TrimCount => trimList.Count;
 
     public EdgeAdjacency Valence => trimList.Count == 0 ? EdgeAdjacency.None
         : trimList.Count == 1 ? EdgeAdjacency.Naked : trimList.Count == 2 ? EdgeAdjacency.Interior : EdgeAdjacency.NonManifold;
 
     public int[] AdjacentFaces() => trimList.Select(t => t.Face.FaceIndex).ToArray();
     public int[] TrimIndices() => trimList.Select(t => t.TrimIndex).ToArray();
-    public Curve EdgeCurveCopy() => EdgeCurve.DuplicateCurve();
 
     // Same curve within tolerance: the ends meet (either way round) and the middle lies on this edge.
     internal bool Matches(Curve c, double tol)
@@ -307,7 +317,7 @@ public class BrepEdge : Curve
         f1.ClosestPoint(p, out double u1, out double v1);
         var n0 = f0.NormalAt(u0, v0);
         var n1 = f1.NormalAt(u1, v1);
-        if (Vector3d.VectorAngle(n0, n1) <= Math.Max(tolerance, RhinoMath.DefaultAngleTolerance)) return Concavity.Flat;
+        if (Vector3d.VectorAngle(n0, n1) <= Math.Max(tolerance, RhinoMath.ZeroTolerance)) return Concavity.Flat;
         var loopTan = trimList[0].reversed ? -tan : tan;
         var into0 = Vector3d.CrossProduct(f0.Srf.NormalAt(u0, v0), loopTan);
         return n1 * into0 < 0 ? Concavity.Convex : Concavity.Concave;
@@ -327,16 +337,14 @@ public class BrepLoop : GeometryBase
 {
     internal readonly List<BrepTrim> trimList = new List<BrepTrim>();
 
-    internal BrepLoop(BrepFace face, BrepLoopType type, int index)
+    internal BrepLoop(BrepFace face, BrepLoopType type)
     {
-        Face = face; LoopType = type; LoopIndex = index;
+        Face = face; LoopType = type;
         Trims = new BrepTrimList(trimList);
     }
 
     public BrepFace Face { get; }
-    public Brep Brep => Face.Brep;
     public BrepLoopType LoopType { get; }
-    public int LoopIndex { get; }
     public BrepTrimList Trims { get; }
 
     // The loop's edges joined in the loop's direction.
@@ -380,10 +388,8 @@ public class BrepVertex : Point
     internal int Piece;
     internal readonly List<int> edges = new List<int>();
 
-    internal BrepVertex(Brep owner, int index, Point3d location) : base(location) { Brep = owner; VertexIndex = index; }
+    internal BrepVertex(Point3d location) : base(location) { }
 
-    public Brep Brep { get; }
-    public int VertexIndex { get; }
     public int[] EdgeIndices() => edges.ToArray();
 }
 
@@ -395,10 +401,6 @@ public class SurfaceCurvature
 
     public double Kappa(int direction) => direction == 0 ? k1 : k2;
     public Vector3d Direction(int direction) => direction == 0 ? d1 : d2;
-    public double Gaussian => k1 * k2;
-    public double Mean => 0.5 * (k1 + k2);
-    public Point3d Point { get; private set; }
-    public Vector3d Normal { get; private set; }
 
     internal static SurfaceCurvature Compute(Surface s, double u, double v)
     {
@@ -418,7 +420,7 @@ public class SurfaceCurvature
         if (det <= 0) return null;
         double K = (L * N - M * M) / det, H = (E * N - 2 * F * M + G * L) / (2 * det);
         double root = Math.Sqrt(Math.Max(0, H * H - K));
-        var c = new SurfaceCurvature { k1 = H + root, k2 = H - root, Point = p, Normal = n };
+        var c = new SurfaceCurvature { k1 = H + root, k2 = H - root };
         Vector3d Dir(double k, Vector3d fallback)
         {
             double a = M - k * F, b = k * E - L;

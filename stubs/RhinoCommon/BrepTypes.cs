@@ -1,4 +1,4 @@
-// Stand-in for the Rhino SDK (RhinoCommon): Brep and its faces, edges, loops, trims, vertices.
+// Stand-in for the Rhino SDK (RhinoCommon): Brep (makers, join, caps, queries; kernel operations fail as in Rhino) and its enums.
 using Rhino.DocObjects;
 using Rhino.Geometry.Collections;
 
@@ -45,8 +45,6 @@ public partial class Brep : GeometryBase
 
     // Closed: every edge is used by exactly two trims.
     public bool IsSolid => faceItems.Count > 0 && edgeItems.Count > 0 && edgeItems.All(e => e.trimList.Count == 2);
-    public bool IsManifold => edgeItems.All(e => e.trimList.Count <= 2);
-    public bool IsSurface => faceItems.Count == 1;
 
     public BrepSolidOrientation SolidOrientation
     {
@@ -71,6 +69,7 @@ public partial class Brep : GeometryBase
     {
         edgeItems.Clear(); vertexItems.Clear(); loopItems.Clear(); trimItems.Clear();
         double tol = Tolerance;
+        var edgeGrid = new PointGrid<BrepEdge>(tol);
         for (int fi = 0; fi < faceItems.Count; fi++)
         {
             var f = faceItems[fi];
@@ -80,15 +79,17 @@ public partial class Brep : GeometryBase
             f.ClearCache();
             for (int li = 0; li < f.LoopCurves.Count; li++)
             {
-                var loop = new BrepLoop(f, li == 0 ? BrepLoopType.Outer : BrepLoopType.Inner, loopItems.Count);
+                var loop = new BrepLoop(f, li == 0 ? BrepLoopType.Outer : BrepLoopType.Inner);
                 foreach (var c in f.LoopCurves[li])
                 {
-                    var edge = edgeItems.FirstOrDefault(e => e.Piece == f.Piece && e.Matches(c, tol));
+                    var edge = edgeGrid.Near(c.PointAtStart).FirstOrDefault(e => e.Piece == f.Piece && e.Matches(c, tol));
                     bool rev = false;
                     if (edge == null)
                     {
-                        edge = new BrepEdge(this, edgeItems.Count, c.DuplicateCurve()) { Piece = f.Piece };
+                        edge = new BrepEdge(edgeItems.Count, c.DuplicateCurve()) { Piece = f.Piece };
                         edgeItems.Add(edge);
+                        edgeGrid.Add(edge.PointAtStart, edge);
+                        edgeGrid.Add(edge.PointAtEnd, edge);
                     }
                     else rev = !edge.SameDirection(c);
                     var trim = new BrepTrim(loop, edge, rev, trimItems.Count);
@@ -100,22 +101,23 @@ public partial class Brep : GeometryBase
                 loopItems.Add(loop);
             }
         }
+        var vertexGrid = new PointGrid<BrepVertex>(tol);
+        BrepVertex VertexAt(Point3d p, int piece)
+        {
+            var v = vertexGrid.Near(p).FirstOrDefault(x => x.Piece == piece && x.Location.DistanceTo(p) <= tol);
+            if (v != null) return v;
+            v = new BrepVertex(p) { Piece = piece };
+            vertexItems.Add(v);
+            vertexGrid.Add(p, v);
+            return v;
+        }
         foreach (var e in edgeItems)
         {
-            e.StartVertex = VertexAt(e.PointAtStart, e.Piece, tol);
-            e.EndVertex = VertexAt(e.PointAtEnd, e.Piece, tol);
+            e.StartVertex = VertexAt(e.PointAtStart, e.Piece);
+            e.EndVertex = VertexAt(e.PointAtEnd, e.Piece);
             e.StartVertex.edges.Add(e.EdgeIndex);
             if (e.EndVertex != e.StartVertex) e.EndVertex.edges.Add(e.EdgeIndex);
         }
-    }
-
-    private BrepVertex VertexAt(Point3d p, int piece, double tol)
-    {
-        var v = vertexItems.FirstOrDefault(x => x.Piece == piece && x.Location.DistanceTo(p) <= tol);
-        if (v != null) return v;
-        v = new BrepVertex(this, vertexItems.Count, p) { Piece = piece };
-        vertexItems.Add(v);
-        return v;
     }
 
     // Turns faces of each piece so that every shared edge is run in opposite directions by its two faces.
@@ -171,7 +173,7 @@ public partial class Brep : GeometryBase
             if (!f.Srf.Transform(xform)) return false;
             foreach (var loop in f.LoopCurves) foreach (var c in loop) c.Transform(xform);
         }
-        // A mirror turns every loop: the faces keep their outside by flipping the surface side.
+        // Surfaces and loops move together, so a mirror turns the faces' normals with the geometry.
         BuildTopology();
         return true;
     }
@@ -199,8 +201,6 @@ public partial class Brep : GeometryBase
     }
 
     public double GetArea() => faceItems.Sum(f => f.Integrals().area);
-    public double GetArea(double relativeTolerance, double absoluteTolerance) => GetArea();
-    public double GetVolume() => Math.Abs(SignedVolume());
 
     internal double SignedVolume() => faceItems.Sum(f => f.Integrals().pDotN) / 3.0;
 
@@ -287,8 +287,6 @@ public partial class Brep : GeometryBase
         return segs.Length > 0 ? segs.ToList() : new List<Curve> { d };
     }
 
-    public static Brep CreateTrimmedPlane(Plane plane, Curve curve) => CreateTrimmedPlane(plane, new[] { curve });
-
     // The curves join into the one boundary of a face on the given plane (its normal is kept).
     public static Brep CreateTrimmedPlane(Plane plane, IEnumerable<Curve> curves)
     {
@@ -302,9 +300,6 @@ public partial class Brep : GeometryBase
 
     public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, double tolerance)
         => CreateFromCorners(new[] { corner1, corner2, corner3 }, tolerance);
-
-    public static Brep CreateFromCornerPoints(Point3d corner1, Point3d corner2, Point3d corner3, Point3d corner4, double tolerance)
-        => CreateFromCorners(new[] { corner1, corner2, corner3, corner4 }, tolerance);
 
     private static Brep CreateFromCorners(Point3d[] pts, double tolerance)
     {
@@ -464,10 +459,15 @@ public partial class Brep : GeometryBase
         double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
         var group = Enumerable.Range(0, list.Count).ToArray();
         int Find(int i) { while (group[i] != i) i = group[i] = group[group[i]]; return i; }
+        var grid = new PointGrid<(int owner, BrepEdge edge)>(tol);
         for (int i = 0; i < list.Count; i++)
-            for (int j = i + 1; j < list.Count; j++)
-                if (Find(i) != Find(j) && list[i].edgeItems.Any(e => e.trimList.Count == 1 && list[j].edgeItems.Any(o => o.trimList.Count == 1 && o.Matches(e, tol))))
-                    group[Find(j)] = Find(i);
+            foreach (var e in list[i].edgeItems.Where(e => e.trimList.Count == 1))
+            {
+                foreach (var (j, o) in grid.Near(e.PointAtStart))
+                    if (Find(i) != Find(j) && o.Matches(e, tol)) group[Find(i)] = Find(j);
+                grid.Add(e.PointAtStart, (i, e));
+                grid.Add(e.PointAtEnd, (i, e));
+            }
         var result = new List<Brep>();
         foreach (var g in Enumerable.Range(0, list.Count).GroupBy(Find))
         {
@@ -475,6 +475,7 @@ public partial class Brep : GeometryBase
             foreach (int i in g) b.CopyFaces(list[i].faceItems, 0);
             b.BuildTopology();
             b.OrientFaces();
+            if (b.IsSolid && b.SignedVolume() < 0) b.Flip();
             result.Add(b);
         }
         return result.ToArray();
@@ -588,9 +589,7 @@ public partial class Brep : GeometryBase
     // ---- kernel work: Rhino's answers on failure ----------------------------------------------
 
     public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance) => null;
-    public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance, bool manifoldOnly) => null;
     public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance) => null;
-    public static Brep[] CreateBooleanDifference(Brep firstBrep, Brep secondBrep, double tolerance, bool manifoldOnly) => null;
     public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance) => null;
     public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstSet, IEnumerable<Brep> secondSet, double tolerance, bool manifoldOnly) => null;
     public static Brep[] CreateBooleanIntersection(Brep firstBrep, Brep secondBrep, double tolerance) => null;
@@ -624,3 +623,32 @@ public enum BlendType { Chamfer = 0, Fillet = 1, Blend = 2 }
 public enum RailType { DistanceFromEdge = 0, RollingBall = 1, DistanceBetweenRails = 2 }
 public enum PipeCapMode { None = 0, Flat = 1, Round = 2 }
 public enum LoftType { Normal = 0, Loose = 1, Tight = 2, Straight = 3, Developable = 4, Uniform = 5 }
+
+// Items filed by the grid cell of a point (cell size a few tolerances), to find near neighbours fast.
+internal class PointGrid<T>
+{
+    private readonly double cell;
+    private readonly Dictionary<(long, long, long), List<T>> cells = new Dictionary<(long, long, long), List<T>>();
+
+    internal PointGrid(double tolerance) { cell = Math.Max(tolerance, 1e-12) * 4; }
+
+    private (long, long, long) Key(Point3d p) => ((long)Math.Floor(p.X / cell), (long)Math.Floor(p.Y / cell), (long)Math.Floor(p.Z / cell));
+
+    internal void Add(Point3d p, T item)
+    {
+        var k = Key(p);
+        if (!cells.TryGetValue(k, out var list)) cells[k] = list = new List<T>();
+        list.Add(item);
+    }
+
+    internal IEnumerable<T> Near(Point3d p)
+    {
+        var (x, y, z) = Key(p);
+        var seen = new HashSet<T>();
+        for (long i = x - 1; i <= x + 1; i++)
+            for (long j = y - 1; j <= y + 1; j++)
+                for (long k = z - 1; k <= z + 1; k++)
+                    if (cells.TryGetValue((i, j, k), out var list))
+                        foreach (var item in list) if (seen.Add(item)) yield return item;
+    }
+}

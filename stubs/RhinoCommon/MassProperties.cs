@@ -12,9 +12,7 @@ public class AreaMassProperties : IDisposable
 
     public double Area { get; }
     public Point3d Centroid { get; }
-    public double AreaError => 0.0;
     public void Dispose() { }
-    public Vector3d CentroidError => Vector3d.Zero;
 
     // Closed planar curves only, as in Rhino.
     public static AreaMassProperties Compute(Curve closedPlanarCurve) => Compute(closedPlanarCurve, RhinoMath.ZeroTolerance);
@@ -87,7 +85,6 @@ public class VolumeMassProperties : IDisposable
 
     public double Volume { get; }
     public Point3d Centroid { get; }
-    public double VolumeError => 0.0;
     public void Dispose() { }
 
     public static VolumeMassProperties Compute(Brep brep) => Compute(brep, true, true, true, true);

@@ -18,11 +18,9 @@ public class MeshVertexList : IEnumerable<Point3f>
 
     public int Add(float x, float y, float z) { items.Add(new Point3f(x, y, z)); return items.Count - 1; }
     public int Add(double x, double y, double z) => Add((float)x, (float)y, (float)z);
-    public int Add(Point3f vertex) { items.Add(vertex); return items.Count - 1; }
     public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
 
     public Point3d Point3dAt(int index) => items[index];
-    public Point3d[] ToPoint3dArray() => items.Select(p => (Point3d)p).ToArray();
 
     internal void SetAll(List<Point3f> points) { items = points; }
 
@@ -84,8 +82,6 @@ public class MeshFaceList : IEnumerable<MeshFace>
 
     public int Count => items.Count;
     public int Capacity { get => items.Capacity; set => items.Capacity = value; }
-    public int TriangleCount => items.Count(f => f.IsTriangle);
-    public int QuadCount => items.Count(f => f.IsQuad);
 
     public MeshFace this[int index] { get => items[index]; set => items[index] = value; }
 
@@ -168,7 +164,6 @@ public class MeshVertexColorList : IEnumerable<Color>
     public Color this[int index] { get => items[index]; set => items[index] = value; }
 
     public int Add(Color color) { items.Add(color); return items.Count - 1; }
-    public int Add(int red, int green, int blue) => Add(Color.FromArgb(red, green, blue));
     public void Clear() => items.Clear();
     internal void SetAll(List<Color> colors) { items = colors; }
 

@@ -29,7 +29,6 @@ public struct MeshFace : IEquatable<MeshFace>
 public class MeshingParameters
 {
     public MeshingParameters() { }
-    public MeshingParameters(double density) { }
 
     // Rhino's "fast render mesh" settings.
     public static MeshingParameters FastRenderMesh => new MeshingParameters { RefineGrid = false, JaggedSeams = true, SimplePlanes = true };
@@ -116,11 +115,6 @@ public class Mesh : GeometryBase
         foreach (var f in faces) Faces.AddFace(new MeshFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset));
         if (normals) foreach (var n in nrm) Normals.Add(n); else Normals.Clear();
         if (colors) foreach (var c in col) VertexColors.Add(c); else VertexColors.Clear();
-    }
-
-    public void Append(IEnumerable<Mesh> meshes)
-    {
-        foreach (var m in meshes) Append(m);
     }
 
     public override bool Transform(Transform xform)

@@ -68,6 +68,29 @@ public abstract class Surface : GeometryBase
                 yield return PointAt(du.ParameterAt(i / (double)n), dv.ParameterAt(j / (double)n));
     }
 
+    // Parameters where the surface may kink (ends of the pieces it is made from).
+    internal virtual List<double> Breaks(int direction) => new List<double> { Domain(direction).T0, Domain(direction).T1 };
+
+    // Grid parameters: straight spans between breaks stay whole, curved spans get `curved` parts.
+    internal List<double> GridParams(int direction, int curved)
+    {
+        var b = Breaks(direction);
+        var other = Domain(1 - direction).T0;
+        var result = new List<double> { b[0] };
+        for (int i = 0; i + 1 < b.Count; i++)
+        {
+            double t0 = b[i], t1 = b[i + 1];
+            Func<double, Point3d> at = t => direction == 0 ? PointAt(t, other) : PointAt(other, t);
+            Point3d a = at(t0), c = at(t1);
+            var line = new Line(a, c);
+            double tol = 1e-9 * (1 + a.DistanceTo(c));
+            bool straight = a.DistanceTo(c) > 0 && line.DistanceTo(at(0.5 * (t0 + t1)), true) <= tol && line.DistanceTo(at(0.75 * t0 + 0.25 * t1), true) <= tol;
+            int n = straight ? 1 : curved;
+            for (int k = 1; k <= n; k++) result.Add(t0 + (t1 - t0) * k / n);
+        }
+        return result;
+    }
+
     public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoMath.ZeroTolerance);
 
     public virtual bool TryGetPlane(out Plane plane, double tolerance)
@@ -82,7 +105,6 @@ public abstract class Surface : GeometryBase
         return true;
     }
 
-    public bool IsPlanar() => IsPlanar(RhinoMath.ZeroTolerance);
     public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
 
     public virtual bool TryGetCylinder(out Cylinder cylinder, double tolerance)
@@ -251,6 +273,9 @@ public class SumSurface : Surface
 
     public override GeometryBase Duplicate() => new SumSurface(Profile.DuplicateCurve(), Direction);
 
+    internal override List<double> Breaks(int direction)
+        => direction == 0 ? new[] { Profile.Pieces[0].T0 }.Concat(Profile.Pieces.Select(p => p.T1)).ToList() : base.Breaks(1);
+
     internal override Curve BoundaryCurve(IsoStatus side)
     {
         Point3d a = Profile.PointAtStart, b = Profile.PointAtEnd;
@@ -369,6 +394,10 @@ public class RevSurface : Surface
     }
 
     public override GeometryBase Duplicate() => new RevSurface(profile.DuplicateCurve(), axis, angles) { uDomain = uDomain, vDomain = vDomain };
+
+    internal override List<double> Breaks(int direction)
+        => direction == 0 ? base.Breaks(0)
+            : new[] { profile.Pieces[0].T0 }.Concat(profile.Pieces.Select(p => p.T1)).Select(t => vDomain.ParameterAt(profile.Domain.NormalizedParameterAt(t))).ToList();
 
     // Iso-curves at the profile's ends are arcs about the axis; at the angle ends, the turned profile.
     internal override Curve BoundaryCurve(IsoStatus side)

@@ -8,7 +8,6 @@ public struct Circle : IEquatable<Circle>
   public Plane Plane { get; set; }
   public double Radius { get; set; }
 
-  public Circle(double radius) : this(Plane.WorldXY, radius) { }
   public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
   public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
 
@@ -33,8 +32,6 @@ public struct Circle : IEquatable<Circle>
     }
   }
 
-  public Circle(Arc arc) { Plane = arc.Plane; Radius = arc.Radius; }
-
   public static Circle Unset => new Circle(Plane.Unset, RhinoMath.UnsetValue);
 
   public bool IsValid => Plane.IsValid && RhinoMath.IsValidDouble(Radius) && Radius > 0;
@@ -44,76 +41,8 @@ public struct Circle : IEquatable<Circle>
     get => Plane.Origin;
     set { var p = Plane; p.Origin = value; Plane = p; }
   }
-  public Vector3d Normal => Plane.ZAxis;
-  public double Diameter { get => 2.0 * Radius; set => Radius = 0.5 * value; }
-  public double Circumference { get => 2.0 * Math.PI * Math.Abs(Radius); set => Radius = value / (2.0 * Math.PI); }
-
-  public BoundingBox BoundingBox
-  {
-    get
-    {
-      var n = Plane.ZAxis;
-      double r = Math.Abs(Radius);
-      var d = new Vector3d(r * Math.Sqrt(Math.Max(0, 1 - n.X * n.X)), r * Math.Sqrt(Math.Max(0, 1 - n.Y * n.Y)),
-        r * Math.Sqrt(Math.Max(0, 1 - n.Z * n.Z)));
-      return new BoundingBox(Center - d, Center + d);
-    }
-  }
-
-  public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-
-  public Vector3d TangentAt(double t)
-  {
-    var v = -Math.Sin(t) * Plane.XAxis + Math.Cos(t) * Plane.YAxis;
-    v.Unitize();
-    return v;
-  }
-
-  public Vector3d DerivativeAt(int derivative, double t)
-  {
-    double r = Radius;
-    switch (((derivative % 4) + 4) % 4)
-    {
-      case 0: return r * Math.Cos(t) * Plane.XAxis + r * Math.Sin(t) * Plane.YAxis;
-      case 1: return -r * Math.Sin(t) * Plane.XAxis + r * Math.Cos(t) * Plane.YAxis;
-      case 2: return -r * Math.Cos(t) * Plane.XAxis - r * Math.Sin(t) * Plane.YAxis;
-      default: return r * Math.Sin(t) * Plane.XAxis - r * Math.Cos(t) * Plane.YAxis;
-    }
-  }
-
-  public bool ClosestParameter(Point3d testPoint, out double t)
-  {
-    Plane.ClosestParameter(testPoint, out double u, out double v);
-    t = (u == 0 && v == 0) ? 0.0 : Math.Atan2(v, u);
-    if (t < 0) t += 2.0 * Math.PI;
-    return true;
-  }
-
-  public Point3d ClosestPoint(Point3d testPoint)
-  {
-    ClosestParameter(testPoint, out double t);
-    return PointAt(t);
-  }
-
-  public bool Transform(Transform xform)
-  {
-    var p = Plane;
-    var edge = xform * PointAt(0);
-    if (!p.Transform(xform)) return false;
-    Plane = p;
-    Radius = p.Origin.DistanceTo(edge);
-    return true;
-  }
-
-  public bool Translate(Vector3d delta) { var p = Plane; p.Translate(delta); Plane = p; return true; }
-  public bool Rotate(double angle, Vector3d axis) { var p = Plane; bool ok = p.Rotate(angle, axis); Plane = p; return ok; }
-  public bool Rotate(double angle, Vector3d axis, Point3d point) { var p = Plane; bool ok = p.Rotate(angle, axis, point); Plane = p; return ok; }
-  public void Reverse() { var p = Plane; p.YAxis = -p.YAxis; p.ZAxis = -p.ZAxis; Plane = p; }
 
   public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
-
-  public bool EpsilonEquals(Circle other, double epsilon) =>
-    Plane.EpsilonEquals(other.Plane, epsilon) && RhinoMath.EpsilonEquals(Radius, other.Radius, epsilon);
 
   public static bool operator ==(Circle a, Circle b) => a.Plane == b.Plane && a.Radius == b.Radius;
   public static bool operator !=(Circle a, Circle b) => !(a == b);
@@ -150,10 +79,6 @@ public struct Arc : IEquatable<Arc>
   {
     Plane = plane; Radius = radius; AngleDomain = new Interval(0, angleRadians);
   }
-  public Arc(Point3d center, double radius, double angleRadians)
-    : this(new Plane(center, Vector3d.ZAxis), radius, angleRadians) { }
-  public Arc(Plane plane, Point3d center, double radius, double angleRadians)
-    : this(new Circle(plane, center, radius), angleRadians) { }
 
   /// <summary>Arc from a start point through an interior point to an end point.</summary>
   public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
@@ -199,31 +124,16 @@ public struct Arc : IEquatable<Arc>
     get => Plane.Origin;
     set { var p = Plane; p.Origin = value; Plane = p; }
   }
-  public double Diameter { get => 2.0 * Radius; set => Radius = 0.5 * value; }
-  public double Circumference => 2.0 * Math.PI * Math.Abs(Radius);
-  public double Length => Math.Abs(Angle * Radius);
 
-  public double StartAngle
-  {
-    get => AngleDomain.T0;
-    set => AngleDomain = new Interval(value, AngleDomain.T1);
-  }
-  public double EndAngle
-  {
-    get => AngleDomain.T1;
-    set => AngleDomain = new Interval(AngleDomain.T0, value);
-  }
+  public double Length => Math.Abs(Angle * Radius);
   public double Angle
   {
     get => AngleDomain.Length;
     set => AngleDomain = new Interval(AngleDomain.T0, AngleDomain.T0 + value);
   }
-  public double StartAngleDegrees => RhinoMath.ToDegrees(StartAngle);
-  public double EndAngleDegrees => RhinoMath.ToDegrees(EndAngle);
   public double AngleDegrees { get => RhinoMath.ToDegrees(Angle); set => Angle = RhinoMath.ToRadians(value); }
 
   public Point3d StartPoint => PointAt(AngleDomain.T0);
-  public Point3d MidPoint => PointAt(AngleDomain.Mid);
   public Point3d EndPoint => PointAt(AngleDomain.T1);
 
   public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
@@ -234,21 +144,6 @@ public struct Arc : IEquatable<Arc>
     v.Unitize();
     return v;
   }
-
-  public double ClosestParameter(Point3d testPoint)
-  {
-    Plane.ClosestParameter(testPoint, out double u, out double v);
-    double a = (u == 0 && v == 0) ? AngleDomain.T0 : Math.Atan2(v, u);
-    // bring a into [T0, T0 + 2pi)
-    double t0 = AngleDomain.T0;
-    while (a < t0) a += 2.0 * Math.PI;
-    while (a >= t0 + 2.0 * Math.PI) a -= 2.0 * Math.PI;
-    if (a <= AngleDomain.T1) return a;
-    // outside the arc: the nearer end
-    return testPoint.DistanceTo(StartPoint) <= testPoint.DistanceTo(EndPoint) ? AngleDomain.T0 : AngleDomain.T1;
-  }
-
-  public Point3d ClosestPoint(Point3d testPoint) => PointAt(ClosestParameter(testPoint));
 
   public BoundingBox BoundingBox()
   {
@@ -270,23 +165,6 @@ public struct Arc : IEquatable<Arc>
     return bb;
   }
 
-  public bool Transform(Transform xform)
-  {
-    var c = new Circle(Plane, Radius);
-    if (!c.Transform(xform)) return false;
-    // keep the end points where the transform puts them
-    var s = xform * StartPoint;
-    var e = xform * EndPoint;
-    var p = c.Plane;
-    double a0 = AngleOf(p, s);
-    if (a0 >= 2.0 * Math.PI - RhinoMath.ZeroTolerance) a0 -= 2.0 * Math.PI;
-    double a1 = AngleOf(p, e);
-    while (a1 <= a0 + RhinoMath.ZeroTolerance) a1 += 2.0 * Math.PI;
-    if (IsCircle) a1 = a0 + 2.0 * Math.PI;
-    Plane = p; Radius = c.Radius; AngleDomain = new Interval(a0, a1);
-    return true;
-  }
-
   public void Reverse()
   {
     var d = AngleDomain;
@@ -305,10 +183,6 @@ public struct Arc : IEquatable<Arc>
   }
 
   public NurbsCurve ToNurbsCurve() => new ArcCurve(this).ToNurbsCurve();
-
-  public bool EpsilonEquals(Arc other, double epsilon) =>
-    Plane.EpsilonEquals(other.Plane, epsilon) && RhinoMath.EpsilonEquals(Radius, other.Radius, epsilon)
-    && AngleDomain.EpsilonEquals(other.AngleDomain, epsilon);
 
   public static bool operator ==(Arc a, Arc b) => a.Plane == b.Plane && a.Radius == b.Radius && a.AngleDomain == b.AngleDomain;
   public static bool operator !=(Arc a, Arc b) => !(a == b);

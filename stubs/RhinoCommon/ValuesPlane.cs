@@ -54,18 +54,8 @@ public struct Plane : IEquatable<Plane>
   /// <summary>Plane through three points: origin, a point on the X axis, a point in the XY half-plane.</summary>
   public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
 
-  /// <summary>Plane from the equation a*x + b*y + c*z + d = 0.</summary>
-  public Plane(double a, double b, double c, double d) : this()
-  {
-    var n = new Vector3d(a, b, c);
-    double len = n.Length;
-    if (!(len > 0)) { this = Unset; return; }
-    this = new Plane(new Point3d(-d * a / (len * len), -d * b / (len * len), -d * c / (len * len)), n);
-  }
-
   public static Plane WorldXY => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.XAxis, YAxis = Vector3d.YAxis, ZAxis = Vector3d.ZAxis };
   public static Plane WorldYZ => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.YAxis, YAxis = Vector3d.ZAxis, ZAxis = Vector3d.XAxis };
-  public static Plane WorldZX => new Plane { Origin = Point3d.Origin, XAxis = Vector3d.ZAxis, YAxis = Vector3d.XAxis, ZAxis = Vector3d.YAxis };
   public static Plane Unset => new Plane { Origin = Point3d.Unset, XAxis = Vector3d.Unset, YAxis = Vector3d.Unset, ZAxis = Vector3d.Unset };
 
   public bool IsValid
@@ -100,10 +90,6 @@ public struct Plane : IEquatable<Plane>
   /// <summary>Signed distance from the plane (positive on the normal's side).</summary>
   public double DistanceTo(Point3d testPoint) => (testPoint - Origin) * ZAxis;
 
-  public double[] GetPlaneEquation() => new[] { ZAxis.X, ZAxis.Y, ZAxis.Z, -(ZAxis * new Vector3d(Origin)) };
-
-  public double ValueAt(Point3d p) => DistanceTo(p);
-
   /// <summary>Coordinates of a world point in this plane's frame.</summary>
   public bool RemapToPlaneSpace(Point3d ptSample, out Point3d ptPlane)
   {
@@ -124,13 +110,6 @@ public struct Plane : IEquatable<Plane>
     return true;
   }
 
-  public bool Translate(Vector3d delta)
-  {
-    if (!delta.IsValid) return false;
-    Origin += delta;
-    return true;
-  }
-
   public bool Rotate(double angle, Vector3d axis) => Rotate(angle, axis, Origin);
 
   public bool Rotate(double angle, Vector3d axis, Point3d centerOfRotation)
@@ -146,12 +125,6 @@ public struct Plane : IEquatable<Plane>
     YAxis = x;
     ZAxis = -ZAxis;
   }
-
-  public Plane Clone() => this;
-
-  public bool EpsilonEquals(Plane other, double epsilon) =>
-    Origin.EpsilonEquals(other.Origin, epsilon) && XAxis.EpsilonEquals(other.XAxis, epsilon)
-    && YAxis.EpsilonEquals(other.YAxis, epsilon) && ZAxis.EpsilonEquals(other.ZAxis, epsilon);
 
   public static PlaneFitResult FitPlaneToPoints(IEnumerable<Point3d> points, out Plane plane) =>
     FitPlaneToPoints(points, out plane, out _);

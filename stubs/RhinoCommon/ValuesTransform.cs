@@ -29,13 +29,6 @@ public struct Transform : IEquatable<Transform>
     M33 = 1.0;
   }
 
-  public Transform(Transform other) : this()
-  {
-    for (int r = 0; r < 4; r++)
-      for (int c = 0; c < 4; c++)
-        this[r, c] = other[r, c];
-  }
-
   public double this[int row, int column]
   {
     get => (row * 4 + column) switch
@@ -85,16 +78,6 @@ public struct Transform : IEquatable<Transform>
   }
 
   public bool IsIdentity => this == Identity;
-  public bool IsZero => this == ZeroTransformation;
-
-  public double Determinant
-  {
-    get
-    {
-      var m = ToArray();
-      return Det4(m);
-    }
-  }
 
   // --- constructors of common transforms -------------------------------------------------------
 
@@ -149,41 +132,11 @@ public struct Transform : IEquatable<Transform>
     return Rotation(s, c, axis, rotationCenter);
   }
 
-  /// <summary>Maps the frame (x0, y0, z0) onto (x1, y1, z1) (both orthonormal).</summary>
-  public static Transform Rotation(Vector3d x0, Vector3d y0, Vector3d z0, Vector3d x1, Vector3d y1, Vector3d z1)
-  {
-    var m0t = FromColumns(x0, y0, z0, Vector3d.Zero).Transpose();
-    var m1 = FromColumns(x1, y1, z1, Vector3d.Zero);
-    return m1 * m0t;
-  }
-
   public static Transform Scale(Point3d anchor, double scaleFactor)
   {
     var s = new Transform(scaleFactor);
     return AboutCenter(s, anchor);
   }
-
-  public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor)
-  {
-    var s = Identity;
-    s.M00 = xScaleFactor; s.M11 = yScaleFactor; s.M22 = zScaleFactor;
-    var f = FromPlane(plane);
-    f.TryGetInverse(out var fi);
-    return f * s * fi;
-  }
-
-  public static Transform Mirror(Point3d pointOnMirrorPlane, Vector3d normalToMirrorPlane)
-  {
-    var n = normalToMirrorPlane;
-    if (!n.Unitize()) return Identity;
-    var m = Identity;
-    m.M00 = 1 - 2 * n.X * n.X; m.M01 = -2 * n.X * n.Y; m.M02 = -2 * n.X * n.Z;
-    m.M10 = -2 * n.Y * n.X; m.M11 = 1 - 2 * n.Y * n.Y; m.M12 = -2 * n.Y * n.Z;
-    m.M20 = -2 * n.Z * n.X; m.M21 = -2 * n.Z * n.Y; m.M22 = 1 - 2 * n.Z * n.Z;
-    return AboutCenter(m, pointOnMirrorPlane);
-  }
-
-  public static Transform Mirror(Plane mirrorPlane) => Mirror(mirrorPlane.Origin, mirrorPlane.ZAxis);
 
   /// <summary>Projects points straight onto a plane.</summary>
   public static Transform PlanarProjection(Plane plane)
@@ -211,28 +164,6 @@ public struct Transform : IEquatable<Transform>
     var f1 = FromPlane(plane1);
     if (!f1.TryGetInverse(out var f1i)) return ZeroTransformation;
     return f1i * FromPlane(plane0);
-  }
-
-  /// <summary>Maps coordinates in basis (x0, y0, z0) to coordinates in basis (x1, y1, z1).</summary>
-  public static Transform ChangeBasis(Vector3d initialBasisX, Vector3d initialBasisY, Vector3d initialBasisZ,
-    Vector3d finalBasisX, Vector3d finalBasisY, Vector3d finalBasisZ)
-  {
-    var f1 = FromColumns(finalBasisX, finalBasisY, finalBasisZ, Vector3d.Zero);
-    if (!f1.TryGetInverse(out var f1i)) return ZeroTransformation;
-    return f1i * FromColumns(initialBasisX, initialBasisY, initialBasisZ, Vector3d.Zero);
-  }
-
-  public static Transform Multiply(Transform a, Transform b) => a * b;
-
-  // --- matrix work ------------------------------------------------------------------------------
-
-  public Transform Transpose()
-  {
-    var t = new Transform();
-    for (int r = 0; r < 4; r++)
-      for (int c = 0; c < 4; c++)
-        t[r, c] = this[c, r];
-    return t;
   }
 
   public bool TryGetInverse(out Transform inverseTransform)
@@ -272,15 +203,6 @@ public struct Transform : IEquatable<Transform>
         t[r, c] = inv[r, c];
     inverseTransform = t;
     return true;
-  }
-
-  public float[] ToFloatArray(bool rowDominant)
-  {
-    var f = new float[16];
-    for (int r = 0; r < 4; r++)
-      for (int c = 0; c < 4; c++)
-        f[rowDominant ? r * 4 + c : c * 4 + r] = (float)this[r, c];
-    return f;
   }
 
   public static Transform operator *(Transform a, Transform b)
@@ -348,25 +270,5 @@ public struct Transform : IEquatable<Transform>
       for (int c = 0; c < 4; c++)
         a[r, c] = this[r, c];
     return a;
-  }
-
-  private static double Det4(double[,] m)
-  {
-    double det = 0;
-    for (int c = 0; c < 4; c++)
-    {
-      var sub = new double[3, 3];
-      for (int r = 1; r < 4; r++)
-      {
-        int k = 0;
-        for (int cc = 0; cc < 4; cc++)
-          if (cc != c) sub[r - 1, k++] = m[r, cc];
-      }
-      double d3 = sub[0, 0] * (sub[1, 1] * sub[2, 2] - sub[1, 2] * sub[2, 1])
-                - sub[0, 1] * (sub[1, 0] * sub[2, 2] - sub[1, 2] * sub[2, 0])
-                + sub[0, 2] * (sub[1, 0] * sub[2, 1] - sub[1, 1] * sub[2, 0]);
-      det += ((c % 2 == 0) ? 1 : -1) * m[0, c] * d3;
-    }
-    return det;
   }
 }

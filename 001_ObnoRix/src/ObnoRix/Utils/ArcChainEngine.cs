@@ -823,7 +823,7 @@ namespace ObnoRix.Utils
             int prev = -1;
             int step = 1;
             int j = i + step;
-            while (j <= n)
+            while (j <= n && j > prev)
             {
                 // The doubling assumes that if span (i, j) fits, shorter spans from i also fit.
                 // Example: i = 0, fits up to j = 37. Spans 1, 2, 4, 8, 16 and 32 pass, 64 fails,
@@ -831,7 +831,7 @@ namespace ObnoRix.Utils
                 if (fit(i, j) == null) break;
                 prev = j;
                 step *= 2;
-                j = i + step;
+                j = Math.Min(i + step, n);
             }
             if (prev < 0) return -1;
             // The whole rest of the piece fits in one span, so no bisection is needed.

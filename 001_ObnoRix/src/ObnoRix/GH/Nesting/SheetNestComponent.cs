@@ -705,7 +705,7 @@ namespace ObnoRix.GH.Nesting
                         big.Inflate(10 * tol);
                         if (!big.Contains(box[i], false)) continue;
                         if (Curve.PlanarClosedCurveRelationship(curves[i], curves[cand], plane, tol)
-                            == RegionContainment.MeInsideOther)
+                            == RegionContainment.AInsideB)
                         {
                             parent[i] = cand;
                             break;
