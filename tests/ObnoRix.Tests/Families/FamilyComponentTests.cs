@@ -171,4 +171,27 @@ public class FamilyComponentTests
         Assert.Equal(25 * Math.PI, ((GH_Curve)c.Out(0).Single()).Value.GetLength(), 6);
         Assert.True(Num(c.Out(5).Single()) < 1e-6);
     }
+
+    // F11: a 20 × 10 plate turned and moved groups with itself; a 20 × 20 plate does not, unless only
+    // the shape counts and the plate is a scaled copy (40 × 20).
+    [Fact]
+    public void ShapeClassifierGroupsTurnedCopies()
+    {
+        Brep Plate(double w, double h, double turn, double dx)
+        {
+            var rect = new Rectangle3d(Plane.WorldXY, w, h).ToNurbsCurve();
+            rect.Transform(Transform.Translation(dx, 0, 0) * Transform.Rotation(turn, Point3d.Origin));
+            return Brep.CreatePlanarBreps(rect, 0.001)[0];
+        }
+        var plates = new List<Brep> { Plate(20, 10, 0, 0), Plate(20, 20, 0, 100), Plate(20, 10, 0.7, 200), Plate(40, 20, 0, 300) };
+
+        var exact = Host.SolveBehindLicence<ShapeClassifierComponent>(plates, false);
+        Assert.Empty(exact.Errors());
+        var groups = exact.Params.Output[1].VolatileData;
+        Assert.Equal(3, groups.PathCount);
+        Assert.Equal(new[] { "0", "2" }, groups.get_Branch(groups.Paths[0]).Cast<object>().Select(g => g.ToString()));
+
+        var shapeOnly = Host.SolveBehindLicence<ShapeClassifierComponent>(plates, true);
+        Assert.Equal(2, shapeOnly.Params.Output[1].VolatileData.PathCount);
+    }
 }

@@ -18,6 +18,33 @@ public class SheetMetalUnfoldTests
         return Extrusion.Create(profile, 20, true).ToBrep(true);
     }
 
+    // U bracket, t = 2, inside radius 3: web 40 and legs 25 outside, 20 wide; its planar faces
+    // run 30 on the web and 20 on each leg between the tangent lines and the ends.
+    static Brep UBracket()
+    {
+        const double r = 3, R = 5;
+        static Point3d P(double x, double y) => new(x, y, 0);
+        static Arc Quarter(double cx, double cy, double rad, double from, double to)
+        {
+            Point3d At(double deg) => P(cx + rad * Math.Cos(deg * Math.PI / 180), cy + rad * Math.Sin(deg * Math.PI / 180));
+            return new Arc(At(from), At(0.5 * (from + to)), At(to));
+        }
+        var c = new PolyCurve();
+        c.Append(new Line(P(5, 0), P(35, 0)));
+        c.Append(Quarter(35, 5, R, -90, 0));
+        c.Append(new Line(P(40, 5), P(40, 25)));
+        c.Append(new Line(P(40, 25), P(38, 25)));
+        c.Append(new Line(P(38, 25), P(38, 5)));
+        c.Append(Quarter(35, 5, r, 0, -90));
+        c.Append(new Line(P(35, 2), P(5, 2)));
+        c.Append(Quarter(5, 5, r, -90, -180));
+        c.Append(new Line(P(2, 5), P(2, 25)));
+        c.Append(new Line(P(2, 25), P(0, 25)));
+        c.Append(new Line(P(0, 25), P(0, 5)));
+        c.Append(Quarter(5, 5, R, 180, 270));
+        return Extrusion.Create(c, 20, true).ToBrep(true);
+    }
+
     static SheetUnfoldRequest Request(Brep part) => new() { Part = part, Rule = SheetBendRule.KFactor, KFactor = 0.5, ModelTolerance = 0.001 };
 
     // Flat length = outside legs − BD, BD = 2·(r + t)·tan(45°) − BA, BA = π/2·(r + K·t).
@@ -38,6 +65,27 @@ public class SheetMetalUnfoldTests
         Assert.Equal(50 + 30 - (4 - ba), length, 6);
         Assert.Equal(20, width, 6);
         Assert.Equal((50 + 30 - (4 - ba)) * 20, outcome.FlatAreaMm2, 6);
+    }
+
+    // Radius bends by DIN 6935, fixed on the inside (y = 2) or the outside (y = 0) of the web:
+    // flat length = flat web + flat legs + 2·BA, BA = π/2·(r + k·t/2), k = 0.65 + 0.5·log10(r/t).
+    [Theory]
+    [InlineData(2.0)]
+    [InlineData(0.0)]
+    public void UBracketWithRadiusBendsAddsBendAllowance(double webSide)
+    {
+        var request = Request(UBracket());
+        request.Rule = SheetBendRule.Din6935;
+        request.FixedPoint = new Point3d(20, webSide, 10);
+        var outcome = SheetMetalUnfoldEngine.Run(request);
+
+        Assert.True(outcome.Ok, string.Join("; ", outcome.Messages.Select(m => m.Text)));
+        double ba = Math.PI / 2 * (3 + (0.65 + 0.5 * Math.Log10(1.5)) * 2 / 2);
+        Assert.Equal(2, outcome.Bends.Count);
+        Assert.All(outcome.Bends, b => { Assert.False(b.Sharp); Assert.Equal(3, b.InsideRadiusMm, 6); Assert.Equal(ba, b.AllowanceMm, 6); });
+        var box = outcome.Flat.GetBoundingBox(true);
+        Assert.Equal(30 + 2 * 20 + 2 * ba, Math.Max(box.Max.X - box.Min.X, box.Max.Y - box.Min.Y), 6);
+        Assert.Equal((30 + 2 * 20 + 2 * ba) * 20, outcome.FlatAreaMm2, 6);
     }
 
     // A declared thickness that is not the measured one stops the unfold.

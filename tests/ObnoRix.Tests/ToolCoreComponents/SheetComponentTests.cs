@@ -73,7 +73,11 @@ public class SheetComponentTests
         double arc = 12 * 2 * 50 * Math.Sin(Math.PI / 48);
         Assert.Equal(2 * (40 + arc), outline.Sum(curve => curve.GetLength()), 1);
         var points = outline.SelectMany(curve => Enumerable.Range(0, 200).Select(i => curve.PointAt(curve.Domain.ParameterAt(i / 200.0)))).ToList();
-        Assert.Equal(Math.Sqrt(40 * 40 + arc * arc), points.Max(p => points.Max(q => p.DistanceTo(q))), 1);   // its diagonal
+        // Origin left empty: smallest bounding rectangle, long edge (the unrolled arc) along X, lower-left corner at the origin.
+        Assert.Equal(0, points.Min(p => p.X), 1);
+        Assert.Equal(0, points.Min(p => p.Y), 1);
+        Assert.Equal(arc, points.Max(p => p.X), 1);
+        Assert.Equal(40, points.Max(p => p.Y), 1);
         Assert.InRange(((GH_Number)c.Out(5).Single()).Value, 0, 0.1);   // developable: next to no strain
     }
 

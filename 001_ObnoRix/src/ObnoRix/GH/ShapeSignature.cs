@@ -233,38 +233,7 @@ namespace ObnoRix.GH
             mirrored = false;
             if (geom == null) return null;
 
-            Mesh mesh = null;
-            if (geom is Mesh m) mesh = m.DuplicateMesh();
-            else if (geom is Brep brep)
-            {
-                var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
-                if (meshes != null && meshes.Length > 0)
-                {
-                    mesh = new Mesh();
-                    foreach (var mm in meshes) mesh.Append(mm);
-                    mesh.Normals.ComputeNormals();
-                    mesh.Compact();
-                }
-            }
-            else if (geom is Surface srf)
-            {
-                var b = srf.ToBrep();
-                if (b != null)
-                {
-                    var meshes = Mesh.CreateFromBrep(b, MeshingParameters.FastRenderMesh);
-                    if (meshes != null && meshes.Length > 0)
-                    {
-                        mesh = new Mesh();
-                        foreach (var mm in meshes) mesh.Append(mm);
-                        mesh.Normals.ComputeNormals();
-                        mesh.Compact();
-                    }
-                }
-            }
-            else
-            {
-                return geom.Duplicate();
-            }
+            var mesh = MeshOf(geom);
 
             if (mesh == null || mesh.Vertices.Count == 0)
                 return geom.Duplicate();
@@ -321,6 +290,23 @@ namespace ObnoRix.GH
         }
 
         /// <summary>
+        /// A mesh of a mesh, brep or surface (breps and surfaces meshed with the fast render
+        /// settings); null for any other geometry or when meshing fails.
+        /// </summary>
+        private static Mesh MeshOf(GeometryBase geom)
+        {
+            if (geom is Mesh m) return m.DuplicateMesh();
+            var brep = geom as Brep ?? (geom as Surface)?.ToBrep();
+            var meshes = brep == null ? null : Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
+            if (meshes == null || meshes.Length == 0) return null;
+            var mesh = new Mesh();
+            foreach (var mm in meshes) mesh.Append(mm);
+            mesh.Normals.ComputeNormals();
+            mesh.Compact();
+            return mesh;
+        }
+
+        /// <summary>
         /// Uses a signed square (proj² · sign(proj)) so distant vertices dominate the vote. A
         /// symmetric shape gives a sum near zero, so its orientation can flip with small numerical
         /// noise.
@@ -349,35 +335,7 @@ namespace ObnoRix.GH
             var hist = new double[total];
             if (geom == null) return hist;
 
-            Mesh mesh = null;
-            if (geom is Mesh m) mesh = m.DuplicateMesh();
-            else if (geom is Brep brep)
-            {
-                var meshes = Mesh.CreateFromBrep(brep, MeshingParameters.FastRenderMesh);
-                if (meshes != null && meshes.Length > 0)
-                {
-                    mesh = new Mesh();
-                    foreach (var mm in meshes) mesh.Append(mm);
-                    mesh.Normals.ComputeNormals();
-                    mesh.Compact();
-                }
-            }
-            else if (geom is Surface srf)
-            {
-                var b = srf.ToBrep();
-                if (b != null)
-                {
-                    var meshes = Mesh.CreateFromBrep(b, MeshingParameters.FastRenderMesh);
-                    if (meshes != null && meshes.Length > 0)
-                    {
-                        mesh = new Mesh();
-                        foreach (var mm in meshes) mesh.Append(mm);
-                        mesh.Normals.ComputeNormals();
-                        mesh.Compact();
-                    }
-                }
-            }
-            else return hist;
+            var mesh = MeshOf(geom);
 
             if (mesh == null || mesh.Vertices.Count == 0) return hist;
 

@@ -11,11 +11,14 @@ using ToolCore.SheetMetal;
 namespace ObnoRix.Utils
 {
     /// <summary>
-    /// Sheet Metal Unfold engine: a closed sheet solid made of planar faces is unfolded on one skin
-    /// (the side of the fixed face). Each skin face is turned flat about its bend edge into its
-    /// parent's plane and moved off the edge by the flat length the bend rule gives: BA on the
-    /// inside of a bend, BA − 2·(r + t)·tan(θ/2) = −BD on the outside. The faces, grown or trimmed
-    /// by half that length at their bend edges, are joined into the blank outline.
+    /// Sheet Metal Unfold engine: a closed sheet solid made of planar faces, with sharp bends or
+    /// radius bends (a pair of coaxial cylindrical faces, radii r and r + t), is unfolded on one
+    /// skin (the side of the fixed face). Each skin face is turned flat into its parent's plane —
+    /// about the shared edge of a sharp bend, about the axis of a radius bend — and moved off the
+    /// parent's edge by the flat length the bend rule gives: BA from tangent line to tangent line
+    /// (the inside of a sharp bend, and both skins of a radius bend), BA − 2·t·tan(θ/2) on the
+    /// outside of a sharp bend. The faces, grown or trimmed by half that length at their bend
+    /// edges, are joined into the blank outline.
     /// </summary>
     public static class SheetMetalUnfoldEngine
     {
@@ -38,9 +41,18 @@ namespace ObnoRix.Utils
         private sealed class Joint
         {
             public int Parent, Child;
-            public Point3d A, B;               // shared edge in model space
+            public Point3d A, B;               // the parent's bend edge in model space
+            public Point3d CA, CB;             // the child's bend edge (the same edge for a sharp bend)
             public double GapModel;            // flat length inserted at the edge (model units)
             public SheetBend Bend;
+        }
+
+        /// <summary>One cylindrical face of a radius bend: its axis, radius and the bend's inside radius (model units).</summary>
+        private sealed class BendFace
+        {
+            public Point3d Origin;
+            public Vector3d Axis;              // unit
+            public double Radius, InsideRadius;
         }
 
         public static SheetUnfoldOutcome Run(SheetUnfoldRequest request)
@@ -53,13 +65,20 @@ namespace ObnoRix.Utils
             if (part == null || !part.IsSolid)
                 return Fail(o, "Chi tiết phải là KHỐI KÍN có bề dày (không phải mặt đơn).");
 
-            // Planar faces with their outline polygons; any other face is a bend radius or a form
-            // this engine does not unroll.
+            // Planar faces with their outline polygons, and cylindrical faces (bend radii or walls
+            // of round holes and corners); any other face is a form or a curved sheet this engine
+            // does not unroll.
             var faces = new List<SkinFace>();
+            var cylinders = new List<Cylinder>();
             int curved = 0;
             foreach (BrepFace face in part.Faces)
             {
-                if (!face.TryGetPlane(out Plane plane, tol)) { curved++; continue; }
+                if (!face.TryGetPlane(out Plane plane, tol))
+                {
+                    if (face.TryGetCylinder(out Cylinder cylinder, tol)) cylinders.Add(cylinder);
+                    else curved++;
+                    continue;
+                }
                 var f = new SkinFace { Index = faces.Count, Plane = plane };
                 foreach (BrepLoop loop in face.Loops)
                 {
@@ -74,7 +93,7 @@ namespace ObnoRix.Utils
                 faces.Add(f);
             }
             if (curved > 0)
-                return Fail(o, $"Có {curved} mặt không phẳng (gập có bán kính, dập, mặt cong) — engine này trải tôn gập góc SẮC từ các mặt phẳng. Mặt cong dùng Flatten Surface.");
+                return Fail(o, $"Có {curved} mặt không phẳng, không trụ (dập, mặt cong) — engine này trải tôn gập từ các mặt phẳng và gập có bán kính. Mặt cong dùng Flatten Surface.");
 
             // Thickness: the nearest pair of opposite parallel faces whose outlines overlap.
             var pairs = new List<(int a, int b, double d)>();
@@ -106,6 +125,27 @@ namespace ObnoRix.Utils
                 faces[b].N = Sign(faces[b].Plane.ZAxis, faces[b].Centroid - faces[a].Centroid);
             }
             var skin = faces.Where(f => f.Partner >= 0).ToList();
+
+            // Radius bends: coaxial cylinders t apart in radius. A lone cylinder across the sheet
+            // (axis along a skin normal) is the wall of a round hole or corner; any other is a
+            // rolled sheet.
+            var bendFaces = new List<BendFace>();
+            var paired = new bool[cylinders.Count];
+            for (int i = 0; i < cylinders.Count; i++)
+                for (int j = i + 1; j < cylinders.Count; j++)
+                {
+                    Cylinder c0 = cylinders[i], c1 = cylinders[j];
+                    var axis = c0.Axis; axis.Unitize();
+                    if (Math.Abs(axis * c1.Axis) < ParallelCos * c1.Axis.Length || LineDistance(c0.Center, axis, c1.Center) > tTol) continue;
+                    if (Math.Abs(Math.Abs(c0.Radius - c1.Radius) - t) > tTol) continue;
+                    paired[i] = paired[j] = true;
+                    double inner = Math.Min(c0.Radius, c1.Radius);
+                    bendFaces.Add(new BendFace { Origin = c0.Center, Axis = axis, Radius = c0.Radius, InsideRadius = inner });
+                    bendFaces.Add(new BendFace { Origin = c0.Center, Axis = axis, Radius = c1.Radius, InsideRadius = inner });
+                }
+            int rolled = cylinders.Where((c, i) => !paired[i] && !skin.Any(f => Math.Abs(f.N * c.Axis) >= ParallelCos * c.Axis.Length)).Count();
+            if (rolled > 0)
+                return Fail(o, $"Có {rolled} mặt trụ không thành cặp gập (bán kính trong r và ngoài r + t) — tôn cuốn dùng Flatten Surface.");
             foreach (var p in request.ExcludeFaces)
             {
                 var near = skin.OrderBy(f => Distance(f, p)).FirstOrDefault();
@@ -117,8 +157,8 @@ namespace ObnoRix.Utils
                 ? skin.OrderBy(f => Distance(f, request.FixedPoint)).First()
                 : skin.OrderByDescending(f => f.Area).First();
 
-            // Breadth-first over the skin faces that share an edge with a placed face: they are
-            // the faces of the fixed face's side, joined by sharp bends.
+            // Breadth-first over the skin faces that share an edge with a placed face, or meet it
+            // through the same cylinder of a radius bend: they are the faces of the fixed face's side.
             var joints = new List<Joint>();
             root.Placed = true;
             var queue = new Queue<SkinFace>();
@@ -129,24 +169,34 @@ namespace ObnoRix.Utils
                 foreach (var child in skin)
                 {
                     if (child.Placed || child == parent) continue;
-                    if (!SharedEdge(parent, child, tol, out Point3d a, out Point3d b)) continue;
+                    Point3d a, b, ca = Point3d.Unset, cb = Point3d.Unset;
+                    BendFace through = null;
+                    if (!SharedEdge(parent, child, tol, out a, out b))
+                    {
+                        through = bendFaces.FirstOrDefault(bf => EdgeOn(parent, bf, tol, out a, out b) && EdgeOn(child, bf, tol, out ca, out cb)
+                                                                 && AxialOverlap(bf, a, b, ca, cb) > tol);
+                        if (through == null) continue;
+                    }
+                    else { ca = a; cb = b; }
                     if (child.Index == parent.Partner)
                         return Fail(o, "Hai mặt của cùng một lớp tôn nối nhau qua cạnh — khối không phải tôn tấm.");
-                    var joint = new Joint { Parent = parent.Index, Child = child.Index, A = a, B = b };
+                    var joint = new Joint { Parent = parent.Index, Child = child.Index, A = a, B = b, CA = ca, CB = cb };
                     double angle = Vector3d.VectorAngle(parent.N, child.N);
                     if (angle > RhinoMath.ToRadians(0.5))
                     {
-                        var e = b - a; e.Unitize();
-                        // The child rises on the outward side of the parent: this skin is the inside of the bend.
-                        bool inside = (child.Centroid - a) * parent.N > 0;
-                        var bend = Rule(request, t * toMm, angle, inside, joints.Count(j => j.Bend != null), o, out double gapMm);
+                        // Sharp: the child rises on the outward side of the parent, so this skin is
+                        // the inside of the bend. Radius: the skin runs over the smaller cylinder.
+                        bool inside = through != null ? through.Radius <= through.InsideRadius + tTol : (child.Centroid - a) * parent.N > 0;
+                        double rMm = through != null ? through.InsideRadius * toMm : 0.0;
+                        var bend = Rule(request, t * toMm, rMm, angle, inside, joints.Count(j => j.Bend != null), o, out double gapMm);
                         if (bend == null) return o;
                         joint.Bend = bend;
                         joint.GapModel = gapMm / toMm;
                     }
-                    // Turn the child about the edge into the parent's plane, then move it off the
-                    // edge, in that plane, away from the parent.
-                    var rotate = Transform.Rotation(child.N, parent.N, a);
+                    // Turn the child into the parent's plane — about the shared edge, or about the
+                    // bend axis, which brings its tangent line onto the parent's — then move it off
+                    // the edge, in that plane, away from the parent.
+                    var rotate = Transform.Rotation(child.N, parent.N, through != null ? through.Origin : a);
                     var away = AwayFrom(parent, a, b);
                     child.ToFlat = parent.ToFlat * Transform.Translation(away * joint.GapModel) * rotate;
                     child.Placed = true;
@@ -176,9 +226,9 @@ namespace ObnoRix.Utils
                 if (Area2D(poly) < 0) poly.Reverse();
                 foreach (var j in joints.Where(j => j.Parent == f.Index || j.Child == f.Index))
                 {
-                    var xf = j.Parent == f.Index ? f.ToFlat : faces[j.Parent].ToFlat * Transform.Translation(AwayFrom(faces[j.Parent], j.A, j.B) * j.GapModel);
                     // Each face grows outward by half the gap, so both meet on the bend centre line.
-                    ShiftEdge(poly, Flat(frame, xf, j.A), Flat(frame, xf, j.B), 0.5 * j.GapModel, tol);
+                    bool isParent = j.Parent == f.Index;
+                    ShiftEdge(poly, Flat(frame, f.ToFlat, isParent ? j.A : j.CA), Flat(frame, f.ToFlat, isParent ? j.B : j.CB), 0.5 * j.GapModel, tol);
                 }
                 polygons.Add(poly);
                 foreach (var h in f.Holes)
@@ -292,11 +342,11 @@ namespace ObnoRix.Utils
         }
 
         /// <summary>BA/BD of one bend by the request's rule; null (with the error in the outcome) when the rule cannot give it.</summary>
-        private static SheetBend Rule(SheetUnfoldRequest r, double tMm, double angle, bool inside, int index, SheetUnfoldOutcome o, out double gapMm)
+        private static SheetBend Rule(SheetUnfoldRequest r, double tMm, double rMm, double angle, bool inside, int index, SheetUnfoldOutcome o, out double gapMm)
         {
             gapMm = 0;
-            double angleDeg = RhinoMath.ToDegrees(angle), opening = 180.0 - angleDeg, rMm = 0.0;
-            var bend = new SheetBend { Index = index, Sharp = true, AngleDeg = angleDeg, InsideRadiusMm = rMm, Up = inside, Provenance = SmProvenance.StandardFormula };
+            double angleDeg = RhinoMath.ToDegrees(angle), opening = 180.0 - angleDeg;
+            var bend = new SheetBend { Index = index, Sharp = rMm == 0, AngleDeg = angleDeg, InsideRadiusMm = rMm, Up = inside, Provenance = SmProvenance.StandardFormula };
             BendDeduction d;
             double toMm = r.UnitToMm > 0 ? r.UnitToMm : 1.0;
             switch (r.Rule)
@@ -338,9 +388,10 @@ namespace ObnoRix.Utils
             bend.AllowanceMm = d.BendAllowanceMm;
             bend.DeductionMm = d.DeductionMm;
             bend.KFactor = d.NeutralFactorK;
-            // The inside skin ends at the inside corner (no setback for r = 0); the outside skin
-            // reaches the outside corner, (r + t)·tan(θ/2) past each tangent line.
-            double setback = inside ? rMm * Math.Tan(angle / 2) : (rMm + tMm) * Math.Tan(angle / 2);
+            // The skins of a radius bend end on its tangent lines, as does the inside skin of a
+            // sharp bend (the inside corner); a sharp bend's outside skin reaches the outside
+            // corner, t·tan(θ/2) past each tangent line.
+            double setback = rMm > 0 || inside ? 0 : tMm * Math.Tan(angle / 2);
             gapMm = d.BendAllowanceMm - 2 * setback;
             bend.RuleNote = r.Rule.ToString();
             return bend;
@@ -463,6 +514,28 @@ namespace ObnoRix.Utils
                 }
             }
             return a.IsValid;
+        }
+
+        /// <summary>The longest outline edge of the face lying on the bend cylinder, along its axis.</summary>
+        private static bool EdgeOn(SkinFace f, BendFace bf, double tol, out Point3d a, out Point3d b)
+        {
+            a = b = Point3d.Unset;
+            double best = tol;
+            for (int i = 0; i < f.Outer.Count; i++)
+            {
+                Point3d p0 = f.Outer[i], p1 = f.Outer[(i + 1) % f.Outer.Count];
+                if (Math.Abs(LineDistance(bf.Origin, bf.Axis, p0) - bf.Radius) > tol || Math.Abs(LineDistance(bf.Origin, bf.Axis, p1) - bf.Radius) > tol) continue;
+                double len = p0.DistanceTo(p1);
+                if (len > best && LineDistance(p0, bf.Axis, p1) <= tol) { best = len; a = p0; b = p1; }
+            }
+            return a.IsValid;
+        }
+
+        /// <summary>Common length of two edges measured along the bend axis.</summary>
+        private static double AxialOverlap(BendFace bf, Point3d a, Point3d b, Point3d c, Point3d d)
+        {
+            double a0 = (a - bf.Origin) * bf.Axis, a1 = (b - bf.Origin) * bf.Axis, c0 = (c - bf.Origin) * bf.Axis, c1 = (d - bf.Origin) * bf.Axis;
+            return Math.Min(Math.Max(a0, a1), Math.Max(c0, c1)) - Math.Max(Math.Min(a0, a1), Math.Min(c0, c1));
         }
 
         private static double LineDistance(Point3d origin, Vector3d unit, Point3d p)

@@ -9,7 +9,7 @@ namespace ToolCore.Blank
     /// Duỗi mặt cong ra phẳng với biến dạng nhỏ nhất: khởi tạo bảo giác (LSCM) hoặc Tutte, rồi ARAP
     /// (as-rigid-as-possible, cục bộ/toàn cục, ma trận cotang phân tích Cholesky một lần), pha giữ
     /// chiều dài biên và góc biên bằng lò xo cứng, pha vật liệu (Newton trên năng lượng vật liệu),
-    /// neo/xoay theo Origin/Direction, cuối cùng biến dạng, biên và kiểm độc lập như bộ giải phôi.
+    /// neo/xoay theo Origin/Direction (không có Origin: hình chữ nhật bao nhỏ nhất, cạnh dài theo X), cuối cùng biến dạng, biên và kiểm độc lập như bộ giải phôi.
     /// The rest shape of each triangle is its 3D shape, with edges measured along the arc of the
     /// true surface when corner normals are given.
     /// </summary>
@@ -350,7 +350,11 @@ namespace ToolCore.Blank
             return x;
         }
 
-        /// <summary>Moves the Anchor point to the origin and turns AlignDirection onto +X; without an anchor the layout's lower-left corner goes to the origin.</summary>
+        /// <summary>
+        /// Moves the Anchor point to the origin and turns AlignDirection onto +X; without an anchor
+        /// the layout is turned into its smallest bounding rectangle, long side along +X, and its
+        /// lower-left corner goes to the origin (the Origin input's "left empty" placement).
+        /// </summary>
         private static void Place(Problem problem, V2[] x, SurfaceFlattenOptions options, SurfaceFlattenResult result)
         {
             TriMesh mesh = problem.Mesh;
@@ -388,6 +392,9 @@ namespace ToolCore.Blank
                     return;
                 }
             }
+            var box = ObnoRix.Utils.MinimumAreaRectangle2D.Solve(x.Select(p => new ObnoRix.Utils.MinimumAreaRectangle2D.Point(p.X, p.Y)).ToList());
+            double ax = box.Axis.X, ay = box.Axis.Y;
+            for (int i = 0; i < x.Length; i++) x[i] = new V2(ax * x[i].X + ay * x[i].Y, -ay * x[i].X + ax * x[i].Y);
             double minX = x.Min(p => p.X), minY = x.Min(p => p.Y);
             for (int i = 0; i < x.Length; i++) x[i] = new V2(x[i].X - minX, x[i].Y - minY);
         }
