@@ -44,7 +44,7 @@ public struct Line : IEquatable<Line>
     }
   }
 
-  public BoundingBox BoundingBox => new BoundingBox(From, To);
+  public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
 
   public Point3d PointAt(double t) => From + t * (To - From);
 
