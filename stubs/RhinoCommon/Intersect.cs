@@ -1,4 +1,4 @@
-// Stand-in for the Rhino SDK (RhinoCommon): Rhino.Geometry.Intersect — real line/arc/plane intersections; Brep cases report failure.
+// Stand-in for the Rhino SDK (RhinoCommon): Rhino.Geometry.Intersect — real line/arc/plane intersections; Brep cases on planar faces.
 namespace Rhino.Geometry.Intersect;
 
 public class IntersectionEvent
@@ -241,25 +241,161 @@ public static class Intersection
         return true;
     }
 
-    // Brep intersections need the geometry kernel: reported as failed.
+    // Brep intersections are worked out for planar faces (loops as polygons, arcs in fine chords); a face of a
+    // curved surface that the other object reaches needs the kernel and is reported as failed.
     public static bool CurveBrep(Curve curve, Brep brep, double tolerance, out Curve[] overlapCurves, out Point3d[] intersectionPoints)
     {
         overlapCurves = new Curve[0];
         intersectionPoints = new Point3d[0];
-        return false;
+        if (curve == null || brep == null) return false;
+        double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+        var poly = CurveMath.Polygon(curve);
+        var hits = new List<(double t, Point3d p)>();
+        var overlaps = new List<Line>();
+        for (int i = 0; i + 1 < poly.Count; i++)
+        {
+            var seg = new Line(poly[i].Item1, poly[i + 1].Item1);
+            double len = seg.Length;
+            if (len <= 0) continue;
+            var dir = seg.Direction / len;
+            foreach (var f in brep.faceItems)
+            {
+                if (!Near(f, new BoundingBox(new[] { seg.From, seg.To }), tol)) continue;
+                if (!FacePlane(f, tol, out Plane plane, out var loops)) return false;
+                double da = plane.DistanceTo(seg.From), db = plane.DistanceTo(seg.To);
+                if (Math.Abs(da) <= tol && Math.Abs(db) <= tol)
+                {
+                    foreach (var iv in Inside(loops, plane.ZAxis, seg.From, dir, tol))
+                    {
+                        double s0 = Math.Max(0, iv.T0), s1 = Math.Min(len, iv.T1);
+                        if (s1 - s0 > tol) overlaps.Add(new Line(seg.PointAt(s0 / len), seg.PointAt(s1 / len)));
+                        else if (s1 >= s0 - tol) hits.Add((i + s0 / len, seg.PointAt(Math.Max(0, s0) / len)));
+                    }
+                    continue;
+                }
+                if ((da > tol && db > tol) || (da < -tol && db < -tol) || da == db) continue;
+                double a = CurveMath.Clamp(da / (da - db));
+                var x = seg.PointAt(a);
+                if (Inside(loops, plane.ZAxis, x, plane.XAxis, tol).Any(iv => iv.T0 - tol <= 0 && 0 <= iv.T1 + tol)) hits.Add((i + a, x));
+            }
+        }
+        overlapCurves = Curve.JoinCurves(overlaps.Select(l => (Curve)new LineCurve(l)), tol) ?? new Curve[0];
+        var points = new List<Point3d>();
+        foreach (var (_, p) in hits.OrderBy(h => h.t))
+            if (!points.Any(q => q.DistanceTo(p) <= tol) && !overlaps.Any(l => l.DistanceTo(p, true) <= tol)) points.Add(p);
+        intersectionPoints = points.ToArray();
+        return true;
     }
 
     public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
     {
         intersectionCurves = new Curve[0];
         intersectionPoints = new Point3d[0];
-        return false;
+        if (brepA == null || brepB == null) return false;
+        double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+        var segments = new List<Line>();
+        var points = new List<Point3d>();
+        foreach (var fa in brepA.faceItems)
+            foreach (var fb in brepB.faceItems)
+            {
+                if (!Near(fa, fb.GetBoundingBox(false), tol)) continue;
+                if (!FacePlane(fa, tol, out Plane pa, out var la) || !FacePlane(fb, tol, out Plane pb, out var lb)) return false;
+                if (!Common(pa, pb, out Point3d o, out Vector3d dir)) continue;
+                var ib = Inside(lb, pb.ZAxis, o, dir, tol);
+                foreach (var ia in Inside(la, pa.ZAxis, o, dir, tol))
+                    foreach (var i in ib)
+                    {
+                        double s0 = Math.Max(ia.T0, i.T0), s1 = Math.Min(ia.T1, i.T1);
+                        if (s1 - s0 > tol) segments.Add(new Line(o + dir * s0, o + dir * s1));
+                        else if (s1 >= s0 - tol) points.Add(o + dir * s0);
+                    }
+            }
+        Finish(segments, points, tol, out intersectionCurves, out intersectionPoints);
+        return true;
     }
 
     public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
     {
         intersectionCurves = new Curve[0];
         intersectionPoints = new Point3d[0];
-        return false;
+        if (brep == null || !plane.IsValid) return false;
+        double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+        var segments = new List<Line>();
+        var points = new List<Point3d>();
+        foreach (var f in brep.faceItems)
+        {
+            var d = f.GetBoundingBox(false).GetCorners().Select(c => plane.DistanceTo(c)).ToList();
+            if (d.Min() > tol || d.Max() < -tol) continue;
+            if (!FacePlane(f, tol, out Plane fp, out var loops)) return false;
+            if (!Common(fp, plane, out Point3d o, out Vector3d dir)) continue;
+            foreach (var iv in Inside(loops, fp.ZAxis, o, dir, tol))
+            {
+                if (iv.T1 - iv.T0 > tol) segments.Add(new Line(o + dir * iv.T0, o + dir * iv.T1));
+                else points.Add(o + dir * iv.T0);
+            }
+        }
+        Finish(segments, points, tol, out intersectionCurves, out intersectionPoints);
+        return true;
+    }
+
+    private static bool FacePlane(BrepFace face, double tol, out Plane plane, out List<List<Point3d>> loops)
+    {
+        loops = null;
+        if (!face.Srf.TryGetPlane(out plane, tol)) return false;
+        loops = face.LoopCurves.Select(l => l.SelectMany(c => BrepFace.Sample(c)).ToList()).ToList();
+        return true;
+    }
+
+    private static bool Near(BrepFace face, BoundingBox box, double tol)
+    {
+        box.Inflate(tol);
+        return BoundingBox.Intersection(face.GetBoundingBox(false), box).IsValid;
+    }
+
+    // The line two planes share, as a point and a unit direction; none for parallel planes.
+    private static bool Common(Plane a, Plane b, out Point3d origin, out Vector3d dir)
+    {
+        origin = Point3d.Unset; dir = Vector3d.Unset;
+        if (Vector3d.CrossProduct(a.ZAxis, b.ZAxis).Length <= 1e-10 || !PlanePlane(a, b, out Line line)) return false;
+        origin = line.From; dir = line.Direction; dir.Unitize();
+        return true;
+    }
+
+    // The stretches (distances along the unit direction from the origin) of a line in the face's plane that lie
+    // on the face: the loops' crossings with the line, paired up (holes included); a corner within the tolerance
+    // of the line counts as on its positive side.
+    private static List<Interval> Inside(List<List<Point3d>> loops, Vector3d normal, Point3d origin, Vector3d dir, double tol)
+    {
+        var side = Vector3d.CrossProduct(dir, normal);
+        side.Unitize();
+        var s = new List<double>();
+        foreach (var loop in loops)
+            for (int i = 0; i < loop.Count; i++)
+            {
+                Point3d a = loop[i], b = loop[(i + 1) % loop.Count];
+                double da = (a - origin) * side, db = (b - origin) * side;
+                if (Math.Abs(da) <= tol) da = 0;
+                if (Math.Abs(db) <= tol) db = 0;
+                if ((da >= 0) == (db >= 0)) continue;
+                s.Add((a + (b - a) * (da / (da - db)) - origin) * dir);
+            }
+        s.Sort();
+        var result = new List<Interval>();
+        for (int i = 0; i + 1 < s.Count; i += 2) result.Add(new Interval(s[i], s[i + 1]));
+        return result;
+    }
+
+    // Segments found twice (an edge shared by two faces) are kept once, then joined; lone points off the curves stay points.
+    private static void Finish(List<Line> segments, List<Point3d> points, double tol, out Curve[] curves, out Point3d[] lonePoints)
+    {
+        var unique = new List<Line>();
+        foreach (var l in segments)
+            if (!unique.Any(u => (u.From.DistanceTo(l.From) <= tol && u.To.DistanceTo(l.To) <= tol) || (u.From.DistanceTo(l.To) <= tol && u.To.DistanceTo(l.From) <= tol)))
+                unique.Add(l);
+        curves = unique.Count == 0 ? new Curve[0] : Curve.JoinCurves(unique.Select(l => (Curve)new LineCurve(l)), tol) ?? new Curve[0];
+        var lone = new List<Point3d>();
+        foreach (var p in points)
+            if (!unique.Any(l => l.DistanceTo(p, true) <= tol) && !lone.Any(q => q.DistanceTo(p) <= tol)) lone.Add(p);
+        lonePoints = lone.ToArray();
     }
 }

@@ -40,6 +40,20 @@ public class EngineRuleTests
         Assert.Empty(result.Tabs);
     }
 
+    // A 6 mm rib standing across a 200 × 100 panel: the joint line is where the rib's mid-plane
+    // meets the panel's top skin, the whole 200 length at y 50, z 18.
+    [Fact]
+    public void TabSlotJointLineUnderRib()
+    {
+        var panel = Plate(200, 100, 0, 18);
+        var rib = new Box(Plane.WorldXY, new Interval(0, 200), new Interval(47, 53), new Interval(18, 98)).ToBrep();
+        var result = TabSlotEngine.Solve(new[] { rib }, new[] { panel }, new TabSlotEngine.Settings(20, 30, 0, 0, 2, 0.01));
+        var joint = Assert.Single(result.Centerlines);
+        Assert.Equal(200, joint.GetLength(), 6);
+        Assert.All(new[] { joint.PointAtStart, joint.PointAtEnd }, p => { Assert.Equal(50, p.Y, 6); Assert.Equal(18, p.Z, 6); });
+        Assert.StartsWith("Rib 1 × Panel 1: 1 đường ghép dài 200,", Assert.Single(result.Report));
+    }
+
     // Fewer radii than lines: the last radius is reused; closed or too short centre lines are refused.
     [Fact]
     public void PipeMiterInputRules()

@@ -76,6 +76,21 @@ public class FamilyComponentTests
         Assert.EndsWith("/5", infos[1]);
     }
 
+    // F8: two planar surfaces hinged on the X axis, one flat, one rising at 120° from it, measure 120°;
+    // parallel surfaces have no intersection line and give NaN.
+    [Fact]
+    public void AngleBetweenSurfacesAlongTheirIntersection()
+    {
+        var flat = new PlaneSurface(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10));
+        var raised = new PlaneSurface(new Plane(Point3d.Origin, Vector3d.XAxis, new Vector3d(0, -0.5, Math.Sqrt(3) / 2)), new Interval(0, 10), new Interval(0, 10));
+        var above = new PlaneSurface(new Plane(new Point3d(0, 0, 5), Vector3d.XAxis, Vector3d.YAxis), new Interval(0, 10), new Interval(0, 10));
+        var c = Host.SolveBehindLicence<XAngleSrfAdSrf>(new List<Surface> { flat, flat }, new List<Surface> { raised, above });
+        var degrees = c.Out(0).Select(Num).ToList();
+        Assert.Equal(120, degrees[0], 6);
+        Assert.True(double.IsNaN(degrees[1]));
+        Assert.StartsWith("Không tính được", c.Out(1)[1].ToString());
+    }
+
     // F9: each row ends with a newline; the file is written once per false → true toggle.
     [Fact]
     public void CsvSavesRows()
