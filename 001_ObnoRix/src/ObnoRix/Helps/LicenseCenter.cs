@@ -407,7 +407,7 @@ namespace ObnoRix.Helps
 
         
 
-        private async Task ShowReleaseDialogAsync()
+        internal async Task ShowReleaseDialogAsync()
         {
             using var input = new InputBox("Nhập mã bản quyền để gỡ khỏi máy");
 
