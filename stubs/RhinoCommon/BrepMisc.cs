@@ -90,6 +90,23 @@ public class RTree : IDisposable
         return found;
     }
 
+    // Every element whose box comes within the radius of the centre.
+    public bool Search(Sphere sphere, EventHandler<RTreeEventArgs> callback)
+    {
+        bool found = false;
+        foreach (var (b, id) in items.ToList())
+        {
+            var c = sphere.Center;
+            double dx = Math.Max(0, Math.Max(b.Min.X - c.X, c.X - b.Max.X)), dy = Math.Max(0, Math.Max(b.Min.Y - c.Y, c.Y - b.Max.Y)), dz = Math.Max(0, Math.Max(b.Min.Z - c.Z, c.Z - b.Max.Z));
+            if (dx * dx + dy * dy + dz * dz > sphere.Radius * sphere.Radius) continue;
+            found = true;
+            var e = new RTreeEventArgs(id);
+            callback?.Invoke(this, e);
+            if (e.Cancel) break;
+        }
+        return found;
+    }
+
     public void Dispose() { }
 }
 

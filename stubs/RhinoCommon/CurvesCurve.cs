@@ -527,6 +527,9 @@ public abstract class Curve : GeometryBase
     public virtual bool SetStartPoint(Point3d point) => false;
     public virtual bool SetEndPoint(Point3d point) => false;
 
+    // Drops segments shorter than the tolerance (polylines and polycurves); true when one was dropped.
+    public virtual bool RemoveShortSegments(double tolerance) => false;
+
     public bool MakeClosed(double tolerance)
     {
         if (IsClosed) return true;

@@ -187,6 +187,24 @@ public class PolylineCurve : Curve
     public override bool SetStartPoint(Point3d point) { if (pts.Count == 0) return false; pts[0] = point; Changed(); return true; }
     public override bool SetEndPoint(Point3d point) { if (pts.Count == 0) return false; pts[pts.Count - 1] = point; Changed(); return true; }
 
+    // A vertex closer than the tolerance to the one kept before it goes; the end vertex stays in place of that one.
+    public override bool RemoveShortSegments(double tolerance)
+    {
+        if (pts.Count < 3) return false;
+        var p = new List<Point3d> { pts[0] };
+        var t = new List<double> { ts[0] };
+        for (int i = 1; i < pts.Count; i++)
+        {
+            if (pts[i].DistanceTo(p[p.Count - 1]) >= tolerance) { p.Add(pts[i]); t.Add(ts[i]); }
+            else if (i == pts.Count - 1 && p.Count > 1) { p[p.Count - 1] = pts[i]; t[t.Count - 1] = ts[i]; }
+        }
+        if (p.Count < 2 || p.Count == pts.Count) return false;
+        pts = p;
+        ts = t;
+        Changed();
+        return true;
+    }
+
     internal override void CollectSegments(List<Curve> into)
     {
         foreach (var p in Pieces) into.Add(new LineCurve(p.Line, p.T0, p.T1));
@@ -346,6 +364,23 @@ public class PolyCurve : Curve
 
     public override bool SetStartPoint(Point3d point) { bool ok = segs.Count > 0 && segs[0].SetStartPoint(point); Changed(); return ok; }
     public override bool SetEndPoint(Point3d point) { bool ok = segs.Count > 0 && segs[segs.Count - 1].SetEndPoint(point); Changed(); return ok; }
+
+    // A short segment goes and the next one (for the last, the one before) stretches over its place.
+    public override bool RemoveShortSegments(double tolerance)
+    {
+        bool changed = false;
+        foreach (var s in segs) changed |= s.RemoveShortSegments(tolerance);
+        for (int i = 0; segs.Count > 1 && i < segs.Count; i++)
+        {
+            if (segs[i].GetLength() >= tolerance) continue;
+            if (i + 1 < segs.Count) { segs[i + 1].SetStartPoint(segs[i].PointAtStart); segT.RemoveAt(i + 1); }
+            else { segs[i - 1].SetEndPoint(segs[i].PointAtEnd); segT.RemoveAt(i); }
+            segs.RemoveAt(i--);
+            changed = true;
+        }
+        if (changed) Changed();
+        return changed;
+    }
 
     internal override void CollectSegments(List<Curve> into)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the Rhino SDK (RhinoCommon): the vertex, face, normal, colour and topology lists of a Mesh.
+// Stand-in for the Rhino SDK (RhinoCommon): the vertex, face, normal, face normal, colour and topology lists of a Mesh.
 using System.Collections;
 using System.Drawing;
 
@@ -152,6 +152,21 @@ public class MeshVertexNormalList : IEnumerable<Vector3f>
 
     public IEnumerator<Vector3f> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+// The unit normal of each face.
+public class MeshFaceNormalList
+{
+    private readonly Mesh mesh;
+    private List<Vector3f> items = new List<Vector3f>();
+
+    internal MeshFaceNormalList(Mesh owner) { mesh = owner; }
+
+    public bool ComputeFaceNormals()
+    {
+        items = Enumerable.Range(0, mesh.Faces.Count).Select(i => (Vector3f)mesh.FaceNormal(i)).ToList();
+        return mesh.Faces.Count > 0;
+    }
 }
 
 public class MeshVertexColorList : IEnumerable<Color>

@@ -55,12 +55,14 @@ public class Mesh : GeometryBase
         Vertices = new MeshVertexList(this);
         Faces = new MeshFaceList(this);
         Normals = new MeshVertexNormalList(this);
+        FaceNormals = new MeshFaceNormalList(this);
         VertexColors = new MeshVertexColorList();
     }
 
     public MeshVertexList Vertices { get; private set; }
     public MeshFaceList Faces { get; private set; }
     public MeshVertexNormalList Normals { get; private set; }
+    public MeshFaceNormalList FaceNormals { get; private set; }
     public MeshVertexColorList VertexColors { get; private set; }
     public MeshTopologyEdgeList TopologyEdges => new MeshTopologyEdgeList(this);
 
@@ -209,6 +211,9 @@ public class Mesh : GeometryBase
 
     // Filling holes needs the meshing kernel; Rhino reports failure here.
     public bool FillHoles() => false;
+
+    // A mesh boolean is kernel work: Rhino's answer on failure.
+    public static Mesh[] CreateBooleanDifference(IEnumerable<Mesh> firstSet, IEnumerable<Mesh> secondSet) => null;
 
     public Point3d ClosestPoint(Point3d testPoint)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the Rhino SDK (RhinoCommon): Rectangle3d, Cylinder, ComponentIndex and value enums.
+// Stand-in for the Rhino SDK (RhinoCommon): Rectangle3d, Cylinder, Sphere, ComponentIndex and value enums.
 using System;
 
 namespace Rhino.Geometry;
@@ -113,6 +113,14 @@ public struct Cylinder
   }
 
   public Brep ToBrep(bool capBottom, bool capTop) => Brep.CreateFromCylinder(this, capBottom, capTop);
+}
+
+public struct Sphere
+{
+  public Point3d Center { get; set; }
+  public double Radius { get; set; }
+
+  public Sphere(Point3d center, double radius) { Center = center; Radius = radius; }
 }
 
 public enum ComponentIndexType
