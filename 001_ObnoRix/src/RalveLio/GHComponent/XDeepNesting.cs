@@ -48,9 +48,9 @@ namespace RalveLio.GHComponent
             var sheetBoundary = rect.ToNurbsCurve();
             foreach (var shape in shapes)
             {
-                // Each accepted transform is appended and checked against later shapes, so input
+                // Each placed curve is appended and checked against later shapes, so input
                 // order decides priority on the sheet.
-                if (TryPlaceShape(shape, sheetBoundary, gap, maxRotations, list, out var transform))
+                if (TryPlaceShape(shape, sheetBoundary, gap, maxRotations, list2, out var transform))
                 {
                     var c = shape.DuplicateCurve();
                     c.Transform(transform);
@@ -62,7 +62,7 @@ namespace RalveLio.GHComponent
             DA.SetDataList(1, list);
         }
 
-        private bool TryPlaceShape(Curve shape, Curve sheetBoundary, double gap, int maxRotations, List<Transform> existingTransforms, out Transform bestTransform)
+        private bool TryPlaceShape(Curve shape, Curve sheetBoundary, double gap, int maxRotations, List<Curve> placedShapes, out Transform bestTransform)
         {
             bestTransform = Transform.Identity;
             double bestScore = double.MaxValue;
@@ -90,7 +90,7 @@ namespace RalveLio.GHComponent
 
                     // Only placements that pass both checks get scored. If none passes for any
                     // rotation, bestScore stays at MaxValue and the method returns false.
-                    if (IsContained(movedShape, sheetBoundary) && !IsColliding(movedShape, existingTransforms))
+                    if (IsContained(movedShape, sheetBoundary) && !IsColliding(movedShape, placedShapes))
                     {
                         double score = EvaluatePlacement(movedShape, sheetBoundary);
                         // Strict less-than keeps the first placement found on ties, so lower
@@ -141,15 +141,11 @@ namespace RalveLio.GHComponent
             return sheetBoundary.Contains(shapeCenter, Plane.WorldXY, RhinoMath.ZeroTolerance) == PointContainment.Inside;
         }
 
-        private bool IsColliding(Curve shape, List<Transform> existingTransforms)
+        private bool IsColliding(Curve shape, List<Curve> placedShapes)
         {
-            foreach (var transform in existingTransforms)
-            {
-                Curve c = shape.DuplicateCurve();
-                c.Transform(transform);
-                var events = Intersection.CurveCurve(shape, c, RhinoMath.ZeroTolerance, RhinoMath.ZeroTolerance);
-                if (events.Count > 0) return true;
-            }
+            // Crossing, lying inside or enclosing a placed shape all count as overlapping it.
+            foreach (var c in placedShapes)
+                if (Curve.PlanarClosedCurveRelationship(shape, c, Plane.WorldXY, RhinoMath.ZeroTolerance) != RegionContainment.Disjoint) return true;
             return false;
         }
 
