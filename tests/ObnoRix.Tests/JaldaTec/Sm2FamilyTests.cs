@@ -194,6 +194,29 @@ public class Sm2FamilyTests
         Assert.Equal("DMP10, 30, 20, 0", form.Out(2).Single().ToString());
     }
 
+    // A line at x = 60, fixed side at x < 60: Position 0 (Bend Centerline) centres the bend on the line, 3 (Bend Outside) starts it there.
+    [Fact]
+    public void SketchedBendPositionCodesPlaceTheBendLine()
+    {
+        double CentreX(int pos)
+        {
+            var bent = Solved(Host.SolveBehindLicence<Sm2SketchedBendComponent>(Plate(), new Line(new Point3d(60, 0, 0), new Point3d(60, 50, 0)), new Point3d(20, 25, 0), pos));
+            return ((GH_Line)Host.SolveBehindLicence<Sm2FlattenComponent>(bent).Out(3).Single()).Value.From.X;
+        }
+        Assert.Equal(60, CentreX(0), 6);
+        Assert.Equal(60 + BA / 2, CentreX(3), 6);
+    }
+
+    // Thickness left empty (NaN inside) is measured from the folded brep.
+    [Fact]
+    public void RecognizeMeasuresAnUnsetThickness()
+    {
+        var folded = Host.SolveBehindLicence<Sm2EdgeFlangeComponent>(Plate(), new GH_String("bf:e0"), 20.0).Out(1).Single();
+        var rec = Host.SolveBehindLicence<Sm2RecognizeComponent>(folded);
+        Assert.StartsWith("2 mặt, 1 bend, t = 1.5 mm", rec.Out(2)[0].ToString());
+        Assert.Equal(64 + BA, FlatSize(Solved(rec))[0], 6);
+    }
+
     sealed class Tol6 : IEqualityComparer<double>
     {
         public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-6;

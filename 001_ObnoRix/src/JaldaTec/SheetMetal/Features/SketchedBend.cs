@@ -12,6 +12,7 @@ public enum SketchedBendPosition
     MaterialInside,   // mép vật liệu phía trong
     MaterialOutside,  // mép vật liệu phía ngoài
     BendCenterline,   // đường tâm
+    BendOutside,      // vùng uốn bắt đầu tại đường vẽ, nằm trọn phía di chuyển
 }
 
 /// <summary>SketchedBend — uốn panel theo đường vẽ tay LineStart→LineEnd (không phải edge).
@@ -56,6 +57,7 @@ public sealed class SketchedBendFeature : SmFeature
         SketchedBendPosition.BendCenterline => -ba / 2,
         SketchedBendPosition.MaterialInside => -BendMathFacade.OutsideSetback(alpha, r, t),
         SketchedBendPosition.MaterialOutside => -BendMathFacade.InsideSetback(alpha, r),
+        SketchedBendPosition.BendOutside => 0,
         _ => 0,
     };
 

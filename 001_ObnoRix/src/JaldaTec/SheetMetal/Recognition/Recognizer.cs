@@ -64,7 +64,7 @@ public static class Recognizer
 
         // 1. Bề dày: mặt đối diện song song gần nhất có overlap (cùng vùng).
         double t = o.Thickness;
-        if (t <= 0)
+        if (!(t > 0))
         {
             var t0 = NearestOpposite(fixedFace, planar, frameOf, outlines, tol);
             if (t0 == null)

@@ -70,13 +70,17 @@ public abstract class Sm2BendLineComponent : Sm2Component
         return true;
     }
 
+    /// <summary>Mã Position 0..3 của component → SketchedBendPosition của engine.</summary>
+    protected static readonly SketchedBendPosition[] Positions =
+        [SketchedBendPosition.BendCenterline, SketchedBendPosition.MaterialInside, SketchedBendPosition.MaterialOutside, SketchedBendPosition.BendOutside];
+
     /// <summary>Các đầu vào chung phần uốn: position/angle/radius/direction.</summary>
     protected static void RegisterBendInputs(GH_InputParamManager p, int first)
     {
         p.AddIntegerParameter("Position", "Pos", "0 BendCenterline · 1 MaterialInside · 2 MaterialOutside · 3 BendOutside.",
             GH_ParamAccess.item, 0);
-        // Naming must follow the same 0..3 order as the integer codes cast to SketchedBendPosition
-        // in the solvers.
+        // Naming must follow the same 0..3 order as Positions, which maps the integer codes onto
+        // SketchedBendPosition in the solvers.
         Sm2.Named(p.Param(first), "BendCenterline", "MaterialInside", "MaterialOutside", "BendOutside");
         p.AddNumberParameter("Angle", "A", "Góc uốn (độ).", GH_ParamAccess.item, 90.0);
         p.AddNumberParameter("Radius", "R", "Bán kính trong (đơn vị tài liệu); 0 = mặc định của chi tiết.",
@@ -125,8 +129,8 @@ public sealed class Sm2SketchedBendComponent : Sm2BendLineComponent
         da.GetData(3, ref pos); da.GetData(4, ref angle);
         Sm2.GetLen(da, 5, ref radiusIn); da.GetData(6, ref down);
 
-        // The range is checked before the cast because an out-of-range int would still cast to an
-        // undefined SketchedBendPosition.
+        // The range is checked before the lookup because an out-of-range int has no entry in
+        // Positions.
         if (pos < 0 || pos > 3) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Position phải 0..3."); return; }
 
         // The feature is appended to the incoming part's feature list, and that same part is then
@@ -135,7 +139,7 @@ public sealed class Sm2SketchedBendComponent : Sm2BendLineComponent
         {
             PanelId = panelId,
             LineStart = start, LineEnd = end, FixedPoint = fixPt,
-            Position = (SketchedBendPosition)pos,
+            Position = Positions[pos],
             AngleDeg = angle,
             Radius = radiusIn > 0 ? radiusIn : null,
             Direction = down ? BendDirection.Down : BendDirection.Up,
@@ -185,7 +189,7 @@ public sealed class Sm2JogComponent : Sm2BendLineComponent
         da.GetData(6, ref pos);  da.GetData(7, ref angle);
         Sm2.GetLen(da, 8, ref radiusIn); da.GetData(9, ref down);
 
-        // Both enum codes are checked together before they are cast.
+        // Both enum codes are checked together before they are used.
         if (dim < 0 || dim > 2 || pos < 0 || pos > 3) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Dimension phải 0..2, Position 0..3."); return; }
 
         part.Features.Add(new JogFeature
@@ -195,7 +199,7 @@ public sealed class Sm2JogComponent : Sm2BendLineComponent
             Offset = offset,
             Dimension = (JogDimension)dim,
             FixProjectedLength = fix,
-            Position = (SketchedBendPosition)pos,
+            Position = Positions[pos],
             AngleDeg = angle,
             Radius = radiusIn > 0 ? radiusIn : null,
             Direction = down ? BendDirection.Down : BendDirection.Up,
