@@ -11,7 +11,7 @@ public class Sm2FamilyTests
 {
     const double BA = Math.PI / 2 * 2.25;   // 90°, r 1.5, K 0.5, t 1.5
 
-    static Curve Poly(params double[] xy)
+    internal static Curve Poly(params double[] xy)
     {
         var pts = new List<Point3d>();
         for (int i = 0; i < xy.Length; i += 2) pts.Add(new Point3d(xy[i], xy[i + 1], 0));
@@ -19,17 +19,17 @@ public class Sm2FamilyTests
         return new PolylineCurve(pts);
     }
 
-    static IGH_Goo Plate() => Solved(Host.SolveBehindLicence<Sm2BaseFlangeComponent>(Poly(0, 0, 100, 0, 100, 50, 0, 50)));
+    internal static IGH_Goo Plate() => Solved(Host.SolveBehindLicence<Sm2BaseFlangeComponent>(Poly(0, 0, 100, 0, 100, 50, 0, 50)));
 
-    static IGH_Goo Solved(Grasshopper.Kernel.GH_Component c)
+    internal static IGH_Goo Solved(Grasshopper.Kernel.GH_Component c)
     {
         Assert.Empty(c.Errors());
         return c.Out(0).Single();
     }
 
-    static IGH_Goo Flange(IGH_Goo part, string edge, double length = 20) => Solved(Host.SolveBehindLicence<Sm2EdgeFlangeComponent>(part, new GH_String(edge), length));
+    internal static IGH_Goo Flange(IGH_Goo part, string edge, double length = 20) => Solved(Host.SolveBehindLicence<Sm2EdgeFlangeComponent>(part, new GH_String(edge), length));
 
-    static double[] FlatSize(IGH_Goo part)
+    internal static double[] FlatSize(IGH_Goo part)
     {
         var flat = Host.SolveBehindLicence<Sm2FlattenComponent>(part);
         Assert.Empty(flat.Errors());

@@ -57,8 +57,8 @@ public static class FlatTreatments
         if (extra.Count > 0)
         {
             // Holes are passed with the outers so the result rebuilds both lists; cutters reaching
-            // a hole merge into it.
-            RegionResult r = RegionBoolean.Difference(flat.Outer.Concat(flat.Holes).ToList(), extra, tol);
+            // a hole merge into it. Cutters overlap at a corner, so they are unioned first.
+            RegionResult r = RegionBoolean.Difference(flat.Outer.Concat(flat.Holes).ToList(), ProjectedCut.UnionAll(extra.Select(l => new[] { l }), tol).Loops.ToList(), tol);
             flat.Outer.Clear(); flat.Holes.Clear();
             // Merge re-joins collinear pieces the boolean may split, which the fillet pass needs
             // to see single straight edges.

@@ -48,6 +48,8 @@ public static class CutEngine
             return;
         }
 
+        // Profiles of one Cut may overlap, so they are unioned before they are subtracted.
+        cutter = ProjectedCut.UnionAll(cutter.Select(l => new[] { l }), tol).Loops.ToList();
         // Bends must be recomputed before the layout, because the unfold positions and strip
         // transforms depend on the current bend data.
         Regen.ComputeBends(ctx);

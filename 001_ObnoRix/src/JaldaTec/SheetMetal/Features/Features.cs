@@ -117,7 +117,7 @@ public sealed class BaseFlangeFeature : SmFeature
 
     void ApplyPlate(RegenContext ctx)
     {
-        if (Outline == null || Outline.Count < 3 || Outline.Area < ctx.Tol * ctx.Tol)
+        if (Outline == null || Outline.Count < 2 || Outline.Area < ctx.Tol * ctx.Tol)
             throw Error("SM-E100", "Biên Base Flange không khép kín hoặc diện tích bằng 0.");
 
         // Each edge gets a tag prefix made from this feature's id, so later features can refer to
