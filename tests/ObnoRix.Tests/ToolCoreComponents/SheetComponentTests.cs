@@ -114,4 +114,33 @@ public class SheetComponentTests
         inputs[6] = new List<double> { 1.8, 1.4 };
         Assert.Contains(Host.SolveBehindLicence<BlankFromMesh>(inputs).Errors(), e => e.Contains("r values"));
     }
+    /// <summary>Width (X) and height (Y) of the flat outline of a solved Flatten Surface.</summary>
+    private static (double W, double H) OutlineSize(FlattenSurface c)
+    {
+        var box = BoundingBox.Empty;
+        foreach (var g in c.Out(1)) box.Union(((GH_Curve)g).Value.GetBoundingBox(true));
+        return (box.Max.X - box.Min.X, box.Max.Y - box.Min.Y);
+    }
+
+    [Fact]
+    public void FlattenSurface_QuarterCylinderBrep_UnrollsToItsArcLength()
+    {
+        var brep = Surface.CreateExtrusion(new ArcCurve(new Arc(Plane.WorldXY, 50, Math.PI / 2)), new Vector3d(0, 0, 40)).ToBrep();
+        var c = Host.SolveBehindLicence<FlattenSurface>(brep, 2.0);
+        Assert.Empty(c.Errors());
+        var (w, h) = OutlineSize(c);
+        Assert.Equal(25 * Math.PI, w, 1);
+        Assert.Equal(40, h, 1);
+    }
+
+    [Fact]
+    public void FlattenSurface_TubeCutAlongItsSeam_KeepsEdges()
+    {
+        var tube = Grid((u, v) => new Point3d(30 * Math.Cos(2 * Math.PI * u), 30 * Math.Sin(2 * Math.PI * u), 40 * v), 40, 8);
+        var c = Host.SolveBehindLicence<FlattenSurface>(tube, null, null, null, new LineCurve(new Point3d(30, 0, 0), new Point3d(30, 0, 40)));
+        Assert.Empty(c.Errors());
+        var (w, h) = OutlineSize(c);
+        Assert.Equal(188.3, w, 1);
+        Assert.Equal(40, h, 1);
+    }
 }

@@ -198,25 +198,27 @@ public static class CadBoundaryLengths
 
         public bool TryLength(V3 a, V3 b, out double length)
         {
-            length = 0;
-            if (!Locate(a, out int loopA, out double arcA) ||
-                !Locate(b, out int loopB, out double arcB) ||
-                loopA != loopB) return false;
-            double total = _arc[loopA][_arc[loopA].Length - 1];
-            double forward = Math.Abs(arcB - arcA);
-            // On a closed loop the shorter way round is taken; e.g. positions 2 and 11 on a
-            // perimeter of 12 give 3, not 9.
-            length = Math.Min(forward, total - forward);
+            length = double.PositiveInfinity;
+            // A point may lie on the loop more than once (both sides of a seam cut): the nearest
+            // pair of copies on one loop is measured.
+            foreach (var (loopA, arcA) in Locate(a))
+                foreach (var (loopB, arcB) in Locate(b))
+                {
+                    if (loopA != loopB) continue;
+                    double total = _arc[loopA][_arc[loopA].Length - 1];
+                    double forward = Math.Abs(arcB - arcA);
+                    // On a closed loop the shorter way round is taken; e.g. positions 2 and 11 on a
+                    // perimeter of 12 give 3, not 9.
+                    length = Math.Min(length, Math.Min(forward, total - forward));
+                }
+            if (double.IsInfinity(length)) length = 0;
             return length > 0;
         }
 
-        private bool Locate(V3 p, out int loop, out double arc)
+        private List<(int Loop, double Arc)> Locate(V3 p)
         {
-            loop = -1;
-            arc = 0;
-            // Only segments within the tolerance count, and the nearest one found replaces any
-            // earlier match.
-            double best = _tolerance;
+            var found = new List<(int Loop, double Arc)>();
+            // Every segment within the tolerance counts.
             var c = Cell(p);
             var seen = new HashSet<(int, int)>();
             // The 3×3×3 block covers any segment within tolerance, because cells are at least four
@@ -238,13 +240,11 @@ public static class CadBoundaryLengths
                             // uses its start point.
                             double u = l2 > 0 ? Math.Clamp((p - a).Dot(edge) / l2, 0, 1) : 0;
                             double d = (a + u * edge - p).Length;
-                            if (d > best) continue;
-                            best = d;
-                            loop = item.Loop;
-                            arc = _arc[item.Loop][item.Segment] + u * Math.Sqrt(l2);
+                            if (d > _tolerance) continue;
+                            found.Add((item.Loop, _arc[item.Loop][item.Segment] + u * Math.Sqrt(l2)));
                         }
                     }
-            return loop >= 0;
+            return found;
         }
     }
 }

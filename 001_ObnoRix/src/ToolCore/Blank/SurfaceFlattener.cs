@@ -485,6 +485,8 @@ namespace ToolCore.Blank
                 OverlapReport overlap = OverlapCheck.Check(blank.Boundaries);
                 if (!overlap.Clean) blank.Reject("KHÔNG DÙNG ĐƯỢC: " + overlap.Message);
             }
+            // Kiểm biên và soi lại biến dạng so với cùng hình nghỉ (dây cung → cung theo pháp tuyến) đã đo biến dạng ở trên.
+            mesh.SetFinalLocal(problem.Rest);
             blank.BoundaryDeformation = BoundaryDeformationCheck.Check(mesh, blank.Elements, blank.Boundaries, options.MaximumBoundaryLogStrain);
             if (!blank.BoundaryDeformation.Clean)
                 blank.Reject("KHÔNG DÙNG ĐƯỢC: kiểm chiều dài biên 3D/phẳng thất bại — " + blank.BoundaryDeformation.Message);
