@@ -414,7 +414,9 @@ public abstract class Curve : GeometryBase
         if (normal.Z < -1e-12 || Math.Abs(normal.Z) <= 1e-12 && (normal.X < -1e-12 || Math.Abs(normal.X) <= 1e-12 && normal.Y < 0)) normal = -normal;
         var origin = PointAtStart;
         foreach (var p in pts) if (Math.Abs((p - origin) * normal) > Math.Max(tolerance, RhinoMath.ZeroTolerance)) return false;
-        plane = ps.Count == 1 && arc.IsArc ? arc.Arc.Plane : new Plane(origin, normal);
+        // X along the start tangent, in the plane
+        var x = TangentAtStart - (TangentAtStart * normal) * normal;
+        plane = ps.Count == 1 && arc.IsArc ? arc.Arc.Plane : new Plane(origin, x, Vector3d.CrossProduct(normal, x));
         return plane.IsValid;
     }
 

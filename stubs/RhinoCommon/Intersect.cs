@@ -362,13 +362,15 @@ public static class Intersection
     }
 
     // The stretches (distances along the unit direction from the origin) of a line in the face's plane that lie
-    // on the face: the loops' crossings with the line, paired up (holes included); a corner within the tolerance
-    // of the line counts as on its positive side.
+    // on the face, boundary included: the loops' crossings with the line, paired up (holes included; a corner
+    // within the tolerance of the line counts as on its positive side), and the loop edges lying on the line,
+    // merged where they touch.
     private static List<Interval> Inside(List<List<Point3d>> loops, Vector3d normal, Point3d origin, Vector3d dir, double tol)
     {
         var side = Vector3d.CrossProduct(dir, normal);
         side.Unitize();
         var s = new List<double>();
+        var all = new List<Interval>();
         foreach (var loop in loops)
             for (int i = 0; i < loop.Count; i++)
             {
@@ -376,12 +378,16 @@ public static class Intersection
                 double da = (a - origin) * side, db = (b - origin) * side;
                 if (Math.Abs(da) <= tol) da = 0;
                 if (Math.Abs(db) <= tol) db = 0;
+                if (da == 0 && db == 0) { var e = new Interval((a - origin) * dir, (b - origin) * dir); e.MakeIncreasing(); all.Add(e); }
                 if ((da >= 0) == (db >= 0)) continue;
                 s.Add((a + (b - a) * (da / (da - db)) - origin) * dir);
             }
         s.Sort();
+        for (int i = 0; i + 1 < s.Count; i += 2) all.Add(new Interval(s[i], s[i + 1]));
         var result = new List<Interval>();
-        for (int i = 0; i + 1 < s.Count; i += 2) result.Add(new Interval(s[i], s[i + 1]));
+        foreach (var iv in all.OrderBy(iv => iv.T0))
+            if (result.Count > 0 && iv.T0 <= result[^1].T1 + tol) result[^1] = new Interval(result[^1].T0, Math.Max(result[^1].T1, iv.T1));
+            else result.Add(iv);
         return result;
     }
 

@@ -159,7 +159,7 @@ namespace Grasshopper.Kernel
             var param = Output(paramIndex);
             if (param == null) return false;
             var path = ParameterTargetPath(paramIndex);
-            int index = param.Access == GH_ParamAccess.item && _itemCount > 1 ? _item : param.VolatileData.get_Branch(path)?.Count ?? 0;
+            int index = param.Access == GH_ParamAccess.item ? _item : param.VolatileData.get_Branch(path)?.Count ?? 0;
             param.AddVolatileData(path, index, data);
             return true;
         }

@@ -587,6 +587,7 @@ namespace Grasshopper.Kernel
             else if (t == typeof(Circle)) { if (raw is Arc a && a.IsCircle) result = new Circle(a.Plane, a.Radius); else if (raw is Curve c && c.TryGetCircle(out Circle ci)) result = ci; }
             else if (t == typeof(Arc)) { if (raw is Circle ci) result = new Arc(ci, 2 * Math.PI); else if (raw is Curve c && c.TryGetArc(out Arc a)) result = a; }
             else if (t == typeof(Box)) { if (raw is BoundingBox bb) result = new Box(bb); }
+            else if (t == typeof(Rectangle3d)) { if (raw is Curve c && c.TryGetPolyline(out Polyline pl) && pl.Count == 5 && pl.IsClosed && Enumerable.Range(0, 4).All(i => Math.Abs(Vector3d.VectorAngle(pl[i + 1] - pl[i], pl[(i + 2) % 4] - pl[i + 1]) - Math.PI / 2) <= RhinoMath.DefaultAngleTolerance)) result = new Rectangle3d(new Plane(pl[0], pl[1] - pl[0], pl[3] - pl[0]), pl[0].DistanceTo(pl[1]), pl[0].DistanceTo(pl[3])); }
             else if (t == typeof(Polyline)) { if (raw is Curve c && c.TryGetPolyline(out Polyline pl)) result = pl; }
             else if (t == typeof(Brep)) { Brep br = null; if (ToBrep(raw, ref br, level)) result = br; }
             else if (t == typeof(Mesh)) { if (raw is Mesh m) result = m; }
