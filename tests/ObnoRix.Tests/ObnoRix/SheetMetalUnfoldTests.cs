@@ -1,4 +1,7 @@
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 using ObnoRix.GH;
+using ObnoRix.GH.MetalDesign;
 using ObnoRix.Utils;
 using Rhino.Geometry;
 using Xunit;
@@ -134,5 +137,32 @@ public class SheetMetalUnfoldTests
         Assert.Empty(solved.Errors());
         Assert.Single(solved.Out(0));
         Assert.Contains("BA 1.571", solved.Out(3).Single().ToString());
+    }
+
+    static PolylineCurve Polyline(params double[] xy) => new(Enumerable.Range(0, xy.Length / 2).Select(i => new Point3d(xy[2 * i], xy[2 * i + 1], 0)));
+
+    // SM Flat Pattern's blank area is the outline less every hole and cut, circles measured as circles:
+    // the L of SM Sheet Metal (100→50, T 2, R 3, K 0.4, Depth 40) with a 10×10 Cut, an SM Base Flange tab 150×40 with a Ø20 hole.
+    [Fact]
+    public void FlatPatternAreaSubtractsCutsAndRoundHoles()
+    {
+        static double Area(GH_Component sheet, params object[] cut)
+            => ((SmPartGoo)Host.SolveBehindLicence<SmFlatPatternComponent>(new object[] { sheet.Out(0).Single(), null, null, null, null, null, null, null, 1, 0.4 }.Concat(cut).ToArray()).Out(7).Single()).Value.Pattern.FlatAreaMm2;
+        var l = Host.SolveBehindLicence<SmSheetMetalComponent>(Polyline(0, 0, 100, 0, 100, 50), 2.0, 3.0, 0.4, null, 40.0);
+        var cut = new PolylineCurve(new[] { new Point3d(40, 0, 15), new Point3d(50, 0, 15), new Point3d(50, 0, 25), new Point3d(40, 0, 25), new Point3d(40, 0, 15) });
+        Assert.Equal((150 - 10 + Math.PI / 2 * 3.8) * 40 - 100, Area(l, cut), 6);
+        var tab = Host.SolveBehindLicence<SmBaseFlangeComponent>(Polyline(0, 0, 150, 0, 150, 40, 0, 40, 0, 0), new ArcCurve(new Circle(new Point3d(75, 20, 0), 10)), 2.0, 0.0, 40.0);
+        Assert.Equal(6000 - Math.PI * 100, Area(tab), 6);
+    }
+
+    // SM Base Flange with R 0 (sharp inside corner, outside round of radius t) unfolds as a bend of inside radius 0.
+    [Fact]
+    public void BaseFlangeWithRadiusZeroUnfolds()
+    {
+        var flange = Host.SolveBehindLicence<SmBaseFlangeComponent>(Polyline(0, 0, 100, 0, 100, 50), null, 2.0, 0.0, 40.0);
+        var solved = Host.SolveBehindLicence<SheetMetalUnfold>(flange.Out(0).Single(), 0.0, (int)SheetBendRule.KFactor, 0.5);
+        Assert.Empty(solved.Errors());
+        var box = ((GH_Brep)solved.Out(0).Single()).Value.GetBoundingBox(true);
+        Assert.Equal(98 + 48 + Math.PI / 2, Math.Max(box.Max.X - box.Min.X, box.Max.Y - box.Min.Y), 6);
     }
 }

@@ -128,7 +128,7 @@ namespace ObnoRix.Utils
 
             // Radius bends: coaxial cylinders t apart in radius. A lone cylinder across the sheet
             // (axis along a skin normal) is the wall of a round hole or corner; any other is a
-            // rolled sheet.
+            // rolled sheet, but for the outside round of an R 0 bend (below).
             var bendFaces = new List<BendFace>();
             var paired = new bool[cylinders.Count];
             for (int i = 0; i < cylinders.Count; i++)
@@ -143,6 +143,18 @@ namespace ObnoRix.Utils
                     bendFaces.Add(new BendFace { Origin = c0.Center, Axis = axis, Radius = c0.Radius, InsideRadius = inner });
                     bendFaces.Add(new BendFace { Origin = c0.Center, Axis = axis, Radius = c1.Radius, InsideRadius = inner });
                 }
+            // A bend of inside radius 0 (SM Base Flange / SM Sheet Metal with R 0): a sharp inside
+            // corner and a lone outside round of radius t, whose axis runs along that corner.
+            for (int i = 0; i < cylinders.Count; i++)
+            {
+                if (paired[i] || Math.Abs(cylinders[i].Radius - t) > tTol) continue;
+                var axis = cylinders[i].Axis; axis.Unitize();
+                var corner = new BendFace { Origin = cylinders[i].Center, Axis = axis };
+                if (!skin.Any(f => EdgeOn(f, corner, tol, out _, out _))) continue;
+                paired[i] = true;
+                corner.Radius = cylinders[i].Radius;
+                bendFaces.Add(corner);
+            }
             int rolled = cylinders.Where((c, i) => !paired[i] && !skin.Any(f => Math.Abs(f.N * c.Axis) >= ParallelCos * c.Axis.Length)).Count();
             if (rolled > 0)
                 return Fail(o, $"Có {rolled} mặt trụ không thành cặp gập (bán kính trong r và ngoài r + t) — tôn cuốn dùng Flatten Surface.");
@@ -191,7 +203,8 @@ namespace ObnoRix.Utils
                         var bend = Rule(request, t * toMm, rMm, angle, inside, joints.Count(j => j.Bend != null), o, out double gapMm);
                         if (bend == null) return o;
                         joint.Bend = bend;
-                        joint.GapModel = gapMm / toMm;
+                        // Over a bend's cylinder the skin ends on its tangent lines, an R 0 bend's outside round too.
+                        joint.GapModel = (through != null ? bend.AllowanceMm : gapMm) / toMm;
                     }
                     // Turn the child into the parent's plane — about the shared edge, or about the
                     // bend axis, which brings its tangent line onto the parent's — then move it off
@@ -307,8 +320,8 @@ namespace ObnoRix.Utils
             if (breps == null || breps.Length == 0) return Fail(o, "Không dựng được mặt phôi phẳng từ biên đã trải.");
             o.Flat = breps[0];
             o.Outline = curves;
-            double areaModel = loops.Sum(Area2D) - holes.Sum(h => Math.Abs(Area2D(Polygon(h, tol).Select(p => ToUv(target, p)).ToList())));
-            o.FlatAreaMm2 = Math.Abs(areaModel) * toMm * toMm;
+            // Area of the finished blank: outline less every hole and cut, arcs measured as arcs.
+            o.FlatAreaMm2 = (AreaMassProperties.Compute(o.Flat)?.Area ?? 0) * toMm * toMm;
 
             // Bend lines on the blank: the edge moved half the gap off the parent face.
             foreach (var j in joints.Where(j => j.Bend != null))
