@@ -1,4 +1,6 @@
+using Grasshopper.Kernel.Types;
 using ObnoRix.GH;
+using ObnoRix.GH.MetalDesign;
 using ObnoRix.Utils;
 using Rhino.Geometry;
 using Xunit;
@@ -134,5 +136,101 @@ public class SheetMetalUnfoldTests
         Assert.Empty(solved.Errors());
         Assert.Single(solved.Out(0));
         Assert.Contains("BA 1.571", solved.Out(3).Single().ToString());
+    }
+
+    // SM Flat Pattern behind the licence: Sheet, Fixed, then SB (13), Exclude (14), Forms (15), CT (16).
+    static SmFlatPatternComponent FlatPattern(Brep b, object fix = null, bool sb = false, object exclude = null, bool forms = true, bool ct = false)
+        => Host.SolveBehindLicence<SmFlatPatternComponent>(b, fix, null, null, null, null, null, null, null, null, null, null, null, sb, exclude, forms, ct);
+
+    static Brep Join(IEnumerable<Brep> parts) => Brep.JoinBreps(parts, 0.001)[0];
+
+    // 60 × 40 plate, t 2, with a conical collar pressed down at (30, 20): inner wall from the top
+    // face's hole (R 8), outer wall from the bottom face's (R 10), both down to a ring at z −3.
+    static Brep CollaredPlate()
+    {
+        static Curve C(double r, double z) => new ArcCurve(new Circle(new Plane(new Point3d(30, 20, z), Vector3d.XAxis, Vector3d.YAxis), r));
+        static Curve Rect(double z) => new Rectangle3d(new Plane(new Point3d(0, 0, z), Vector3d.XAxis, Vector3d.YAxis), 60, 40).ToPolyline().ToPolylineCurve();
+        static Brep Cone(double r0, double z0, double r1) => Brep.CreateFromRevSurface(RevSurface.Create(new Line(new Point3d(30 + r0, 20, z0), new Point3d(30 + r1, 20, -3)),
+            new Line(new Point3d(30, 20, 0), new Point3d(30, 20, 1)), 0, 2 * Math.PI), false, false);
+        return Join(Brep.CreatePlanarBreps(new[] { Rect(2), C(8, 2), Rect(0), C(10, 0), C(6, -3), C(4, -3) }, 0.001)
+            .Append(Extrusion.Create(Rect(0), Plane.WorldXY, 2, false).ToBrep()).Append(Cone(8, 2, 4)).Append(Cone(10, 0, 6)));
+    }
+
+    // Forms on: the collar leaves the blank (60 × 40, no hole) and the top hole's rim goes to Forms; off, it fails as before.
+    [Fact]
+    public void FlatPatternTakesAPressedFormOutOfTheBlank()
+    {
+        var on = FlatPattern(CollaredPlate());
+        Assert.Empty(on.Errors());
+        Assert.Equal(2400, ((GH_Brep)on.Out(0).Single()).Value.GetArea(), 6);
+        Assert.Equal(16 * Math.PI, ((GH_Curve)on.Out(10).Single()).Value.GetLength(), 6);
+        Assert.Contains(FlatPattern(CollaredPlate(), forms: false).Errors(), e => e.Contains("không phẳng"));
+    }
+
+    // Exclude names the collar's ring: with Forms off, the ring and what joins it in the hole leave the blank likewise.
+    [Fact]
+    public void FlatPatternExcludesNamedFacesInAHole()
+    {
+        var solved = FlatPattern(CollaredPlate(), exclude: new Point3d(35, 20, -3), forms: false);
+        Assert.Empty(solved.Errors());
+        Assert.Equal(2400, ((GH_Brep)solved.Out(0).Single()).Value.GetArea(), 6);
+        Assert.Single(solved.Out(10));
+    }
+
+    // L bracket (legs 50 and 30, t 2) pushed along (20, 0, 20): the bend line runs at 45° to the
+    // web's ends, so the web is a parallelogram; the leg's inside face is 2·√2 from its outside along X.
+    static Brep SkewedL()
+    {
+        double w = 2 * Math.Sqrt(2);
+        var c = new PolylineCurve(new Point3d[] { new(0, 0, 0), new(50, 0, 0), new(50, 2, 0), new(w, 2, 0), new(w, 30, 0), new(0, 30, 0), new(0, 0, 0) });
+        var top = c.DuplicateCurve();
+        top.Translate(new Vector3d(20, 0, 20));
+        return Join(c.DuplicateSegments().Select(s => Brep.CreateFromSurface(Surface.CreateExtrusion(s, new Vector3d(20, 0, 20))))
+            .Concat(Brep.CreatePlanarBreps(new[] { c, top }, 0.001)));
+    }
+
+    // Fixed on the web's inside (BA = π/2, half a bend zone π/4 = h): the web's slanted ends run on
+    // into the bend zone; squared, each adds a triangle h·h/2.
+    [Fact]
+    public void FlatPatternCornerTreatmentSquaresSlantedBendZoneEnds()
+    {
+        double Area(bool ct) => ((GH_Brep)FlatPattern(SkewedL(), new Point3d(30, 2, 10), ct: ct).Out(0).Single()).Value.GetArea();
+        Assert.Equal(Math.PI * Math.PI / 16, Area(true) - Area(false), 6);
+    }
+
+    // Simplify bends: each end of the bend zone runs straight from the web's corner to the leg's,
+    // so no outline corner is left on the bend line.
+    [Fact]
+    public void FlatPatternSimplifyBendsStraightensBendZoneEnds()
+    {
+        int OnBendLine(bool sb)
+        {
+            var solved = FlatPattern(SkewedL(), new Point3d(30, 2, 10), sb);
+            var bend = ((GH_Curve)solved.Out(2).Single()).Value;
+            var line = new Line(bend.PointAtStart, bend.PointAtEnd);
+            return solved.Out(1).Sum(o => ((GH_Curve)o).Value.TryGetPolyline(out Polyline pl) ? pl.Count(p => line.DistanceTo(p, false) < 1e-6) : 0);
+        }
+        Assert.NotEqual(0, OnBendLine(false));
+        Assert.Equal(0, OnBendLine(true));
+    }
+
+    // Plate 60 × 29, t 2, with a flange 20 wide (x 20…40, y 28…30) standing up to z 20 from its back edge, no relief cut.
+    static Brep NarrowFlange() => Join(new double[][]
+    {
+        new double[] { 0, 0, 0, 60, 0, 0, 60, 29, 0, 40, 29, 0, 40, 30, 0, 20, 30, 0, 20, 29, 0, 0, 29, 0 },
+        new double[] { 0, 0, 2, 60, 0, 2, 60, 29, 2, 40, 29, 2, 40, 28, 2, 20, 28, 2, 20, 29, 2, 0, 29, 2 },
+        new double[] { 0, 0, 0, 60, 0, 0, 60, 0, 2, 0, 0, 2 }, new double[] { 0, 0, 0, 0, 29, 0, 0, 29, 2, 0, 0, 2 }, new double[] { 60, 0, 0, 60, 29, 0, 60, 29, 2, 60, 0, 2 },
+        new double[] { 0, 29, 0, 20, 29, 0, 20, 29, 2, 0, 29, 2 }, new double[] { 40, 29, 0, 60, 29, 0, 60, 29, 2, 40, 29, 2 },
+        new double[] { 20, 30, 0, 40, 30, 0, 40, 30, 20, 20, 30, 20 }, new double[] { 20, 28, 2, 40, 28, 2, 40, 28, 20, 20, 28, 20 }, new double[] { 20, 28, 20, 40, 28, 20, 40, 30, 20, 20, 30, 20 },
+        new double[] { 20, 28, 2, 20, 29, 2, 20, 29, 0, 20, 30, 0, 20, 30, 20, 20, 28, 20 }, new double[] { 40, 28, 2, 40, 29, 2, 40, 29, 0, 40, 30, 0, 40, 30, 20, 40, 28, 20 },
+    }.Select(f => Brep.CreatePlanarBreps(new PolylineCurve(Enumerable.Range(0, f.Length / 3 + 1).Select(i => new Point3d(f[i * 3 % f.Length], f[i * 3 % f.Length + 1], f[i * 3 % f.Length + 2]))), 0.001)[0]));
+
+    // Fixed on the plate's top: the bend zone ends inside the plate at both ends of the flange.
+    [Fact]
+    public void FlatPatternFlagsMissingRelief()
+    {
+        var solved = FlatPattern(NarrowFlange(), new Point3d(30, 10, 2));
+        Assert.Empty(solved.Errors());
+        Assert.EndsWith("THIẾU RELIEF", solved.Out(4).Single().ToString());
     }
 }

@@ -18,7 +18,8 @@ namespace ObnoRix.Utils
     /// parent's edge by the flat length the bend rule gives: BA from tangent line to tangent line
     /// (the inside of a sharp bend, and both skins of a radius bend), BA − 2·t·tan(θ/2) on the
     /// outside of a sharp bend. The faces, grown or trimmed by half that length at their bend
-    /// edges, are joined into the blank outline.
+    /// edges, are joined into the blank outline. A pressed form standing in a hole of a skin face
+    /// leaves the blank; the hole is drawn as its outline (Forms), not cut.
     /// </summary>
     public static class SheetMetalUnfoldEngine
     {
@@ -27,10 +28,12 @@ namespace ObnoRix.Utils
         private sealed class SkinFace
         {
             public int Index;
+            public int Face;                   // the brep face
             public Plane Plane;
             public Vector3d N;                 // outward normal
             public List<Point3d> Outer = new();
-            public List<Curve> Holes = new();
+            public List<BrepLoop> Holes = new();
+            public List<BrepLoop> Forms = new();   // holes a pressed form stands in: not cut, drawn
             public Point3d Centroid;
             public double Area;
             public int Partner = -1;
@@ -65,35 +68,31 @@ namespace ObnoRix.Utils
             if (part == null || !part.IsSolid)
                 return Fail(o, "Chi tiết phải là KHỐI KÍN có bề dày (không phải mặt đơn).");
 
-            // Planar faces with their outline polygons, and cylindrical faces (bend radii or walls
-            // of round holes and corners); any other face is a form or a curved sheet this engine
-            // does not unroll.
+            // Planar faces with their outline polygons; the others (bend radii, walls of round
+            // holes and corners, pressed forms, curved sheet) are sorted once the thickness is known.
             var faces = new List<SkinFace>();
             var cylinders = new List<Cylinder>();
-            int curved = 0;
+            var curved = new List<BrepFace>();
             foreach (BrepFace face in part.Faces)
             {
                 if (!face.TryGetPlane(out Plane plane, tol))
                 {
-                    if (face.TryGetCylinder(out Cylinder cylinder, tol)) cylinders.Add(cylinder);
-                    else curved++;
+                    curved.Add(face);
                     continue;
                 }
-                var f = new SkinFace { Index = faces.Count, Plane = plane };
+                var f = new SkinFace { Index = faces.Count, Face = face.FaceIndex, Plane = plane };
                 foreach (BrepLoop loop in face.Loops)
                 {
                     Curve c = loop.To3dCurve();
                     if (c == null) continue;
                     if (loop.LoopType == BrepLoopType.Outer) f.Outer = Polygon(c, tol);
-                    else f.Holes.Add(c);
+                    else f.Holes.Add(loop);
                 }
                 if (f.Outer.Count < 3) continue;
                 f.Area = Math.Abs(Area2D(f.Outer.Select(p => ToUv(plane, p)).ToList()));
                 f.Centroid = new Point3d(f.Outer.Average(p => p.X), f.Outer.Average(p => p.Y), f.Outer.Average(p => p.Z));
                 faces.Add(f);
             }
-            if (curved > 0)
-                return Fail(o, $"Có {curved} mặt không phẳng, không trụ (dập, mặt cong) — engine này trải tôn gập từ các mặt phẳng và gập có bán kính. Mặt cong dùng Flatten Surface.");
 
             // Thickness: the nearest pair of opposite parallel faces whose outlines overlap.
             var pairs = new List<(int a, int b, double d)>();
@@ -126,6 +125,30 @@ namespace ObnoRix.Utils
             }
             var skin = faces.Where(f => f.Partner >= 0).ToList();
 
+            // Pressed forms: the faces standing inside a hole of a skin face. They are a form when
+            // they hold a formed face (Forms on) or a face named in Exclude: they leave the blank,
+            // and the hole, not cut, goes to Forms.
+            var excluded = new HashSet<int>();
+            var formPicks = new HashSet<Point3d>();
+            var picks = request.ExcludeFaces.Select(p => (p, face: part.ClosestPoint(p, out _, out ComponentIndex pick, out _, out _, 0, out _) ? pick.Index : -1)).ToList();
+            foreach (var f in skin)
+                foreach (var hole in f.Holes.ToList())
+                {
+                    var set = InHole(part, f, hole, 2 * t);
+                    var named = picks.Where(x => set.Contains(x.face)).ToList();
+                    if (named.Count == 0 && !(request.ExcludeForms && set.Any(i => Formed(part, part.Faces[i], f, t, tol, tTol)))) continue;
+                    formPicks.UnionWith(named.Select(x => x.p));
+                    excluded.UnionWith(set);
+                    f.Holes.Remove(hole);
+                    f.Forms.Add(hole);
+                }
+            skin.RemoveAll(f => excluded.Contains(f.Face));
+            var rest = curved.Where(x => !excluded.Contains(x.FaceIndex)).ToList();
+            foreach (var face in rest)
+                if (face.TryGetCylinder(out Cylinder cylinder, tol)) cylinders.Add(cylinder);
+            if (rest.Count > cylinders.Count)
+                return Fail(o, $"Có {rest.Count - cylinders.Count} mặt không phẳng, không trụ (dập, mặt cong) — engine này trải tôn gập từ các mặt phẳng và gập có bán kính. Mặt cong dùng Flatten Surface.");
+
             // Radius bends: coaxial cylinders t apart in radius. A lone cylinder across the sheet
             // (axis along a skin normal) is the wall of a round hole or corner; any other is a
             // rolled sheet.
@@ -148,7 +171,7 @@ namespace ObnoRix.Utils
                 return Fail(o, $"Có {rolled} mặt trụ không thành cặp gập (bán kính trong r và ngoài r + t) — tôn cuốn dùng Flatten Surface.");
             foreach (var p in request.ExcludeFaces)
             {
-                var near = skin.OrderBy(f => Distance(f, p)).FirstOrDefault();
+                var near = formPicks.Contains(p) ? null : skin.OrderBy(f => Distance(f, p)).FirstOrDefault();
                 if (near != null) skin.Remove(near);
             }
             if (skin.Count == 0) return Fail(o, "Không có mặt tôn nào để trải.");
@@ -211,6 +234,8 @@ namespace ObnoRix.Utils
             if (stray > 0)
                 o.Messages.Add((SheetMessageLevel.Warning, $"{stray} mặt tôn không nối được với mặt cố định qua cạnh gập — bỏ qua."));
             o.SkinFaceCount = placed.Count;
+            // The child's bend edge runs the parent's way: CA at the end of A.
+            foreach (var j in joints.Where(j => (j.CB - j.CA) * (j.B - j.A) < 0)) (j.CA, j.CB) = (j.CB, j.CA);
 
             // 2D frame of the blank: the fixed face seen from its outward side.
             var xAxis = root.Plane.XAxis;
@@ -220,6 +245,7 @@ namespace ObnoRix.Utils
             // neighbours meet on the bend centre line.
             var polygons = new List<List<Point2d>>();
             var holes = new List<Curve>();
+            var forms = new List<Curve>();
             foreach (var f in placed)
             {
                 var poly = f.Outer.Select(p => Flat(frame, f.ToFlat, p)).ToList();
@@ -227,15 +253,31 @@ namespace ObnoRix.Utils
                 foreach (var j in joints.Where(j => j.Parent == f.Index || j.Child == f.Index))
                 {
                     // Each face grows outward by half the gap, so both meet on the bend centre line.
+                    // Simplify bends: each end of the bend zone runs straight from the parent's
+                    // corner to the child's, through their midpoint on the centre line.
                     bool isParent = j.Parent == f.Index;
-                    ShiftEdge(poly, Flat(frame, f.ToFlat, isParent ? j.A : j.CA), Flat(frame, f.ToFlat, isParent ? j.B : j.CB), 0.5 * j.GapModel, tol);
+                    Point2d? endA = null, endB = null;
+                    if (request.SimplifyBends)
+                    {
+                        Point2d pa = Flat(frame, faces[j.Parent].ToFlat, j.A), pb = Flat(frame, faces[j.Parent].ToFlat, j.B);
+                        endA = pa + (Flat(frame, faces[j.Child].ToFlat, j.CA) - pa) * 0.5;
+                        endB = pb + (Flat(frame, faces[j.Child].ToFlat, j.CB) - pb) * 0.5;
+                    }
+                    ShiftEdge(poly, Flat(frame, f.ToFlat, isParent ? j.A : j.CA), Flat(frame, f.ToFlat, isParent ? j.B : j.CB), 0.5 * j.GapModel, tol,
+                        endA, endB, request.CornerTreatment);
                 }
                 polygons.Add(poly);
                 foreach (var h in f.Holes)
                 {
-                    var c = h.DuplicateCurve();
+                    var c = h.To3dCurve();
                     c.Transform(f.ToFlat);
                     holes.Add(c);
+                }
+                foreach (var h in f.Forms)
+                {
+                    var c = h.To3dCurve();
+                    c.Transform(f.ToFlat);
+                    forms.Add(c);
                 }
             }
             var loops = Merge(polygons, tol);
@@ -321,11 +363,16 @@ namespace ObnoRix.Utils
                 var half = place(Flat(frame, parent.ToFlat * Transform.Translation(away * j.GapModel), j.A)) - place(Flat(frame, parent.ToFlat, j.A));
                 half *= 0.5;
                 j.Bend.Region = new PolylineCurve(new[] { a - half, b - half, b + half, a + half, a - half });
+                // Missing relief: an end of the bend zone lies inside the parent or the child face.
+                var child = faces[j.Child];
+                j.Bend.ReliefAtStart = Unrelieved(parent, j.A, j.B, 0.5 * t) || Unrelieved(child, j.CA, j.CB, 0.5 * t);
+                j.Bend.ReliefAtEnd = Unrelieved(parent, j.B, j.A, 0.5 * t) || Unrelieved(child, j.CB, j.CA, 0.5 * t);
                 o.Bends.Add(j.Bend);
             }
 
             foreach (var c in request.MapCurves)
                 o.MappedCurves.Add(Map(c, placed, frameToTarget, t, tol) is { } m ? new List<Curve> { m } : new List<Curve>());
+            foreach (var c in forms) { c.Transform(frameToTarget); o.Forms.Add(c); }
 
             double w = loops.SelectMany(l => l).Max(p => turn(p).X) - minX;
             double h2 = loops.SelectMany(l => l).Max(p => turn(p).Y) - minY;
@@ -492,6 +539,51 @@ namespace ObnoRix.Utils
             return inside;
         }
 
+        /// <summary>
+        /// The faces standing inside a hole of a skin face: reached across the hole's edges, then on
+        /// across edges, while their outline stays over the hole (inside it, or within
+        /// <paramref name="reach"/> of its edge: the walls on the sheet's other side).
+        /// </summary>
+        private static HashSet<int> InHole(Brep part, SkinFace f, BrepLoop hole, double reach)
+        {
+            var rim = hole.To3dCurve();
+            var set = new HashSet<int>();
+            var seen = new HashSet<int> { f.Face };
+            var queue = new Queue<int>(hole.Trims.SelectMany(tr => tr.Edge.AdjacentFaces()));
+            while (queue.Count > 0)
+            {
+                var face = part.Faces[queue.Dequeue()];
+                if (!seen.Add(face.FaceIndex)
+                    || EdgePoints(part, face).Any(p => rim.Contains(p, f.Plane, reach) == PointContainment.Outside)) continue;
+                set.Add(face.FaceIndex);
+                foreach (int e in face.AdjacentEdges())
+                    foreach (int k in part.Edges[e].AdjacentFaces()) queue.Enqueue(k);
+            }
+            return set;
+        }
+
+        /// <summary>A face of a pressed form: neither planar nor a bend cylinder (axis across the skin's normal), and standing out of the sheet.</summary>
+        private static bool Formed(Brep part, BrepFace face, SkinFace f, double t, double tol, double tTol)
+        {
+            if (face.TryGetPlane(out _, tol) || (face.TryGetCylinder(out Cylinder c, tol) && Math.Abs(c.Axis * f.N) <= 0.01 * c.Axis.Length)) return false;
+            return EdgePoints(part, face).Any(p => (p - f.Centroid) * f.N > tTol || (p - f.Centroid) * f.N < -t - tTol);
+        }
+
+        /// <summary>Points along the face's edges, nine on each.</summary>
+        private static IEnumerable<Point3d> EdgePoints(Brep part, BrepFace face)
+            => face.AdjacentEdges().Select(e => part.Edges[e]).SelectMany(e => Enumerable.Range(0, 9).Select(k => e.PointAt(e.Domain.ParameterAt(k / 8.0))));
+
+        /// <summary>
+        /// True when the face goes on past end p of its bend edge p–q, beside the bend zone: the
+        /// zone ends inside the face, with no relief cut there. Probed d past the end, d/4 into the face.
+        /// </summary>
+        private static bool Unrelieved(SkinFace f, Point3d p, Point3d q, double d)
+        {
+            var e = p - q; e.Unitize();
+            var probe = p + (e - AwayFrom(f, p, q) * 0.25) * d;
+            return Inside(f.Outer.Select(x => ToUv(f.Plane, x)).ToList(), ToUv(f.Plane, probe));
+        }
+
         /// <summary>The longest collinear overlap of two outline segments, one from each face.</summary>
         private static bool SharedEdge(SkinFace f, SkinFace g, double tol, out Point3d a, out Point3d b)
         {
@@ -544,8 +636,13 @@ namespace ObnoRix.Utils
             return (v - unit * (v * unit)).Length;
         }
 
-        /// <summary>Moves the polygon edge lying on a–b outward by <paramref name="shift"/>, keeping the neighbouring edges' lines.</summary>
-        private static void ShiftEdge(List<Point2d> poly, Point2d a, Point2d b, double shift, double tol)
+        /// <summary>
+        /// Moves the polygon edge lying on a–b outward by <paramref name="shift"/>, keeping the
+        /// neighbouring edges' lines, or ending at <paramref name="endA"/> / <paramref name="endB"/>
+        /// where given. With <paramref name="square"/> each end is squared to the edge instead,
+        /// out to the farther of the corner and the slanted end.
+        /// </summary>
+        private static void ShiftEdge(List<Point2d> poly, Point2d a, Point2d b, double shift, double tol, Point2d? endA, Point2d? endB, bool square)
         {
             if (Math.Abs(shift) <= 1e-12) return;
             var e = b - a;
@@ -557,12 +654,24 @@ namespace ObnoRix.Utils
                 int i1 = (i + 1) % poly.Count;
                 Point2d p0 = poly[i], p1 = poly[i1];
                 if (Math.Abs(Cross(e, p0 - a)) > tol || Math.Abs(Cross(e, p1 - a)) > tol) continue;
+                double m0 = (p0 - a) * e, m1 = (p1 - a) * e;
+                if (Math.Min(Math.Max(m0, m1), len) - Math.Max(Math.Min(m0, m1), 0) <= tol) continue;   // only touches a–b
                 // Counter-clockwise outline: the outward normal of edge p0→p1 is its right side.
                 var d = p1 - p0; d /= d.Length;
                 var outward = new Vector2d(d.Y, -d.X) * shift;
                 Point2d prev = poly[(i - 1 + poly.Count) % poly.Count], next = poly[(i1 + 1) % poly.Count];
-                poly[i] = Meet(prev, p0, p0 + outward, d) ?? p0 + outward;
-                poly[i1] = Meet(next, p1, p1 + outward, d) ?? p1 + outward;
+                Point2d? End(Point2d p) => p.DistanceTo(a) <= tol ? endA : p.DistanceTo(b) <= tol ? endB : null;
+                Point2d? e0 = End(p0), e1 = End(p1);
+                Point2d q0 = e0 ?? Meet(prev, p0, p0 + outward, d) ?? p0 + outward;
+                Point2d q1 = e1 ?? Meet(next, p1, p1 + outward, d) ?? p1 + outward;
+                if (!square && e0 == null && e1 == null) { poly[i] = q0; poly[i1] = q1; return; }
+                // The corners stay; the zone's ends run from them to q0 / q1, or squared out to
+                // the farther of the corner and q0 / q1.
+                double s0 = square ? Math.Max(0, (p0 - q0) * d) : 0, s1 = square ? Math.Max(0, (q1 - p1) * d) : 0;
+                var ends = square ? new List<Point2d> { p0 - d * s0 + outward, p1 + d * s1 + outward } : new List<Point2d> { q0, q1 };
+                if (s0 > 0) ends.Insert(0, p0 - d * s0);
+                if (s1 > 0) ends.Add(p1 + d * s1);
+                poly.InsertRange(i + 1, ends);
                 return;
             }
         }
