@@ -77,28 +77,25 @@ public class RTree : IDisposable
     }
 
     public bool Search(BoundingBox box, EventHandler<RTreeEventArgs> callback)
-    {
-        bool found = false;
-        foreach (var (b, id) in items.ToList())
-        {
-            if (b.Min.X > box.Max.X || b.Max.X < box.Min.X || b.Min.Y > box.Max.Y || b.Max.Y < box.Min.Y || b.Min.Z > box.Max.Z || b.Max.Z < box.Min.Z) continue;
-            found = true;
-            var e = new RTreeEventArgs(id);
-            callback?.Invoke(this, e);
-            if (e.Cancel) break;
-        }
-        return found;
-    }
+        => Search(b => !(b.Min.X > box.Max.X || b.Max.X < box.Min.X || b.Min.Y > box.Max.Y || b.Max.Y < box.Min.Y || b.Min.Z > box.Max.Z || b.Max.Z < box.Min.Z), callback);
 
     // Every element whose box comes within the radius of the centre.
     public bool Search(Sphere sphere, EventHandler<RTreeEventArgs> callback)
     {
+        var c = sphere.Center;
+        return Search(b =>
+        {
+            double dx = Math.Max(0, Math.Max(b.Min.X - c.X, c.X - b.Max.X)), dy = Math.Max(0, Math.Max(b.Min.Y - c.Y, c.Y - b.Max.Y)), dz = Math.Max(0, Math.Max(b.Min.Z - c.Z, c.Z - b.Max.Z));
+            return dx * dx + dy * dy + dz * dz <= sphere.Radius * sphere.Radius;
+        }, callback);
+    }
+
+    private bool Search(Func<BoundingBox, bool> meets, EventHandler<RTreeEventArgs> callback)
+    {
         bool found = false;
         foreach (var (b, id) in items.ToList())
         {
-            var c = sphere.Center;
-            double dx = Math.Max(0, Math.Max(b.Min.X - c.X, c.X - b.Max.X)), dy = Math.Max(0, Math.Max(b.Min.Y - c.Y, c.Y - b.Max.Y)), dz = Math.Max(0, Math.Max(b.Min.Z - c.Z, c.Z - b.Max.Z));
-            if (dx * dx + dy * dy + dz * dz > sphere.Radius * sphere.Radius) continue;
+            if (!meets(b)) continue;
             found = true;
             var e = new RTreeEventArgs(id);
             callback?.Invoke(this, e);

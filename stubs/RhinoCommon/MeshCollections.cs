@@ -154,19 +154,14 @@ public class MeshVertexNormalList : IEnumerable<Vector3f>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-// The unit normal of each face.
+// The unit normal of each face: derived from the face whenever it is asked for (Mesh.FaceNormal), so nothing is stored.
 public class MeshFaceNormalList
 {
     private readonly Mesh mesh;
-    private List<Vector3f> items = new List<Vector3f>();
 
     internal MeshFaceNormalList(Mesh owner) { mesh = owner; }
 
-    public bool ComputeFaceNormals()
-    {
-        items = Enumerable.Range(0, mesh.Faces.Count).Select(i => (Vector3f)mesh.FaceNormal(i)).ToList();
-        return mesh.Faces.Count > 0;
-    }
+    public bool ComputeFaceNormals() => mesh.Faces.Count > 0;
 }
 
 public class MeshVertexColorList : IEnumerable<Color>

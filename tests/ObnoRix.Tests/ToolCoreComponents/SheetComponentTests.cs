@@ -114,6 +114,7 @@ public class SheetComponentTests
         inputs[6] = new List<double> { 1.8, 1.4 };
         Assert.Contains(Host.SolveBehindLicence<BlankFromMesh>(inputs).Errors(), e => e.Contains("r values"));
     }
+
     /// <summary>Width (X) and height (Y) of the flat outline of a solved Flatten Surface.</summary>
     private static (double W, double H) OutlineSize(FlattenSurface c)
     {

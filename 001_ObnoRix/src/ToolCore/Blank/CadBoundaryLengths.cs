@@ -201,8 +201,9 @@ public static class CadBoundaryLengths
             length = double.PositiveInfinity;
             // A point may lie on the loop more than once (both sides of a seam cut): the nearest
             // pair of copies on one loop is measured.
+            var atB = Locate(b);
             foreach (var (loopA, arcA) in Locate(a))
-                foreach (var (loopB, arcB) in Locate(b))
+                foreach (var (loopB, arcB) in atB)
                 {
                     if (loopA != loopB) continue;
                     double total = _arc[loopA][_arc[loopA].Length - 1];
