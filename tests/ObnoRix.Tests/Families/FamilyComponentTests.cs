@@ -208,5 +208,9 @@ public class FamilyComponentTests
 
         var shapeOnly = Host.SolveBehindLicence<ShapeClassifierComponent>(plates, true);
         Assert.Equal(2, shapeOnly.Params.Output[1].VolatileData.PathCount);
+
+        // Two circles, radius 1 and 2: one shape when only the shape counts.
+        var circles = new List<Curve> { new Circle(Plane.WorldXY, 1).ToNurbsCurve(), new Circle(Plane.WorldXY, 2).ToNurbsCurve() };
+        Assert.Equal(1, Host.SolveBehindLicence<ShapeClassifierComponent>(circles, true).Params.Output[1].VolatileData.PathCount);
     }
 }

@@ -182,8 +182,8 @@ namespace BelbeVan.GH
 
                 // Rescales by the reference length L = volume^(1/3), else sqrt(area), else length,
                 // so the chosen measure becomes 1. Example: a cube of side 2 has volume 8, so L =
-                // 2 and scaleRef = 0.5. Its area 24 becomes 6, and moments scale by 0.5^5, since
-                // area inertia grows with length^4 times area.
+                // 2 and scaleRef = 0.5. Its area 24 becomes 6, and moments scale by 0.5^4, since
+                // area inertia grows with length^4 (the curve stand-in length² scales by 0.5^2).
                 if (scaleInvariant)
                 {
                     double scaleRef = 1.0;
@@ -195,8 +195,8 @@ namespace BelbeVan.GH
                     sig.length *= scaleRef;
                     // The scaling applies only to the magnitude features. The bounding-box ratios
                     // and the voxel histogram are already size-free.
-                    double s5 = Math.Pow(scaleRef, 5);
-                    sig.I1 *= s5; sig.I2 *= s5; sig.I3 *= s5;
+                    double sI = sig.length > 0 ? scaleRef * scaleRef : Math.Pow(scaleRef, 4);
+                    sig.I1 *= sI; sig.I2 *= sI; sig.I3 *= sI;
                 }
 
                 // The primary measure picks the highest-dimensional non-negligible quantity:

@@ -114,12 +114,13 @@ namespace ObnoRix.GH
 
         /// <summary>
         /// Dimensionless features (area/diagonal², volume/diagonal³, length/diagonal, inertia over
-        /// area·diagonal², box proportions), then the diagonal itself unless scale is ignored.
+        /// area·diagonal², a curve's length² over diagonal², box proportions), then the diagonal
+        /// itself unless scale is ignored.
         /// </summary>
         private double[] Features(bool scaleInvariant)
         {
             double d = diagonal > 1e-12 ? diagonal : 1.0;
-            double inertiaRef = (area > 1e-12 ? area : 1.0) * d * d;
+            double inertiaRef = (area > 1e-12 && length <= 0 ? area : 1.0) * d * d;
             var f = new List<double>
             {
                 area / (d * d), volume / (d * d * d), length / d,
