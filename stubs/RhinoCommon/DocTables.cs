@@ -90,6 +90,15 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
         return true;
     }
 
+    /// <summary>Puts a deleted object back into the document.</summary>
+    public bool Undelete(RhinoObject rhinoObject)
+    {
+        if (rhinoObject == null || !rhinoObject.IsDeleted) return false;
+        rhinoObject.IsDeleted = false;
+        objects.Add(rhinoObject);
+        return true;
+    }
+
     internal int DeleteReferencesTo(InstanceDefinition definition)
     {
         var references = objects.OfType<InstanceObject>().Where(o => o.InstanceDefinition == definition).ToList();

@@ -296,6 +296,7 @@ namespace BelbeVan.GH
             int annotationCount = 0;
             int createdGroupIndex = -1;
             var createdDefinitionIndexes = new List<int>();
+            var deletedObjects = new List<RhinoObject>();
             string bakeError = string.Empty;
             try
             {
@@ -422,10 +423,12 @@ namespace BelbeVan.GH
                 // A failure in any earlier step leaves the Delete targets in place.
                 foreach (Guid id in deleteIds)
                 {
+                    RhinoObject oldObject = doc.Objects.FindId(id);
                     if (!doc.Objects.Delete(id, true))
                     {
                         throw new InvalidOperationException($"Không xóa được đối tượng cũ {id}.");
                     }
+                    if (oldObject != null) deletedObjects.Add(oldObject);
                 }
                 committed = true;
             }
@@ -441,6 +444,10 @@ namespace BelbeVan.GH
             if (!committed)
             {
                 // Dọn object/chỉ mục đã tạo khi lượt bake thất bại giữa chừng.
+                foreach (RhinoObject oldObject in deletedObjects)
+                {
+                    doc.Objects.Undelete(oldObject);
+                }
                 foreach (Guid id in newObjectIds)
                 {
                     doc.Objects.Delete(id, true);
