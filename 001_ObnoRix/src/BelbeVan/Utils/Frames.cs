@@ -24,14 +24,14 @@ namespace BelbeVan.Utils
                 xAxis = Vector3d.XAxis;
 
             // 用叉积构造一个辅助向量
-            var cross = Vector3d.CrossProduct(xAxis, hintUp);
+            var cross = Vector3d.CrossProduct(hintUp, xAxis);
 
             // 尝试单位化，失败则退化为世界 Z 轴
             if (!cross.Unitize())
                 cross = Vector3d.ZAxis;
 
-            // 再次叉积得到最终的 Y 轴
-            var yAxis = Vector3d.CrossProduct(cross, xAxis);
+            // 辅助向量即为最终的 Y 轴
+            var yAxis = cross;
             return new Plane(a, xAxis, yAxis);
         }
     }
