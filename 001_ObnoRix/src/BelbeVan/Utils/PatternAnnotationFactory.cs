@@ -50,7 +50,7 @@ internal sealed class PatternAnnotationFactory
         // Any in-plane travel shorter than this threshold yields null, including points that
         // differ only along the plane normal.
         if (length < 2.3283064365386963e-10) return null;
-        var angle = -Math.Atan2(y, x);
+        var angle = Math.Atan2(y, x);
         try
         {
             var dimension = LinearDimension.Create(

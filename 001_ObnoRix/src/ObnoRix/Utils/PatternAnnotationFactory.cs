@@ -62,9 +62,9 @@ namespace ObnoRix.Utils
             if (length < RhinoMath.ZeroTolerance)
                 return null;
 
-            // Negated so the text angle cancels the segment's direction in the plane, e.g. a side
-            // along plane Y gives atan2(1,0) = π/2 and an angle of -π/2.
-            double localTextAngle = -Math.Atan2(v, u);
+            // The angle of the segment's direction in the plane, so the dimension measures along
+            // it, e.g. a side along plane Y gives atan2(1,0) = π/2.
+            double localTextAngle = Math.Atan2(v, u);
             try
             {
                 var dimension = LinearDimension.Create(

@@ -116,9 +116,8 @@ internal sealed class TubeAnnotationFactory
             return null;
         }
 
-        // The rotation is the negated angle of the span from the X axis, so (0,1) gives -90
-        // degrees.
-        double rotation = -Math.Atan2(dy, dx);
+        // The rotation is the angle of the span from the X axis, so (0,1) gives 90 degrees.
+        double rotation = Math.Atan2(dy, dx);
         try
         {
             LinearDimension dimension = LinearDimension.Create(
