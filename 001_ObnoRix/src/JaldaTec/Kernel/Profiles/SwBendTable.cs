@@ -166,13 +166,10 @@ public static class SwBendTableImport
     public static List<UnfoldRuleRow> AddTo(ManufacturingProfileDocument p, SwBendTable t, string id, string source, string revision = "")
     {
         var prefix = "swtable-" + id;
-        // Import lặp lại phải THAY rule+bảng cũ, không chồng.
-        p.UnfoldTables.RemoveAll(x => x.Id == prefix);
-        // Removes the old table rule and any per-radius KFactor rules of the same id.
-        p.UnfoldRules.RemoveAll(x => x.Id == prefix || x.Id.StartsWith(prefix + "-", StringComparison.Ordinal));
         // Each distinct priority already used by other swtable rules raises the new priority by
         // one: with none left, 50; with two distinct, 52.
-        var priority = 50 + p.UnfoldRules.Where(x => x.Id.StartsWith("swtable-", StringComparison.Ordinal))
+        var priority = 50 + p.UnfoldRules.Where(x => x.Id.StartsWith("swtable-", StringComparison.Ordinal)
+                                      && x.Id != prefix && !x.Id.StartsWith(prefix + "-", StringComparison.Ordinal))
                                   .Select(x => x.Priority).Distinct().Count();
         var matId = MaterialId(p, t.Material);
         var blocks = t.Blocks.Where(b => b.AnglesDeg.Count > 0).ToList();
@@ -184,6 +181,8 @@ public static class SwBendTableImport
         {
             var table = ToTable(t, prefix, source);
             table.Revision = revision;
+            // Import lặp lại phải THAY rule+bảng cũ, không chồng.
+            p.UnfoldTables.RemoveAll(x => x.Id == prefix);
             p.UnfoldTables.Add(table);
             rules.Add(new UnfoldRuleRow
             {
@@ -220,8 +219,11 @@ public static class SwBendTableImport
                     });
                 }
         }
-        // Rules are added only after every check passes, though the old table and rules are
-        // already removed by this point.
+        // Rules are added only after every check passes; the old table and rules are removed
+        // only at this point.
+        if (t.Kind == "KFactor") p.UnfoldTables.RemoveAll(x => x.Id == prefix);
+        // Removes the old table rule and any per-radius KFactor rules of the same id.
+        p.UnfoldRules.RemoveAll(x => x.Id == prefix || x.Id.StartsWith(prefix + "-", StringComparison.Ordinal));
         p.UnfoldRules.AddRange(rules);
         return rules;
     }
