@@ -136,8 +136,8 @@ public sealed class PayloadStore : IModulePayload
         var root = document.RootElement;
         var version = root.GetProperty("version").GetString() ?? "";
         var expected = (root.GetProperty("sha256").GetString() ?? "").ToLowerInvariant();
-        if (!SafeSegment(version)) return PayloadResult.Failed(UiText.L("Máy chủ trả về phiên bản không hợp lệ."));
-        if (expected.Length != 64) return PayloadResult.Failed(UiText.L("Máy chủ không kèm mã băm."));
+        if (!SafeSegment(version)) throw new InvalidOperationException(UiText.L("Máy chủ trả về phiên bản không hợp lệ."));
+        if (expected.Length != 64) throw new InvalidOperationException(UiText.L("Máy chủ không kèm mã băm."));
 
         Directory.CreateDirectory(_root);
         var zipPath = Path.Combine(_root, $"{payloadId}-{version}.zip.part");
@@ -155,7 +155,7 @@ public sealed class PayloadStore : IModulePayload
         if (!Sha256(zipPath).Equals(expected, StringComparison.OrdinalIgnoreCase))
         {
             TryDelete(zipPath);
-            return PayloadResult.Failed(UiText.L("Gói tải về không khớp mã băm — có thể hỏng đường truyền. Hãy thử lại."));
+            throw new InvalidOperationException(UiText.L("Gói tải về không khớp mã băm — có thể hỏng đường truyền. Hãy thử lại."));
         }
         progress?.Report(0.5);
 
