@@ -83,6 +83,21 @@ public class Sm2FamilyTests
         Assert.Equal(114 + BA, size[1], 6);
     }
 
+    // Flanges on a side of the first flange, flush with its bend at one end and 5 mm short of the
+    // other: the first bend is trimmed to the moved corner, 100 − 3 long.
+    [Fact]
+    public void PartialFlangeOnAFlangeSideTrimsItsBend()
+    {
+        var tray = Flange(Plate(), "bf:e0");
+        var id = Last(tray).Id;
+        foreach (var (side, s0, s1) in new[] { (":side0", 0.0, 5.0), (":side1", 5.0, 0.0) })
+        {
+            var part = Solved(Host.SolveBehindLicence<Sm2EdgeFlangeComponent>(tray, new GH_String(id + side), 20.0, 90.0, 0, false, -1.0, s0, s1));
+            var bends = Host.SolveBehindLicence<Sm2FlattenComponent>(part).Out(3).Select(g => ((GH_Line)g).Value.Length).OrderBy(v => v);
+            Assert.Equal(new[] { 12.0, 97.0 }, bends, new Tol6());
+        }
+    }
+
     [Fact]
     public void CutOnThePlateBecomesAHoleOrAMark()
     {

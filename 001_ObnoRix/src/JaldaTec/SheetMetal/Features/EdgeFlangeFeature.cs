@@ -393,6 +393,7 @@ public sealed class EdgeFlangeFeature : SmFeature
         {
             // Bend kề nối ở mút này được dời theo trục của chính nó.
             TrimNeighbourBend(ctx, a, edge.Start, outline_p0);
+            TrimParentBend(ctx, a, edge.Start, outline_p0, Id + ":rp0");
             verts.Add(new LoopVertex(outline_p0, 0, stTag));
         }
         else
@@ -420,6 +421,7 @@ public sealed class EdgeFlangeFeature : SmFeature
         else
         {
             TrimNeighbourBend(ctx, a, edge.End, outline_p1);
+            TrimParentBend(ctx, a, edge.End, outline_p1, Id + ":rp1");
         }
 
         // Ghép vào panel gốc
