@@ -187,6 +187,18 @@ public class FamilyComponentTests
         Assert.True(Num(c.Out(5).Single()) < 1e-6);
     }
 
+    // F11: the arc through A = (2, 3) tangent at the near end of a line drawn from (10, 0) to (0, 0)
+    // leaves that end along the line, towards its other end.
+    [Fact]
+    public void ArcPointLineTangentAtLineEnd()
+    {
+        var line = new Line(new Point3d(10, 0, 0), Point3d.Origin);
+        var c = Host.SolveBehindLicence<ArcPointLineTangent>(new List<Point3d> { new(2, 3, 0) }, new List<Line> { line });
+        var arc = ((GH_Curve)c.Out(0).Single()).Value;
+        Assert.True(arc.PointAtStart.DistanceTo(Point3d.Origin) < 1e-9);
+        Assert.Equal(1, arc.TangentAtStart.X, 9);
+    }
+
     // F11: a 20 × 10 plate turned and moved groups with itself; a 20 × 20 plate does not, unless only
     // the shape counts and the plate is a scaled copy (40 × 20).
     [Fact]

@@ -71,7 +71,7 @@ namespace ObnoRix.GH
                 Point3d B = (A.DistanceTo(P0) <= A.DistanceTo(P1)) ? P0 : P1;
 
                 // Hướng tiếp tuyến dọc theo line (B → đầu kia của line)
-                Vector3d tanDir = L.Direction;
+                Vector3d tanDir = (B == P0) ? L.Direction : -L.Direction;
                 if (!tanDir.Unitize())
                 {
                     Fail(i, "line dài bằng 0.");
