@@ -55,10 +55,10 @@ namespace ObnoRix.GH
         {
             base.Render(canvas, graphics, channel);
 
-            if (channel != GH_CanvasChannel.Wires) return;
+            if (channel != GH_CanvasChannel.Objects) return;
 
             var palette = _pressed ? GH_Palette.Grey : GH_Palette.Black;
-            // Drawing on the Wires channel only keeps the button from being painted more than once
+            // Drawing on the Objects channel only keeps the button from being painted more than once
             // per redraw.
             using (GH_Capsule capsule = GH_Capsule.CreateTextCapsule(_button, _button, palette, _label, 2, 0))
             {
