@@ -123,15 +123,15 @@ namespace ObnoRix.GH
                     continue; // line degenerate, bỏ qua
 
                 // ---- Bộ 1: theo point đầu tiên của nhánh lẻ ----
-                double scale = Math.Abs((baseLine.From - start) * dir);
+                double scale = (baseLine.From - start) * dir;
                 // When the point sits level with From along the line, the projection is zero, so
                 // the full line length is used to avoid zero-length edges.
-                if (scale <= RhinoMath.ZeroTolerance)
+                if (Math.Abs(scale) <= RhinoMath.ZeroTolerance)
                     scale = baseLine.Length;
 
                 Point3d pA1 = start;
-                // Bottom edge runs forward from the point and top edge runs backward from From, so
-                // the two point in opposite directions.
+                // Bottom edge runs from the point towards the level of From and top edge runs from
+                // From back towards the level of the point, so the two point in opposite directions.
                 Point3d pB1 = start + dir * scale;
                 Line bootom1 = new Line(pA1, pB1);
 
@@ -143,13 +143,13 @@ namespace ObnoRix.GH
                 tops.Add(top1);
 
                 // ---- Bộ 2: theo point cuối cùng của nhánh lẻ ----
-                double scaleLast = Math.Abs((baseLine.To - end) * dir);
-                if (scaleLast <= RhinoMath.ZeroTolerance)
+                double scaleLast = (end - baseLine.To) * dir;
+                if (Math.Abs(scaleLast) <= RhinoMath.ZeroTolerance)
                     scaleLast = baseLine.Length;
 
                 Point3d pA1Last = end;
-                // Directions are flipped compared with set one: bottom runs backward from the end
-                // point and top runs forward from To.
+                // Bottom runs from the end point towards the level of To and top runs from To
+                // towards the level of the end point.
                 Point3d pB1Last = end - dir * scaleLast;
                 Line bottom2 = new Line(pA1Last, pB1Last);
 
