@@ -199,6 +199,16 @@ public class FamilyComponentTests
         Assert.Equal(1, arc.TangentAtStart.X, 9);
     }
 
+    // F11: two separate 10 × 10 plates, the first with a hole: the filled mesh keeps both plates.
+    [Fact]
+    public void RemoveHolesKeepsSeparatePlates()
+    {
+        var holed = Brep.CreatePlanarBreps(new Curve[] { new Rectangle3d(Plane.WorldXY, 10, 10).ToNurbsCurve(), new Circle(new Point3d(5, 5, 0), 2).ToNurbsCurve() }, 0.001)[0];
+        holed.Append(Brep.CreatePlanarBreps(new Rectangle3d(Plane.WorldXY, new Point3d(20, 0, 0), new Point3d(30, 10, 0)).ToNurbsCurve(), 0.001)[0]);
+        var c = Host.SolveBehindLicence<RemoveHoles>(holed);
+        Assert.Equal(30, ((GH_Mesh)c.Out(0).Single()).Value.GetBoundingBox(true).Max.X, 6);
+    }
+
     // F11: a 20 × 10 plate turned and moved groups with itself; a 20 × 20 plate does not, unless only
     // the shape counts and the plate is a scaled copy (40 × 20).
     [Fact]

@@ -383,11 +383,14 @@ namespace BelbeVan.GH
             }
             else
             {
-                // If joining returns several pieces only the first is kept, so disconnected parts
-                // may be dropped from the result.
+                // If joining returns several pieces they are appended to the first, so disconnected
+                // parts stay in the result.
                 var joined = Brep.JoinBreps(faces, tol);
                 if (joined != null && joined.Length > 0)
+                {
                     rebuilt = joined[0];
+                    for (int k = 1; k < joined.Length; k++) rebuilt.Append(joined[k]);
+                }
             }
 
             info = $"removed inner loops={removedLoops}, faces={faces.Count}";

@@ -389,6 +389,7 @@ namespace ObnoRix.GH
                 if (joinedBreps != null && joinedBreps.Length > 0)
                 {
                     rebuilt = joinedBreps[0];
+                    for (int k = 1; k < joinedBreps.Length; k++) rebuilt.Append(joinedBreps[k]);
                 }
             }
 
