@@ -227,9 +227,9 @@ namespace BelbeVan.GH
                         bool insideNone = true;
                         foreach (var cyl in cyls)
                         {
-                            // A piece whose bounding-box centre lies inside a cylinder is treated
-                            // as slot material and dropped.
-                            if (cyl.IsPointInside(piece.GetBoundingBox(true).Center, 0.01, true))
+                            // A piece whose point nearest its bounding-box centre lies inside a
+                            // cylinder is treated as slot material and dropped.
+                            if (cyl.IsPointInside(piece.ClosestPoint(piece.GetBoundingBox(true).Center), 0.01, true))
                             {
                                 insideNone = false;
                                 break;
@@ -260,7 +260,7 @@ namespace BelbeVan.GH
                         bool insideNone = true;
                         foreach (var cyl in cyls)
                         {
-                            if (cyl.IsPointInside(piece.GetBoundingBox(true).Center, 0.01, true))
+                            if (cyl.IsPointInside(piece.ClosestPoint(piece.GetBoundingBox(true).Center), 0.01, true))
                             {
                                 insideNone = false;
                                 break;

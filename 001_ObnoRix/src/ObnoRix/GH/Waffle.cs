@@ -203,12 +203,13 @@ namespace ObnoRix.GH
                     foreach (var trim in trimmedU)
                     {
                         bool keep = true;
+                        Point3d probeU = trim.ClosestPoint(trim.GetBoundingBox(true).Center);
                         foreach (var cutter in cutters)
                         {
-                            // A piece is dropped when its bounding-box centre lies inside any
-                            // cutter, which removes the material inside the slot. A thin piece
-                            // whose centre falls outside every cutter is kept.
-                            if (cutter.IsPointInside(trim.GetBoundingBox(true).Center, tolerance, true))
+                            // A piece is dropped when the point on it nearest its bounding-box
+                            // centre lies inside any cutter, which removes the material inside
+                            // the slot. A piece whose such point falls outside every cutter is kept.
+                            if (cutter.IsPointInside(probeU, tolerance, true))
                             {
                                 keep = false;
                                 break;
@@ -241,9 +242,10 @@ namespace ObnoRix.GH
                     foreach (var trim in trimmedV)
                     {
                         bool keep = true;
+                        Point3d probeV = trim.ClosestPoint(trim.GetBoundingBox(true).Center);
                         foreach (var cutter in cutters)
                         {
-                            if (cutter.IsPointInside(trim.GetBoundingBox(true).Center, tolerance, true))
+                            if (cutter.IsPointInside(probeV, tolerance, true))
                             {
                                 keep = false;
                                 break;
