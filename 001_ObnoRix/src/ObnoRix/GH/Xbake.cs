@@ -258,6 +258,7 @@ namespace ObnoRix.GH
             try
             {
                 var created = new List<Guid>();
+                var deletedObjects = new List<RhinoObject>();
                 var blockNames = new List<string>();
                 bool succeeded = false;
                 int dimensionCount = 0;
@@ -364,10 +365,14 @@ namespace ObnoRix.GH
 
                     // Old objects are deleted only after every new object and the group exist. A
                     // failure at any earlier step therefore keeps the old objects in the document,
-                    // and the rollback never has to restore them.
+                    // and the rollback only restores old objects deleted in this loop.
                     foreach (var id in deleteIds)
+                    {
+                        var oldObject = doc.Objects.FindId(id);
                         if (!doc.Objects.Delete(id, true))
                             throw new InvalidOperationException($"Không xóa được đối tượng cũ {id}.");
+                        deletedObjects.Add(oldObject);
+                    }
                     succeeded = true;
                 }
                 catch (Exception ex)
@@ -382,6 +387,7 @@ namespace ObnoRix.GH
                 if (!succeeded)
                 {
                     foreach (var id in created) doc.Objects.Delete(id, true);
+                    foreach (var oldObject in deletedObjects) if (oldObject is not null) doc.Objects.Undelete(oldObject);
                     if (createdGroupIndex >= 0) doc.Groups.Delete(createdGroupIndex);
                     foreach (var index in createdDefinitionIndices) doc.InstanceDefinitions.Delete(index, true, true);
                     if (createdAnnotationLayerIndex >= 0) doc.Layers.Delete(createdAnnotationLayerIndex, true);
