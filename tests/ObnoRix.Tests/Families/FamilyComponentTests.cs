@@ -52,6 +52,21 @@ public class FamilyComponentTests
         Assert.Equal(0, ((GH_Integer)c.Out(9).Single()).Value);
     }
 
+    // F7: a bar with one slanted end and its copy turned half round share one cell; each one's
+    // transform lays it onto the same drawn plan.
+    [Fact]
+    public void BoxBarDrawingLaysTurnedCopyOnPlan()
+    {
+        var bar = Brep.CreateFromBox(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(90, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 10), new Point3d(100, 0, 10), new Point3d(90, 20, 10), new Point3d(0, 20, 10) });
+        var turned = bar.DuplicateBrep();
+        turned.Transform(Transform.Rotation(Math.PI, new Point3d(50, 60, 0)));
+        var c = Host.SolveBehindLicence<BoxBarDrawing>(new List<Brep> { bar, turned });
+        Assert.Equal(new[] { "0", "0" }, c.Out(9).Select(g => g.ToString()));
+        List<Point3d> OnPlan(Brep b, int k) => b.Vertices.Select(v => { var p = v.Location; p.Transform(((GH_Transform)c.Out(10)[k]).Value); return p; }).ToList();
+        var plan = OnPlan(bar, 0);
+        Assert.All(OnPlan(turned, 1), p => Assert.Contains(plan, q => q.DistanceTo(p) < 1e-6));
+    }
+
     // F7: radii are one shared value or one per centre line, never two for three lines.
     [Fact]
     public void PipeMiterRadiusCountRule()

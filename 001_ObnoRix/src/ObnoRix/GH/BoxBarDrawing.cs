@@ -66,7 +66,7 @@ namespace ObnoRix.GH
             pManager.AddNumberParameter("Length", "L", "Chiều dài tổng (mũi dài tới mũi dài) của từng thanh đầu vào.", GH_ParamAccess.list);
             pManager.AddNumberParameter("Cut angles", "Ang", "Mỗi nhánh một thanh đầu vào: {A xoay, A nghiêng, B xoay, B nghiêng} độ, 0 = cắt vuông, thanh nằm trên mặt nhìn.", GH_ParamAccess.tree);
             pManager.AddIntegerParameter("Cell", "C", "Ô chứa từng thanh đầu vào (−1 = không vẽ được).", GH_ParamAccess.list);
-            pManager.AddTransformParameter("To drawing", "X", "Biến đổi đưa từng thanh đầu vào về đúng ô của nó (chiếu phẳng). Thanh gom vào ô của thanh khác có thể nằm xoay 180° so với hình vẽ.", GH_ParamAccess.list);
+            pManager.AddTransformParameter("To drawing", "X", "Biến đổi đưa từng thanh đầu vào về đúng ô của nó (chiếu phẳng).", GH_ParamAccess.list);
             pManager.AddTextParameter("Report", "R", "Tóm tắt, cảnh báo, lý do thanh KHÔNG vẽ được, bảng cắt.", GH_ParamAccess.list);
             pManager.AddGenericParameter("Dots", "Dot", "TextDot số thứ tự: trên mỗi thanh input renvabex số theo thứ tự danh sách Bars (1, 2, 3…),\n" +
                 "trong mỗi ô bản vẽ renvabex các số đã gom vào ô (vd \"1-3, 7\"). Nút Bake Dot bake cả hai.", GH_ParamAccess.list);

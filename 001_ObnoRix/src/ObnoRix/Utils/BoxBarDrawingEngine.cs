@@ -1332,11 +1332,40 @@ namespace ObnoRix.Utils
                 foreach (int member in cell.Members)
                 {
                     result.CellOf[member] = i;
-                    // Input geometry goes to the local frame, is flattened to XY, and is placed
-                    // like the plan view of this cell.
-                    result.ToDrawing[member] = place * flatten * result.Bars[member].ToLocal;
+                    // Input geometry goes to the local frame of the cell's first bar, is flattened
+                    // to XY, and is placed like the plan view of this cell.
+                    result.ToDrawing[member] = place * flatten * MemberToRep(cell.Rep, result.Bars[member], options.MergeTolerance);
                 }
             }
+        }
+
+        /// <summary>
+        /// Maps a member's input geometry into the local frame of rep, using the first of
+        /// Congruent's turns that matches. Falls back to the member's own ToLocal.
+        /// </summary>
+        private static Transform MemberToRep(Bar rep, Bar member, double tol)
+        {
+            var centreRep = new Vector3d(rep.Length / 2d, rep.Width / 2d, rep.Height / 2d);
+            var centreMember = new Vector3d(member.Length / 2d, member.Width / 2d, member.Height / 2d);
+            var turns = new (double, double, double, double, double)[]
+            {
+                (1d, 1d, 0d, 0d, 1d), (-1d, -1d, 0d, 0d, 1d), (1d, -1d, 0d, 0d, -1d), (-1d, 1d, 0d, 0d, -1d),
+                (1d, 0d, -1d, 1d, 0d), (1d, 0d, 1d, -1d, 0d), (-1d, 0d, 1d, 1d, 0d), (-1d, 0d, -1d, -1d, 0d),
+            };
+            foreach ((double m00, double m11, double m12, double m21, double m22) in turns)
+            {
+                var map = new Transform(0d) { M00 = m00, M11 = m11, M12 = m12, M21 = m21, M22 = m22, M33 = 1d };
+                Point3d Apply(Point3d p)
+                {
+                    p.Transform(map);
+                    return p;
+                }
+                if (rep.Vertices.All(p => member.Vertices.Any(v => v.DistanceTo(Apply(p)) <= tol))
+                    && member.Vertices.All(v => rep.Vertices.Any(p => Apply(p).DistanceTo(v) <= tol))
+                    && map.TryGetInverse(out Transform inverse))
+                    return Transform.Translation(centreRep) * inverse * Transform.Translation(-centreMember) * member.ToLocal;
+            }
+            return member.ToLocal;
         }
 
         private static void Summarise(Result result)
