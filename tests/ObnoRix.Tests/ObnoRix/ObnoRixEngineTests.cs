@@ -76,3 +76,20 @@ public class NumberedExportNamingTests
         Assert.False(ObnoRix.GH.NumberedExportEngine.TryNormalizePrefix("A/B", out _, out _));
     }
 }
+
+public class BranchBlockNamingTests
+{
+    // The block made for branch {1} keeps BLOCK_001; a new branch {0} solved before it takes BLOCK_002.
+    [Fact]
+    public void NewBranchSkipsNameOfOwnedBlock()
+    {
+        var doc = Rhino.RhinoDoc.CreateHeadless(null);
+        BranchBlockEngine.Branch Of(string path) => new(path, new List<Rhino.Geometry.GeometryBase> { new Rhino.Geometry.LineCurve(new Rhino.Geometry.Point3d(0, 0, 0), new Rhino.Geometry.Point3d(10, 0, 0)) });
+        var first = BranchBlockEngine.Build(doc, new[] { Of("{1}") }, "BLOCK", new Dictionary<string, BranchBlockEngine.Owned>(), null);
+        var owned = first.ToDictionary(r => r.Path, r => new BranchBlockEngine.Owned(r.DefinitionId, r.Anchor));
+
+        var again = BranchBlockEngine.Build(doc, new[] { Of("{0}"), Of("{1}") }, "BLOCK", owned, null);
+
+        Assert.Equal(new[] { "BLOCK_002", "BLOCK_001" }, again.Select(r => r.Name));
+    }
+}

@@ -35,7 +35,7 @@ internal static class BranchBlockEngine
         }
 
         // Collects only definitions this tool made for the branches in this call that are still
-        // live; their current names must not count as taken, so each may keep its own name.
+        // live; their names count as taken only when already prefixed, since those keep them.
         var owned_ids = new HashSet<Guid>();
         foreach (var branch in branches)
             if (owned.TryGetValue(branch.Path, out var o) && Live(document, o.DefinitionId) is not null)
@@ -45,7 +45,8 @@ internal static class BranchBlockEngine
         // never both get handed out.
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var definition in AllLive(document))
-            if (!owned_ids.Contains(definition.Id)) taken.Add(definition.Name);
+            if (!owned_ids.Contains(definition.Id) || HasPrefix(definition.Name, normalizedPrefix))
+                taken.Add(definition.Name);
 
         var results = new List<Result>(branches.Count);
         var created = new List<int>();
