@@ -555,7 +555,7 @@ namespace ObnoRix.Utils.MetalDesign
                     // way the frame Z points relative to the edge.
                     Interval axZ = pR.ZAxis * E > 0 ? new Interval(-off, len + off) : new Interval(-len - off, off);
                     cutters.Add(new Box(pR, new Interval(-10 * tol, rSize), new Interval(-10 * tol, rSize), axZ).ToBrep());
-                    continue;
+                    if (!(rSize < t)) continue;
                 }
                 // Khe: rộng gap theo xb, phủ suốt cạnh theo E, sâu depth ngược hướng d (vào khối).
                 var p = new Plane(edge.PointAtStart + d * (10 * tol), xb, E);
@@ -569,7 +569,7 @@ namespace ObnoRix.Utils.MetalDesign
             // A result with more than one piece means the cutters severed the part.
             if (r == null || r.Length != 1) return SmFlangeEngine.Fail(res, "Không xẻ được (Brep boolean hỏng) — hoặc khe cắt rời chi tiết.");
             res.Solid = r[0];
-            res.Report = string.Format(inv, "Rip: {0} cạnh, khe {1:0.###}, t {2:0.###}{3}.", cutters.Count, gap, t, cornerRelief ? string.Format(inv, ", relief góc vuông {0:0.###}", reliefSize > 0 ? reliefSize : t + gap) : "");
+            res.Report = string.Format(inv, "Rip: {0} cạnh, khe {1:0.###}, t {2:0.###}{3}.", edges.Count, gap, t, cornerRelief ? string.Format(inv, ", relief góc vuông {0:0.###}", reliefSize > 0 ? reliefSize : t + gap) : "");
             return res;
         }
     }
