@@ -166,6 +166,17 @@ public class SheetMetalUnfoldTests
         Assert.Equal(98 + 48 + Math.PI / 2, Math.Max(box.Max.X - box.Min.X, box.Max.Y - box.Min.Y), 6);
     }
 
+    // The same with the bend turning away from the thickness: the sketch is the inside face (legs 100 and 50).
+    [Fact]
+    public void BaseFlangeWithRadiusZeroBentAwayUnfolds()
+    {
+        var flange = Host.SolveBehindLicence<SmBaseFlangeComponent>(Polyline(0, 50, 100, 50, 100, 0), null, 2.0, 0.0, 40.0);
+        Assert.Empty(flange.Errors());
+        var solved = Host.SolveBehindLicence<SheetMetalUnfold>(flange.Out(0).Single(), 0.0, (int)SheetBendRule.KFactor, 0.5);
+        var box = ((GH_Brep)solved.Out(0).Single()).Value.GetBoundingBox(true);
+        Assert.Equal(100 + 50 + Math.PI / 2, Math.Max(box.Max.X - box.Min.X, box.Max.Y - box.Min.Y), 6);
+    }
+
     // SM Flat Pattern behind the licence: Sheet, Fixed, then SB (13), Exclude (14), Forms (15), CT (16).
     static SmFlatPatternComponent FlatPattern(Brep b, object fix = null, bool sb = false, object exclude = null, bool forms = true, bool ct = false)
         => Host.SolveBehindLicence<SmFlatPatternComponent>(b, fix, null, null, null, null, null, null, null, null, null, null, null, sb, exclude, forms, ct);

@@ -303,15 +303,15 @@ namespace ObnoRix.Utils.MetalDesign
                 if (band[b] > tol)
                     faceA.Add(new ArcCurve(new Arc(Map(from), axis, Map(to))));
                 double outR = openOut[b] ? insideRadius + thickness : insideRadius;
-                // The other face's tangent points are scaled radially from the same centre to its
-                // own radius, so both arcs stay concentric.
-                Point2d oa = center + (from - center) * (outR / band[b]);
-                Point2d ob = center + (to - center) * (outR / band[b]);
+                // The other face's tangent points lie on the unit radii from the same centre, at its
+                // own radius, so both arcs stay concentric (also when band is zero).
+                Point2d oa = center + Left(dir[i]) * (-sgn * outR);
+                Point2d ob = center + Left(dir[b]) * (-sgn * outR);
                 if (outR > tol)
                     faceB.Add(new ArcCurve(new Arc(Map(oa), axis, Map(ob))));
                 double a = Math.Abs(angle[b]);
                 s.Bends.Add((Map(center), a * 180 / Math.PI));
-                Vector2d rn = (from - center) / band[b];
+                Vector2d rn = Left(dir[i]) * (-sgn);
                 for (int step = 1; step < FacetsPerBend; step++) // midline arc of this bend
                 {
                     // The midline samples rotate the start radius vector by a fraction of the bend
