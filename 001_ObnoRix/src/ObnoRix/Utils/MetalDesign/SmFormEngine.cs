@@ -772,7 +772,7 @@ public static class SmFormEngine
             if (edgeSet.Count == 0) return SmFlangeEngine.Fail(report, "Không thấy cạnh góc ngoài dọc mối hàn để bo.");
             var radii = edgeSet.Select(i => filletRadius).ToArray();
             var blent = Brep.CreateFilletEdges(brepOut, edgeSet, radii, radii,
-                BlendType.Chamfer, RailType.RollingBall, tolWD);
+                BlendType.Fillet, RailType.RollingBall, tolWD);
             if (blent == null || blent.Length != 1 || !blent[0].IsSolid)
                 return SmFlangeEngine.Fail(report, "Không bo được góc hàn — Fillet radius phải nhỏ hơn cung tiếp tuyến hai mặt ngoài.");
             brepOut = blent[0];
