@@ -155,7 +155,7 @@ namespace ObnoRix.Utils.MetalDesign
       }
       // With nothing to fillet, the same body instance is returned.
       if (filletIdx.Count == 0) return body;
-      var rounded = Brep.CreateFilletEdges(body, filletIdx, filletR, filletR, BlendType.Chamfer, RailType.RollingBall, tol);
+      var rounded = Brep.CreateFilletEdges(body, filletIdx, filletR, filletR, BlendType.Fillet, RailType.RollingBall, tol);
       if (rounded == null || rounded.Length != 1 || !rounded[0].IsSolid) { error = "Không bo được chỗ gập — bán kính quá lớn so với vách?"; return null; }
       var outBod = rounded[0];
       if (outBod.SolidOrientation == BrepSolidOrientation.Inward) outBod.Flip();
