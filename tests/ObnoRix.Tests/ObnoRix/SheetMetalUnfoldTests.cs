@@ -177,6 +177,14 @@ public class SheetMetalUnfoldTests
         Assert.Equal(100 + 50 + Math.PI / 2, Math.Max(box.Max.X - box.Min.X, box.Max.Y - box.Min.Y), 6);
     }
 
+    // SM Swept Flange on a Z-shaped path whose first leg (1.5) holds the first corner's setback (1) but not twice it.
+    [Fact]
+    public void SweptFlangeTakesAShortFirstLeg()
+    {
+        var swept = Host.SolveBehindLicence<SmSweptFlangeComponent>(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(0, 0, 20) }), Polyline(0, 0, 1.5, 0, 1.5, 100, 101.5, 100), 2.0, 1.0);
+        Assert.Empty(swept.Errors());
+    }
+
     // SM Flat Pattern behind the licence: Sheet, Fixed, then SB (13), Exclude (14), Forms (15), CT (16).
     static SmFlatPatternComponent FlatPattern(Brep b, object fix = null, bool sb = false, object exclude = null, bool forms = true, bool ct = false)
         => Host.SolveBehindLicence<SmFlatPatternComponent>(b, fix, null, null, null, null, null, null, null, null, null, null, null, sb, exclude, forms, ct);

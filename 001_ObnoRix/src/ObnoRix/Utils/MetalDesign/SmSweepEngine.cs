@@ -135,9 +135,9 @@ namespace ObnoRix.Utils.MetalDesign
                 // on each leg.
                 double setback = rIn * Math.Tan(Math.Abs(turn) / 2);
                 var v = segs[a].Curve.PointAtEnd;
-                // Both legs must keep at least 10 × tol after the setback. With more than one
-                // join, a segment may be trimmed at both ends, so it also needs twice the setback.
-                if (segs[a].Length - setback < tol * 10 || segs[b].Length - setback < tol * 10 || segs[a].Length < 2 * setback && joins > 1)
+                // Both legs must keep at least 10 × tol after the setback. Lengths are the current,
+                // already trimmed ones, so a segment trimmed at both ends is checked at each corner.
+                if (segs[a].Length - setback < tol * 10 || segs[b].Length - setback < tol * 10)
                     return SmFlangeEngine.Fail(result, string.Format(ci, "Đoạn Path quá ngắn cho góc bo tự động R {0:0.###} (cần lùi {1:0.###} mỗi phía).", rIn, setback));
                 var set1 = v - ta * setback;
                 var set2 = v + tb * setback;
