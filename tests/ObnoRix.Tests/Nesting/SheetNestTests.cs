@@ -99,6 +99,20 @@ public class SheetNestTests
         Assert.Contains("(part_too_large)", locked.Error);
     }
 
+    // A blank part rotation falls back to the job's "90": the tall plate goes turned onto a 1000 × 400 remnant, not past it.
+    [Fact]
+    public void BlankPartRotationTakesTheJobRotation()
+    {
+        var q = Request(Rectangle("T", 300, 600, 1, " "));
+        q.Remnants.Add(new SheetStock(1000, 400, 1, "R1"));
+
+        var r = SheetNestEngine.Run(q, Solver());
+
+        Assert.True(r.Ok, r.Error);
+        Assert.True(Assert.Single(r.SheetList).Remnant);
+        Assert.Equal(90, Assert.Single(r.Placements).AngleDeg);
+    }
+
     // The core's refusals and a missing program end the run with the error kind in the message.
     [Theory]
     [InlineData(250.0, false, "Không chi tiết nào lọt khổ tấm: Lõi xếp phôi dừng (bad_sheet)")]

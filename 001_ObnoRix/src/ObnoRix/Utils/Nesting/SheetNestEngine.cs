@@ -81,7 +81,7 @@ namespace ObnoRix.Utils.Nesting
 				// A per-part rotation spec overrides the request's; the check passes if any tried
 				// angle fits, so it is an optimistic pre-filter and the solver still decides the
 				// final placement.
-				foreach (double a in Angles(Q.Parts[part].Rotation ?? Q.Rotation))
+				foreach (double a in Angles(string.IsNullOrWhiteSpace(Q.Parts[part].Rotation) ? Q.Rotation : Q.Parts[part].Rotation))
 				{
 					var (wT, hT) = Extent(part, a);
 					if (wT <= wm && hT <= hm) return true;
