@@ -1,4 +1,5 @@
 using ObnoRix.Utils;
+using Rhino.Geometry;
 using Xunit;
 
 namespace ObnoRix.Tests.ObnoRixTests;
@@ -60,6 +61,20 @@ public class ObnoRixEngineTests
         Assert.Equal(0, spline.ControlPoints[0].X, 9);
         Assert.Equal(q[^1].X, spline.ControlPoints[^1].X, 9);
         Assert.Equal(q[^1].Y, spline.ControlPoints[^1].Y, 9);
+    }
+
+    // One closed rectangle through four dots closes one panel: its last dot joins back to the first.
+    [Fact]
+    public void PolygonPanelClosedCurveClosesItsLoop()
+    {
+        var dots = new[] { new PolygonPanelEngine.Dot(new Point3d(0, 0, 0), "0"), new(new Point3d(10, 0, 0), "1"),
+            new(new Point3d(10, 10, 0), "2"), new(new Point3d(0, 10, 0), "1") };
+        var loop = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0) });
+
+        var result = PolygonPanelEngine.Solve(dots, new Curve[] { loop }, Plane.WorldXY, 0.01, 0);
+
+        Assert.Equal(4, result.Edges);
+        Assert.Single(result.Panels);
     }
 }
 

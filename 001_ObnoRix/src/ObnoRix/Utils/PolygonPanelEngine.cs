@@ -222,6 +222,13 @@ namespace ObnoRix.Utils
                     // curve.
                     if (edges.Add(key)) edgeOwner[key] = ci;
                 }
+
+                // A closed curve also joins its last captured dot back to the first.
+                if (curve.IsClosed && captured.Count > 2 && captured[^1].Dot != captured[0].Dot)
+                {
+                    var closingKey = Key(captured[^1].Dot, captured[0].Dot);
+                    if (edges.Add(closingKey)) edgeOwner[closingKey] = ci;
+                }
             }
 
             if (untouched.Count > 0)
@@ -653,6 +660,7 @@ namespace ObnoRix.Utils
             }
 
             // Must join into exactly one Brep; anything else counts as a failed panel.
+            if (shells.Count != face.Length - 2) return null;
             var joined = Brep.JoinBreps(shells, tolerance);
             return joined == null || joined.Length != 1 || !joined[0].IsValid
                 ? null
