@@ -1027,7 +1027,11 @@ namespace ObnoRix.Utils.Profile
                 }
             }
             up -= up * t0 * t0;
-            up.Unitize();
+            if (!up.Unitize())
+            {
+                up = Vector3d.XAxis - Vector3d.XAxis * t0 * t0;
+                up.Unitize();
+            }
             Vector3d axA = Vector3d.CrossProduct(t0, up);
             Vector3d axB = up;
             Vector3d axT = t0;
