@@ -171,7 +171,7 @@ public static class ProfileNestEngine
         part.Orientation = o;
         nb.Parts.Add((part, at));
         nb.Used += part.Length;
-        if (k + 1 < bar.Count)
+        if (ctx.Active && k + 1 < bar.Count)
         {
           var (dist, cut) = ctx.Pitch(bar[k], bar[k + 1]);
           if (cut) nb.CommonCuts++;
