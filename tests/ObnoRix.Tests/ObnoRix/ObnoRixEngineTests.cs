@@ -78,6 +78,22 @@ public class ObnoRixEngineTests
     }
 }
 
+public class SizeListEngineTests
+{
+    // An inch mark inside a part number is a literal quote, so the semicolons after it still split the line.
+    [Fact]
+    public void SemicolonLineWithInchMarkKeepsItsColumns()
+    {
+        var warnings = new List<string>();
+        var rows = SizeListEngine.Parse(new[] { "P12\"x4;500;300;2" }, warnings);
+
+        var row = Assert.Single(rows);
+        Assert.Equal("P12\"x4", row.PartNo);
+        Assert.Equal(500, row.Width);
+        Assert.Equal(2, row.Qty);
+    }
+}
+
 public class NumberedExportNamingTests
 {
     [Fact]

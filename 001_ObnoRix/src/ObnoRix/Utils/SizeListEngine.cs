@@ -132,16 +132,27 @@ internal static class SizeListEngine
     private static char Separator(string line)
     {
         // Chọn delimiter ngoài ngoặc kép: tab → ';' → ','.
-        bool quoted = false, sawTab = false, sawSemi = false;
-        foreach (char ch in line)
+        bool quoted = false, sawTab = false, sawSemi = false, atStart = true;
+        for (int i = 0; i < line.Length; i++)
         {
-            // Quote toggling here ignores doubled quotes; a "" pair toggles twice and leaves the
-            // state unchanged, so it agrees with Split.
-            if (ch == '"') quoted = !quoted;
-            else if (!quoted)
+            char ch = line[i];
+            // A quote opens only at the start of a cell and "" inside quotes is a literal quote,
+            // so it agrees with Split.
+            if (quoted)
+            {
+                if (ch == '"')
+                {
+                    if (i + 1 < line.Length && line[i + 1] == '"') i++;
+                    else quoted = false;
+                }
+            }
+            else if (ch == '"' && atStart) quoted = true;
+            else
             {
                 if (ch == '\t') sawTab = true;
                 else if (ch == ';') sawSemi = true;
+                if (ch == '\t' || ch == ';' || ch == ',') atStart = true;
+                else if (!char.IsWhiteSpace(ch)) atStart = false;
             }
         }
         // Priority, not frequency, picks the separator: any tab wins even if semicolons and commas
