@@ -71,7 +71,7 @@ public sealed class TraceSpline
     {
         // A line has a constant first derivative and no higher ones.
         if (Degree == 1)
-            return order == 1 ? _cps[1] - _cps[0] : default;
+            return order == 1 ? (1.0 / (Domain1 - Domain0)) * (_cps[1] - _cps[0]) : default;
         // Evaluate wraps t into the domain, so out-of-range parameters on a cubic do not throw.
         SplineMath.Evaluate(_knots!, _cps, t, out _, out var d1, out var d2);
         return order == 1 ? d1 : d2;
