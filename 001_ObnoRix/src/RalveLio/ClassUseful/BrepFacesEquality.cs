@@ -12,14 +12,14 @@ namespace RalveLio.ClassUseful
             // null.
             if (x == null || y == null)
                 return false;
-            // 用 ToString 比较
-            return x.ToString() == y.ToString();
+            // 比较几何
+            return GeometryBase.GeometryEquals(x, y);
         }
 
         public int GetHashCode(Brep obj)
         {
-            // Uses the same text as Equals, keeping hash and equality consistent; a null argument
-            // throws here.
+            // The text is the type name, the same for breps that Equals finds equal, so hash and
+            // equality stay consistent; a null argument throws here.
             return obj.ToString().GetHashCode();
         }
     }
@@ -32,8 +32,8 @@ namespace RalveLio.ClassUseful
         {
             if (x == null || y == null)
                 return false;
-            // 用 ToString 比较
-            return x.ToString() == y.ToString();
+            // 比较几何
+            return GeometryBase.GeometryEquals(x, y);
         }
 
         public int GetHashCode(Surface obj)
@@ -49,8 +49,8 @@ namespace RalveLio.ClassUseful
         {
             if (x == null || y == null)
                 return false;
-            // 用 ToString 比较
-            return x.ToString() == y.ToString();
+            // 比较几何
+            return GeometryBase.GeometryEquals(x, y);
         }
 
         public int GetHashCode(Curve obj)
