@@ -273,11 +273,10 @@ namespace RalveLio.GHComponent
 
                 Vector3d face_flat_normal = face_flat1_center.Normal;
                 Vector3d face_revolve_normal = face_revolve_center.Normal;
-                double angle_deg = Vector3d.VectorAngle(face_flat_normal, face_revolve_normal);
                 // The rotation sign is found by trial. If the rotated normal ends up parallel or
                 // anti-parallel to the fixed face's normal, +angle2 is kept; otherwise the face is
                 // rotated by −angle2 instead.
-                if (angle_deg.CompareTo(Math.PI) == 0 || angle_deg.CompareTo(2 * Math.PI) == 0 || angle_deg == 0)
+                if (face_flat_normal.IsParallelTo(face_revolve_normal) != 0)
                 {
                     brep4_revolve = RalveLio.ClassUseful.LegacyFlattenHelpers.RotateBrep(face2, angle2, bendplane);
                 }
