@@ -206,7 +206,7 @@ namespace RalveLio.GHComponent
             var circularHoleTools = new List<Brep>();
             // A failure at one position only warns and skips that hole. The result can therefore
             // contain fewer holes than division points, but stud and hole tool lists stay in step,
-            // because all three are added together.
+            // because a stud and its selected hole tool are added together.
             for (int pointIndex = 0; pointIndex < points.Count; pointIndex++)
             {
                 try
@@ -247,17 +247,16 @@ namespace RalveLio.GHComponent
                     // With either Flip Hole setting this resolves to Hole-W / 2. For example, with
                     // w=10 and l=20 the radius is 5, so the ends of the oval are full semicircles.
                     double filletRadius = (flipHole ? holeLengthTool : holeCrossSection) / 2.0;
-                    Curve ovalProfile = Curve.CreateFilletCornersCurve(
+                    Curve ovalProfile = !ovalHole ? null : Curve.CreateFilletCornersCurve(
                         rectangle.ToNurbsCurve(),
                         filletRadius,
                         tolerance,
                         tolerance);
                     var studProfile = new Circle(holePlane, studDiameter / 2.0);
-                    // Both oval and circular hole profiles are always built; HoleShape only
-                    // chooses which set is used after the loop.
+                    // Only the hole profile chosen by HoleShape is checked and extruded.
                     var circularProfile = new Circle(holePlane, holeCrossSection / 2.0);
-                    if (ovalProfile == null || !ovalProfile.IsValid ||
-                        !studProfile.IsValid || !circularProfile.IsValid)
+                    if ((ovalHole ? (ovalProfile == null || !ovalProfile.IsValid) : !circularProfile.IsValid) ||
+                        !studProfile.IsValid)
                     {
                         AddHoleWarning(pointIndex, "Profile lỗ hoặc stud không hợp lệ.");
                         continue;
@@ -270,17 +269,22 @@ namespace RalveLio.GHComponent
                     // The hole tools are extruded studH deep and then shifted up by studH/2, so
                     // they span from studH/2 above the point to studH/2 below it.
                     Line toolLine = new Line(points[pointIndex], -faceNormal, studHeight);
+                    Brep ovalTool = null;
+                    Brep circularTool = null;
                     if (!TryExtrudeProfile(studProfile.ToNurbsCurve(), studLine, tolerance, out Brep stud) ||
-                        !TryExtrudeProfile(ovalProfile, toolLine, tolerance, out Brep ovalTool) ||
-                        !TryExtrudeProfile(circularProfile.ToNurbsCurve(), toolLine, tolerance, out Brep circularTool))
+                        (ovalHole
+                            ? !TryExtrudeProfile(ovalProfile, toolLine, tolerance, out ovalTool)
+                            : !TryExtrudeProfile(circularProfile.ToNurbsCurve(), toolLine, tolerance, out circularTool)))
                     {
                         AddHoleWarning(pointIndex, "Không extrude được một hoặc nhiều profile.");
                         continue;
                     }
 
                     studs.Add(UsefulFunctions.MoveBrepByVector(stud, faceNormal, unitScale));
-                    ovalHoleTools.Add(UsefulFunctions.MoveBrepByVector(ovalTool, faceNormal, studHeight / 2.0));
-                    circularHoleTools.Add(UsefulFunctions.MoveBrepByVector(circularTool, faceNormal, studHeight / 2.0));
+                    if (ovalHole)
+                        ovalHoleTools.Add(UsefulFunctions.MoveBrepByVector(ovalTool, faceNormal, studHeight / 2.0));
+                    else
+                        circularHoleTools.Add(UsefulFunctions.MoveBrepByVector(circularTool, faceNormal, studHeight / 2.0));
                 }
                 catch (Exception exception)
                 {
