@@ -35,6 +35,18 @@ public class FlattenEngineTests
         Assert.False(result.Trustworthy);
     }
 
+    // A shallow dome is over the limit with the user's options but not with the relaxed screening
+    // ones: a cut is still searched for, and found.
+    [Fact]
+    public void CutSuggestion_OnShallowDome_SuggestsACut()
+    {
+        var options = new SurfaceFlattenOptions { StrainLimit = 0.01, PreserveCorners = true };
+        CutSuggestionResult result = CutSuggestion.Run(ToolCoreMeshes.Dome(60, 15), options, 4);
+        Assert.True(result.Before.AreaOverLimitPercent > CutSuggestion.GoalAreaPercent);
+        Assert.NotEmpty(result.Paths);
+        Assert.True(result.Reached);
+    }
+
     [Fact]
     public void SeamCut_OpensATubeAndSplitsAlongACut()
     {

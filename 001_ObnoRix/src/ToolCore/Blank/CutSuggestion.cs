@@ -90,7 +90,7 @@ public static class CutSuggestion
         for (var done = 0; ; done++)
         {
             BlankCancellation.ThrowIfRequested();
-            if (current.AreaOverLimitPercent <= GoalAreaPercent) { log.StopReason = "Đạt ngưỡng."; break; }
+            if (done > 0 && current.AreaOverLimitPercent <= GoalAreaPercent) { log.StopReason = "Đạt ngưỡng."; break; }
             if (done >= maxCuts) { log.StopReason = $"Hết số vết cắt cho phép ({maxCuts})."; break; }
 
             var candidates = geometry.Candidates(cut, current.DominantStrainPercent);
