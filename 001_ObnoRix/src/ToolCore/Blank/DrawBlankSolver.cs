@@ -114,7 +114,9 @@ public static class DrawBlankSolver
                 simOptions.MaxSeconds = plannedSeconds > 0 ? System.Math.Min(plannedSeconds, remaining) : remaining;
             }
 
-            DrawSimulationResult sim = DrawSimulation.Run(geo, material, t0, flat, tris, simOptions);
+            DrawSimulationResult sim;
+            try { sim = DrawSimulation.Run(geo, material, t0, flat, tris, simOptions); }
+            finally { simOptions.MaxSeconds = plannedSeconds; }
             result.Stages += sim.Stages;
             result.NewtonIterations += sim.NewtonIterations;
             result.StepHalvings += sim.StepHalvings;
