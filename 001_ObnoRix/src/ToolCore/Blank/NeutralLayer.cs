@@ -109,7 +109,7 @@ namespace ToolCore.Blank
                 area += a;
                 // A triangle counts as flipped when its normal reverses or its area drops below 5%
                 // of the original; either means the offset passed through the centre of curvature.
-                if (after.Dot(faceN[t]) <= 0.0 || a < 0.05 * a0)
+                if (a0 > 0.0 && (after.Dot(faceN[t]) <= 0.0 || a < 0.05 * a0))
                     flipped++;
             }
             if (flipped > 0)
