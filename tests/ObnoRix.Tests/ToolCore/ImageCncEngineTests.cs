@@ -43,6 +43,21 @@ public class ImageCncEngineTests
         Assert.Equal(255, preview.GetPixel(2, 2).R);               // panel corner stays uncut
     }
 
+    // A spiral with a small pitch and a low entity limit still runs out to the panel's edges.
+    [Fact]
+    public void Spiral_WithSmallPitch_ReachesThePanelEdges()
+    {
+        using var bitmap = new Bitmap(100, 100);
+        using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Black);
+        var options = new ImageCncOptions
+        {
+            PanelWidthMm = 100, PanelHeightMm = 100, PitchXmm = 2, PitchYmm = 2,
+            Layout = CncLayoutKind.Spiral, MaxEntityCount = 100
+        };
+        ImageCncResult result = ImageCncEngine.Generate(BitmapGrayImageReader.Read(bitmap), options);
+        Assert.Contains(result.Primitives, p => Math.Sqrt((p.Center.X - 50) * (p.Center.X - 50) + (p.Center.Y - 50) * (p.Center.Y - 50)) > 45);
+    }
+
     [Fact]
     public void Stripes_AndShapes_StayInsideTheMargin()
     {

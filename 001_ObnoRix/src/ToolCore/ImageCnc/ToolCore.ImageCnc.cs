@@ -946,8 +946,14 @@ internal static class LayoutGenerator
         double angle = 0;
         double radius = 0;
         // Caps the number of iterations, which stops the spiral from running away when pitches are
-        // very small.
+        // very small. The cap is raised to the step count the spiral needs to reach maxRadius.
         int guard = Math.Max(options.MaxEntityCount * 8, 1000);
+        double needed = Math.Ceiling(Math.PI * maxRadius * maxRadius / (pitchX * pitchY)
+            + 2 * Math.PI * pitchX / pitchY) + 2;
+        if (needed > guard)
+        {
+            guard = (int)Math.Min(int.MaxValue, needed);
+        }
         for (int count = 0; radius <= maxRadius && count < guard; count++)
         {
             double x = centerX + radius * Math.Cos(angle);
