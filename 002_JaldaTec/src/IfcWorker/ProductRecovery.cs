@@ -115,9 +115,9 @@ internal sealed class ProductRecovery : IDisposable
             {
                 var target = mapped.MappingTarget.ToMatrix3D(null);
                 var source = mapped.MappingSource.MappingOrigin.ToMatrix3D();
-                // Composition order is target × origin × outer transform, so child geometry is
+                // Composition order is origin × target × outer transform, so child geometry is
                 // placed by the mapping, then by the enclosing placement.
-                var nested = XbimMatrix3D.Multiply(XbimMatrix3D.Multiply(target, source), transform);
+                var nested = XbimMatrix3D.Multiply(XbimMatrix3D.Multiply(source, target), transform);
                 foreach (var child in mapped.MappingSource.MappedRepresentation.Items)
                     RecoverItem(child, nested, output, errors, path, approximate);
                 return;

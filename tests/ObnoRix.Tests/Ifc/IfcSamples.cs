@@ -48,18 +48,33 @@ internal static class IfcSamples
 
         """;
 
+    // A proxy whose body maps the tetrahedron's representation: the map origin turns it 90° about
+    // z, then the mapping target moves it to x = 1000. The xBIM stand-in does not mesh mapped items.
+    const string Mapped = """
+        #50=IFCBUILDINGELEMENTPROXY('4kTvXnbbzCWw8lcMd1dR4o',$,'Mapped',$,$,$,#51,$,$);
+        #51=IFCPRODUCTDEFINITIONSHAPE($,$,(#52));
+        #52=IFCSHAPEREPRESENTATION(#10,'Body','MappedRepresentation',(#53));
+        #53=IFCMAPPEDITEM(#54,#57);
+        #54=IFCREPRESENTATIONMAP(#55,#32);
+        #55=IFCAXIS2PLACEMENT3D(#12,$,#56);
+        #56=IFCDIRECTION((0.,1.,0.));
+        #57=IFCCARTESIANTRANSFORMATIONOPERATOR3D($,$,#58,$,$);
+        #58=IFCCARTESIANPOINT((1000.,0.,0.));
+
+        """;
+
     const string Tail = """
         ENDSEC;
         END-ISO-10303-21;
 
         """;
 
-    public static string Write(bool withBrep = false)
+    public static string Write(bool withBrep = false, bool withMapped = false)
     {
         var directory = Path.Combine(Path.GetTempPath(), "obnorix-ifc-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(directory);
         var path = Path.Combine(directory, "sample.ifc");
-        File.WriteAllText(path, Head + (withBrep ? Brep : "") + Tail);
+        File.WriteAllText(path, Head + (withBrep ? Brep : "") + (withMapped ? Mapped : "") + Tail);
         return path;
     }
 

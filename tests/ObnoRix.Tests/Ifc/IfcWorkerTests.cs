@@ -55,6 +55,23 @@ public class IfcWorkerTests
         Assert.Equal(8, brep.Vertices.Length / 3);
     }
 
+    // The map origin applies first, then the mapping target: the tetrahedron turned 90° about z
+    // spans x from -100 to 0, moved to x = 1000 it spans 900 to 1000.
+    [Fact]
+    public void MappedItem_IsPlacedByOriginThenTarget()
+    {
+        var ifc = IfcSamples.Write(withMapped: true);
+        var rifc = Path.ChangeExtension(ifc, ".rifc");
+
+        var (exit, _, error) = IfcSamples.RunWorker("--input", ifc, "--output", rifc);
+
+        Assert.True(exit == 0, error);
+        var mapped = Assert.Single(ReadAll(rifc), r => r.ProductLabel == 50);
+        var xs = mapped.Vertices.Where((_, i) => i % 3 == 0).ToArray();
+        var ys = mapped.Vertices.Where((_, i) => i % 3 == 1).ToArray();
+        Assert.Equal((900.0, 1000.0, 0.0, 100.0), (xs.Min(), xs.Max(), ys.Min(), ys.Max()));
+    }
+
     [Theory]
     [InlineData("--input", "missing.ifc", "--output", "x.rifc")]
     [InlineData("--input", "SAMPLE")]
