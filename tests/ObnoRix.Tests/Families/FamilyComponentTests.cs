@@ -52,6 +52,21 @@ public class FamilyComponentTests
         Assert.Equal(0, ((GH_Integer)c.Out(9).Single()).Value);
     }
 
+    // F7: a bar with one slanted end and its copy turned half round share one cell; each one's
+    // transform lays it onto the same drawn plan.
+    [Fact]
+    public void BoxBarDrawingLaysTurnedCopyOnPlan()
+    {
+        var bar = Brep.CreateFromBox(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(90, 20, 0), new Point3d(0, 20, 0), new Point3d(0, 0, 10), new Point3d(100, 0, 10), new Point3d(90, 20, 10), new Point3d(0, 20, 10) });
+        var turned = bar.DuplicateBrep();
+        turned.Transform(Transform.Rotation(Math.PI, new Point3d(50, 60, 0)));
+        var c = Host.SolveBehindLicence<BoxBarDrawing>(new List<Brep> { bar, turned });
+        Assert.Equal(new[] { "0", "0" }, c.Out(9).Select(g => g.ToString()));
+        List<Point3d> OnPlan(Brep b, int k) => b.Vertices.Select(v => { var p = v.Location; p.Transform(((GH_Transform)c.Out(10)[k]).Value); return p; }).ToList();
+        var plan = OnPlan(bar, 0);
+        Assert.All(OnPlan(turned, 1), p => Assert.Contains(plan, q => q.DistanceTo(p) < 1e-6));
+    }
+
     // F7: radii are one shared value or one per centre line, never two for three lines.
     [Fact]
     public void PipeMiterRadiusCountRule()
@@ -187,6 +202,28 @@ public class FamilyComponentTests
         Assert.True(Num(c.Out(5).Single()) < 1e-6);
     }
 
+    // F11: the arc through A = (2, 3) tangent at the near end of a line drawn from (10, 0) to (0, 0)
+    // leaves that end along the line, towards its other end.
+    [Fact]
+    public void ArcPointLineTangentAtLineEnd()
+    {
+        var line = new Line(new Point3d(10, 0, 0), Point3d.Origin);
+        var c = Host.SolveBehindLicence<ArcPointLineTangent>(new List<Point3d> { new(2, 3, 0) }, new List<Line> { line });
+        var arc = ((GH_Curve)c.Out(0).Single()).Value;
+        Assert.True(arc.PointAtStart.DistanceTo(Point3d.Origin) < 1e-9);
+        Assert.Equal(1, arc.TangentAtStart.X, 9);
+    }
+
+    // F11: two separate 10 × 10 plates, the first with a hole: the filled mesh keeps both plates.
+    [Fact]
+    public void RemoveHolesKeepsSeparatePlates()
+    {
+        var holed = Brep.CreatePlanarBreps(new Curve[] { new Rectangle3d(Plane.WorldXY, 10, 10).ToNurbsCurve(), new Circle(new Point3d(5, 5, 0), 2).ToNurbsCurve() }, 0.001)[0];
+        holed.Append(Brep.CreatePlanarBreps(new Rectangle3d(Plane.WorldXY, new Point3d(20, 0, 0), new Point3d(30, 10, 0)).ToNurbsCurve(), 0.001)[0]);
+        var c = Host.SolveBehindLicence<RemoveHoles>(holed);
+        Assert.Equal(30, ((GH_Mesh)c.Out(0).Single()).Value.GetBoundingBox(true).Max.X, 6);
+    }
+
     // F11: a 20 × 10 plate turned and moved groups with itself; a 20 × 20 plate does not, unless only
     // the shape counts and the plate is a scaled copy (40 × 20).
     [Fact]
@@ -208,5 +245,9 @@ public class FamilyComponentTests
 
         var shapeOnly = Host.SolveBehindLicence<ShapeClassifierComponent>(plates, true);
         Assert.Equal(2, shapeOnly.Params.Output[1].VolatileData.PathCount);
+
+        // Two circles, radius 1 and 2: one shape when only the shape counts.
+        var circles = new List<Curve> { new Circle(Plane.WorldXY, 1).ToNurbsCurve(), new Circle(Plane.WorldXY, 2).ToNurbsCurve() };
+        Assert.Equal(1, Host.SolveBehindLicence<ShapeClassifierComponent>(circles, true).Params.Output[1].VolatileData.PathCount);
     }
 }

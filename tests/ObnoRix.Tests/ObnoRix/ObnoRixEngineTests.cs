@@ -1,4 +1,5 @@
 using ObnoRix.Utils;
+using Rhino.Geometry;
 using Xunit;
 
 namespace ObnoRix.Tests.ObnoRixTests;
@@ -61,6 +62,36 @@ public class ObnoRixEngineTests
         Assert.Equal(q[^1].X, spline.ControlPoints[^1].X, 9);
         Assert.Equal(q[^1].Y, spline.ControlPoints[^1].Y, 9);
     }
+
+    // One closed rectangle through four dots closes one panel: its last dot joins back to the first.
+    [Fact]
+    public void PolygonPanelClosedCurveClosesItsLoop()
+    {
+        var dots = new[] { new PolygonPanelEngine.Dot(new Point3d(0, 0, 0), "0"), new(new Point3d(10, 0, 0), "1"),
+            new(new Point3d(10, 10, 0), "2"), new(new Point3d(0, 10, 0), "1") };
+        var loop = new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0), new Point3d(0, 10, 0), new Point3d(0, 0, 0) });
+
+        var result = PolygonPanelEngine.Solve(dots, new Curve[] { loop }, Plane.WorldXY, 0.01, 0);
+
+        Assert.Equal(4, result.Edges);
+        Assert.Single(result.Panels);
+    }
+}
+
+public class SizeListEngineTests
+{
+    // An inch mark inside a part number is a literal quote, so the semicolons after it still split the line.
+    [Fact]
+    public void SemicolonLineWithInchMarkKeepsItsColumns()
+    {
+        var warnings = new List<string>();
+        var rows = SizeListEngine.Parse(new[] { "P12\"x4;500;300;2" }, warnings);
+
+        var row = Assert.Single(rows);
+        Assert.Equal("P12\"x4", row.PartNo);
+        Assert.Equal(500, row.Width);
+        Assert.Equal(2, row.Qty);
+    }
 }
 
 public class NumberedExportNamingTests
@@ -74,5 +105,22 @@ public class NumberedExportNamingTests
         Assert.False(ObnoRix.GH.NumberedExportEngine.TryNormalizePrefix("   ", out _, out var empty));
         Assert.NotEmpty(empty);
         Assert.False(ObnoRix.GH.NumberedExportEngine.TryNormalizePrefix("A/B", out _, out _));
+    }
+}
+
+public class BranchBlockNamingTests
+{
+    // The block made for branch {1} keeps BLOCK_001; a new branch {0} solved before it takes BLOCK_002.
+    [Fact]
+    public void NewBranchSkipsNameOfOwnedBlock()
+    {
+        var doc = Rhino.RhinoDoc.CreateHeadless(null);
+        BranchBlockEngine.Branch Of(string path) => new(path, new List<Rhino.Geometry.GeometryBase> { new Rhino.Geometry.LineCurve(new Rhino.Geometry.Point3d(0, 0, 0), new Rhino.Geometry.Point3d(10, 0, 0)) });
+        var first = BranchBlockEngine.Build(doc, new[] { Of("{1}") }, "BLOCK", new Dictionary<string, BranchBlockEngine.Owned>(), null);
+        var owned = first.ToDictionary(r => r.Path, r => new BranchBlockEngine.Owned(r.DefinitionId, r.Anchor));
+
+        var again = BranchBlockEngine.Build(doc, new[] { Of("{0}"), Of("{1}") }, "BLOCK", owned, null);
+
+        Assert.Equal(new[] { "BLOCK_002", "BLOCK_001" }, again.Select(r => r.Name));
     }
 }
