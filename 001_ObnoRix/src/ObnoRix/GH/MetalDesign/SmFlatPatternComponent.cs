@@ -41,14 +41,14 @@ namespace ObnoRix.GH.MetalDesign
             SmGh.Named(pManager[pManager.ParamCount - 1], "Tự động", "K-factor", "DIN 6935", "Bend Allowance", "Bend Deduction");
             pManager.AddNumberParameter("Value", "V", "K (Rule 1) · BA (Rule 3) · BD (Rule 4), đơn vị tài liệu.", GH_ParamAccess.item);
             pManager.AddCurveParameter("Cuts", "Cut", "Curve kín nằm trên khối cần KHOÉT vào phôi: lỗ mồi của lỗ cổ bẻ, khe xẻ (output Cuts của SM Forming Tool). Curve trùng lỗ đã có thì bỏ qua.", GH_ParamAccess.list);
-            // 3.1 — điểm vào kiểu SolidWorks.
+            // Điểm vào kiểu SolidWorks.
             pManager.AddGenericParameter("Grain", "G", "Hướng vân/cán (Grain direction): vectơ, đường thẳng hoặc \"+X\"… trên KHỐI — chiếu lên mặt cố định. Khung bao tính theo vân; Align 2 xoay vân dọc X.", GH_ParamAccess.item);
             pManager.AddIntegerParameter("Align", "Al", "Đặt phôi: 0 góc dưới-trái trên Plane · 1 cạnh dài khung bao nhỏ nhất dọc X · 2 vân dọc X · 3 TẠI CHỖ (phôi trên mặt cố định trong 3D, như Flatten).", GH_ParamAccess.item, 0);
             SmGh.Named(pManager[pManager.ParamCount - 1], "Góc dưới-trái", "Khung nhỏ nhất", "Theo vân", "Tại chỗ");
             pManager.AddBooleanParameter("Simplify bends", "SB", "Như Simplify bends: biên cong trong vùng gập thành đoạn thẳng.", GH_ParamAccess.item, false);
             pManager.AddGenericParameter("Exclude", "X", "Faces to exclude: điểm gần mặt / số thứ tự mặt tấm — phần nối liền với nó bên trong lỗ của mặt tấm bị bỏ khỏi phôi, biên chân ra Forms (cầu dập: nối Centers của SM Forming Tool).", GH_ParamAccess.list);
             pManager.AddBooleanParameter("Forms", "Fm", "True = tự nhận hình dập (dimple, gân, lỗ cổ bẻ…) nằm trong lỗ của mặt tấm: bỏ khỏi phôi, biên chân dập ra output Forms (layer SM_FORM khi xuất DXF). False = hình dập làm trải thất bại như trước.", GH_ParamAccess.item, true);
-            // 3.2 — xử lý đầu cánh gập.
+            // Xử lý đầu cánh gập.
             pManager.AddBooleanParameter("Corner treatment", "CT", "Như Corner treatment của SolidWorks: đầu vùng gập bị cắt XIÊN (cánh vát góc / miter, cánh cắt nghiêng) được vuông hoá trên phôi — góc giữa hai vùng gập thành 90°, thêm vật liệu (ít hàn đắp; dễ rách hơn khi gập). Relief, lỗ, khe không bị lấp. SolidWorks bật sẵn; ở đây mặc định TẮT = phôi đúng hình học 3D.", GH_ParamAccess.item, false);
             // Optional inputs by index: Fixed, Part ID, Map curves, Profile, Value, Cuts, Grain
             // and Exclude. Indices follow registration order, so inserting or reordering an input
@@ -68,11 +68,11 @@ namespace ObnoRix.GH.MetalDesign
             pManager.AddParameter(new SmPatternParam(), "Pattern", "FP", "Phôi có kiểu (nối SM Part nếu cần thêm bề mặt, hướng vân…).", GH_ParamAccess.item);
             pManager.AddParameter(new SmPartParam(), "Part", "P", "Chi tiết sản xuất — nối SM Validate, SM DXF, SM BOM, SM Part Info.", GH_ParamAccess.item);
             pManager.AddTextParameter("Report", "R", "Luật đã dùng, kích thước phôi, bảng gập, hình dập, cut list.", GH_ParamAccess.item);
-            // 3.1 — dải gập + layer hình dập + bbox theo vân.
+            // Dải gập + layer hình dập + bbox theo vân.
             pManager.AddCurveParameter("Bend Regions", "BR", "Vùng gập trên phôi (dải rộng BA quanh đường gập) — như khi tắt Merge faces.", GH_ParamAccess.list);
             pManager.AddCurveParameter("Forms", "Fm", "Biên chân hình dập trên phôi (không cắt — vị trí dập).", GH_ParamAccess.list);
             pManager.AddCurveParameter("Bounding Box", "BB", "Khung bao nhỏ nhất của phôi (theo vân nếu có Grain) — như Bounding Box của SolidWorks.", GH_ParamAccess.item);
-            // 3.3 — cut list properties.
+            // Cut list properties.
             pManager.AddTextParameter("Cut List", "CL", "Thuộc tính cut list như Sheet Metal Properties: Bounding Box Length/Width/Area, Area-Blank, Cutting Length-Outer/Inner, Cut Outs, Bends, Bend Radius, Mass, Flattened-Mass.", GH_ParamAccess.list);
         }
 
@@ -84,9 +84,9 @@ namespace ObnoRix.GH.MetalDesign
             int quantity = 1, ruleIn = 0, align = 0;
             double value = double.NaN;
             bool simplify = false, forms = true;
-            bool corner = false;                                            // 3.2
+            bool corner = false;
             var maps = new List<Curve>();
-            var cuts = new List<Curve>();                                   // 3.2
+            var cuts = new List<Curve>();
             var excludeGoo = new List<IGH_Goo>();
             Plane plane = Plane.WorldXY;
 
@@ -129,7 +129,7 @@ namespace ObnoRix.GH.MetalDesign
             if (fixedGoo == null) { Show(faces); }
             else if (!PickOne(fixedGoo, faces, "mặt cố định", out fixedPoint)) { return; }
 
-            var grain = Vector3d.Unset;                                     // 3.1 — vân/cán
+            var grain = Vector3d.Unset;                                     // vân/cán
             // Grain is optional; an unconvertible value is an error rather than being ignored,
             // since Align 2 and the bounding box depend on it.
             if (direction != null && !TryDirection(direction, out grain))
@@ -201,12 +201,12 @@ namespace ObnoRix.GH.MetalDesign
                 UnitName = SmGh.UnitName,
                 BendValue = (ruleIn == 3 || ruleIn == 4) ? value : double.NaN,
                 SimplifyBends = simplify,
-                ExcludeForms = forms,                                       // 3.1
+                ExcludeForms = forms,
                 ExcludeFaces = exclude,
-                CutCurves = cuts.Where(c => c != null).ToList(),            // 3.2
+                CutCurves = cuts.Where(c => c != null).ToList(),
                 Placement = (SheetPlacement)align,
-                Grain = grain,                                              // 3.1
-                CornerTreatment = corner,                                   // 3.2
+                Grain = grain,
+                CornerTreatment = corner,
             };
 
             SheetUnfoldOutcome output;
@@ -252,8 +252,8 @@ namespace ObnoRix.GH.MetalDesign
             // The missing-relief flag is appended when either end of the bend lacks relief.
             DA.SetDataList(4, output.Bends.Select(b => b.Label(ci) + (b.ReliefAtStart || b.ReliefAtEnd ? " · THIẾU RELIEF" : "")));
             DA.SetDataList(5, output.MappedCurves.SelectMany(x => x));
-            DA.SetDataList(9, output.Bends.Select(b => b.Region));   // 3.1 — dải gập
-            DA.SetDataList(10, output.Forms);                         // 3.1 — biên chân dập
+            DA.SetDataList(9, output.Bends.Select(b => b.Region));   // dải gập
+            DA.SetDataList(10, output.Forms);                         // biên chân dập
             var ruleText = RuleText(request, material, sheetInfo, ci);
             var summary = new List<string> { output.Report, $"Luật: {ruleText}" };
 
