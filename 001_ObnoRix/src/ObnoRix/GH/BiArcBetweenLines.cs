@@ -186,7 +186,7 @@ namespace ObnoRix.GH
                     continue;
                 }
 
-                // Chế độ mặc định (như bản cũ): C = trung điểm hai trung điểm line.
+                // Chế độ mặc định: C = trung điểm hai trung điểm line.
                 Point3d midA = A.PointAt(0.5);
                 Point3d midB = B.PointAt(0.5);
                 Point3d C = 0.5 * (midA + midB);

@@ -87,7 +87,7 @@ namespace ObnoRix.GH
                     }
                     else
                     {
-                        // Giữ lại thay vì bỏ im lặng như bản cũ.
+                        // Giữ lại thay vì bỏ im lặng.
                         others.Add(crv);
                     }
                 }
@@ -96,7 +96,7 @@ namespace ObnoRix.GH
                     // With zero tolerance no linearity test runs, so a straight NurbsCurve or
                     // two-point polyline lands in Others.
                     if (crv.TryGetArc(out var arc)) arcs.Add(arc);
-                    // else dung sai mặc định: KHÔNG bắt line, giống bản cũ.
+                    // else dung sai mặc định: KHÔNG bắt line.
                     else others.Add(crv);
                 }
             }

@@ -345,8 +345,8 @@ namespace ObnoRix.GH
             }
             else
             {
-                // The DXF depends on the audit, so it is dropped together with it; otherwise line
-                // 413 would reuse a DXF built from older manufacturing options.
+                // The DXF depends on the audit, so it is dropped together with it; otherwise the
+                // DXF cache below would reuse a DXF built from older manufacturing options.
                 _cachedManufacturing = null;
                 _cachedDxf = null;
                 try

@@ -76,7 +76,7 @@ namespace ObnoRix.GH.SheetMetalV2
             matName = (matName ?? "").Trim();
 
             // Resolve vật liệu (đơn giá / BOM / luật gập khi Quick K tắt). Id profile OR bí danh tên phổ biến
-            // (SUS304 / A5052 / SPCC) → canonical Id. Để trống → fallback như công thức cũ (K-factor / profile default).
+            // (SUS304 / A5052 / SPCC) → canonical Id. Để trống → fallback (K-factor / profile default).
             string resolvedMaterialId = null;
             if (matName.Length > 0)
             {
