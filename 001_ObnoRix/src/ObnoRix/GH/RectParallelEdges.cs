@@ -88,8 +88,8 @@ namespace ObnoRix.GH
                 if (branch == null || branch.Count == 0)
                     continue;
 
-                var firstGH = branch[0] as GH_Point;
-                var lastGH  = branch[branch.Count - 1] as GH_Point;
+                var firstGH = branch[0];
+                var lastGH  = branch[branch.Count - 1];
                 if (firstGH == null || lastGH == null)
                     continue;
 

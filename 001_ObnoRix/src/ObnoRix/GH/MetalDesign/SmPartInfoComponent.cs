@@ -94,8 +94,8 @@ namespace ObnoRix.GH.MetalDesign
             DA.SetDataList(10, fp.Inners.Select(c => c.Curve.DuplicateCurve()));
             // A direction of zero counts as a bend up, so the up and down lists split every bend
             // that has a line, with no bend left out.
-            DA.SetDataList(11, fp.Bends.Where(b => b.Direction >= 0 && b.Line != null).Select(b => (Curve)b.Line.DuplicateCurve()));
-            DA.SetDataList(12, fp.Bends.Where(b => b.Direction < 0 && b.Line != null).Select(b => (Curve)b.Line.DuplicateCurve()));
+            DA.SetDataList(11, fp.Bends.Where(b => b.Direction >= 0 && b.Line != null).Select(b => b.Line.DuplicateCurve()));
+            DA.SetDataList(12, fp.Bends.Where(b => b.Direction < 0 && b.Line != null).Select(b => b.Line.DuplicateCurve()));
             // Bend Info lists every bend, including those with no line, so its length can differ
             // from the sum of the two bend curve lists.
             DA.SetDataList(13, fp.Bends.Select(b => b.Label(ci)));
@@ -112,7 +112,7 @@ namespace ObnoRix.GH.MetalDesign
             DA.SetData(18, cut.CuttingLengthOuterMm);
             DA.SetData(19, cut.CuttingLengthInnerMm);
             DA.SetData(20, cut.CutOuts);
-            DA.SetDataList(21, fp.Bends.Where(b => b.Region != null).Select(b => (Curve)b.Region.DuplicateCurve()));
+            DA.SetDataList(21, fp.Bends.Where(b => b.Region != null).Select(b => b.Region.DuplicateCurve()));
             DA.SetDataList(22, fp.Forms.Select(c => c.Curve.DuplicateCurve()));
 
             // The bend count here includes bends with no line, so it can be larger than the number
