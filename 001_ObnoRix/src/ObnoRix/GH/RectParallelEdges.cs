@@ -133,13 +133,13 @@ namespace ObnoRix.GH
                 // Bottom edge runs from the point towards the level of From and top edge runs from
                 // From back towards the level of the point, so the two point in opposite directions.
                 Point3d pB1 = start + dir * scale;
-                Line bootom1 = new Line(pA1, pB1);
+                Line bottom1 = new Line(pA1, pB1);
 
                 Point3d pA2 = baseLine.From;
                 Point3d pB2 = baseLine.From - dir * scale;
                 Line top1 = new Line(pA2, pB2);
 
-                bottoms.Add(bootom1);
+                bottoms.Add(bottom1);
                 tops.Add(top1);
 
                 // ---- Bộ 2: theo point cuối cùng của nhánh lẻ ----
