@@ -47,9 +47,9 @@ namespace ObnoRix.GH.SheetMetalV2
             if (!da.GetDataList(0, curves) || curves.Count == 0) return;
             Sm2.GetLen(da, 2, ref depth);         // Toolkit unit-aware
             da.GetData(3, ref name);
-            // thr converts document units to millimetres for the model; tol is used for the
+            // toMm converts document units to millimetres for the model; tol is used for the
             // planarity and loop conversion checks.
-            double thr = Sm2.ToMm, tol = Sm2.Tol;
+            double toMm = Sm2.ToMm, tol = Sm2.Tol;
 
             var part = new SmPart { Name = name, Settings = Sm2SettingsComponent.Read(da, 1) };
             BaseFlangeFeature feat;
@@ -60,19 +60,19 @@ namespace ObnoRix.GH.SheetMetalV2
                 // Phẳng: biên = curve kín diện tích lớn nhất, còn lại = lỗ.
                 var outer = closed.OrderByDescending(c => AreaMassProperties.Compute(c)?.Area ?? 0).First();
                 if (!outer.TryGetPlane(out Plane plane, tol)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Curve biên không phẳng."); return; }
-                var outlineLoop = RhinoConvert.ToLoop(outer, plane, thr, tol);
+                var outlineLoop = RhinoConvert.ToLoop(outer, plane, toMm, tol);
                 if (outlineLoop == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Không đọc được curve biên."); return; }
                 feat = new BaseFlangeFeature
                 {
                     Mode = BaseFlangeMode.Plate,
-                    SketchPlane = RhinoConvert.ToFrame(plane, thr),
+                    SketchPlane = RhinoConvert.ToFrame(plane, toMm),
                     Outline = outlineLoop,
                 };
                 // Holes are projected onto the outline's plane. A hole that fails conversion is
                 // dropped without a message.
                 foreach (var c in closed.Where(c => !ReferenceEquals(c, outer)))
                 {
-                    var hole = RhinoConvert.ToLoop(c, plane, thr, tol);
+                    var hole = RhinoConvert.ToLoop(c, plane, toMm, tol);
                     if (hole != null) feat.Holes.Add(hole);
                 }
             }
@@ -83,12 +83,12 @@ namespace ObnoRix.GH.SheetMetalV2
                 // A non-planar or straight profile has no plane of its own; it falls back to a
                 // world-Z plane at the curve start.
                 if (!c.TryGetPlane(out Plane plane, tol)) plane = new Plane(c.PointAtStart, Vector3d.ZAxis);
-                var prof = RhinoConvert.ToProfile(c, plane, thr, tol);
+                var prof = RhinoConvert.ToProfile(c, plane, toMm, tol);
                 if (prof == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Profile hở phải gồm đoạn thẳng và cung tiếp tuyến."); return; }
                 feat = new BaseFlangeFeature
                 {
                     Mode = BaseFlangeMode.Profile,
-                    SketchPlane = RhinoConvert.ToFrame(plane, thr),
+                    SketchPlane = RhinoConvert.ToFrame(plane, toMm),
                     Depth = depth,
                     ProfilePoints = prof.Value.Item1,
                 };

@@ -66,7 +66,7 @@ namespace ObnoRix.GH.SheetMetalV2
 
             if (!body.IsSolid) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Body phải là khối kín."); return; }
             double tol = Sm2.Tol;
-            double mmOf = Sm2.ToMm;
+            double toMm = Sm2.ToMm;
 
             // Mặt dừng: mặt phẳng chứa điểm Stop.
             var baseFace = NearestFace(body, stop, tol);
@@ -91,7 +91,7 @@ namespace ObnoRix.GH.SheetMetalV2
 
             // Biên chân trên mặt dừng (điểm Nose = tham chiếu chèn của library).
             var baseCrv = baseFace.OuterLoop.To3dCurve();
-            var profile = baseCrv == null ? null : RhinoConvert.ToLoop(baseCrv, ins, mmOf, tol);
+            var profile = baseCrv == null ? null : RhinoConvert.ToLoop(baseCrv, ins, toMm, tol);
             if (profile == null) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Không đọc được biên mặt dừng."); return; }
 
             // Các mặt punch (đục): mỗi điểm Pierce → biên mặt plane (chiếu lên plane chèn để hoàn hảo).
@@ -100,7 +100,7 @@ namespace ObnoRix.GH.SheetMetalV2
             {
                 var f = NearestFace(body, p, tol); var bC = f?.OuterLoop.To3dCurve();
                 var proj = bC == null ? null : Curve.ProjectToPlane(bC, ins);
-                var loop = proj == null ? null : RhinoConvert.ToLoop(proj, ins, mmOf, tol);
+                var loop = proj == null ? null : RhinoConvert.ToLoop(proj, ins, toMm, tol);
                 // Loops with an area of about 1e-6 or less are treated as degenerate and skipped
                 // with a warning. Every pierce loop that is kept is reoriented counter-clockwise.
                 if (loop != null && loop.Area > 1e-6) pierce.Add(loop.Oriented(ccw: true));
@@ -114,7 +114,7 @@ namespace ObnoRix.GH.SheetMetalV2
             // face. For example, if the document unit is cm (ToMm = 10), a 0.5 cm body becomes 5
             // mm.
             body2.Transform(Transform.PlaneToPlane(ins, Plane.WorldXY));
-            body2.Transform(Transform.Scale(Point3d.Origin, mmOf));
+            body2.Transform(Transform.Scale(Point3d.Origin, toMm));
             var bb = body2.GetBoundingBox(true);
             // Depth stays in mm for the saved definition. It is converted back to document units
             // only for the Depth output.
