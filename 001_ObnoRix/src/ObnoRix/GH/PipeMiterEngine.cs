@@ -159,7 +159,7 @@ internal static class PipeMiterEngine
         }
 
         // Equal-size joints are handled in the first pass, size changes in the second.
-        for (int passCap = 0; passCap < 2; passCap++)
+        for (int pass = 0; pass < 2; pass++)
         for (int source = 0; source < count; source++)
         {
             if (curves[source] is null)
@@ -167,7 +167,7 @@ internal static class PipeMiterEngine
             foreach (int joinedIndex in nearNeighbors[source])
             {
                 if (curves[joinedIndex] is null
-                    || Math.Abs(radii[source] - radii[joinedIndex]) <= tolerance != (passCap == 0))
+                    || Math.Abs(radii[source] - radii[joinedIndex]) <= tolerance != (pass == 0))
                     continue;
                 double nodeTolerance = Math.Max(tolerance * 5.0,
                     Math.Max(radii[source], radii[joinedIndex]) * 0.0001);
