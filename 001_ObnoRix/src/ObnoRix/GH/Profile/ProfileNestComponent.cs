@@ -134,7 +134,7 @@ namespace ObnoRix.GH.Profile
             // Tracks the NestShape instances already handed out in this solve, so two parts never
             // share one object.
             var cache = new HashSet<NestShape>();
-            var stock2 = new List<(double L, Brep Src)>();
+            var pieces = new List<(double L, Brep Src)>();
             var bBoxes = new List<BoundingBox>();
             var brepShape = new List<NestShape>();
             foreach (var br in bars)
@@ -144,9 +144,9 @@ namespace ObnoRix.GH.Profile
                     double along = bb.Max.X - bb.Min.X, across = Math.Max(bb.Max.Y - bb.Min.Y, bb.Max.Z - bb.Min.Z);
                     if (along < across)
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                            "Thanh " + (stock2.Count + 1) + " không nằm dọc X — chiều dài đo theo X (" +
+                            "Thanh " + (pieces.Count + 1) + " không nằm dọc X — chiều dài đo theo X (" +
                             along.ToString("0.###", ci) + "). Dùng output Straight của Profile Bend.");
-                    stock2.Add((along, br));
+                    pieces.Add((along, br));
                     bBoxes.Add(bb);
                     // The shape is analysed only when Common cut is on. Otherwise it stays null
                     // and the engine packs by bounding-box length.
@@ -154,22 +154,22 @@ namespace ObnoRix.GH.Profile
                 }
             foreach (double l in lengths)
             {
-                stock2.Add((l, null));
+                pieces.Add((l, null));
             }
 
-            if (stock2.Count == 0)
+            if (pieces.Count == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Chưa có thanh (Bars) hay chiều dài (Lengths).");
                 return;
             }
-            if (quantity.Count > 1 && quantity.Count != stock2.Count)
+            if (quantity.Count > 1 && quantity.Count != pieces.Count)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
-                    "Quantity phải là một số hoặc đúng " + stock2.Count + " số (mỗi chi tiết một).");
+                    "Quantity phải là một số hoặc đúng " + pieces.Count + " số (mỗi chi tiết một).");
                 return;
             }
             var parts = new List<NestPart>();
-            for (int k = 0; k < stock2.Count; k++)
+            for (int k = 0; k < pieces.Count; k++)
             {
                 // No quantity means 1 each. One value applies to all parts, and otherwise it is
                 // per part. The length mismatch was already rejected above.
@@ -181,7 +181,7 @@ namespace ObnoRix.GH.Profile
                 }
                 string baseId = k < ids.Count && !string.IsNullOrWhiteSpace(ids[k]) ? ids[k].Trim() : "P" + (k + 1);
                 for (int c = 0; c < q; c++)
-                    parts.Add(new NestPart { Id = q > 1 ? baseId + "#" + (c + 1) : baseId, Length = stock2[k].L, Source = k, Shape = k < brepShape.Count ? brepShape[k] : null });
+                    parts.Add(new NestPart { Id = q > 1 ? baseId + "#" + (c + 1) : baseId, Length = pieces[k].L, Source = k, Shape = k < brepShape.Count ? brepShape[k] : null });
             }
             if (parts.Count == 0)
             {
@@ -229,7 +229,7 @@ namespace ObnoRix.GH.Profile
                     int idx = slot[np];
                     barIdx[idx] = bin.Index + 1;
                     position[idx] = off;
-                    var t = stock2[np.Source].Src;
+                    var t = pieces[np.Source].Src;
                     // transform = hình gốc → vị trí trên cây đã bày (kể cả xoay/lật khi cắt chung) — cùng phép đặt geometry dưới.
                     transforms[idx] = Transform.Translation(off, bin.Index * gap, 0);
                     if (t != null)
@@ -238,10 +238,10 @@ namespace ObnoRix.GH.Profile
                         // Right to left, the transform moves the bounding-box min X and YZ centre
                         // to the origin, applies the common-cut rotation or flip, then shifts to
                         // off along the stock.
-                        var placeTin = Transform.Translation(off, 0, 0) * ProfileNestEngine.Orient(np.Orientation, np.Length) * Transform.Translation(-bb.Min.X, -bb.Center.Y, -bb.Center.Z);
-                        transforms[idx] = Transform.Translation(0, bin.Index * gap, 0) * placeTin;
+                        var placement = Transform.Translation(off, 0, 0) * ProfileNestEngine.Orient(np.Orientation, np.Length) * Transform.Translation(-bb.Min.X, -bb.Center.Y, -bb.Center.Z);
+                        transforms[idx] = Transform.Translation(0, bin.Index * gap, 0) * placement;
                         var p = t.DuplicateBrep();
-                        p.Transform(placeTin);          // đầu tại x = off
+                        p.Transform(placement);          // đầu tại x = off
                         // Export geometry is copied before the row offset, so each file holds its
                         // own bar at Y = 0.
                         if (doExport) barGeometry.Add(p.DuplicateBrep()); // export dùng hệ toạ độ cây (trục +X)
