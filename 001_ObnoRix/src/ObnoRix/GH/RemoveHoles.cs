@@ -220,9 +220,9 @@ namespace ObnoRix.GH
                 info = "RemoveHoles: " + ex.Message;
             }
             string how = "RemoveHoles";
-            // plano marks that the fallback ran, so the merge result is only cached when it was
-            // made from the same Brep that the mesh path reuses.
-            bool plano = false;
+            // usedPlanarFallback marks that the fallback ran, so the merge result is only cached
+            // when it was made from the same Brep that the mesh path reuses.
+            bool usedPlanarFallback = false;
             if (result == null || !result.IsValid)
             {
                 result = RemovePlanarInnerLoops(brep, tol, out string planarInfo);
@@ -230,7 +230,7 @@ namespace ObnoRix.GH
                 cache.Done = true;
                 cache.Planar = result;
                 cache.Info = planarInfo;
-                plano = true;
+                usedPlanarFallback = true;
             }
             if (result == null || !result.IsValid)
             {
@@ -240,7 +240,7 @@ namespace ObnoRix.GH
             if (mergeCoplanar)
             {
                 var (merged, mergedCount) = MergeAllCoplanarFaces(result, tol, angleRad);
-                if (plano)
+                if (usedPlanarFallback)
                 {
                     cache.MergeDone = true;
                     cache.Merged = (merged, mergedCount);
