@@ -49,14 +49,14 @@ namespace ObnoRix.GH.SheetMetalV2
         /// </summary>
         protected override void SolveLicensedInstance(IGH_DataAccess da)
         {
-            double t = 0, r = 0, padDefK = 0.5, ratio = 0.5;
+            double t = 0, r = 0, kFactor = 0.5, ratio = 0.5;
             string matName = "";
             int rel = 0;
             bool quickK = false;
             Sm2.GetLen(da, 0, ref t);            // Toolkit unit-aware (Sm2.Profile)
             Sm2.GetLen(da, 1, ref r);
             da.GetData(2, ref matName);
-            da.GetData(3, ref padDefK);
+            da.GetData(3, ref kFactor);
             da.GetData(4, ref rel);
             da.GetData(5, ref ratio);
             // Backward-compat: nhiều definition v2 cũ trước field 6 → nếu không còn input, default = false
@@ -96,14 +96,14 @@ namespace ObnoRix.GH.SheetMetalV2
             }
 
             // Mode gập: phụ thuộc Quick K — default OFF (profile-aware), nếu vật liệu được chọn; ngược lại dùng KFactor
-            //   - QK on hoặc không có vật liệu → KFactor theo padDefK
+            //   - QK on hoặc không có vật liệu → KFactor theo kFactor
             //   - Ngược lại → FromProfile(materialId) dùng profile pad-specific table/autoEstimate
             if (resolvedMaterialId == null || quickK)
             {
                 // K is checked only on the K-factor path, so an out-of-range K is ignored while a
                 // material drives the bend table.
-                if (!(padDefK > 0 && padDefK < 1)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "K-factor phải trong (0; 1)."); return; }
-                cfg.Allowance = BendAllowanceSpec.KFactor(padDefK);
+                if (!(kFactor > 0 && kFactor < 1)) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "K-factor phải trong (0; 1)."); return; }
+                cfg.Allowance = BendAllowanceSpec.KFactor(kFactor);
                 // Nếu có material nhưng không chọn luật gập → set MaterialId vẫn cho Sm2.Folded/CostCalculator dùng
                 // (mass, vật liệu) — chỉ không dùng override gập.
                 if (resolvedMaterialId != null) cfg.Allowance.MaterialId = resolvedMaterialId;
@@ -121,7 +121,7 @@ namespace ObnoRix.GH.SheetMetalV2
             // was given, then the thickness.
             Message = resolvedMaterialId != null && !quickK
                 ? cfg.MaterialName + thickStr
-                : "K " + padDefK.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
+                : "K " + kFactor.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
                        + (resolvedMaterialId != null ? " " + cfg.MaterialName : "") + thickStr;
         }
 
