@@ -8,14 +8,14 @@ using Rhino.Geometry.Intersect;
 namespace ObnoRix.Utils.MetalDesign
 {
     /// <summary>
-    /// Phase 3.6 — Normal Cut, Simple Hole, Vent No Cross Fold, Cross Fold.
+    /// Normal Cut, Simple Hole, Vent No Cross Fold, Cross Fold.
     ///
     /// CONVENTION CHIỀU DAO CẮT: dao đặt trên mặt tấm chứa biên, lệch ra ngoài một đoạn pre-roll,
     /// rồi đâm NGƯỢC outward xuyên hết bề dày t đo được dưới biên.
     /// </summary>
     public static class SmCutEngine
     {
-        // ---------- 3.6.1 Normal Cut ----------
+        // ---------- Normal Cut ----------
 
         /// <summary>
         /// Tìm mặt tấm phẳng song song với biên cắt, chứa hình chiếu tâm biên và gần biên nhất.
@@ -116,7 +116,7 @@ namespace ObnoRix.Utils.MetalDesign
             return r;
         }
 
-        // ---------- 3.6.1 Simple Hole ----------
+        // ---------- Simple Hole ----------
 
         public static SmBuildResult Hole(Brep part, IList<Point3d> centers, double diameter, double tol)
         {
@@ -145,7 +145,7 @@ namespace ObnoRix.Utils.MetalDesign
             return r;
         }
 
-        // ---------- 3.6.1 Vent No Cross Fold ----------
+        // ---------- Vent No Cross Fold ----------
 
         /// <summary>
         /// Vent No Cross Fold: trừ gân (rib) và dầm (spar) khỏi vùng boundary, cắt các lỗ còn lại bằng Normal Cut.
@@ -219,7 +219,7 @@ namespace ObnoRix.Utils.MetalDesign
             return Curve.CreateBooleanDifference(region, cutters, tol) ?? Array.Empty<Curve>();
         }
 
-        // ---------- 3.6.2 Cross Fold ----------
+        // ---------- Cross Fold ----------
 
         /// <summary>Cross-Break (2 đường chéo qua điểm chọn) trên mặt phẳng tứ giác. Trả curve để Emboss (FORM).</summary>
         public static bool CrossBreak(Brep part, Point3d onFace, double tol, out List<Curve> lines, out string error)

@@ -9,7 +9,7 @@ using Rhino.Geometry;
 
 namespace ObnoRix.Utils.MetalDesign
 {
-    // Export DXF/sidecar (SPL-01 mục 17, OP-04). Renvabex tạm + xác minh + rename nguyên tử (M3).
+    // Export DXF/sidecar. Renvabex tạm + xác minh + rename nguyên tử.
     // Tên file: PartId + _REV-<rev>.
     public sealed class SmExportItem
     {
@@ -81,7 +81,7 @@ namespace ObnoRix.Utils.MetalDesign
             catch (UnauthorizedAccessException) { }
         }
 
-        // Sidecar JSON (SPL-01 mục 17): material, thickness, grain, BB, area, mass, contours,
+        // Sidecar JSON: material, thickness, grain, BB, area, mass, contours,
         // bends, warnings, units, provenance, version, checksum, layers.
         public static string Sidecar(SmPart part, SmDxfBuild build, string dxfName, SmValidationResult validation,
             bool acceptWarnings, SmDxfSettings settings, SmProfileHandle profile, string generator)

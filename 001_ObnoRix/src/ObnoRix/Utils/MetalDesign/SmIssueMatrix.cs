@@ -20,9 +20,9 @@ namespace ObnoRix.Utils.MetalDesign
     /// Value, Limit, Source and Action print only when non-empty, so the empty defaults keep them
     /// out of Line.
     /// </summary>
-    public string Value = "";                       // A9-RULE-CATALOG-V2
-    public string Limit = "";                       // A9-RULE-CATALOG-V2
-    public string Source = "";                      // A9-RULE-CATALOG-V2
+    public string Value = "";
+    public string Limit = "";
+    public string Source = "";
     public string Action = "";                      // hành động sửa cụ thể theo mã
     public string PartId = "";
     /// <summary>
@@ -140,7 +140,7 @@ namespace ObnoRix.Utils.MetalDesign
     public static SmSeverity Worst(IEnumerable<SmIssue> issues)
       => issues.Select(i => i.Severity).DefaultIfEmpty(SmSeverity.Info).Max();
 
-    /// <summary>Blocked when the set carries Error or Fatal (RULE-026).</summary>
+    /// <summary>Blocked when the set carries Error or Fatal.</summary>
     public static bool Blocks(SmSeverity s) => s >= SmSeverity.Error;
   }
 }
