@@ -30,7 +30,7 @@ namespace ObnoRix.Utils.MetalDesign
                 ThicknessMm = outcome.ThicknessMm,
                 FlatAreaMm2 = outcome.FlatAreaMm2,
                 DocToleranceMm = Math.Max(request.ModelTolerance * toMm, 1e-6),
-                Source = "Sheet Metal Unfold",
+                Source = SmConstants.UnfoldPatternSource,
             };
 
             // The outer loop is sorted first so the Outer contour comes before the inner ones.
