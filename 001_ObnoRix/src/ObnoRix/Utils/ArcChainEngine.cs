@@ -1359,11 +1359,10 @@ namespace ObnoRix.Utils
                 // The single arc must also match the combined length. This rules out an arc taking
                 // the other way round the same circle.
                 if (Math.Abs(merged.Length - l1) > 1e-6 * Math.Max(l1, 1.0)) return body;
-                var m_candidate = new SpanFit {
+                return new SpanFit {
                     Segs = new Curve[] { new ArcCurve(merged) },
                     Arcs = new Arc[] { merged }, Radii = new double[] { merged.Radius },
                     Dev = body.Dev, Break = 0.0 };
-                return m_candidate;
             }
 
             if (r1 == 0d && r2 == 0d)
