@@ -34,8 +34,8 @@ internal static class FingerJointEngine
 
         // Pha 1 — neo vào mặt Brep thật trên đường ghép.
         var mid = line.PointAtNormalizedLength(0.5);
-        if (!brep.ClosestPoint(mid, out var pt, out _, out _, out _, double.MaxValue, out var whn) ||
-            !whn.Unitize())
+        if (!brep.ClosestPoint(mid, out var pt, out _, out _, out _, double.MaxValue, out var faceNormal) ||
+            !faceNormal.Unitize())
             throw new ArgumentException("Không tìm được mặt Brep gần JoinLine.");
         double dist = pt.DistanceTo(mid);
         var box0 = brep.GetBoundingBox(true);
@@ -45,7 +45,7 @@ internal static class FingerJointEngine
         if (dist > 10 * tol)
             warnings.Add(FormattableString.Invariant(
                 $"JoinLine cách mặt tấm {dist:0.###}; đã chiếu lên mặt gần nhất."));
-        var n = Canonical(whn);
+        var n = Canonical(faceNormal);
         var rawD = line.PointAtEnd - line.PointAtStart;
         // The line direction is projected into the face plane so the frame stays orthonormal even
         // if the line is drawn slightly off the face.

@@ -127,7 +127,7 @@ public static partial class WaffleSheetEngine
                     double sinTheta = Vector3d.CrossProduct(nU, nV).Length;
                     double cosTheta = Math.Abs(nU * nV);
                     report.AngleDegrees = Math.Asin(Math.Min(1.0, sinTheta)) * 180.0 / Math.PI;
-                    // Near-parallel panels would need a slot width of wallCosine / sinTheta that
+                    // Near-parallel panels would need a slot width of slotClearance / sinTheta that
                     // grows without bound, so the pair is skipped.
                     if (sinTheta <= 1.0e-6)
                     {
@@ -136,15 +136,15 @@ public static partial class WaffleSheetEngine
                     }
 
                     // Cửa sổ = bề dày + khe rời
-                    double wallCosine = wallClearance + thickness * cosTheta;
-                    // A sharp angle is only reported, and the slot is still built; e.g. wallCosine
+                    double slotClearance = wallClearance + thickness * cosTheta;
+                    // A sharp angle is only reported, and the slot is still built; e.g. slotClearance
                     // 10 at 20 degrees (sin 0.342) gives a width of about 29.2.
                     if (sinTheta < minSin)
                     {
                         report.Note = string.Create(CultureInfo.InvariantCulture,
-                            $"goc nho hon {options.MinAngleDegrees:0.#} do, ranh rong {wallCosine / sinTheta:0.0}");
+                            $"goc nho hon {options.MinAngleDegrees:0.#} do, ranh rong {slotClearance / sinTheta:0.0}");
                         result.Log.Add(string.Create(CultureInfo.InvariantCulture,
-                            $"U{u}-V{v}: góc quá nhọn, rãnh rộng {wallCosine / sinTheta:0.0}."));
+                            $"U{u}-V{v}: góc quá nhọn, rãnh rộng {slotClearance / sinTheta:0.0}."));
                     }
 
                     // Hướng mở theo đầu hở của hai tấm; nếu cả hai đầu đều hợp thì chọn theo reference.
@@ -196,18 +196,18 @@ public static partial class WaffleSheetEngine
 
                     // Half the gap is used as the overlap past the joint midpoint, but never less
                     // than 5·tol.
-                    double halfClance = Math.Max(5.0 * tol, options.Gap * 0.5);
+                    double halfClearance = Math.Max(5.0 * tol, options.Gap * 0.5);
 
                     var reliefsU = new List<Brep>();
                     var reliefsV = new List<Brep>();
 
                     var cutterU = BuildCutter(
-                        midU, midV, joint, mid, nU, openU, wallCosine, wallClearance, sinTheta,
-                        thickness, reachU, halfClance, options, tol, offsets, out double widthU,
+                        midU, midV, joint, mid, nU, openU, slotClearance, wallClearance, sinTheta,
+                        thickness, reachU, halfClearance, options, tol, offsets, out double widthU,
                         reliefsU, result.Log, $"U{u}-V{v} (U)");
                     var cutterV = BuildCutter(
-                        midV, midU, joint, mid, nV, openV, wallCosine, wallClearance, sinTheta,
-                        thickness, reachV, halfClance, options, tol, offsets, out double widthV,
+                        midV, midU, joint, mid, nV, openV, slotClearance, wallClearance, sinTheta,
+                        thickness, reachV, halfClearance, options, tol, offsets, out double widthV,
                         reliefsV, result.Log, $"U{u}-V{v} (V)");
                     // The wider of the two slots is reported, since both are derived from the same
                     // clearance but can widen by wall traces.

@@ -285,13 +285,13 @@ namespace ObnoRix.Utils.MetalDesign
                     var step = T2[cur].Value * worked[i].FoldStep();
                     foreach (var (s1, s2) in cA[i])
                     {
-                        int nother = na ? s2 : s1;
+                        int other = na ? s2 : s1;
                         // Pieces already placed keep their first transform; -1 marks a sample that
                         // hit no piece.
-                        if (nother >= 0 && T2[nother] == null)
+                        if (other >= 0 && T2[other] == null)
                         {
-                            T2[nother] = step;
-                            queue.Enqueue(nother);
+                            T2[other] = step;
+                            queue.Enqueue(other);
                         }
                     }
                 }

@@ -459,9 +459,9 @@ public static class SmFormEngine
                     }
                     // Stretch of the bridge strip: the developed width of the section divided by
                     // its flat span, minus one. With a developed width of 10.4 over 10 it is 4%.
-                    var gannB = (secB.DevelopedWidth - (length + 2 * rBB)) / (length + 2 * rBB);
+                    var bridgeStretch = (secB.DevelopedWidth - (length + 2 * rBB)) / (length + 2 * rBB);
                     note = string.Format(inv, "Bridge lance {0:0.###} × {1:0.###} cao {2:0.###} dốc {3:0.#}° · dải cầu giãn {4:0.##}%",
-                        length, size, height, angleDeg, gannB * 100);
+                        length, size, height, angleDeg, bridgeStretch * 100);
                     break;
                 }
                 default:
