@@ -20,7 +20,7 @@ namespace JaldaTec.Kernel.Profiles
         /// <summary>
         /// Thickness equality uses a ±0.01 band so that 1.20 matches 1.2 in table lookups.
         /// </summary>
-        public const double ThicknessMatchToleranceMm = 0.01;   // P-D1: 1.20 ≠ 1.2
+        public const double ThicknessMatchToleranceMm = 0.01;   // 1.20 ≠ 1.2
         /// <summary>
         /// A lower number means higher precedence: thin tables come first, then material tables,
         /// then DIN, then K, with grooves last at 9000 and up.

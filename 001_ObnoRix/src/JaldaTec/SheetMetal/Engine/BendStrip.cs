@@ -6,7 +6,7 @@ using JaldaTec.SheetMetal.Model;
 namespace JaldaTec.SheetMetal.Engine
 {
     /// <summary>
-    /// Bend 4.0 — bend là MẶT HÌNH HỌC DẪN XUẤT, không phải thông số.
+    /// Bend là MẶT HÌNH HỌC DẪN XUẤT, không phải thông số.
     /// Strip surface S: u∈[0,Length], v∈[0,Allowance], nằm phẳng z=0, pháp tuyến +Z.
     /// Tiếp tuyến strip-space: v=0 (→ axis A), v=Allowance (→ axis B).
     /// BK: nếu StripRegion==null thì strip = hình chữ nhật nguyên vẹn.

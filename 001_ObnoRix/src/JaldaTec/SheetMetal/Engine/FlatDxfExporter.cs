@@ -5,7 +5,7 @@ using JaldaTec.SheetMetal.Model;
 
 namespace JaldaTec.SheetMetal.Engine;
 
-/// <summary>Tên layer DXF theo role — PLAN_SHEET_METAL §17. Cấu hình được.</summary>
+/// <summary>Tên layer DXF theo role. Cấu hình được.</summary>
 public sealed class FlatDxfOptions
 {
     /// <summary>built-in: "JaldaTec" | "Layer0" | "BendAngle" | "CypCut" | "SigmaNEST" | "Lantek" | "SoltavanLaser".</summary>
@@ -24,7 +24,7 @@ public sealed class FlatDxfOptions
     }
 }
 
-/// <summary>Renvabex phôi ra DXF R12 — PLAN_SHEET_METAL §3.22, §17, §24.</summary>
+/// <summary>Renvabex phôi ra DXF R12.</summary>
 public static class FlatDxfExporter
 {
     /// <summary>Dựng DXF in-memory (test so sánh từng dòng trước khi lên đĩa).</summary>

@@ -16,9 +16,9 @@ public sealed class FlatPattern
     public List<FlatForm> Forms { get; } = new();        // outline cạnh dập nổi/lõm — layer FORM
     public List<FlatCrossBreak> CrossBreaks { get; } = new();  // dải xẻ chéo — layer BEND + note
     public OrientedRect BoundingBox { get; set; }
-    /// <summary>Ánh xạ panel → tọa độ phôi flat 2D (§24.3).</summary>
+    /// <summary>Ánh xạ panel → tọa độ phôi flat 2D.</summary>
     public Dictionary<string, Xform2> PanelToFlat { get; } = new();
-    /// <summary>Định dạng note kỹ thuật + độ chính xác (§24.3).</summary>
+    /// <summary>Định dạng note kỹ thuật + độ chính xác.</summary>
     public string NoteFormat { get; set; } = "<bend-direction> <bend-angle>° R <bend-radius>";
     public int NotePrecision { get; set; } = 2;
     /// <summary>

@@ -4,7 +4,7 @@ using JaldaTec.Kernel.Geometry;
 
 namespace JaldaTec.SheetMetal.Engine;
 
-/// <summary>Tóm đặc trưng phôi phẳng cho test so golden (REGEN_PLAN §19 Bước 0).</summary>
+/// <summary>Tóm đặc trưng phôi phẳng cho test so golden.</summary>
 public static class FlatSummary
 {
     public static string Of(RegenResult res)

@@ -7,7 +7,7 @@ namespace JaldaTec.SheetMetal.Engine;
 /// <summary>
 /// Đệm profile vào phần thuộc: chi tiết bend + item dây chuyền — trừ khi CHÍNH bạn đã
 /// đặt bù/ĐBB riêng (explicit). Đây là đường tam từ dưới lên duy nhất cắm profile vào
-/// event lưới (§5.9 T2); gồm cả at-creation (lúc thiết kế) — §1 "profile tại lúc tạo".
+/// event lưới; gồm cả at-creation (lúc thiết kế) — "profile tại lúc tạo".
 /// </summary>
 public static class ProfileStamp
 {
@@ -36,7 +36,7 @@ public static class ProfileStamp
         // Without force, an existing signature is kept, so the part holds the profile it was
         // created with.
         if (!force && !string.IsNullOrEmpty(s.ProfileSignature))
-            return false; // đã đệm (dashboard báo khi profile ĐỔI chữ ký §5.9 T3)
+            return false; // đã đệm (dashboard báo khi profile ĐỔI chữ ký)
         var sig = ShopProfile.ShortSignature(profile);
         // Returns false when nothing changed, so callers save only on real changes.
         if (s.ProfileSignature == sig && s.ProfileId == profile.ProfileId)
@@ -46,7 +46,7 @@ public static class ProfileStamp
         return true;
     }
 
-    /// <summary>Cảnh báo lệch profile (§5.9 T3): chi tiết đã mang chữ ký profile khác profile
+    /// <summary>Cảnh báo lệch profile: chi tiết đã mang chữ ký profile khác profile
     /// hiện hành ⇒ phôi khác; không tự đổi phôi.</summary>
     internal static void Check(RegenContext ctx, ToolCore.SheetMetal.ManufacturingProfileDocument profile)
     {

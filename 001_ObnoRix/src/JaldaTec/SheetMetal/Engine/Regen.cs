@@ -8,12 +8,12 @@ using ToolCore.SheetMetal;
 namespace JaldaTec.SheetMetal.Engine;
 
 /// <summary>
-/// Vòng regen đầy đủ: GA5 — features chạy thật; &ge;1 panel &rarr; gập on-demand
+/// Vòng regen đầy đủ: features chạy thật; &ge;1 panel &rarr; gập on-demand
 /// (PoseSolver) + trải phẳng + flat props + DFM + cut list.
 /// </summary>
 public static class Regen
 {
-    /// <summary>GA44 — gauge bookkeeping: formulas → bán kính lẻ; bề dày lệch gauge → warning.</summary>
+    /// <summary>Gauge bookkeeping: formulas → bán kính lẻ; bề dày lệch gauge → warning.</summary>
     internal static void CheckGauge(RegenContext ctx)
     {
         SmSettings s = ctx.Part.Settings;
@@ -44,9 +44,9 @@ public static class Regen
     {
         // An explicit rollback argument overrides the part's stored rollback point; the stored one
         // is used only when the argument is null.
-        rollbackBefore ??= part.RollbackBefore; // GA33 — tham số thắng model
+        rollbackBefore ??= part.RollbackBefore; // tham số thắng model
         var ctx = new RegenContext(part, profile, tol);
-        ProfileStamp.Check(ctx, profile); // GA46 — UnfoldRules fingerprint
+        ProfileStamp.Check(ctx, profile); // UnfoldRules fingerprint
         var result = new RegenResult(ctx.State);
         // Written as a negated comparison so that a NaN thickness is also rejected, not just zero
         // or negative values.
@@ -92,8 +92,8 @@ public static class Regen
             if (ctx.UnfoldedBends.Count == 0)
             {
                 result.Folded = PoseSolver.Solve(ctx.State, ctx.RootPanelId, ctx.RootFrame, part.Settings.Thickness, null, tol);
-                PanelInterference.Check(ctx, result.Folded, part.Settings.Thickness); // GA15 — DFM-004
-                PanelInterference.CheckBends(ctx, result.Folded, part.Settings.Thickness); // GA32 — DFM-005
+                PanelInterference.Check(ctx, result.Folded, part.Settings.Thickness);
+                PanelInterference.CheckBends(ctx, result.Folded, part.Settings.Thickness);
             }
             else
             {
@@ -143,7 +143,7 @@ public static class Regen
         return result;
     }
 
-    /// <summary>GA10 — BendAllowance đầy đủ chỉ cho bend đang bị regen engine consume.</summary>
+    /// <summary>BendAllowance đầy đủ chỉ cho bend đang bị regen engine consume.</summary>
     internal static void ComputeBends(RegenContext ctx)
     {
         SmSettings s = ctx.Part.Settings;
@@ -151,7 +151,7 @@ public static class Regen
         {
             // A bend that already has a result keeps it, so re-running this never overwrites an
             // allowance set earlier.
-            if (b.Result != null) continue; // Double-Bend đã gắn (FL-019)
+            if (b.Result != null) continue; // Double-Bend đã gắn
             BendAllowanceSpec spec = b.AllowanceOverride ?? s.Allowance;
             // Hems and bends of nearly 180° use the hem formula; the general resolver is not used
             // for them.
@@ -161,14 +161,14 @@ public static class Regen
                 // A hem rule lookup happens only for the LookupYr quick type; K-factor uses the
                 // value given, and other types get the geometric 0.5.
                 UnfoldRuleRow? hemRow = quick || spec.Quick != QuickAllowanceType.LookupYr
-                    ? null : BendMathFacade.FindHemRule(ctx.Profile, spec.MaterialId, s.Thickness, b.InnerRadius); // GA34 — gấp vào
+                    ? null : BendMathFacade.FindHemRule(ctx.Profile, spec.MaterialId, s.Thickness, b.InnerRadius); // gấp vào
                 double kh = quick ? spec.QuickValue : hemRow?.KFactor ?? 0.5;
                 // SM-W023 marks a non-K-factor hem that found no rule and fell back to the
                 // geometric K of 0.5.
                 b.Result = BendResult.Geometric(BendMathFacade.HemAllowance(b.AngleDeg, b.InnerRadius, s.Thickness, kh), kh,
                     hemRow?.Id ?? "hem-geometric", !quick && hemRow == null ? new List<string> { "SM-W023" } : new List<string>());
             }
-            else b.Result = BendMathFacade.Resolve(ctx.Profile, spec, b.AngleDeg, b.InnerRadius, s.Thickness); // GA42 — per-bend override
+            else b.Result = BendMathFacade.Resolve(ctx.Profile, spec, b.AngleDeg, b.InnerRadius, s.Thickness); // per-bend override
             if (!b.Result.Known) ctx.Log(MessageLevel.Error, "SM-E150", b.CreatedBy, $"Bend {b.Id}: {b.Result.Reason}");
             foreach (string w in b.Result.Warnings)
                 ctx.Log(w.StartsWith("SM-I", StringComparison.Ordinal) ? MessageLevel.Info : MessageLevel.Warning, w, b.CreatedBy,

@@ -44,9 +44,9 @@ public sealed class RegenContext
 
     private readonly HashSet<string> _usedEdges = new();
 
-    /// <summary>Bend command đang preview — fold up chỉ top-level bend trong tập này (TP-002).</summary>
+    /// <summary>Bend command đang preview — fold up chỉ top-level bend trong tập này.</summary>
     public HashSet<string> UnfoldedBends { get; } = new();
-    /// <summary>Solve phải reset về pose valid cho panel này (root / goal còn sống / neo trải-rời) — ≠ nóng (TP-029).</summary>
+    /// <summary>Solve phải reset về pose valid cho panel này (root / goal còn sống / neo trải-rời) — ≠ nóng.</summary>
     public string? UnfoldFixedPanelId { get; set; }
 
     /// <summary>Log message. <paramref name="featureId"/> rỗng = ảnh hưởng toàn part.</summary>

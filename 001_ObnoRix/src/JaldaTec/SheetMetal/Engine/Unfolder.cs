@@ -6,14 +6,14 @@ using JaldaTec.SheetMetal.Model;
 namespace JaldaTec.SheetMetal.Engine;
 
 /// <summary>
-/// Trải flat pattern (Fase 9). Panel cấp ngoài nối nhau qua bend line; quay
+/// Trải flat pattern. Panel cấp ngoài nối nhau qua bend line; quay
 /// quanh cạnh chung cho tới khi mọi panel có vị trí phẳng. Vùng uốn ăn ngược
 /// vào panel theo BA (allowance đã trừ) và được cộng lại là một dải vật liệu.
 ///
 /// Bend chưa có allowance, chu trình không khớp và panel không nối tới panel
 /// cố định đều được báo lỗi.
 ///
-/// Sau trải: kiểm chồng dải uốn, gusset, treatments (Fase 10), bounding box.
+/// Sau trải: kiểm chồng dải uốn, gusset, treatments, bounding box.
 /// Layout bỏ qua giai đoạn dải thật.
 /// </summary>
 public static class Unfolder
@@ -22,7 +22,7 @@ public static class Unfolder
                                     List<RegenMessage> messages, double tol = 1e-6)
         => Core(state, fixedPanelId, settings, messages, tol, layoutOnly: false);
 
-    /// <summary>Panel layout (Fase 12): chỉ outline phẳng hoá + thứ tự bend, không
+    /// <summary>Panel layout: chỉ outline phẳng hoá + thứ tự bend, không
     /// dựng dải vật liệu/kiểm chồng/bounding box/notes. Dùng cho panel vẽ phẳng và
     /// để Rebend/Rip làm việc trên trải phẳng tiết diện thật, không offset.</summary>
     public static FlatPattern Layout(PbgState state, string fixedPanelId,
@@ -277,7 +277,7 @@ public static class Unfolder
             }
         }
 
-        // Fase 10: treatments sau trải.
+        // Treatments sau trải.
         FlatTreatments.Apply(flat, settings, messages, tol);
 
         // Bounding box trên outline sau treatments.

@@ -6,7 +6,7 @@ using JaldaTec.SheetMetal.Model;
 
 namespace JaldaTec.SheetMetal.Features;
 
-/// <summary>Vent feature (R4).</summary>
+/// <summary>Vent feature.</summary>
 [DataContract(Name = "Vent", Namespace = "jaldatec")]
 public sealed class VentFeature : SmFeature
 {
@@ -176,7 +176,7 @@ public sealed class VentFeature : SmFeature
     }
 }
 
-/// <summary>CrossBreak feature (R4).</summary>
+/// <summary>CrossBreak feature.</summary>
 [DataContract(Name = "CrossBreak", Namespace = "jaldatec")]
 public sealed class CrossBreakFeature : SmFeature
 {
@@ -222,7 +222,7 @@ public sealed class CrossBreakFeature : SmFeature
     }
 }
 
-/// <summary>Gusset feature (R4).</summary>
+/// <summary>Gusset feature.</summary>
 [DataContract(Name = "Gusset", Namespace = "jaldatec")]
 public sealed class GussetFeature : SmFeature
 {

@@ -6,7 +6,7 @@ using JaldaTec.SheetMetal.Model;
 
 namespace JaldaTec.SheetMetal.Features;
 
-/// <summary>Jog (step) sketched — v1.5.22c, lịch V5.
+/// <summary>Jog (step) sketched.
 ///
 /// Cạnh của profile định vị bước theo 1 trong 3 chuẩn (<see cref="JogDimension"/>): ngược chiều hoặc cùng chiều gập.
 /// Giữa là tiết diện chữ Z (hoặc biến thể), mỗi nửa tính bằng đúng dung sai gập dùng chung với Sketched Bend.
@@ -50,7 +50,7 @@ public sealed class JogFeature : SmFeature
     [DataMember(Order = 20)]
     public bool FixProjectedLength { get; set; } = true;
 
-    // Up To Point/Surface (đợt 1): dọc trục pháp tuyến từ dây dẫn — Dimension/Direction giữ nguyên nghĩa.
+    // Up To Point/Surface: dọc trục pháp tuyến từ dây dẫn — Dimension/Direction giữ nguyên nghĩa.
     [DataMember(Order = 21, EmitDefaultValue = false)]
     public Vec3? UpToPoint { get; set; }
 

@@ -6,7 +6,7 @@ using JaldaTec.SheetMetal.Model;
 namespace JaldaTec.SheetMetal.Features;
 
 /// <summary>
-/// Rigid transform d -> d(x) + T (docs/01 §5.4.2). Axes are kept as a basis:
+/// Rigid transform d -> d(x) + T. Axes are kept as a basis:
 /// only reflections flip orientation (determinant -1).
 /// </summary>
 public readonly struct Rigid3 {
@@ -80,7 +80,7 @@ public readonly struct Rigid3 {
 }
 
 /// <summary>
-/// Copies source features N times with rigid transforms (docs/01 §5.4.7). Each copy
+/// Copies source features N times with rigid transforms. Each copy
 /// is an ordinary feature instance with its own ID, parameter override and remap.
 /// </summary>
 [DataContract(Name = "Pattern", Namespace = "jaldatec")]
@@ -89,50 +89,50 @@ public sealed class PatternFeature : SmFeature {
     [DataMember(Order = 10)]
     public List<string> SourceIds { get; set; } = [];
 
-    /// <summary>Step N1: feature type name stored in .rit JSON.</summary>
+    /// <summary>Feature type name stored in .rit JSON.</summary>
     public override string TypeName => "Pattern";
 
-    /// <summary>Step N1: linear, circular or mirror pattern kind.</summary>
+    /// <summary>Linear, circular or mirror pattern kind.</summary>
     [DataMember(Order = 11)]
     public PatternKind Kind { get; set; }
 
-    /// <summary>Step N1: rotation axis point or mirror-plane point.</summary>
+    /// <summary>Rotation axis point or mirror-plane point.</summary>
     [DataMember(Order = 12)]
     public Vec3 Point { get; set; }
 
-    /// <summary>Step N1: primary linear direction, rotation axis direction or mirror-plane normal.</summary>
+    /// <summary>Primary linear direction, rotation axis direction or mirror-plane normal.</summary>
     [DataMember(Order = 13)]
     public Vec3 Direction { get; set; } = Vec3.UnitX;
 
-    /// <summary>Step N1: primary spacing in millimetres.</summary>
+    /// <summary>Primary spacing in millimetres.</summary>
     [DataMember(Order = 14)]
     public double Spacing { get; set; } = 20;
 
-    /// <summary>Step N1: primary copy count including the original.</summary>
+    /// <summary>Primary copy count including the original.</summary>
     [DataMember(Order = 15)]
     public int Count { get; set; } = 2;
 
-    /// <summary>Step N2: second linear direction.</summary>
+    /// <summary>Second linear direction.</summary>
     [DataMember(Order = 16)]
     public Vec3 Direction2 { get; set; }
 
-    /// <summary>Step N2: second spacing.</summary>
+    /// <summary>Second spacing.</summary>
     [DataMember(Order = 17)]
     public double Spacing2 { get; set; }
 
-    /// <summary>Step N2: second copy count including the original.</summary>
+    /// <summary>Second copy count including the original.</summary>
     [DataMember(Order = 18)]
     public int Count2 { get; set; } = 1;
 
-    /// <summary>Step N3: total circular angle.</summary>
+    /// <summary>Total circular angle.</summary>
     [DataMember(Order = 19)]
     public double AngleDeg { get; set; } = 90;
 
-    /// <summary>Step N3: equal angular spacing flag.</summary>
+    /// <summary>Equal angular spacing flag.</summary>
     [DataMember(Order = 20)]
     public bool EqualSpacing { get; set; }
 
-    /// <summary>Step N3: skipped one-based copy indexes.</summary>
+    /// <summary>Skipped one-based copy indexes.</summary>
     [DataMember(Order = 21)]
     public List<int> Skip { get; set; } = [];
 
@@ -141,7 +141,7 @@ public sealed class PatternFeature : SmFeature {
         return SourceIds;
     }
 
-    /// <summary>Linear (N1/N2), circular or mirror (N3).</summary>
+    /// <summary>Linear, circular or mirror.</summary>
     public List<Rigid3> Transforms() {
         List<Rigid3> result = [];
         if (Kind == PatternKind.Mirror) {

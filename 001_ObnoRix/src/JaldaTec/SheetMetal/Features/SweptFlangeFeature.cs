@@ -7,7 +7,7 @@ using JaldaTec.SheetMetal.Model;
 
 namespace JaldaTec.SheetMetal.Features;
 
-/// <summary>Swept Flange v1 (plan §7.7): tiết diện trong mặt phẳng cắt (do người dùng dựng) + dọc theo tập cạnh.
+/// <summary>Swept Flange: tiết diện trong mặt phẳng cắt (do người dùng dựng) + dọc theo tập cạnh.
 /// Đỉnh profile là đỉnh bên ngoài của nếp, mốc OuterVirtualSharp. Tiết diện đa đoạn qua <see cref="ToSegments"/>
 /// → MiterFlangeFeature per cạnh.</summary>
 [DataContract(Name = "SweptFlange", Namespace = "jaldatec")]
