@@ -48,7 +48,7 @@ namespace RalveLio.GHComponent
                 // Geometry made inside Grasshopper has an empty reference ID. It is still output,
                 // but counted so one warning covers all such items.
                 if (goo.ReferenceID == Guid.Empty) unreferenced++;
-                result.Add((object)goo.ReferenceID);
+                result.Add(goo.ReferenceID);
             }
             if (unreferenced > 0)
             {

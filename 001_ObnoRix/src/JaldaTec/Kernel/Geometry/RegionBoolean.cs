@@ -382,7 +382,7 @@ namespace JaldaTec.Kernel.Geometry
             int best = -1;
             double bestTurn = double.MaxValue;
             var inDir = EndTangent (cur.Segment, true);
-            var cands = BruteForce ? System.Linq.Enumerable.Range (0, segs.Count) : (IEnumerable<int>)grid.Near (cur.E);
+            var cands = BruteForce ? System.Linq.Enumerable.Range (0, segs.Count) : grid.Near (cur.E);
             foreach (int i in cands)
                 {
                 if (used[i]) continue;
@@ -947,7 +947,7 @@ namespace JaldaTec.Kernel.Geometry
                 if (removed[i]) continue;
                 // Candidates come from the grid around the start point and must come after i, so
                 // each pair is compared only once.
-                var cands = BruteForce ? (IEnumerable<int>)System.Linq.Enumerable.Range (i + 1, pieces.Count - i - 1) : System.Linq.Enumerable.Where (grid.Near (pieces[i].S), j => j > i);
+                var cands = BruteForce ? System.Linq.Enumerable.Range (i + 1, pieces.Count - i - 1) : System.Linq.Enumerable.Where (grid.Near (pieces[i].S), j => j > i);
                 foreach (int j in cands)
                     {
                     if (removed[j]) continue;

@@ -157,7 +157,7 @@ public static class SwBendTableImport
                     var ri = b.RadiiMm.FindIndex(x => Math.Abs(x - r) < 1e-9);
                     // A grid point that a block does not define stays null rather than being
                     // filled.
-                    tr.Values.Add(ai >= 0 && ri >= 0 ? b.Values[ai][ri] : (double?)null);
+                    tr.Values.Add(ai >= 0 && ri >= 0 ? b.Values[ai][ri] : null);
                 }
             }
         return tr;
