@@ -189,8 +189,7 @@ namespace RalveLio.ClassUseful
             double paramter1 = ivdomian1.ParameterAt(0.5);
             Vector3d normal = srf.NormalAt(paramter0, paramter1);
             Point3d pt = srf.PointAt(paramter0, paramter1);
-            Plane centroid = new Plane(pt, normal);
-            return centroid;
+            return new Plane(pt, normal);
         }
         public static List<BrepFace> AdjacentEdgeFace(Brep brep, Curve curve)
         {

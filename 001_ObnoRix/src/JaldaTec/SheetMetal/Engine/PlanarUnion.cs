@@ -36,8 +36,7 @@ public static class PlanarUnion
         // Order matters: cancelling needs shared edges split into identical pieces first, and
         // chaining needs the shared pieces gone.
         List<LoopSegment> split = SplitCollinear(raw, tol), kept = Cancel(split, tol);
-        Output output = Chain(kept, tol);
-        return output;
+        return Chain(kept, tol);
     }
 
     /// <summary>Tách cạnh thẳng tại đầu mút của các cạnh thẳng khác nằm trên cùng đường thẳng;
