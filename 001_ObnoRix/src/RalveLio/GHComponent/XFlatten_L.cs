@@ -327,22 +327,22 @@ namespace RalveLio.GHComponent
             // Patterns produces the grid, the labels and the per-cell W/L values. It also replaces
             // the DotOutputs field that the preview draws.
             RalveLio.ClassUseful.UsefulFunctions.Patterns(allVertex, row,
-                out List<Brep> Flat_vertex, out List<Curve> Grids, out List<TextEntity> Text_part_number, out DotOutputs, out List<double> DatumWidths, out List<double> DatumLengths, out double DistanceX, out List<Rectangle3d> rectangle, out List<TextEntity> PartNumberRevival);
+                out List<Brep> Flat_vertex, out List<Curve> Grids, out List<TextEntity> Text_part_number, out DotOutputs, out List<double> DatumWidths, out List<double> DatumLengths, out double DistanceX, out List<Rectangle3d> rectangle, out List<TextEntity> CellPartNumbers);
 
             foreach (Curve grid in Grids)
             {
                 Curve line_renvabex_L = null, line_renvabex_W = null;
-                Curve[] greche = grid.DuplicateSegments();
+                Curve[] gridSegments = grid.DuplicateSegments();
                 List<Curve> sorts = new List<Curve>(), sortss = new List<Curve>();
 
-                foreach (Curve greches in greche)
+                foreach (Curve gridSegment in gridSegments)
                 {
-                    double angle = Vector3d.VectorAngle(greches.PointAtEnd - greches.PointAtStart, Plane.WorldXY.XAxis);
+                    double angle = Vector3d.VectorAngle(gridSegment.PointAtEnd - gridSegment.PointAtStart, Plane.WorldXY.XAxis);
                     // Axis-aligned segments are split into edges parallel to X and all others.
                     // Each grid cell is assumed to be a rectangle with exactly two of each,
                     // otherwise indexing throws.
-                    if (angle.CompareTo(0) == 0 || angle.CompareTo(Math.PI) == 0) { sorts.Add(greches); }
-                    else { sortss.Add(greches); }
+                    if (angle.CompareTo(0) == 0 || angle.CompareTo(Math.PI) == 0) { sorts.Add(gridSegment); }
+                    else { sortss.Add(gridSegment); }
                 }
 
                 Point3d mid_P = UsefulFunctions.CrvMidPoint(sorts[0]);
@@ -425,7 +425,7 @@ namespace RalveLio.GHComponent
             DA.SetDataList(4, LinearDimensionsW);
             DA.SetDataList(5, LinearDimensionsL);
             DA.SetDataList(6, Text_part_number);
-            DA.SetDataList(7, PartNumberRevival);
+            DA.SetDataList(7, CellPartNumbers);
             DA.SetDataList(8, BendInfomations);
         }
 
@@ -441,8 +441,8 @@ namespace RalveLio.GHComponent
 
             BendInfomations = new List<string>();
 
-            string wq = "部品番号,材質,W,L,A寸法,B寸法,A寸法ケガキ,B寸法ケガキ,曲げ角度,曲げ方向\n";
-            BendInfomations.Add(wq);
+            string csvText = "部品番号,材質,W,L,A寸法,B寸法,A寸法ケガキ,B寸法ケガキ,曲げ角度,曲げ方向\n";
+            BendInfomations.Add(csvText);
 
             for (int i = 0; i < partnumber.Count; i++)
             {
@@ -464,9 +464,9 @@ namespace RalveLio.GHComponent
             $"{nameR_sizeA},{nameR_sizeB},{name_angle},{name_direct}\n";
 
                 BendInfomations.Add(CsvLine);
-                wq += CsvLine;
+                csvText += CsvLine;
             }
-            return wq;
+            return csvText;
         }
 
         public override void DrawViewportWires(IGH_PreviewArgs args)

@@ -61,15 +61,15 @@ namespace RalveLio.GHComponent
                 }
 
                 // ── Cách tính cũ, giữ nguyên từng dòng (file .gh cũ dựa vào nó) ──
-                var led = brep.Faces[0].DuplicateFace(false);
+                var faceBrep = brep.Faces[0].DuplicateFace(false);
                 NurbsSurface oldSurface = null;
-                if (led != null && led.Faces.Count > 0)
+                if (faceBrep != null && faceBrep.Faces.Count > 0)
                 {
                     // ShrinkFaces trims the duplicated face's underlying surface to its trims
                     // before the UV domain midpoint is taken, so the legacy point depends on this
                     // step.
-                    led.Faces.ShrinkFaces();
-                    oldSurface = led.Faces[0].ToNurbsSurface();
+                    faceBrep.Faces.ShrinkFaces();
+                    oldSurface = faceBrep.Faces[0].ToNurbsSurface();
                 }
 
                 if (oldSurface != null)

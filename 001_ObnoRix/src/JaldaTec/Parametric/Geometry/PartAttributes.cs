@@ -114,11 +114,11 @@ public static class PartAttributes
         // Decided from the snapshot already on the surface, before this pass writes a new one.
         bool synced = Snapshot(state.current(SyncKey)) != null;
 
-        foreach ((string doorKey, string partKey) in FabKeys.PropertyMap)
+        foreach ((string propertyKey, string partKey) in FabKeys.PropertyMap)
         {
             // A missing or empty part property writes nothing, leaving any existing userstring as
             // it is unless the identity clearing below applies.
-            if (part.Properties.TryGetValue(doorKey, out string value) && !string.IsNullOrEmpty(value))
+            if (part.Properties.TryGetValue(propertyKey, out string value) && !string.IsNullOrEmpty(value))
             {
                 state.Set(partKey, value);
             }
@@ -185,15 +185,15 @@ public static class PartAttributes
             // Missing and whitespace-only values both become empty, which removes the identity
             // property.
             string value = (current(key) ?? "").Trim();
-            if (Identity.TryGetValue(key, out string doorKey))
+            if (Identity.TryGetValue(key, out string propertyKey))
             {
                 if (value.Length > 0)
                 {
-                    part.Properties[doorKey] = value;
+                    part.Properties[propertyKey] = value;
                 }
                 else
                 {
-                    part.Properties.Remove(doorKey);
+                    part.Properties.Remove(propertyKey);
                 }
                 changed = true;
             }

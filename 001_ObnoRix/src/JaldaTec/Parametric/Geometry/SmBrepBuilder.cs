@@ -410,8 +410,8 @@ public static class SmBrepBuilder
         Point3d pb = basePt + RhinoConvert.ToVector(g.DirB) * g.LegB * toDoc;
         // The base corner is pushed back along both legs by half the thickness so the gusset
         // overlaps the sheet and the union merges it instead of touching at a line.
-        Point3d hilo = basePt - RhinoConvert.ToVector(g.DirA + g.DirB) * (thicknessMm / 2.0) * toDoc;
-        Curve wire = new PolylineCurve(new[] { hilo, pa, pb, hilo });
+        Point3d insetBase = basePt - RhinoConvert.ToVector(g.DirA + g.DirB) * (thicknessMm / 2.0) * toDoc;
+        Curve wire = new PolylineCurve(new[] { insetBase, pa, pb, insetBase });
         Vector3d axis = RhinoConvert.ToVector(g.Axis) * g.Width * toDoc;
         Surface? ext = Surface.CreateExtrusion(wire, axis);
         Brep? b = ext?.ToBrep()?.CapPlanarHoles(tol);

@@ -30,19 +30,19 @@ namespace JaldaTec.SheetMetal.Engine
         public Dictionary<string, string> ToSolidWorksNames()
             => new Dictionary<string, string>
             {
-                ["Bounding Box Length"] = atl(BoundingBoxLength),
-                ["Bounding Box Width"] = atl(BoundingBoxWidth),
-                ["Sheet Metal Thickness"] = atl(SheetMetalThickness),
-                ["Bounding Box Area"] = atl(BoundingBoxArea),
-                ["Bounding Box Area-Blank"] = atl(BoundingBoxAreaBlank),
-                ["Cutting Length-Outer"] = atl(CuttingLengthOuter),
-                ["Cutting Length-Inner"] = atl(CuttingLengthInner),
+                ["Bounding Box Length"] = FormatNumber(BoundingBoxLength),
+                ["Bounding Box Width"] = FormatNumber(BoundingBoxWidth),
+                ["Sheet Metal Thickness"] = FormatNumber(SheetMetalThickness),
+                ["Bounding Box Area"] = FormatNumber(BoundingBoxArea),
+                ["Bounding Box Area-Blank"] = FormatNumber(BoundingBoxAreaBlank),
+                ["Cutting Length-Outer"] = FormatNumber(CuttingLengthOuter),
+                ["Cutting Length-Inner"] = FormatNumber(CuttingLengthInner),
                 ["Cut Outs"] = CutOuts.ToString(CultureInfo.InvariantCulture),
                 ["Bends"] = Bends.ToString(CultureInfo.InvariantCulture),
                 ["Bend Allowance"] = BendAllowance,
-                ["Bend Radius"] = atl(BendRadius),
+                ["Bend Radius"] = FormatNumber(BendRadius),
                 ["Material"] = Material,
-                ["Mass"] = atl(MassKg),
+                ["Mass"] = FormatNumber(MassKg),
             };
 
         /// <summary>
@@ -104,6 +104,6 @@ namespace JaldaTec.SheetMetal.Engine
             return props;
         }
 
-        internal static string atl(double v, string fmt = "0.###") => double.IsNaN(v) ? "" : v.ToString(fmt, CultureInfo.InvariantCulture);
+        internal static string FormatNumber(double v, string fmt = "0.###") => double.IsNaN(v) ? "" : v.ToString(fmt, CultureInfo.InvariantCulture);
     }
 }

@@ -80,10 +80,10 @@ public static class MirrorBody
         // one entry because the folded state has panels.
         string rootId = map.ContainsKey(res.RootPanelId) ? res.RootPanelId : map.Keys.First();
         feature.RootPanel = map[rootId];
-        Frame3 rts = res.Folded.Frames[rootId];
+        Frame3 rootFrame = res.Folded.Frames[rootId];
         // Panels are reflected in 2D, so the root frame is mirrored to place them as the reflected
         // body.
-        feature.RootFrame = MirrorFrame(rts, m);
+        feature.RootFrame = MirrorFrame(rootFrame, m);
         foreach (Panel p in fs.Panels)                                                          // features on panels are dropped
         {
             if (p.Forms.Count > 0) result.Dropped.Add("Form tool " + p.Id + " × " + p.Forms.Count);

@@ -44,8 +44,8 @@ public static class ProjectedCut
             {
                 // Both faces of the panel, z = 0 and z = −t, are preimaged and unioned, so the cut
                 // covers whatever either face of the folded panel shows through the cutter.
-                var squad = PanelPreimage(fa, fq, z, cn.Loops.ToList(), dense).ToList();
-                if (squad.Count > 0) preLoops.Add(squad);
+                var facePreimage = PanelPreimage(fa, fq, z, cn.Loops.ToList(), dense).ToList();
+                if (facePreimage.Count > 0) preLoops.Add(facePreimage);
             }
             var pre = UnionAll(preLoops, tol);
             if (!pre.IsEmpty && cutPanel(q, pre.Loops.ToList())) any = true;

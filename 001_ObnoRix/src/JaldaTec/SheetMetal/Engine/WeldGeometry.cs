@@ -32,7 +32,7 @@ public static class WeldGeometry
         var x0 = (Vec3.Cross(normB, dir) * dotA + Vec3.Cross(dir, normA) * dotB) / Vec3.Dot(dir, dir);
         dir = dir.Unit();
 
-        (double lo, double hi) Cqc(Frame3 f, Panel p)
+        (double lo, double hi) ExtentAlongSeam(Frame3 f, Panel p)
         {
             // Measured before x0 and dir are narrowed to the seam; projections are parameters
             // along the unit seam direction.
@@ -40,8 +40,8 @@ public static class WeldGeometry
             double cmax = p.Outline.Vertices.Max(v => Vec3.Dot(f.PointAt(v.Point, 0) - x0, dir));
             return (cmin, cmax);
         }
-        var (aLo, aHi) = Cqc(fa, pa);
-        var (bLo, bHi) = Cqc(fb, pb);
+        var (aLo, aHi) = ExtentAlongSeam(fa, pa);
+        var (bLo, bHi) = ExtentAlongSeam(fb, pb);
         double lo = Math.Max(aLo, bLo), hi = Math.Min(aHi, bHi);
         // Plates whose extents along the seam overlap by no more than 1e-6 produce no bead.
         if (hi - lo <= 1e-6) return null;

@@ -359,8 +359,8 @@ public sealed class EdgeFlangeFeature : SmFeature
         var dir = (edge.End - edge.Start).Unit();
         var inward = dir.PerpLeft();
         // Maps edge-local coordinates to panel space: u runs along the edge from its start and v
-        // runs inward. Example: Bzo(5, 2) is 5 along the edge and 2 inward.
-        Vec2 Bzo(double u, double v) => edge.Start + dir * u + inward * v;
+        // runs inward. Example: EdgePoint(5, 2) is 5 along the edge and 2 inward.
+        Vec2 EdgePoint(double u, double v) => edge.Start + dir * u + inward * v;
         var spec = ReliefOverride ?? ctx.Part.Settings.AutoRelief;
         double w = spec.Width(t), d = spec.Depth(t);
         if (spec.Type != ReliefType.None && w <= ctx.Tol)
@@ -375,7 +375,7 @@ public sealed class EdgeFlangeFeature : SmFeature
         if (!fullStart && !fullEnd)
         {
             // When neither end is full these values are never read. Both outline ends then come
-            // from Bzo at the offset positions.
+            // from EdgePoint at the offset positions.
             p0 = p1 = Vec2.Zero;
         }
         else
@@ -385,8 +385,8 @@ public sealed class EdgeFlangeFeature : SmFeature
         }
         var verts = new List<LoopVertex>();
         string stTag = a.Outline.Vertices[i].Tag ?? EdgeTag;
-        var outline_p0 = fullStart ? p0 : Bzo(u0, s);
-        var outline_p1 = fullEnd ? p1 : Bzo(u1, s);
+        var outline_p0 = fullStart ? p0 : EdgePoint(u0, s);
+        var outline_p1 = fullEnd ? p1 : EdgePoint(u1, s);
 
         // Mút đầu
         if (fullStart)
@@ -403,7 +403,7 @@ public sealed class EdgeFlangeFeature : SmFeature
             if (spec.Type != ReliefType.None && u0 < w - ctx.Tol)
                 throw Error("SM-E213", $"Offset đầu {BendMathFacade.Format(u0)} mm nhỏ hơn bề rộng relief {BendMathFacade.Format(w)} mm — đặt 0 hoặc ≥ bề rộng relief.");
             verts.Add(new LoopVertex(edge.Start, 0, Id + ":rem0"));
-            verts.AddRange(Relief(spec, u0, s, w, d, start: true, Bzo, Id + ":rlf0:"));
+            verts.AddRange(Relief(spec, u0, s, w, d, start: true, EdgePoint, Id + ":rlf0:"));
             verts.Add(new LoopVertex(outline_p0, 0, stTag));
         }
 
@@ -412,7 +412,7 @@ public sealed class EdgeFlangeFeature : SmFeature
         {
             if (spec.Type != ReliefType.None && len - u1 < w - ctx.Tol)
                 throw Error("SM-E213", $"Offset cuối {BendMathFacade.Format(len - u1)} mm nhỏ hơn bề rộng relief {BendMathFacade.Format(w)} mm — đặt 0 hoặc ≥ bề rộng relief.");
-            var relief = Relief(spec, u1, s, w, d, start: false, Bzo, Id + ":rlf1:");
+            var relief = Relief(spec, u1, s, w, d, start: false, EdgePoint, Id + ":rlf1:");
             if (relief.Count > 0) verts.AddRange(relief); else verts.Add(new LoopVertex(outline_p1, 0, Id + ":rlf1:0"));
             // The last vertex begins the remaining stretch of the original edge, so it is retagged
             // ":rem1" to mark that stretch.
