@@ -170,8 +170,7 @@ namespace RalveLio.GHComponent
             {
                 // The part number is zero-based here; CSVMaker adds 1 when it writes the row.
                 PartNumber.Add(i);
-                Point3d mc = RalveLio.ClassUseful.LegacyFlattenHelpers.BrepCentroid(Brep[i], out _);
-                massCenter.Add(mc);
+                massCenter.Add(RalveLio.ClassUseful.LegacyFlattenHelpers.BrepCentroid(Brep[i], out _));
 
                 // After the reverse, f[0] is the largest face. The code needs at least three
                 // faces, otherwise indexing throws and the catch reports the part as not a valid
@@ -205,8 +204,7 @@ namespace RalveLio.GHComponent
                 Plane facePlane = UsefulFunctions.NormalCentroidSurface(face1.Faces[0]);
                 // The arrow is 20 units long, drawn from the centroid of the fixed face. Its start
                 // point and direction later set the plane used to lay the part flat.
-                Line omotedir = new Line(facePlane.Origin, omotediredct[0], 20);
-                omoteDirect.Add(omotedir);
+                omoteDirect.Add(new Line(facePlane.Origin, omotediredct[0], 20));
 
 
                 Rhino.Geometry.Intersect.Intersection.BrepBrep(face1, face2, 0.01,

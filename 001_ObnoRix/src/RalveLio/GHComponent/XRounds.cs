@@ -64,8 +64,7 @@ public class XRounds : LicensedGHComponent
         {
             // Binary doubles rarely hold exact halves, so 2.675 at 2 digits can give 2.67 in
             // either mode.
-            var rn = Math.Round(number, digits, midpointRounding);
-            rounded.Add(rn);
+            rounded.Add(Math.Round(number, digits, midpointRounding));
         }
 
         // Gán đầu ra

@@ -226,8 +226,7 @@ public sealed class CornerReliefFeature : SmFeature
                     // Default length is aMax·√2 + 2T, for example ≈ 9.66 for aMax 4 and T 2. The
                     // width is always T.
                     double len = Size > 0 ? Size : aMax * Math.Sqrt(2) + T * 2;
-                    double wid = T;
-                    profile = Slot(center, outward, len, wid);
+                    profile = Slot(center, outward, len, T);
                     break;
                 default:
                     // Default diameter is aMax·√2 + T, for example ≈ 7.66 for aMax 4 and T 2.
