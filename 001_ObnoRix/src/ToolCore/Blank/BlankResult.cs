@@ -260,7 +260,7 @@ public sealed class BoundaryLoopLengthReport
     public double FlatToFinalRatio => FinalLengthMm > 0 ? FlatLengthMm / FinalLengthMm : 0;
 }
 
-/// <summary>Đo TRỰC TIẾP biến dạng của biên phôi: trước v1.2.25 chỉ có giá trị LỚN NHẤT của ba vùng (Triangles, FinalLocal, Interior), nên một đoạn mép biến dạng dọc biên không lộ ra ở đâu.</summary>
+/// <summary>Đo TRỰC TIẾP biến dạng của biên phôi: chỉ với giá trị LỚN NHẤT của ba vùng (Triangles, FinalLocal, Interior), một đoạn mép biến dạng dọc biên không lộ ra ở đâu.</summary>
 public sealed class BoundaryDeformationReport
 {
     public int EdgeCount;
