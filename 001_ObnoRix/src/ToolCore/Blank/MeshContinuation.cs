@@ -168,7 +168,7 @@ namespace ToolCore.Blank
 
             // A null or empty ladder falls back to the default.
             IReadOnlyList<double> ladder = (coarseningLadder != null && coarseningLadder.Count > 0)
-                ? (IReadOnlyList<double>)coarseningLadder : DefaultCoarseningLadder;
+                ? coarseningLadder : DefaultCoarseningLadder;
 
             MeshPipelineResult usedPrepared = null;
             BlankResult coarseBlank = null;
