@@ -137,8 +137,7 @@ public sealed class FreeEdgeLoad
 
     public double ElementPotential(Tri tri, V2 a, V2 b, V2 c)
     {
-        double sum = Scale(tri.A, tri.B) * a.Cross(b) + Scale(tri.B, tri.C) * b.Cross(c) + Scale(tri.C, tri.A) * c.Cross(a);
-        return sum;
+        return Scale(tri.A, tri.B) * a.Cross(b) + Scale(tri.B, tri.C) * b.Cross(c) + Scale(tri.C, tri.A) * c.Cross(a);
     }
 
     /// <summary>Adds the gradient of <see cref="ElementPotential"/> to the 6-component force vector.</summary>

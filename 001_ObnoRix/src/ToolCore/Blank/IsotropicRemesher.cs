@@ -793,10 +793,7 @@ namespace ToolCore.Blank
 
         public static double Area3d(V3 a, V3 b, V3 c)
         {
-            const double half = 0.5;
-            var ab = b - a;
-            ab = ab.Cross(c - a);
-            return half * ab.Length;
+            return 0.5 * (b - a).Cross(c - a).Length;
         }
 
         // F = P · D⁻¹ for a linear triangle, with D the rest shape and P the deformed shape.

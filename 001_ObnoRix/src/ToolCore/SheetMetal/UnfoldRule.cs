@@ -96,15 +96,13 @@ namespace ToolCore.SheetMetal
             {
                 case UnfoldMethod.Din6935:
                 {
-                    BendDeduction d = BendMath.Din6935(query.ThicknessMm, query.InsideRadiusMm, query.OpeningAngleDeg);
-                    return d;
+                    return BendMath.Din6935(query.ThicknessMm, query.InsideRadiusMm, query.OpeningAngleDeg);
                 }
 
                 case UnfoldMethod.KFactor:
                 {
-                    BendDeduction d = BendMath.FromKFactor(query.ThicknessMm, query.InsideRadiusMm,
-                                                           query.OpeningAngleDeg, rule.KFactor);
-                    return d;
+                    return BendMath.FromKFactor(query.ThicknessMm, query.InsideRadiusMm,
+                                                query.OpeningAngleDeg, rule.KFactor);
                 }
 
                 // A rule of this method depends on a second profile row. A rule whose TableId is
