@@ -237,8 +237,7 @@ namespace ToolCore.Blank
                     + "Thường là do dung sai hàn quá chặt — tăng nó lên, hoặc chia lưới lại thô hơn.";
                 return;
             }
-            // The literal 5.0 duplicates MinimumAcceptableAngleDeg; keep the two in step.
-            if (report.MinAngleDeg < 5.0)
+            if (report.MinAngleDeg < MinimumAcceptableAngleDeg)
             {
                 report.GoodForSolver = false;
                 report.Verdict = "Góc nhỏ nhất chỉ " + report.MinAngleDeg.ToString("0.#") + "° — "

@@ -535,7 +535,7 @@ namespace ToolCore.Blank
             }
 
             double cornerAngle = cornerAngleDeg * Math.PI / 180.0;
-            double curveFloor = 5.0 * Math.PI / 180.0;
+            double curveFloor = RelativeCornerMinDeg * Math.PI / 180.0;
             for (int v = 0; v < _nodes.Length; v++)
             {
                 var neighbours = adjacent[v];
