@@ -540,7 +540,7 @@ public static class AxisymmetricDraw
         if (g != null) Array.Clear(g, 0, e + 1);
         if (diag != null) Array.Clear(diag, 0, e + 1);
         if (off != null) Array.Clear(off, 0, e);
-        var tDummy = new double[3];
+        var stress = new double[3];
         var d2 = diag != null ? new double[9] : null;
         double energy = 0;
         double sqrt2inv = 1.0 / Math.Sqrt(2.0);
@@ -563,13 +563,13 @@ public static class AxisymmetricDraw
                 double epsMer = (eZ + eTheta) * sqrt2inv;
                 double epsHoop = (eZ - eTheta) * sqrt2inv;
                 if (!material.Update(in states[2 * seg + i], epsMer, epsHoop, 0.0,
-                                     out double w, tDummy, d2, out _))
+                                     out double w, stress, d2, out _))
                     return double.PositiveInfinity;
                 double weight = t0 * 2.0 * Math.PI * rPoint * h * 0.5;
                 energy += weight * w;
                 if (g == null) continue;
-                double n1 = (tDummy[0] + tDummy[1]) * sqrt2inv;
-                double n2 = (tDummy[0] - tDummy[1]) * sqrt2inv;
+                double n1 = (stress[0] + stress[1]) * sqrt2inv;
+                double n2 = (stress[0] - stress[1]) * sqrt2inv;
                 // This is d(ln r)/ds = cos θ / r, the arc derivative of the hoop strain at the
                 // Gauss point.
                 double cosA = Math.Cos(th) / cur;           // đạo hàm theo cung của biến dạng vòng

@@ -427,14 +427,14 @@ namespace ToolCore.Blank
             {
                 int u = edge.U, v = edge.V;
                 if (!mesh.VertexAlive(u) || !mesh.VertexAlive(v) || mesh.TrianglesOnEdge(u, v, out int t1, out int t2) != 2) continue;
-                if (!EditableMesh.TryOpposite(mesh.Triangle(t1), u, v, out int p, out bool ignored1)) continue;
-                if (!EditableMesh.TryOpposite(mesh.Triangle(t2), u, v, out int q, out bool ignored2)) continue;
+                if (!EditableMesh.TryOpposite(mesh.Triangle(t1), u, v, out int p, out bool forward1)) continue;
+                if (!EditableMesh.TryOpposite(mesh.Triangle(t2), u, v, out int q, out bool forward2)) continue;
                 // The two triangles must run the edge in opposite directions, i.e. be consistently
                 // oriented, and must not share their opposite vertex.
-                if (ignored1 == ignored2 || p == q) continue;
+                if (forward1 == forward2 || p == q) continue;
                 // Orders p and q so that p, u, q, v runs round the quad in one order whichever
                 // triangle came first.
-                if (!ignored1) { int tmp = p; p = q; q = tmp; }
+                if (!forward1) { int tmp = p; p = q; q = tmp; }
                 if (!NearlyFlat(mesh, p, u, q, v, featureCos)) continue;
                 if (!ConvexQuad(mesh, p, u, q, v)) { log.RejectedFlips++; continue; }
                 int du = Deviation(mesh, u), dv = Deviation(mesh, v), dp = Deviation(mesh, p), dq = Deviation(mesh, q);
@@ -455,10 +455,10 @@ namespace ToolCore.Blank
             {
                 int u = edge.U, v = edge.V;
                 if (!mesh.VertexAlive(u) || !mesh.VertexAlive(v) || mesh.TrianglesOnEdge(u, v, out int t1, out int t2) != 2) continue;
-                if (!EditableMesh.TryOpposite(mesh.Triangle(t1), u, v, out int p, out bool ignored1)) continue;
-                if (!EditableMesh.TryOpposite(mesh.Triangle(t2), u, v, out int q, out bool ignored2)) continue;
-                if (ignored1 == ignored2 || p == q) continue;
-                if (!ignored1) { int tmp = p; p = q; q = tmp; }
+                if (!EditableMesh.TryOpposite(mesh.Triangle(t1), u, v, out int p, out bool forward1)) continue;
+                if (!EditableMesh.TryOpposite(mesh.Triangle(t2), u, v, out int q, out bool forward2)) continue;
+                if (forward1 == forward2 || p == q) continue;
+                if (!forward1) { int tmp = p; p = q; q = tmp; }
                 // Candidates: a triangle lying wholly on one feature curve, a sliver beside an
                 // edge that is not fully constrained, or a near-flat pair. The flip is taken
                 // only when it raises the smaller minimum angle of the pair.
