@@ -13,7 +13,7 @@ public class FamilyComponentTests
 {
     static double Num(IGH_Goo goo) => ((GH_Number)goo).Value;
 
-    // F2: α 90°, r 3, t 2, K 0.42 → BA = π/2·(3 + 0.84), OSSB = 5, BD = 2·OSSB − BA.
+    // α 90°, r 3, t 2, K 0.42 → BA = π/2·(3 + 0.84), OSSB = 5, BD = 2·OSSB − BA.
     [Fact]
     public void MetalDesignBendAllowance()
     {
@@ -29,7 +29,7 @@ public class FamilyComponentTests
         Assert.NotEmpty(Host.SolveBehindLicence<SmBendAllowanceComponent>(0.0, 3.0, 2.0, 0.42, 0).Errors());
     }
 
-    // F3: a 10 × 4 rectangle turned 30°: the flat box is the rectangle itself.
+    // A 10 × 4 rectangle turned 30°: the flat box is the rectangle itself.
     [Fact]
     public void FlatBoundingBoxOfTurnedRectangle()
     {
@@ -41,7 +41,7 @@ public class FamilyComponentTests
         Assert.Equal(40, Num(c.Out(3).Single()), 6);
     }
 
-    // F7: a 1000 × 40 × 20 box bar: its length is measured tip to tip.
+    // A 1000 × 40 × 20 box bar: its length is measured tip to tip.
     [Fact]
     public void BoxBarDrawingMeasuresBar()
     {
@@ -52,7 +52,7 @@ public class FamilyComponentTests
         Assert.Equal(0, ((GH_Integer)c.Out(9).Single()).Value);
     }
 
-    // F7: a bar with one slanted end and its copy turned half round share one cell; each one's
+    // A bar with one slanted end and its copy turned half round share one cell; each one's
     // transform lays it onto the same drawn plan.
     [Fact]
     public void BoxBarDrawingLaysTurnedCopyOnPlan()
@@ -67,7 +67,7 @@ public class FamilyComponentTests
         Assert.All(OnPlan(turned, 1), p => Assert.Contains(plan, q => q.DistanceTo(p) < 1e-6));
     }
 
-    // F7: radii are one shared value or one per centre line, never two for three lines.
+    // Radii are one shared value or one per centre line, never two for three lines.
     [Fact]
     public void PipeMiterRadiusCountRule()
     {
@@ -79,7 +79,7 @@ public class FamilyComponentTests
         Assert.Contains(gap.Errors(), e => e.Contains("Weld Gap"));
     }
 
-    // F8: a 220 rail less 10 at each end, in 4 spaces: ribs every 50, five stations.
+    // A 220 rail less 10 at each end, in 4 spaces: ribs every 50, five stations.
     [Fact]
     public void RibPrepSpacesRibsAlongRail()
     {
@@ -91,7 +91,7 @@ public class FamilyComponentTests
         Assert.EndsWith("/5", infos[1]);
     }
 
-    // F8: two planar surfaces hinged on the X axis, one flat, one rising at 120° from it, measure 120°;
+    // Two planar surfaces hinged on the X axis, one flat, one rising at 120° from it, measure 120°;
     // parallel surfaces have no intersection line and give NaN.
     [Fact]
     public void AngleBetweenSurfacesAlongTheirIntersection()
@@ -106,7 +106,7 @@ public class FamilyComponentTests
         Assert.StartsWith("Không tính được", c.Out(1)[1].ToString());
     }
 
-    // F9: each row ends with a newline; the file is written once per false → true toggle.
+    // Each row ends with a newline; the file is written once per false → true toggle.
     [Fact]
     public void CsvSavesRows()
     {
@@ -121,7 +121,7 @@ public class FamilyComponentTests
         finally { File.Delete(path); }
     }
 
-    // F10: 1000 × 500 mm of MDF18 (700 kg/m³, 220 000 VND/m²): 0.5 m², 0.009 m³, 6.3 kg.
+    // 1000 × 500 mm of MDF18 (700 kg/m³, 220 000 VND/m²): 0.5 m², 0.009 m³, 6.3 kg.
     [Fact]
     public void WoodPanelFromRectangle()
     {
@@ -139,7 +139,7 @@ public class FamilyComponentTests
         Assert.Equal("[Unknown: MDF]", Host.SolveBehindLicence<WoodPanelFromRect>(rect, "MDF").Out(1).Single().ToString());
     }
 
-    // F10: a 270° plan arc is walked as two 135° arcs.
+    // A 270° plan arc is walked as two 135° arcs.
     [Fact]
     public void TwistStairSplitsLongArc()
     {
@@ -153,7 +153,7 @@ public class FamilyComponentTests
         Assert.Contains("(chia đôi cung)", c.Out(6).Single().ToString());
     }
 
-    // F11: odd indices of five items are 1 and 3.
+    // Odd indices of five items are 1 and 3.
     [Fact]
     public void PickEvenOddKeepsOddIndices()
     {
@@ -161,7 +161,7 @@ public class FamilyComponentTests
         Assert.Equal(new[] { "11", "13" }, c.Out(0).Select(g => g.ToString()));
     }
 
-    // F11: with a tolerance a straight polyline counts as a line; without one it stays in Others.
+    // With a tolerance a straight polyline counts as a line; without one it stays in Others.
     [Fact]
     public void ClassifyArcLineSortsCurves()
     {
@@ -178,7 +178,7 @@ public class FamilyComponentTests
         Assert.Equal(5, ((GH_Arc)loose.Out(1).Single()).Value.Radius, 9);
     }
 
-    // F11: points in two rows read row by row, each row left to right; zigzag turns the second row.
+    // Points in two rows read row by row, each row left to right; zigzag turns the second row.
     [Fact]
     public void PointSortsReadsRows()
     {
@@ -190,7 +190,7 @@ public class FamilyComponentTests
         Assert.Equal(new[] { "2", "3", "0", "4", "1" }, c.Out(2).Select(g => g.ToString()));
     }
 
-    // F11: a semicircle becomes one arc of its own radius.
+    // A semicircle becomes one arc of its own radius.
     [Fact]
     public void TangentArcChainOfArc()
     {
@@ -202,7 +202,7 @@ public class FamilyComponentTests
         Assert.True(Num(c.Out(5).Single()) < 1e-6);
     }
 
-    // F11: the arc through A = (2, 3) tangent at the near end of a line drawn from (10, 0) to (0, 0)
+    // The arc through A = (2, 3) tangent at the near end of a line drawn from (10, 0) to (0, 0)
     // leaves that end along the line, towards its other end.
     [Fact]
     public void ArcPointLineTangentAtLineEnd()
@@ -214,7 +214,7 @@ public class FamilyComponentTests
         Assert.Equal(1, arc.TangentAtStart.X, 9);
     }
 
-    // F11: two separate 10 × 10 plates, the first with a hole: the filled mesh keeps both plates.
+    // Two separate 10 × 10 plates, the first with a hole: the filled mesh keeps both plates.
     [Fact]
     public void RemoveHolesKeepsSeparatePlates()
     {
@@ -224,7 +224,7 @@ public class FamilyComponentTests
         Assert.Equal(30, ((GH_Mesh)c.Out(0).Single()).Value.GetBoundingBox(true).Max.X, 6);
     }
 
-    // F11: a 20 × 10 plate turned and moved groups with itself; a 20 × 20 plate does not, unless only
+    // A 20 × 10 plate turned and moved groups with itself; a 20 × 20 plate does not, unless only
     // the shape counts and the plate is a scaled copy (40 × 20).
     [Fact]
     public void ShapeClassifierGroupsTurnedCopies()

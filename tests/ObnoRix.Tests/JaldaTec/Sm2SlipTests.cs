@@ -6,7 +6,7 @@ using static ObnoRix.Tests.JaldaTecTests.Sm2FamilyTests;
 
 namespace ObnoRix.Tests.JaldaTecTests;
 
-/// <summary>Slips of issue 19, through the components behind the licence (t 1.5, r 1.5, K 0.5).</summary>
+/// <summary>Slips found in Sheet Metal V2 jobs, through the components behind the licence (t 1.5, r 1.5, K 0.5).</summary>
 public class Sm2SlipTests
 {
     // Flanges on two adjacent edges: the triangular notches at their shared corner overlap.
