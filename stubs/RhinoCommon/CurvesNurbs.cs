@@ -490,8 +490,7 @@ public class NurbsCurve : Curve
             double k = domain.ParameterAt(at / total);
             for (int i = 0; i < d; i++) kn.Add(k);
         }
-        var result = new NurbsCurve(d, cv.ToArray(), kn.ToArray());
-        return result;
+        return new NurbsCurve(d, cv.ToArray(), kn.ToArray());
     }
 
     private static List<double[]> Elevate(List<double[]> p)
