@@ -46,7 +46,7 @@ public sealed class RhinoDoc : IDisposable
     public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
     public double ModelAbsoluteTolerance { get; set; } = 0.01;
     public double ModelRelativeTolerance { get; set; } = 0.01;
-    public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
+    public double ModelAngleToleranceRadians { get; set; } = RhinoMath.DefaultAngleTolerance;
 
     /// <summary>Changes the model units; with scale, the objects are scaled to keep their size.</summary>
     public void AdjustModelUnitSystem(UnitSystem newUnitSystem, bool scale)
