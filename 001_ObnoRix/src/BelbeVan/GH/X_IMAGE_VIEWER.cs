@@ -181,7 +181,7 @@ namespace BelbeVan.GH
             int iw = bmp.Width, ih = bmp.Height;
             // Uniform fit scale: a 400×200 image in 100×100 bounds gives scale 0.25, drawn 100×50
             // and centred with 25 units above and below.
-            float scale = Math.Min((float)bounds.Width / iw, (float)bounds.Height / ih);
+            float scale = Math.Min(bounds.Width / iw, bounds.Height / ih);
             int dw = (int)(iw * scale), dh = (int)(ih * scale);
             float left = bounds.X + (bounds.Width - dw) / 2f;
             float top = bounds.Y + (bounds.Height - dh) / 2f;
