@@ -378,8 +378,8 @@ namespace ObnoRix.Utils
                 j.Bend.Region = new PolylineCurve(new[] { a - half, b - half, b + half, a + half, a - half });
                 // Missing relief: an end of the bend zone lies inside the parent or the child face.
                 var child = faces[j.Child];
-                j.Bend.ReliefAtStart = Unrelieved(parent, j.A, j.B, 0.5 * t) || Unrelieved(child, j.CA, j.CB, 0.5 * t);
-                j.Bend.ReliefAtEnd = Unrelieved(parent, j.B, j.A, 0.5 * t) || Unrelieved(child, j.CB, j.CA, 0.5 * t);
+                j.Bend.MissingReliefAtStart = Unrelieved(parent, j.A, j.B, 0.5 * t) || Unrelieved(child, j.CA, j.CB, 0.5 * t);
+                j.Bend.MissingReliefAtEnd = Unrelieved(parent, j.B, j.A, 0.5 * t) || Unrelieved(child, j.CB, j.CA, 0.5 * t);
                 o.Bends.Add(j.Bend);
             }
 

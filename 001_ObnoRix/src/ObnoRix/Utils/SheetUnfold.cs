@@ -74,7 +74,7 @@ namespace ObnoRix.Utils
         /// </summary>
         public double InsideRadiusStartMm = double.NaN, InsideRadiusEndMm = double.NaN;
         public double WidthStartMm = double.NaN, WidthEndMm = double.NaN;
-        public bool ReliefAtStart, ReliefAtEnd;
+        public bool MissingReliefAtStart, MissingReliefAtEnd;
         /// <summary>
         /// A finite start radius alone marks the bend as conical; the end radius is not checked.
         /// </summary>

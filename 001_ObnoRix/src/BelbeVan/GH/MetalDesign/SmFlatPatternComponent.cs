@@ -309,7 +309,7 @@ namespace BelbeVan.GH.MetalDesign
 
             // A bend is flagged when relief is missing at either end.
             string BendInfo(SheetBend b)
-                => b.Label(ci) + (b.ReliefAtStart || b.ReliefAtEnd ? " · THIẾU RELIEF" : "");
+                => b.Label(ci) + (b.MissingReliefAtStart || b.MissingReliefAtEnd ? " · THIẾU RELIEF" : "");
 
             // Luật hồ sơ không trải được → thử lại bằng K của khối.
             var request = Request(rs);

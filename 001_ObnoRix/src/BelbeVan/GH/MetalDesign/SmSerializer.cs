@@ -130,8 +130,8 @@ namespace BelbeVan.GH.MetalDesign
                 cw.SetInt32("prov", (int)b.Provenance);
                 if (b.Region != null)
                     cw.SetByteArray("region", GH_Convert.CommonObjectToByteArray(b.Region));
-                cw.SetBoolean("relief0", b.ReliefAtStart);
-                cw.SetBoolean("relief1", b.ReliefAtEnd);
+                cw.SetBoolean("relief0", b.MissingReliefAtStart);
+                cw.SetBoolean("relief1", b.MissingReliefAtEnd);
             }
         }
 
@@ -196,8 +196,8 @@ namespace BelbeVan.GH.MetalDesign
                             ? cr.GetInt32("prov") : 0),
                         Region = cr.ItemExists("region")
                             ? GH_Convert.ByteArrayToCommonObject<Curve>(cr.GetByteArray("region")) : null,
-                        ReliefAtStart = cr.ItemExists("relief0") && cr.GetBoolean("relief0"),
-                        ReliefAtEnd = cr.ItemExists("relief1") && cr.GetBoolean("relief1"),
+                        MissingReliefAtStart = cr.ItemExists("relief0") && cr.GetBoolean("relief0"),
+                        MissingReliefAtEnd = cr.ItemExists("relief1") && cr.GetBoolean("relief1"),
                     });
                 }
             }

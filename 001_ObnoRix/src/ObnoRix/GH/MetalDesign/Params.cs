@@ -125,8 +125,8 @@ namespace ObnoRix.GH.MetalDesign
                 bw.SetString("rule", b.Rule);
                 bw.SetInt32("prov", (int)b.Provenance);
                 if (b.Region != null) bw.SetByteArray("region", GH_Convert.CommonObjectToByteArray(b.Region));
-                bw.SetBoolean("relief0", b.ReliefAtStart);
-                bw.SetBoolean("relief1", b.ReliefAtEnd);
+                bw.SetBoolean("relief0", b.MissingReliefAtStart);
+                bw.SetBoolean("relief1", b.MissingReliefAtEnd);
             }
         }
 
@@ -189,8 +189,8 @@ namespace ObnoRix.GH.MetalDesign
                     Rule = Str(br, "rule"),
                     Provenance = (SmProvenance)(br.ItemExists("prov") ? br.GetInt32("prov") : 0),
                     Region = br.ItemExists("region") ? GH_Convert.ByteArrayToCommonObject<Rhino.Geometry.Curve>(br.GetByteArray("region")) : null,
-                    ReliefAtStart = br.ItemExists("relief0") && br.GetBoolean("relief0"),
-                    ReliefAtEnd = br.ItemExists("relief1") && br.GetBoolean("relief1")
+                    MissingReliefAtStart = br.ItemExists("relief0") && br.GetBoolean("relief0"),
+                    MissingReliefAtEnd = br.ItemExists("relief1") && br.GetBoolean("relief1")
                 });
             }
 

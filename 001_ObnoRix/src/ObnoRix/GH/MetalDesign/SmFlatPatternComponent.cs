@@ -250,7 +250,7 @@ namespace ObnoRix.GH.MetalDesign
             DA.SetDataList(2, output.Bends.Where(b => b.Up).Select(b => b.Line));
             DA.SetDataList(3, output.Bends.Where(b => !b.Up).Select(b => b.Line));
             // The missing-relief flag is appended when either end of the bend lacks relief.
-            DA.SetDataList(4, output.Bends.Select(b => b.Label(ci) + (b.ReliefAtStart || b.ReliefAtEnd ? " · THIẾU RELIEF" : "")));
+            DA.SetDataList(4, output.Bends.Select(b => b.Label(ci) + (b.MissingReliefAtStart || b.MissingReliefAtEnd ? " · THIẾU RELIEF" : "")));
             DA.SetDataList(5, output.MappedCurves.SelectMany(x => x));
             DA.SetDataList(9, output.Bends.Select(b => b.Region));   // dải gập
             DA.SetDataList(10, output.Forms);                         // biên chân dập

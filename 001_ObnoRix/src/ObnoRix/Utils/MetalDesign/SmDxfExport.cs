@@ -173,7 +173,7 @@ namespace ObnoRix.Utils.MetalDesign
                         Num("deductionMm", b.DeductionMm);
                         w.WriteString("rule", b.Rule);
                         w.WriteString("provenance", b.Provenance.ToString());
-                        w.WriteBoolean("reliefMissing", b.ReliefAtStart || b.ReliefAtEnd);
+                        w.WriteBoolean("reliefMissing", b.MissingReliefAtStart || b.MissingReliefAtEnd);
                         w.WriteEndObject();
                     }
                     w.WriteEndArray();

@@ -93,8 +93,8 @@ namespace ObnoRix.Utils.MetalDesign
         public SmProvenance Provenance;
 
         public Curve? Region;
-        public bool ReliefAtStart;
-        public bool ReliefAtEnd;
+        public bool MissingReliefAtStart;
+        public bool MissingReliefAtEnd;
 
         public SmBendMark Duplicate()
         {

@@ -66,8 +66,8 @@ namespace ObnoRix.Utils.MetalDesign
                     Rule = RuleText(request, b),
                     Provenance = b.Provenance,
                     Region = b.Region?.DuplicateCurve(),
-                    ReliefAtStart = b.ReliefAtStart,
-                    ReliefAtEnd = b.ReliefAtEnd,
+                    MissingReliefAtStart = b.MissingReliefAtStart,
+                    MissingReliefAtEnd = b.MissingReliefAtEnd,
                 });
             }
 

@@ -439,12 +439,12 @@ public static class SmValidation
         {
             // A relief flag set at either end means that end lies in flat material without relief;
             // bends with neither flag are fine.
-            if (!m.ReliefAtStart && !m.ReliefAtEnd) continue;   // không đầu nào thiếu relief
+            if (!m.MissingReliefAtStart && !m.MissingReliefAtEnd) continue;   // không đầu nào thiếu relief
             x.Add("SM-RELIEF-001", SmRuleGroup.BendZone,
                 m.Id + ": đầu vùng gập nằm trong vật liệu phẳng"
-                + (m.ReliefAtStart && m.ReliefAtEnd ? " (cả hai đầu)" : "")
+                + (m.MissingReliefAtStart && m.MissingReliefAtEnd ? " (cả hai đầu)" : "")
                 + " — thiếu relief, gập sẽ rách góc.",
-                ln is null ? Point3d.Unset : m.ReliefAtStart ? ln.PointAtStart : ln.PointAtEnd,
+                ln is null ? Point3d.Unset : m.MissingReliefAtStart ? ln.PointAtStart : ln.PointAtEnd,
                 "", "", "", "thêm relief (SM Corner Relief / Auto relief của SM Edge Flange) hoặc cho cánh chạy hết cạnh");
         }
     }
