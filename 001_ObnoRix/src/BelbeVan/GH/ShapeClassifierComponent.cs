@@ -333,14 +333,14 @@ namespace BelbeVan.GH
             if (mesh == null || mesh.Vertices.Count == 0)
                 return geom.Duplicate();
 
-            AreaMassProperties ampDummy;
+            AreaMassProperties amp;
             try
             {
-                ampDummy = AreaMassProperties.Compute(mesh);
-                if (ampDummy == null) return geom.Duplicate();
+                amp = AreaMassProperties.Compute(mesh);
+                if (amp == null) return geom.Duplicate();
                 double I1, I2, I3;
                 Vector3d ax1, ax2, ax3;
-                ampDummy.CentroidCoordinatesPrincipalMomentsOfInertia(out I1, out ax1, out I2, out ax2, out I3, out ax3);
+                amp.CentroidCoordinatesPrincipalMomentsOfInertia(out I1, out ax1, out I2, out ax2, out I3, out ax3);
 
                 var pairs = new[] { (I: I1, A: ax1), (I: I2, A: ax2), (I: I3, A: ax3) };
                 var ordered = pairs.OrderBy(p => p.I).ToArray();
@@ -355,7 +355,7 @@ namespace BelbeVan.GH
                 if (Vector3d.CrossProduct(axis0, axis1) * axis2 < 0)
                     axis1 = -axis1;
 
-                var center = ampDummy.Centroid;
+                var center = amp.Centroid;
                 // PCA axes have no inherent sign. Orienting each axis so the vertex distribution
                 // is skewed toward its positive side makes two rotated copies of one shape land in
                 // the same pose.
