@@ -895,8 +895,12 @@ namespace ObnoRix.Utils
         /// Quick rejects come first: vertex count, length, and section either the same or turned
         /// 90°.
         /// </summary>
-        public static bool Congruent(Bar a, Bar b, double tol)
+        public static bool Congruent(Bar a, Bar b, double tol) => Congruent(a, b, tol, out _);
+
+        /// <summary>As above; turn is the map that lays a's vertices onto b's.</summary>
+        private static bool Congruent(Bar a, Bar b, double tol, out Func<Point3d, Point3d> turn)
         {
+            turn = null;
             if (a.Vertices.Length != b.Vertices.Length || a.Vertices.Length == 0)
                 return false;
             if (Math.Abs(a.Length - b.Length) > tol)
@@ -933,7 +937,10 @@ namespace ObnoRix.Utils
                 });
                 // Checked both ways, so a vertex of b left unmatched also fails.
                 if (aInB && b.Vertices.All(v => a.Vertices.Any(p => map(p).DistanceTo(v) <= tol)))
+                {
+                    turn = map;
                     return true;
+                }
             }
             return false;
         }
@@ -1340,32 +1347,20 @@ namespace ObnoRix.Utils
         }
 
         /// <summary>
-        /// Maps a member's input geometry into the local frame of rep, using the first of
-        /// Congruent's turns that matches. Falls back to the member's own ToLocal.
+        /// Maps a member's input geometry into the local frame of rep, through the turn that
+        /// Congruent matched. Falls back to the member's own ToLocal.
         /// </summary>
         private static Transform MemberToRep(Bar rep, Bar member, double tol)
         {
+            if (!Congruent(rep, member, tol, out var turn))
+                return member.ToLocal;
+            // The turns are rotations, so the way back is the transpose: its rows are the images
+            // of the axes.
+            Point3d x = turn(new Point3d(1d, 0d, 0d)), y = turn(new Point3d(0d, 1d, 0d)), z = turn(new Point3d(0d, 0d, 1d));
+            var back = new Transform(1d) { M00 = x.X, M01 = x.Y, M02 = x.Z, M10 = y.X, M11 = y.Y, M12 = y.Z, M20 = z.X, M21 = z.Y, M22 = z.Z };
             var centreRep = new Vector3d(rep.Length / 2d, rep.Width / 2d, rep.Height / 2d);
             var centreMember = new Vector3d(member.Length / 2d, member.Width / 2d, member.Height / 2d);
-            var turns = new (double, double, double, double, double)[]
-            {
-                (1d, 1d, 0d, 0d, 1d), (-1d, -1d, 0d, 0d, 1d), (1d, -1d, 0d, 0d, -1d), (-1d, 1d, 0d, 0d, -1d),
-                (1d, 0d, -1d, 1d, 0d), (1d, 0d, 1d, -1d, 0d), (-1d, 0d, 1d, 1d, 0d), (-1d, 0d, -1d, -1d, 0d),
-            };
-            foreach ((double m00, double m11, double m12, double m21, double m22) in turns)
-            {
-                var map = new Transform(0d) { M00 = m00, M11 = m11, M12 = m12, M21 = m21, M22 = m22, M33 = 1d };
-                Point3d Apply(Point3d p)
-                {
-                    p.Transform(map);
-                    return p;
-                }
-                if (rep.Vertices.All(p => member.Vertices.Any(v => v.DistanceTo(Apply(p)) <= tol))
-                    && member.Vertices.All(v => rep.Vertices.Any(p => Apply(p).DistanceTo(v) <= tol))
-                    && map.TryGetInverse(out Transform inverse))
-                    return Transform.Translation(centreRep) * inverse * Transform.Translation(-centreMember) * member.ToLocal;
-            }
-            return member.ToLocal;
+            return Transform.Translation(centreRep) * back * Transform.Translation(-centreMember) * member.ToLocal;
         }
 
         private static void Summarise(Result result)
