@@ -428,7 +428,7 @@ namespace BelbeVan.GH
                     {
                         throw new InvalidOperationException($"Không xóa được đối tượng cũ {id}.");
                     }
-                    if (oldObject != null) deletedObjects.Add(oldObject);
+                    deletedObjects.Add(oldObject);
                 }
                 committed = true;
             }

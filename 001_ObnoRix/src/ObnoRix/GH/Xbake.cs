@@ -387,7 +387,7 @@ namespace ObnoRix.GH
                 if (!succeeded)
                 {
                     foreach (var id in created) doc.Objects.Delete(id, true);
-                    foreach (var oldObject in deletedObjects) if (oldObject is not null) doc.Objects.Undelete(oldObject);
+                    foreach (var oldObject in deletedObjects) doc.Objects.Undelete(oldObject);
                     if (createdGroupIndex >= 0) doc.Groups.Delete(createdGroupIndex);
                     foreach (var index in createdDefinitionIndices) doc.InstanceDefinitions.Delete(index, true, true);
                     if (createdAnnotationLayerIndex >= 0) doc.Layers.Delete(createdAnnotationLayerIndex, true);
