@@ -108,7 +108,7 @@ namespace ObnoRix.GH.MetalDesign
             // The edge reference is resolved to a point near the chosen edge before any other
             // input is read; if the pick fails, nothing is output.
             if (!PickOne(edgeRef, SmPick.SheetEdges(body, SmGh.DocTolerance),
-                "cạnh (Edge)", out Point3d hullIndicator)) return;
+                "cạnh (Edge)", out Point3d edgeHint)) return;
             DA.GetData(2, ref type);
             DA.GetData(3, ref length);
             DA.GetData(4, ref gap);
@@ -129,7 +129,7 @@ namespace ObnoRix.GH.MetalDesign
             }
 
             SmBuildResult r = SmFlangeEngine.Hem(
-                body, hullIndicator, (SmHemType)type,
+                body, edgeHint, (SmHemType)type,
                 length, gap, radius, angle, inside, flip, os0, os1, (SmAutoRelief)relief, ratio,
                 SmGh.DocTolerance);
 
