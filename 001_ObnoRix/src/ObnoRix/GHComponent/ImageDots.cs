@@ -129,7 +129,7 @@ namespace ObnoRix.GHComponent
             var fmt = bmp.PixelFormat;
             if (fmt != PixelFormat.Format24bppRgb && fmt != PixelFormat.Format32bppArgb && fmt != PixelFormat.Format32bppRgb)
                 fmt = PixelFormat.Format24bppRgb;
-            var rect8 = new Rectangle(0, 0, bmp.Width, bmp.Height);
+            var fullRect = new Rectangle(0, 0, bmp.Width, bmp.Height);
             // LockBits below asks for fmt; when the source format is unsupported a copy is read
             // instead, so the caller's bitmap is never locked in a foreign format or altered.
             Bitmap src = (bmp.PixelFormat == fmt) ? bmp : new Bitmap(bmp); // bmp thuộc pipeline GH: copy nếu cần, không sửa bmp gốc
@@ -147,7 +147,7 @@ namespace ObnoRix.GHComponent
             BitmapData bd = null;
             try
             {
-                bd = src.LockBits(rect8, ImageLockMode.ReadOnly, fmt);
+                bd = src.LockBits(fullRect, ImageLockMode.ReadOnly, fmt);
                 for (int j = 0; j < ny; j++)
                 {
                     // Centres sit mid-cell: j=0 with dy=5 gives Y=2.5; the skip only triggers when
