@@ -127,7 +127,7 @@ namespace ObnoRix.GH.MetalDesign
                 if (Math.Abs(pa.ZAxis * pb.ZAxis) > 1e-4) continue;
                 var frame = SmFlangeEngine.TryEdgeFrame(part, e, false, tol, out _);
                 if (frame == null) continue;
-                var mid0 = e.PointAt(((Curve)e).Domain.Mid);
+                var mid0 = e.PointAt(e.Domain.Mid);
                 // The edge is rejected if its midpoint is more than 10*tol from the frame line,
                 // which excludes edges that the frame does not describe.
                 if (new Line(frame.O, frame.O + frame.E * frame.Length).DistanceTo(mid0, true) > 10 * tol) continue;
@@ -170,8 +170,8 @@ namespace ObnoRix.GH.MetalDesign
             foreach (var e in part.Edges)
             {
                 if (!e.IsLinear(tol) || e.AdjacentFaces().Length != 2 || e.GetLength() <= minLength) continue;
-                if (e.ConcavityAt(((Curve)e).Domain.Mid, tol) != Concavity.Convex) continue;
-                var mid = e.PointAt(((Curve)e).Domain.Mid);
+                if (e.ConcavityAt(e.Domain.Mid, tol) != Concavity.Convex) continue;
+                var mid = e.PointAt(e.Domain.Mid);
                 // The outward direction is taken from the bounding-box center, which is only an
                 // approximate outward direction for shapes that are not convex.
                 var outward = mid - center; outward.Unitize();
