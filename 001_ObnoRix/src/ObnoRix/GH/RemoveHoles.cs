@@ -74,12 +74,12 @@ namespace ObnoRix.GH
             List<string> log = new List<string>();
             List<Brep> exactBreps = new List<Brep>();
 
-            // i2 is the 1-based position of the item, used in log lines and to pad exactBreps
+            // itemNumber is the 1-based position of the item, used in log lines and to pad exactBreps
             // after an exception.
-            int i2 = 0;
+            int itemNumber = 0;
             foreach (GeometryBase item in geomInputs)
             {
-                i2++;
+                itemNumber++;
                 try
                 {
                     if (item is Mesh inputMesh)
@@ -100,13 +100,13 @@ namespace ObnoRix.GH
                                 {
                                     (Brep merged, int n) tup = MergeAllCoplanarFaces(rebuilt, tol, angleRad);
                                     if (tup.merged != null) rebuilt = tup.merged;
-                                    log.Add($"[{i2}] Rebuild Brep: merged coplanar={tup.n}");
+                                    log.Add($"[{itemNumber}] Rebuild Brep: merged coplanar={tup.n}");
                                 }
                                 brepsMesh.Add(rebuilt);
                             }
                         }
 
-                        log.Add($"[{i2}] Mesh ✓  v={filled.Vertices.Count}, f={filled.Faces.Count}");
+                        log.Add($"[{itemNumber}] Mesh ✓  v={filled.Vertices.Count}, f={filled.Faces.Count}");
                     }
                     else if (item is Brep inputBrep)
                     {
@@ -115,10 +115,10 @@ namespace ObnoRix.GH
                         PlanarCache cache = new PlanarCache();
                         Brep erasedBrep = ExactWithoutHoles(inputBrep, tol, mergeCoplanar, angleRad, cache, out string exactInfo);
                         exactBreps.Add(erasedBrep);
-                        log.Add($"[{i2}] Exact: {exactInfo}");
+                        log.Add($"[{itemNumber}] Exact: {exactInfo}");
                         if (erasedBrep == null)
                         {
-                            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Geometry {i2}: không bỏ lỗ chính xác được ({exactInfo}).");
+                            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Geometry {itemNumber}: không bỏ lỗ chính xác được ({exactInfo}).");
                         }
 
                         Brep planarFixedForMesh;
@@ -135,7 +135,7 @@ namespace ObnoRix.GH
                         {
                             planarFixedForMesh = RemovePlanarInnerLoops(inputBrep, tol, out planarInfo);
                         }
-                        log.Add($"[{i2}] Brep planar cleanup: {planarInfo}");
+                        log.Add($"[{itemNumber}] Brep planar cleanup: {planarInfo}");
 
                         if (mergeCoplanar)
                         {
@@ -153,7 +153,7 @@ namespace ObnoRix.GH
                                 tup = cache.Merged;
                                 if (tup.merged != null) planarFixedForMesh = tup.merged;
                             }
-                            log.Add($"[{i2}] Merge coplanar: merged={tup.n}, faces {before}→{planarFixedForMesh?.Faces.Count}");
+                            log.Add($"[{itemNumber}] Merge coplanar: merged={tup.n}, faces {before}→{planarFixedForMesh?.Faces.Count}");
                         }
 
                         Mesh erasedMesh = MeshFromBrep(planarFixedForMesh);
@@ -168,33 +168,33 @@ namespace ObnoRix.GH
                                 {
                                     (Brep merged, int n) tup = MergeAllCoplanarFaces(rebuilt, tol, angleRad);
                                     if (tup.merged != null) rebuilt = tup.merged;
-                                    log.Add($"[{i2}] Rebuild Brep: merged coplanar={tup.n}");
+                                    log.Add($"[{itemNumber}] Rebuild Brep: merged coplanar={tup.n}");
                                 }
                                 brepsMesh.Add(rebuilt);
-                                log.Add($"[{i2}] Brep→Mesh→Brep ✓");
+                                log.Add($"[{itemNumber}] Brep→Mesh→Brep ✓");
                             }
                             else
                             {
-                                log.Add($"[{i2}] Brep→Mesh ✓  (rebuild Brep ✗)");
+                                log.Add($"[{itemNumber}] Brep→Mesh ✓  (rebuild Brep ✗)");
                             }
                         }
                         else
                         {
-                            log.Add($"[{i2}] Brep→Mesh ✓  v={erasedMesh.Vertices.Count}, f={erasedMesh.Faces.Count}");
+                            log.Add($"[{itemNumber}] Brep→Mesh ✓  v={erasedMesh.Vertices.Count}, f={erasedMesh.Faces.Count}");
                         }
                     }
                     else
                     {
                         exactBreps.Add(null);
-                        AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Geometry {i2}: kiểu {item?.GetType().Name} không hỗ trợ (chỉ Brep/Mesh).");
-                        log.Add($"[{i2}] Unsupported: {item?.GetType().Name}. Bỏ qua.");
+                        AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Geometry {itemNumber}: kiểu {item?.GetType().Name} không hỗ trợ (chỉ Brep/Mesh).");
+                        log.Add($"[{itemNumber}] Unsupported: {item?.GetType().Name}. Bỏ qua.");
                     }
                 }
                 catch (Exception ex)
                 {
-                    log.Add($"[{i2}] Error: {ex.Message}");
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Geometry {i2}: {ex.Message}");
-                    while (exactBreps.Count < i2) exactBreps.Add(null);
+                    log.Add($"[{itemNumber}] Error: {ex.Message}");
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Geometry {itemNumber}: {ex.Message}");
+                    while (exactBreps.Count < itemNumber) exactBreps.Add(null);
                 }
             }
 
