@@ -212,7 +212,7 @@ namespace ObnoRix.GH.SheetMetalV2
                 if (kv.Value == null) attr.DeleteUserString(kv.Key);
                 else attr.SetUserString(kv.Key, kv.Value);
             }
-            bool hostData = Sm2.WriteHostData(attr, "JaldaTec.SmPart", json);
+            bool hostData = Sm2.WriteHostData(attr, Sm2.HostDataKey, json);
 
             // Replace and ModifyAttributes sit in one undo record so a single Undo restores both
             // geometry and data; the finally block closes the record even if either call throws.
