@@ -216,7 +216,7 @@ namespace ObnoRix.GH.SheetMetalV2
 
             // Replace and ModifyAttributes sit in one undo record so a single Undo restores both
             // geometry and data; the finally block closes the record even if either call throws.
-            uint uriSn = doc.BeginUndoRecord(host != null ? "Sheet Metal Update" : "Sheet Metal Bake");
+            uint undoSerial = doc.BeginUndoRecord(host != null ? "Sheet Metal Update" : "Sheet Metal Bake");
             try
             {
                 if (host != null)
@@ -233,7 +233,7 @@ namespace ObnoRix.GH.SheetMetalV2
             }
             finally
             {
-                doc.EndUndoRecord(uriSn);
+                doc.EndUndoRecord(undoSerial);
             }
             doc.Views.Redraw();
             da.SetData(0, target);
