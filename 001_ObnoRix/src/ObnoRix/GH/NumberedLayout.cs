@@ -334,16 +334,16 @@ internal static class NumberedLayout
         // to match.
         var candidates = new[] { (up, y0, z0, cy, cz), (lean, z0, y0, cz, -cy), (-up, y0, z0, -cy, -cz), (-lean, z0, y0, -cz, cy) };
         double scale = Math.Max(y0, z0);
-        double flat = Math.Max(10 * tolerance, 0.005 * scale), lean_ = 0.05 * scale;
+        double flat = Math.Max(10 * tolerance, 0.005 * scale), balanceSlack = 0.05 * scale;
         // Keeps directions where the section lies flat, wider than it is tall within the flat
         // allowance.
         candidates = [.. candidates.Where(p => p.Item2 >= p.Item3 - flat)];
         // Of the flat ones, keeps those whose area sits lowest across Z, then most balanced across
         // Y, each within five percent of the section size.
         double low = candidates.Min(p => p.Item5);
-        candidates = [.. candidates.Where(p => p.Item5 <= low + lean_)];
+        candidates = [.. candidates.Where(p => p.Item5 <= low + balanceSlack)];
         low = candidates.Min(p => p.Item4);
-        candidates = [.. candidates.Where(p => p.Item4 <= low + lean_)];
+        candidates = [.. candidates.Where(p => p.Item4 <= low + balanceSlack)];
         // Among what is left, the direction closest to the nominal up wins, so the result is
         // stable from run to run.
         return candidates.OrderByDescending(p => p.Item1 * up0).First().Item1;
