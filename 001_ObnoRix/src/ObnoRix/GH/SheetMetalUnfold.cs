@@ -48,7 +48,7 @@ namespace ObnoRix.GH
                 GH_ParamAccess.item, (int)SheetBendRule.Din6935);                   // 2
             (pManager[2] as Param_Integer)?.AddNamedValue("DIN 6935", (int)SheetBendRule.Din6935);
             (pManager[2] as Param_Integer)?.AddNamedValue("K-factor", (int)SheetBendRule.KFactor);
-            (pManager[2] as Param_Integer)?.AddNamedValue("Bảng kegaki", 2);
+            (pManager[2] as Param_Integer)?.AddNamedValue("Bảng kegaki", (int)SheetBendRule.Kegaki);
             (pManager[2] as Param_Integer)?.AddNamedValue("Hồ sơ xưởng", (int)SheetBendRule.Profile);
             (pManager[2] as Param_Integer)?.AddNamedValue("Bend Allowance", (int)SheetBendRule.Allowance);
             (pManager[2] as Param_Integer)?.AddNamedValue("Bend Deduction", (int)SheetBendRule.Deduction);
