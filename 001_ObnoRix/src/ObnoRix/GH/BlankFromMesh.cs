@@ -979,7 +979,7 @@ namespace ObnoRix.GH
 		{
 			// The shape is duplicated before scaling so the input geometry is not changed. A mesh,
 			// or anything else that is not a surface type, returns null.
-			if ((shape as IGH_Goo)?.ScriptVariable() is not GeometryBase geo) return null;
+			if (shape?.ScriptVariable() is not GeometryBase geo) return null;
 			geo = geo.Duplicate();
 			if (System.Math.Abs(toMm - 1.0) > 1e-12)
 				geo.Transform(Transform.Scale(Point3d.Origin, toMm));
@@ -1103,7 +1103,7 @@ namespace ObnoRix.GH
 		{
 			// Duplicated so that scaling to mm never changes the input geometry. A null or
 			// unsupported type falls through to the failure result.
-			var geo = (goo as IGH_Goo)?.ScriptVariable() as GeometryBase;
+			var geo = goo?.ScriptVariable() as GeometryBase;
 			geo = geo?.Duplicate();
 			if (geo != null && System.Math.Abs(toMm - 1.0) > 1e-12)
 				geo.Transform(Transform.Scale(Point3d.Origin, toMm));
