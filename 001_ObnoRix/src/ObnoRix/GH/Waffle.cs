@@ -89,7 +89,7 @@ namespace ObnoRix.GH
             // Half of thickness plus gap is the cutter cylinder radius, so the slot width is
             // thickness plus gap. Example: t=10, g=1 gives radius 5.5 and an 11-wide slot.
             double resultantThickness = (thickness + gap) / 2.0;
-            double ang = 0;
+            double crossingLength = 0;
 
             int originalUCount = Usurface.Count;
             int originalVCount = Vsurface.Count;
@@ -137,10 +137,10 @@ namespace ObnoRix.GH
                             Point3d aPoint = line.PointAtStart;
                             Point3d bPoint = line.PointAtEnd;
                             Point3d centerPoint = line.PointAtNormalizedLength(0.5);
-                            // Despite its name, ang holds the intersection length, used as
-                            // cylinder height and preview arrow length. It is also reused across
-                            // loop iterations.
-                            ang = line.GetLength();
+                            // crossingLength holds the intersection length, used as cylinder
+                            // height and preview arrow length. It is also reused across loop
+                            // iterations.
+                            crossingLength = line.GetLength();
 
                             Vector3d sideUPos = aPoint - centerPoint;
                             Vector3d sideVPos = bPoint - centerPoint;
@@ -161,7 +161,7 @@ namespace ObnoRix.GH
                                 // The cylinder starts at the midpoint and runs one full
                                 // intersection length along the chosen side, so it reaches past
                                 // that end by half the length and cuts the slot half through.
-                                Cylinder cutUPos = new Cylinder(new Circle(new Plane(centerPoint, sideUPos), resultantThickness), ang);
+                                Cylinder cutUPos = new Cylinder(new Circle(new Plane(centerPoint, sideUPos), resultantThickness), crossingLength);
                                 Brep cutUPosBrep = cutUPos.ToBrep(true, true);
                                 if (cutUPosBrep != null)
                                 {
@@ -169,20 +169,20 @@ namespace ObnoRix.GH
                                 }
                                 // Preview arrows are recorded even if ToBrep fails, so an arrow
                                 // does not prove a cutter exists.
-                                debugLinesU.Add(new Line(centerPoint, centerPoint + sideUPos * ang));
+                                debugLinesU.Add(new Line(centerPoint, centerPoint + sideUPos * crossingLength));
                             }
 
                             if (!sideVPos.IsZero)
                             {
                                 sideVPos.Unitize();
                                 if (flip) sideVPos = -sideVPos;
-                                Cylinder cutVPos = new Cylinder(new Circle(new Plane(centerPoint, sideVPos), resultantThickness), ang);
+                                Cylinder cutVPos = new Cylinder(new Circle(new Plane(centerPoint, sideVPos), resultantThickness), crossingLength);
                                 Brep cutVPosBrep = cutVPos.ToBrep(true, true);
                                 if (cutVPosBrep != null)
                                 {
                                     brepVToCutters[brepV].Add(cutVPosBrep);
                                 }
-                                debugLinesV.Add(new Line(centerPoint, centerPoint + sideVPos * ang));
+                                debugLinesV.Add(new Line(centerPoint, centerPoint + sideVPos * crossingLength));
                             }
                         }
                     }
