@@ -124,7 +124,7 @@ namespace ObnoRix.GH.MetalDesign
                     !part.Faces[adj[1]].TryGetPlane(out var pb, tol)) continue;
                 // Only edges between two perpendicular planar faces count; the dot product of the
                 // normals must be within 1e-4 of zero.
-                if (Math.Abs(pa.ZAxis * pb.ZAxis) > 1e-4) continue;
+                if (Math.Abs(pa.ZAxis * pb.ZAxis) > SmFlangeEngine.PerpendicularTol) continue;
                 var frame = SmFlangeEngine.TryEdgeFrame(part, e, false, tol, out _);
                 if (frame == null) continue;
                 var mid0 = e.PointAt(e.Domain.Mid);
