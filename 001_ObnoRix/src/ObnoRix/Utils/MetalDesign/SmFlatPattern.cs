@@ -203,8 +203,8 @@ namespace ObnoRix.Utils.MetalDesign
             // The outline is copied before transforming so the stored document-unit curve is left
             // untouched.
             Curve c = outer.Curve.DuplicateCurve();
-            ((GeometryBase)c).Transform(ToMmXY);
-            BoundingBox bb = ((GeometryBase)c).GetBoundingBox(true);
+            c.Transform(ToMmXY);
+            BoundingBox bb = c.GetBoundingBox(true);
             return (bb.Max.X - bb.Min.X, bb.Max.Y - bb.Min.Y);
         }
 
@@ -242,7 +242,7 @@ namespace ObnoRix.Utils.MetalDesign
             if (outer == null) return false;
 
             Curve c = outer.Curve.DuplicateCurve();
-            ((GeometryBase)c).Transform(ToMmXY);
+            c.Transform(ToMmXY);
 
             Plane plane;
             double width, height;
@@ -285,7 +285,7 @@ namespace ObnoRix.Utils.MetalDesign
                 {
                     // Fallback: the axis-aligned box in mm XY is used when the solver rejects its
                     // input.
-                    BoundingBox fallback = ((GeometryBase)c).GetBoundingBox(true);
+                    BoundingBox fallback = c.GetBoundingBox(true);
                     plane = new Plane(fallback.Min, Vector3d.XAxis, Vector3d.YAxis);
                     width = fallback.Max.X - fallback.Min.X;
                     height = fallback.Max.Y - fallback.Min.Y;
