@@ -136,7 +136,7 @@ namespace ObnoRix.Utils
                     // "R" round-trips the double, so values that differ in the last bit give
                     // different keys. The invariant culture keeps the text the same on every
                     // machine.
-                    Text(member.Name).Text(v is double d ? d.ToString("R", Inv) : (object)v);
+                    Text(member.Name).Text(v is double d ? d.ToString("R", Inv) : v);
                 }
                 else if (t.IsValueType)
                 {
