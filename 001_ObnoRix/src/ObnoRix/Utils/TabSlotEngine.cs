@@ -89,11 +89,11 @@ namespace ObnoRix.Utils
             var report = new List<string>();
 
             // ── Per-part analysis: mid-planes, thicknesses, flattened outlines ──────────────
-            var robs = new RibInfo[ribs.Count];
-            var pinf = new PanelInfo[panels.Count];
-            for (int r = 0; r < ribs.Count; r++) robs[r] = AnalyseRib(ribs[r], tol, $"Rib {r + 1}", warnings);
+            var ribInfos = new RibInfo[ribs.Count];
+            var panelInfos = new PanelInfo[panels.Count];
+            for (int r = 0; r < ribs.Count; r++) ribInfos[r] = AnalyseRib(ribs[r], tol, $"Rib {r + 1}", warnings);
             for (int p = 0; p < panels.Count; p++)
-                pinf[p] = AnalysePanel(panels[p], tol, $"Panel {p + 1}", warnings);
+                panelInfos[p] = AnalysePanel(panels[p], tol, $"Panel {p + 1}", warnings);
 
             // ── 1–2. Joint lines, and the tabs along them (pure curve work) ─────────────────
             var tabsByRib = new List<Tab>[ribs.Count];
@@ -104,13 +104,13 @@ namespace ObnoRix.Utils
 
             for (int r = 0; r < ribs.Count; r++)
             {
-                var rb = robs[r];
+                var rb = ribInfos[r];
                 if (rb == null) continue;
                 var ribBox = rb.Box;
                 for (int p = 0; p < panels.Count; p++)
                 {
                     BlankCancellation.ThrowIfRequested();
-                    var pn = pinf[p];
+                    var pn = panelInfos[p];
                     if (pn == null) continue;
 
                     // A rib can only touch a panel when their boxes overlap, allowing for the
@@ -160,7 +160,7 @@ namespace ObnoRix.Utils
                 // Each output defaults to the input part, keeping Ribs and Panels 1:1 with the
                 // inputs even when nothing is built.
                 outRibs[r] = ribs[r];
-                var rb = robs[r];
+                var rb = ribInfos[r];
                 if (rb == null || tabsByRib[r].Count == 0) continue;
                 BlankCancellation.ThrowIfRequested();
                 try
@@ -189,7 +189,7 @@ namespace ObnoRix.Utils
             for (int p = 0; p < panels.Count; p++)
             {
                 outPanels[p] = panels[p];
-                var pn = pinf[p];
+                var pn = panelInfos[p];
                 if (pn == null || slotsByPanel[p].Count == 0) continue;
                 BlankCancellation.ThrowIfRequested();
                 try
@@ -223,7 +223,7 @@ namespace ObnoRix.Utils
 
             // This is only reported when at least one rib and one panel were readable, so it does
             // not duplicate their own warnings.
-            if (centerlines.Count == 0 && robs.Any(r => r != null) && pinf.Any(p => p != null))
+            if (centerlines.Count == 0 && ribInfos.Any(r => r != null) && panelInfos.Any(p => p != null))
                 warnings.Add("Không có rib nào đứng trên panel nào (mép rib phải chạm hoặc cắm vào mặt panel).");
 
             return new Result(outRibs, outPanels, centerlines, tabSolids, holeSolids, report, warnings);
