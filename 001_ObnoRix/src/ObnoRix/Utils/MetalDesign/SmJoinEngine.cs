@@ -62,7 +62,7 @@ namespace ObnoRix.Utils.MetalDesign
       if (sheet.SolidOrientation == BrepSolidOrientation.Inward) sheet.Flip();
       // Null hints become an empty list, so only the picked edges are bent. Passing null would
       // make RoundCreases round every wall crease.
-      Brep body = sheet, tmpB = RoundCreases(body, bendEdges ?? new List<Point3d>(), thickness, radius, tol, r.Bends, out string roundErr, out _); if (tmpB == null) return SmFlangeEngine.Fail(r, roundErr); body = tmpB;
+      Brep body = sheet, rounded = RoundCreases(body, bendEdges ?? new List<Point3d>(), thickness, radius, tol, r.Bends, out string roundErr, out _); if (rounded == null) return SmFlangeEngine.Fail(r, roundErr); body = rounded;
       var apex = new List<Point3d>();
       foreach (var e0 in body.Edges)
       {
