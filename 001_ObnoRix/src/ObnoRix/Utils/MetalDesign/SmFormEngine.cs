@@ -350,8 +350,7 @@ public static class SmFormEngine
                             height, want, 2 * rInner, Math.PI * rInner * rInner));
                     }
                     var rhole = Math.Sqrt(rhole2);
-                    var frameH = s.Frame;
-                    marks.Cuts.Add(new ArcCurve(new Circle(frameH, rhole)));
+                    marks.Cuts.Add(new ArcCurve(new Circle(s.Frame, rhole)));
                     note = string.Format(inv, "Extruded hole lỗ Ø{0:0.###} cao {1:0.###} · lỗ mồi trên phôi Ø{2:0.###}", size, height, 2 * rhole);
                     break;
                 }
