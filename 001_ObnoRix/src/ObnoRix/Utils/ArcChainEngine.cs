@@ -481,8 +481,8 @@ namespace ObnoRix.Utils
                 int fitDens = CertifyDensity(j - i);
                 bool emitted = false;
                 foreach (var cand in mfScratch)
-                    if (Certify(piece, ps[i], ps[j], cand, ctx.Tol, fitDens, out double mine))
-                        { Emit(cand.WithDev(mine), ctx, res); emitted = true; break; }
+                    if (Certify(piece, ps[i], ps[j], cand, ctx.Tol, fitDens, out double dev))
+                        { Emit(cand.WithDev(dev), ctx, res); emitted = true; break; }
                 if (!emitted) RefineRange(piece, ps[i], ps[j], ctx, res, 0, 0, fitDens);
             }
         }
