@@ -439,7 +439,7 @@ namespace ObnoRix.Utils
                 {
                     bucket = BucketOf(offset);
                     // Keeps the lowest matching id across the three buckets, giving the same pick
-                    // as the linear search on line 363. Ids in each list are ascending, which
+                    // as the linear search below. Ids in each list are ascending, which
                     // allows the early break.
                     int found = int.MaxValue;
                     for (long k = -1L; k <= 1L; k++)

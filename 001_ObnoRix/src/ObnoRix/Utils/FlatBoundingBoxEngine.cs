@@ -108,7 +108,7 @@ internal static class FlatBoundingBoxEngine
         {
             var vector = point - origin;
             // The farthest point from the first one sets the X axis, and the point farthest from
-            // that line sets the normal, so near-collinear input is rejected at 107.
+            // that line sets the normal, so near-collinear input is rejected below.
             if (vector.SquareLength <= maxLength) continue;
             maxLength = vector.SquareLength;
             xAxis = vector;
