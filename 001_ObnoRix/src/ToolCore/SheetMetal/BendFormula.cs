@@ -85,9 +85,9 @@ public sealed class BendFormula
             error = "";
             return true;
         }
-        catch (FormulaException access)
+        catch (FormulaException ex)
         {
-            error = access.Message;
+            error = ex.Message;
             return false;
         }
     }
@@ -102,10 +102,10 @@ public sealed class BendFormula
         {
             value = _root.Eval(variables);
         }
-        catch (FormulaException access)
+        catch (FormulaException ex)
         {
             value = double.NaN;
-            error = access.Message;
+            error = ex.Message;
             return false;
         }
 
