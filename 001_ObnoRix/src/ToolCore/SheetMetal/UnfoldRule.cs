@@ -174,9 +174,8 @@ namespace ToolCore.SheetMetal
                                               value, UnfoldMethod.Formula);
             }
 
-            BendDeduction result = BendMath.FromDeduction(query.ThicknessMm, query.InsideRadiusMm,
-                                                          query.OpeningAngleDeg, value, UnfoldMethod.Formula);
-            return result;
+            return BendMath.FromDeduction(query.ThicknessMm, query.InsideRadiusMm,
+                                          query.OpeningAngleDeg, value, UnfoldMethod.Formula);
         }
 
         // Tìm bảng theo Id (không phân biệt hoa thường); null nếu không có.
