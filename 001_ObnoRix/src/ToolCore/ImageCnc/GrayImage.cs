@@ -251,13 +251,13 @@ public sealed class GrayImage
         // V is flipped (1 - v) because the panel's v runs upward while image rows run downward.
         MapInterval(1.0 - v1, 1.0 - v0, panelScale, panelOffset, panelKeepLow, panelKeepHigh,
             out double sv0, out double sv1, out double verticalFraction);
-        double outsideWeight = horizontalFraction * verticalFraction;
+        double coveredWeight = horizontalFraction * verticalFraction;
         // A tile that falls wholly in the letterbox area returns white.
-        if (outsideWeight <= 0.0) return 1.0;
+        if (coveredWeight <= 0.0) return 1.0;
         double source = AverageBilinear(su0, su1, sv0, sv1);
         // Partly covered tiles blend the image average with white in proportion to the area
         // covered.
-        return outsideWeight >= 1.0 ? source : source * outsideWeight + (1.0 - outsideWeight);
+        return coveredWeight >= 1.0 ? source : source * coveredWeight + (1.0 - coveredWeight);
     }
 
     private static void MapInterval(double a, double b, double scale, double offset,
@@ -363,8 +363,8 @@ public sealed class GrayImage
 
         double invSpan = 1.0 / span;
         int first = (int)Math.Floor(a);
-        int lastExclusive = (int)Math.Ceiling(b);
-        if (lastExclusive > n - 1) lastExclusive = n - 1;
+        int last = (int)Math.Ceiling(b);
+        if (last > n - 1) last = n - 1;
         // Pixels whose whole hat lies inside [a,b] get a uniform weight of 1/span and are summed
         // through the integral table.
         int innerStart = (int)Math.Ceiling(a + 1.0);
@@ -374,7 +374,7 @@ public sealed class GrayImage
             start = innerStart; end = innerEndInclusive; inner = invSpan;
         }
 
-        for (int i = first; i <= lastExclusive; i++)
+        for (int i = first; i <= last; i++)
         {
             if (i >= start && i <= end) continue;
             double w = HatIntegral(i, a, b) * invSpan;
