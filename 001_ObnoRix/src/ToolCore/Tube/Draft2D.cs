@@ -291,10 +291,10 @@ namespace ToolCore.Tube
 			V2 toward = new V2(away.X / awayLength, away.Y / awayLength);
 			// Half the smaller side of the bounds, not a diagonal; with empty bounds the full
 			// arc-to-centre distance is used.
-			double drawingDiagonal = 0.5 * Math.Min(
+			double halfSmallerSide = 0.5 * Math.Min(
 				bounds.IsEmpty ? awayLength : Math.Max(bounds.Width, 1e-9),
 				bounds.IsEmpty ? awayLength : Math.Max(bounds.Height, 1e-9));
-			double distance = Math.Min(awayLength, Math.Max(drawingDiagonal, 1e-9));
+			double distance = Math.Min(awayLength, Math.Max(halfSmallerSide, 1e-9));
 			V2 leaderEnd = onArc + distance * toward;
 			if (bounds.IsEmpty)
 				return leaderEnd;
@@ -414,8 +414,8 @@ namespace ToolCore.Tube
 			// A counter-clockwise arc has its centre on the left, so a left shift shrinks the
 			// radius; a clockwise arc grows instead. The builder's radius check keeps the shrunk
 			// radius above zero.
-			double roll = s.SweepDeg >= 0 ? s.RadiusMm - distance : s.RadiusMm + distance;
-			return Draft2DSegment.Arc(s.Centre, roll, s.StartAngleDeg, s.SweepDeg);
+			double radius = s.SweepDeg >= 0 ? s.RadiusMm - distance : s.RadiusMm + distance;
+			return Draft2DSegment.Arc(s.Centre, radius, s.StartAngleDeg, s.SweepDeg);
 		}
 
 		/// <summary>"R = 178 / 184": every bend's outside radius.</summary>
