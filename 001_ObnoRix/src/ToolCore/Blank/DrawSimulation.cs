@@ -536,14 +536,14 @@ internal sealed class DrawSimulation
             if (touches) foreach (int n in nodes) if (!c.Frozen[n]) anchors.Add(n);
         }
         if (anchors.Count == 0) return;
-        DrawContour sup = c.Contour;
+        DrawContour contour = c.Contour;
         // Force per contour length is scaled by rim length over current perimeter so the total
         // restraint stays RestraintNPerMm × rim length as the contour shrinks.
-        double forcePerMm = _opt.RestraintNPerMm * _geo.RimLength / sup.Perimeter;
+        double forcePerMm = _opt.RestraintNPerMm * _geo.RimLength / contour.Perimeter;
         var pending = new Dictionary<int, (double rhs0, double rhs1)>();
-        for (int i = 0; i < sup.Count; i++)
+        for (int i = 0; i < contour.Count; i++)
         {
-            double mx = 0.5 * (sup.Ax[i] + sup.Bx[i]), my = 0.5 * (sup.Ay[i] + sup.By[i]);
+            double mx = 0.5 * (contour.Ax[i] + contour.Bx[i]), my = 0.5 * (contour.Ay[i] + contour.By[i]);
             int nearest = -1;
             double best = double.PositiveInfinity;
             foreach (int node in anchors)
@@ -554,8 +554,8 @@ internal sealed class DrawSimulation
             }
             // Unit normal of each contour segment; the force on the nearest anchor is f =
             // forcePerMm × segment length, applied against that normal.
-            double nx = -(sup.By[i] - sup.Ay[i]) / sup.Length[i], ny = (sup.Bx[i] - sup.Ax[i]) / sup.Length[i];
-            double f = forcePerMm * sup.Length[i];
+            double nx = -(contour.By[i] - contour.Ay[i]) / contour.Length[i], ny = (contour.Bx[i] - contour.Ax[i]) / contour.Length[i];
+            double f = forcePerMm * contour.Length[i];
             // A missing key yields a zero tuple, so forces from several segments accumulate on the
             // same node.
             pending.TryGetValue(nearest, out var pair);
@@ -788,9 +788,9 @@ internal sealed class DrawSimulation
         var trialX = new double[nDof];
         // Ngưỡng hội tụ theo thang lực của vật liệu.
         c.Tolerance = 1e-8 * _forceScale;
-        // Two thresholds: Tolerance (1e-8 × force scale) ends the iteration outright, gOut5 is the
+        // Two thresholds: Tolerance (1e-8 × force scale) ends the iteration outright, looseTolerance is the
         // looser level accepted when progress stalls or iterations run out.
-        double gOut5 = 2e-4 * _forceScale;
+        double looseTolerance = 2e-4 * _forceScale;
         double energy = Energy(c, x, g, base2);
         if (double.IsInfinity(energy) || double.IsNaN(energy)) { why = "cấu hình đầu nấc không hợp lệ"; return false; }
         _opt.Log?.Invoke($"   Newton: Π đầu {energy:E4}, ngưỡng dư {c.Tolerance:E2} N");
@@ -853,9 +853,9 @@ internal sealed class DrawSimulation
                 // A non-descent direction means the shifted Hessian is still too weak; the next
                 // attempt starts from a tenfold larger shift, at least 1e-6.
                 if (!(rate < 0.0)) { lastTau = Math.Max(10.0 * tau, 1e-6); continue; }
-                // Only on the first attempt, and only if the residual is already below gOut5, is a
+                // Only on the first attempt, and only if the residual is already below looseTolerance, is a
                 // predicted decrease below roundoff treated as convergence.
-                if (attempt == 0 && -0.5 * rate <= 3e-12 * (Math.Abs(energy) + _forceScale) && norm <= gOut5)
+                if (attempt == 0 && -0.5 * rate <= 3e-12 * (Math.Abs(energy) + _forceScale) && norm <= looseTolerance)
                 {
                     // Mức giảm hứa hẹn dưới nhiễu số và dư đủ nhỏ: coi là hội tụ.
                     _opt.Log?.Invoke($"   Newton {it}: Π {energy:E6}, |g|∞ {norm:E3} — bước hứa giảm {-0.5 * rate:E2} dưới nhiễu: hội tụ");
@@ -890,8 +890,8 @@ internal sealed class DrawSimulation
             if (!accepted)
             {
                 // Failing to find a descent step is still accepted when the residual is below the
-                // looser gOut5 threshold, 2e-4 of the force scale.
-                if (norm <= gOut5) return true;
+                // looseTolerance threshold, 2e-4 of the force scale.
+                if (norm <= looseTolerance) return true;
                 why = $"dò đường không tìm được bước giảm thế năng (Π {energy:E6}, |g|∞ {norm:E3}, τ {tauUsed:E1})";
                 return false;
             }
@@ -899,7 +899,7 @@ internal sealed class DrawSimulation
             energy = Energy(c, x, g, base2);
             if (double.IsInfinity(energy) || double.IsNaN(energy)) { why = "thế năng hỏng sau bước"; return false; }
         }
-        if (MaxAbs(g) <= gOut5) return true;
+        if (MaxAbs(g) <= looseTolerance) return true;
         why = $"hết {_opt.MaxNewtonIterations} vòng Newton (|g|∞ {MaxAbs(g):E3})";
         return false;
     }
