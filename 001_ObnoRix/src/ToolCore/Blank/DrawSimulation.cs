@@ -414,7 +414,7 @@ internal sealed class DrawSimulation
             // A surface gradient magnitude up to 0.06 is treated as near flat, where nodes may go
             // deeper than the capture depth without failing the stage.
             bool flat = _geo.HeightAt(px, py, out double surfaceZ, out double sgx, out double sgy) &&
-                        Math.Sqrt(sgx * sgx + sgy * sgy) <= 0.06;
+                        Math.Sqrt(sgx * sgx + sgy * sgy) <= DrawGeometry.FlatTan;
             if (foot)
             {
                 distance = Math.Max(distance, 0.0);
