@@ -162,26 +162,26 @@ public static class CurvedGeometry
                 .Cross(mesh.Final[tri.C] - mesh.Final[tri.A]).Unit();
             // Fans list, for each vertex, the triangles that touch it; a vertex no triangle uses
             // keeps a null fan.
-            foreach (int way in new[] { tri.A, tri.B, tri.C })
-                (fans[way] ??= new List<int>()).Add(t);
+            foreach (int vertex in new[] { tri.A, tri.B, tri.C })
+                (fans[vertex] ??= new List<int>()).Add(t);
         }
         double limit = Math.Cos(creaseDeg * Math.PI / 180.0);
         var result = new V3[3 * count];
         for (int t = 0; t < count; t++)
         {
             var tri = mesh.Triangles[t];
-            int[] ways = { tri.A, tri.B, tri.C };
+            int[] corners = { tri.A, tri.B, tri.C };
             for (int i = 0; i < 3; i++)
             {
-                int way = ways[i];
+                int vertex = corners[i];
                 var sum = new V3(0, 0, 0);
-                foreach (int u in fans[way])
+                foreach (int u in fans[vertex])
                 {
                     // The triangle itself always passes this test, so a non-degenerate triangle
                     // always contributes to its own corners.
                     if (triangleNormal[u].Dot(triangleNormal[t]) < limit)
                         continue;
-                    sum = sum + AngleAt(mesh, u, way) * triangleNormal[u];
+                    sum = sum + AngleAt(mesh, u, vertex) * triangleNormal[u];
                 }
                 // If all weights are zero, as with a degenerate fan, the corner uses its own facet
                 // normal.
