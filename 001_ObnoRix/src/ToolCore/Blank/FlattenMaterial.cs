@@ -222,26 +222,26 @@ namespace ToolCore.Blank
             double ux = fx, uy = fy;            // u1, along the fibre
             double vx = -fy, vy = fx;           // u2, across the fibre
             // These are the images of u and v under the tile map, row by row.
-            double aer = a * ux + b * uy, bir = c * ux + d * uy;   // F·u1
-            double axr = a * vx + b * vy, byr = c * vx + d * vy;   // F·u2
-            double na = Math.Sqrt(aer * aer + bir * bir), nb = Math.Sqrt(axr * axr + byr * byr);
+            double fux = a * ux + b * uy, fuy = c * ux + d * uy;   // F·u1
+            double fvx = a * vx + b * vy, fvy = c * vx + d * vy;   // F·u2
+            double na = Math.Sqrt(fux * fux + fuy * fuy), nb = Math.Sqrt(fvx * fvx + fvy * fvy);
             // This is zero when the images of the two directions stay perpendicular.
-            double shear = aer * axr + bir * byr;
+            double shear = fux * fvx + fuy * fvy;
             double E = m.FiberWeight * (na - 1) * (na - 1) + m.CrossWeight * (nb - 1) * (nb - 1)
                 + m.ShearWeight * shear * shear;
             // Energy-only calls pass null arrays and skip the derivative work.
             if (gradient == null || hessian == null) return E;
             // Along the fibre.
-            Fiber(m.FiberWeight, aer, bir, na, fx, fy, gradient, hessian);
+            Fiber(m.FiberWeight, fux, fuy, na, fx, fy, gradient, hessian);
             // Across the fibre.
-            Fiber(m.CrossWeight, axr, byr, nb, vx, vy, gradient, hessian);
+            Fiber(m.CrossWeight, fvx, fvy, nb, vx, vy, gradient, hessian);
             // Shear: derivative of (F·u1)·(F·u2) with respect to each map entry.
             var ma = new double[4];
             // The derivative of (F·u)·(F·v) with respect to each map entry, row-major.
-            ma[0] = axr * fx + aer * vx;
-            ma[1] = axr * fy + aer * vy;
-            ma[2] = byr * fx + bir * vx;
-            ma[3] = byr * fy + bir * vy;
+            ma[0] = fvx * fx + fux * vx;
+            ma[1] = fvx * fy + fux * vy;
+            ma[2] = fvy * fx + fuy * vx;
+            ma[3] = fvy * fy + fuy * vy;
             for (int r = 0; r < 4; r++)
             {
                 gradient[r] += 2 * m.ShearWeight * shear * ma[r];
@@ -259,13 +259,13 @@ namespace ToolCore.Blank
         {
             // A zero-length image has no defined direction, so it contributes nothing.
             if (!(l > 0)) return;
-            double ex = fx / l, ay2 = fy / l;
-            var dl = new[] { ex * ax, ex * ay, ay2 * ax, ay2 * ay };
+            double ex = fx / l, ey = fy / l;
+            var dl = new[] { ex * ax, ex * ay, ey * ax, ey * ay };
             // The curvature along the image is clamped at zero when the image is shorter than 1.
             // This keeps the block positive semidefinite; compression is still penalised through
             // the gradient and the dl·dl term.
             double proj = Math.Max(0, (l - 1) / l);
-            var e = new[] { ex, ay2 };
+            var e = new[] { ex, ey };
             var f = new[] { ax, ay };
             for (int rho = 0; rho < 4; rho++)
             {
