@@ -207,8 +207,8 @@ namespace ToolCore.Blank
             double phi, phiSlope, phiCurvature;
             Phi(wValue, out phi, out phiSlope, out phiCurvature);
             SecondDual6 gamma = SecondDual6.Chain(w, phi, phiSlope, phiCurvature) / Scale(2, sum);
-            // Sqrt2·SeriesLimit is the same √2·0.25 factor used for x1 in StrainCoordinates.
-            SecondDual6 y1 = Scale(Sqrt2 * SeriesLimit, SecondDual6.Log(area2));
+            // Sqrt2·LogIsotropicWidth is the same √2·0.25 factor used for x1 in StrainCoordinates.
+            SecondDual6 y1 = Scale(Sqrt2 * LogIsotropicWidth, SecondDual6.Log(area2));
             SecondDual6 y2 = Scale(Sqrt2, gamma * difference);
             SecondDual6 y3 = Scale(Sqrt2, gamma * g12y);
             x1 = y1.Value;
@@ -260,6 +260,6 @@ namespace ToolCore.Blank
         }
 
         private static readonly double Sqrt2 = Math.Sqrt(2);
-        private const double SeriesLimit = 0.25;
+        private const double LogIsotropicWidth = 0.25;
     }
 }
