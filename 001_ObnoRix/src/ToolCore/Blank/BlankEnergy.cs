@@ -881,11 +881,11 @@ namespace ToolCore.Blank
             // Below b² = 0.04 the closed form artanh(b)/b is 0/0-prone and loses digits; the
             // series 1 + b²/3 + b⁴/5 + … is used instead. At b = 0.2 the 15th term is about
             // 0.04^14/29, far below double precision.
-            if (pb.Value < 0.04)
+            if (pb.Value < PlanarAnisotropy.SeriesLimit)
             {   // chuỗi lũy thừa của artanh(b)/b khi b < 0.2
                 arth = (ForwardDual6)0.0;
                 var pw = (ForwardDual6)1.0;
-                for (int n = 0; n < 15; ++n) { arth = arth + pw * (ForwardDual6)(1.0 / (2 * n + 1)); pw = pw * pb; }
+                for (int n = 0; n < PlanarAnisotropy.SeriesTerms; ++n) { arth = arth + pw * (ForwardDual6)(1.0 / (2 * n + 1)); pw = pw * pb; }
             }
             else
             {
@@ -935,11 +935,11 @@ namespace ToolCore.Blank
             var c = (SecondDual6)0.5 * (c11 - c22);
             var pb = (c * c + c12 * c12) / (tra * tra);        // b² ⊂ [0,1)
             SecondDual6 arth;
-            if (pb.Value < 0.04)
+            if (pb.Value < PlanarAnisotropy.SeriesLimit)
             {   // chuỗi lũy thừa của artanh(b)/b khi b < 0.2
                 arth = (SecondDual6)0.0;
                 var pw = (SecondDual6)1.0;
-                for (int n = 0; n < 15; ++n) { arth = arth + pw * (SecondDual6)(1.0 / (2 * n + 1)); pw = pw * pb; }
+                for (int n = 0; n < PlanarAnisotropy.SeriesTerms; ++n) { arth = arth + pw * (SecondDual6)(1.0 / (2 * n + 1)); pw = pw * pb; }
             }
             else
             {
