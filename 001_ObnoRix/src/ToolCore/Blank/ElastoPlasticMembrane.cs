@@ -396,13 +396,13 @@ namespace ToolCore.Blank
             }
             // This is the second derivative of phi/√(phi+s) with respect to phi. Together with
             // dphi it gives the exact Hessian of W.
-            double ddia = -(phi + 4.0 * smoothing) / (4.0 * eps * eps * eps * eps * eps);
+            double ddphi = -(phi + 4.0 * smoothing) / (4.0 * eps * eps * eps * eps * eps);
             double lambda = Hardening.Slope(effective);
             if (!Finite(lambda))
             {
                 lambda = 0.0;
             }
-            double pk = lambda * dphi * dphi + ma * ddia;
+            double pk = lambda * dphi * dphi + ma * ddphi;
             double[] gradient = new double[]
             {
                 c1, c2, c3
