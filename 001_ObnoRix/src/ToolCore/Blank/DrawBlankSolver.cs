@@ -55,12 +55,12 @@ public static class DrawBlankSolver
 
         // The guess must keep one consistent winding. A mix of clockwise and counter-clockwise
         // triangles means some are folded over, while all one way in either direction is accepted.
-        int flipped = 0;
+        int counterClockwise = 0;
         for (int k = 0; k < tris.Length; k++)
-            if (Cst.SignedArea(flat[tris[k].A], flat[tris[k].B], flat[tris[k].C]) > 0) flipped++;
-        if (flipped != 0 && flipped != tris.Length)
+            if (Cst.SignedArea(flat[tris[k].A], flat[tris[k].B], flat[tris[k].C]) > 0) counterClockwise++;
+        if (counterClockwise != 0 && counterClockwise != tris.Length)
         {
-            result.Message = $"lời giải đầu có tam giác lật ({flipped}/{tris.Length} thuận chiều)";
+            result.Message = $"lời giải đầu có tam giác lật ({counterClockwise}/{tris.Length} thuận chiều)";
             return;
         }
         result.PartAreaMm2 = part.FinalArea();
@@ -168,8 +168,8 @@ public static class DrawBlankSolver
 
             // Acceptance needs both rms ≤ tol and worst ≤ 4·tol. A fitting shot replaces best even
             // when its worst miss is larger than best's.
-            bool fitsBelowRim = rms <= tol && worst <= 4 * tol;
-            if (best == null || worst < best.MaxMissMm || fitsBelowRim)
+            bool fits = rms <= tol && worst <= 4 * tol;
+            if (best == null || worst < best.MaxMissMm || fits)
             {
                 best = sim;
                 best.MaxMissMm = worst;
@@ -179,7 +179,7 @@ public static class DrawBlankSolver
                 result.ToleranceMm = tol;
                 result.BlankAreaMm2 = area;
             }
-            if (fitsBelowRim || shot == options.MaxShots) break;
+            if (fits || shot == options.MaxShots) break;
 
             // A shot counts as progress only if it cuts the best worst miss by at least 2%. Five
             // shots without progress end the solve, but only while the best miss is still above
