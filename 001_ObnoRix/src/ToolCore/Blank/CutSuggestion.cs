@@ -67,11 +67,11 @@ public static class CutSuggestion
         // Screening options drop the boundary-length and corner constraints and relax the position
         // tolerance to at least half the outline tolerance, for example 0.2 mm and 1.0 mm give 0.5
         // mm. This ranks candidates only; the final numbers come from the user's own options.
-        var identical = options.Clone();
-        identical.PreserveBoundaryLengths = false;
-        identical.PreserveCorners = false;
-        identical.PositionToleranceMm = Math.Max(options.PositionToleranceMm, 0.5 * options.OutlineToleranceMm);
-        var probed = Flatten(mesh, identical, log);
+        var screening = options.Clone();
+        screening.PreserveBoundaryLengths = false;
+        screening.PreserveCorners = false;
+        screening.PositionToleranceMm = Math.Max(options.PositionToleranceMm, 0.5 * options.OutlineToleranceMm);
+        var probed = Flatten(mesh, screening, log);
         if (!probed.Trustworthy)
         {
             log.StopReason = $"Lượt trải sàng lọc của lưới chưa cắt không tin được ({probed.Blank.FailureReason}).";
@@ -110,7 +110,7 @@ public static class CutSuggestion
                 // previous round's cut mesh. This keeps node indices in paths and in the Geometry
                 // valid across rounds.
                 var cutMesh = MeshCut.Cut(mesh, candidateCut);
-                var result = Flatten(cutMesh, identical, log);
+                var result = Flatten(cutMesh, screening, log);
                 if (!result.Trustworthy) { lastRejection = result.Blank.FailureReason; continue; }
                 if (best is null || Better(result, best))
                 { bestPath = path; bestCut = candidateCut; bestMesh = cutMesh; best = result; }
@@ -299,16 +299,16 @@ public static class CutSuggestion
             //   1. đỉnh trong xa bờ nhất, nối tới bờ gần nhất;
             //   2. đỉnh trong có biến dạng cao nhất, nối tới bờ gần nhất;
             //   3. từ đỉnh xa bờ nhất nối tới đỉnh bờ có biến dạng cao nhất.
-            var boundaryNode = Deepest(boundary);
+            var deepest = Deepest(boundary);
             // With no interior node reachable, every node is already boundary or cut, and no
             // candidate is offered.
-            if (boundaryNode < 0) return result;
-            Add(Shortest(boundaryNode, boundary, -1));
+            if (deepest < 0) return result;
+            Add(Shortest(deepest, boundary, -1));
 
             var local = ArgMax(value, i => !boundary[i]);
             if (local >= 0) Add(Shortest(local, boundary, -1));
             var remote = ArgMax(value, i => boundary[i]);
-            if (remote >= 0) Add(Shortest(boundaryNode, boundary, remote));
+            if (remote >= 0) Add(Shortest(deepest, boundary, remote));
             return result;
         }
 
