@@ -414,7 +414,7 @@ namespace ToolCore.Blank
 
             var pSum = new double[n, 6]; // symmetric 3×3: xx xy xz yy yz zz
             var bSum = new V3[n];
-            var cosArea = new double[n];
+            var weightSum = new double[n];
             var near = new List<V3>[n];
             for (int t = 0; t < mesh.TriangleCount; t++)
             {
@@ -427,8 +427,8 @@ namespace ToolCore.Blank
                     var e1 = mesh.Final[ids[(k + 1) % 3]] - mesh.Final[a];
                     var e2 = mesh.Final[ids[(k + 2) % 3]] - mesh.Final[a];
                     var cross = e1.Cross(e2);
-                    // Despite the name this is the corner angle, used as the weight w.
-                    double area = Math.Atan2(cross.Length, e1.Dot(e2));
+                    // The corner angle is the weight w.
+                    double angle = Math.Atan2(cross.Length, e1.Dot(e2));
                     V3 ni = nf;
                     if (cornerNormals != null)
                     {
@@ -438,16 +438,16 @@ namespace ToolCore.Blank
                     }
                     // Degenerate corners contribute nothing; a node with no valid corner keeps its
                     // position.
-                    if (!Finite(ni) || ni.Length < 0.5 || !(area > 0.0))
+                    if (!Finite(ni) || ni.Length < 0.5 || !(angle > 0.0))
                         continue;
-                    pSum[a, 0] += area * ni.X * ni.X;
-                    pSum[a, 1] += area * ni.X * ni.Y;
-                    pSum[a, 2] += area * ni.X * ni.Z;
-                    pSum[a, 3] += area * ni.Y * ni.Y;
-                    pSum[a, 4] += area * ni.Y * ni.Z;
-                    pSum[a, 5] += area * ni.Z * ni.Z;
-                    bSum[a] += area * ni;
-                    cosArea[a] += area;
+                    pSum[a, 0] += angle * ni.X * ni.X;
+                    pSum[a, 1] += angle * ni.X * ni.Y;
+                    pSum[a, 2] += angle * ni.X * ni.Z;
+                    pSum[a, 3] += angle * ni.Y * ni.Y;
+                    pSum[a, 4] += angle * ni.Y * ni.Z;
+                    pSum[a, 5] += angle * ni.Z * ni.Z;
+                    bSum[a] += angle * ni;
+                    weightSum[a] += angle;
                     (near[a] ??= new List<V3>()).Add(ni);
                 }
             }
@@ -460,7 +460,7 @@ namespace ToolCore.Blank
             maxShift = 0.0;
             for (int a = 0; a < n; a++)
             {
-                if (!(cosArea[a] > 0.0))
+                if (!(weightSum[a] > 0.0))
                 {
                     shifted[a] = mesh.Final[a];
                     continue;
