@@ -97,7 +97,7 @@ public static class InitialGuess
 
         // Relaxation is kept only if it does not raise the flipped count, otherwise the chosen
         // layout is restored.
-        IsometricGuess.Relax(mesh, 800);
+        IsometricGuess.Relax(mesh, IsometricGuess.DefaultIterations);
         report.FlippedAfterRelax = FlippedCount(mesh, mesh.Flat);
         report.RelaxKept = report.FlippedAfterRelax <= flippedTrial;
         if (!report.RelaxKept)
