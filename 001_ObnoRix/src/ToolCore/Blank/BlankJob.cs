@@ -354,7 +354,7 @@ public static class BlankJob
         InitialGuess.GuessReport? guess = options.UseProvidedInitialGuess ? null : InitialGuess.BuildBest(geometry, options.FormingDirection);
         int flippedBefore = InitialGuess.FlippedCount(geometry, geometry.Flat);
         // The flip count is taken before and after untangling so both are reported on the result.
-        UntangleReport untangle = Untangler.Run(geometry, 40, 30);
+        UntangleReport untangle = Untangler.Run(geometry, Untangler.DefaultOuterIterations, Untangler.DefaultInnerIterations);
         int flippedAfter = InitialGuess.FlippedCount(geometry, geometry.Flat);
         double minimumQuality = InitialGuess.MinimumTriangleQuality(geometry);
 
