@@ -25,10 +25,10 @@ public sealed class BlankJobOptions
     public double BlankHolderTensionNPerMm = 0.0;
     public double HolderForceN = 0;
     public double HolderFriction;
-    public double MaximumBoundaryLogStrain = 0.8;
+    public double MaximumBoundaryLogStrain = BoundaryDeformationCheck.DefaultMaximumAbsLogStrain;
     public double DrawbeadNPerMm = 0.0;
-    public double OutlineToleranceMm = 0.02;
-    public double OutlineCornerAngleDeg = 30;
+    public double OutlineToleranceMm = FlatOutline.DefaultToleranceMm;
+    public double OutlineCornerAngleDeg = FlatOutline.DefaultCornerAngleDeg;
     public bool UseLargeSystemExactTangent = true;
     public bool UseProvidedInitialGuess = false;
     public HardeningLaw Hardening;

@@ -905,9 +905,9 @@ public sealed class SurfaceFlattenOptions
     public double StrainLimit = 0.010;
     public double DevelopableStrainThreshold = 0.001;
     public bool CheckFlatOverlap = true;
-    public double OutlineToleranceMm = 0.02;
-    public double OutlineCornerAngleDeg = 30;
-    public double MaximumBoundaryLogStrain = 0.8;
+    public double OutlineToleranceMm = FlatOutline.DefaultToleranceMm;
+    public double OutlineCornerAngleDeg = FlatOutline.DefaultCornerAngleDeg;
+    public double MaximumBoundaryLogStrain = BoundaryDeformationCheck.DefaultMaximumAbsLogStrain;
     public double PositionToleranceMm;
     public long MaxDirectSolverEntries = 40000000;
     public V3? Anchor;
