@@ -6,8 +6,8 @@ namespace ToolCore.Blank
     public sealed class RemeshOptions
     {
         public int Iterations = 12;
-        public double FeatureAngleDeg = 30.0;
-        public double CornerAngleDeg = 50.0;
+        public double FeatureAngleDeg = SurfaceReference.DefaultFeatureAngleDeg;
+        public double CornerAngleDeg = SurfaceReference.DefaultCornerAngleDeg;
         public bool Adaptive = true;
         public double RelaxWeight = 0.6;
         /// <summary>Giới hạn số đỉnh của lưới khi tách cạnh.</summary>
