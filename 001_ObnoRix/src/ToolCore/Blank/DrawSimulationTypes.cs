@@ -29,10 +29,9 @@ internal sealed class DrawSimulationOptions
     public int MaxHalvings = 14;
 
     /// <summary>
-    /// End level of the rim, as a fraction of the part height below the rim. Matches
-    /// DrawGeometry.DefaultEndLevelFraction.
+    /// End level of the rim, as a fraction of the part height below the rim.
     /// </summary>
-    public double EndLevelFraction = 0.0001;
+    public double EndLevelFraction = DrawGeometry.DefaultEndLevelFraction;
 
     /// <summary>Safety cap on the number of envelope entries.</summary>
     public long MaxEnvelopeEntries = 60_000_000;
