@@ -315,7 +315,7 @@ namespace ToolCore.Blank
                  blockRestarted = false;
             int normalDirectSteps = 0;
             int[] normalBlockChain = Array.Empty<int>();
-            bool sizeAutoNormal = UseAdaptiveNormalDirectSolver && n <= 1600;
+            bool sizeAutoNormal = UseAdaptiveNormalDirectSolver && n <= NormalEquationSolver.BandedDirectDofLimit;
             // The restart snapshot is taken only when an adaptive mode is on, no nodes are
             // anchored and there is no boundary tension; a null backup disables restarts.
             V2[] adaptiveBackup = (UseAdaptiveBlockNormalPreconditioner
@@ -364,8 +364,8 @@ namespace ToolCore.Blank
                         rep.NormalDirectMaxBandwidth = Math.Max(rep.NormalDirectMaxBandwidth,
                                                                 cg.NormalDirectBandwidth);
                         // Pha direct chỉ kéo dài một số bước, tuỳ theo cỡ hệ.
-                        int dd = n <= 1050 ? NormalDirectDuration
-                            : n <= 1450 ? NormalDirectLargeSystemDuration
+                        int dd = n <= NormalEquationSolver.BandedDirectFullDurationDofLimit ? NormalDirectDuration
+                            : n <= NormalEquationSolver.BandedDirectMediumDurationDofLimit ? NormalDirectLargeSystemDuration
                             : NormalDirectVeryLargeSystemDuration;
                         if (normalDirectSteps >= Math.Max(1, dd))
                         {
