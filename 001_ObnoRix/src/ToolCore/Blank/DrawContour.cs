@@ -264,7 +264,7 @@ internal sealed class DrawContour
     {
         u = 0.0;
         d = double.NegativeInfinity;
-        double distance, tau, second, third, pos, length2;
+        double distance, tau, tx, ty, secondDerivative, tangentLength;
         fx = fy = nx = ny = u = 0.0;
         interval = 0;
         if (!Nearest(px, py, out var segment, out tau, out distance))
@@ -315,31 +315,31 @@ internal sealed class DrawContour
         }
 
         interval = _spline.Interval(ref u);
-        _spline.Evaluate(0, interval, u, out fx, out second, out pos);
-        _spline.Evaluate(1, interval, u, out fy, out third, out pos);
-        length2 = Math.Sqrt(second * second + third * third);
-        if (!(length2 > 1e-12))
+        _spline.Evaluate(0, interval, u, out fx, out tx, out secondDerivative);
+        _spline.Evaluate(1, interval, u, out fy, out ty, out secondDerivative);
+        tangentLength = Math.Sqrt(tx * tx + ty * ty);
+        if (!(tangentLength > 1e-12))
         {
             return false;
         }
 
         // The tangent rotated a quarter turn counterclockwise; d is positive on that side.
-        nx = -third / length2;
-        ny = second / length2;
+        nx = -ty / tangentLength;
+        ny = tx / tangentLength;
         d = (px - fx) * nx + (py - fy) * ny;
         // If the converged foot is farther than the polygon's nearest point by more than 0.5 plus
         // 5 %, Newton has jumped to another branch; e.g. seed distance 10 allows at most 11.
         if (Math.Sqrt((px - fx) * (px - fx) + (py - fy) * (py - fy)) > distance + 0.5 + 0.05 * distance)
         {
-            // Falls back to the seed parameter; length2 is not checked again here, so a zero
+            // Falls back to the seed parameter; tangentLength is not checked again here, so a zero
             // tangent at the seed gives a non-finite normal.
             u = seed;
             interval = _spline.Interval(ref u);
-            _spline.Evaluate(0, interval, u, out fx, out second, out pos);
-            _spline.Evaluate(1, interval, u, out fy, out third, out pos);
-            length2 = Math.Sqrt(second * second + third * third);
-            nx = -third / length2;
-            ny = second / length2;
+            _spline.Evaluate(0, interval, u, out fx, out tx, out secondDerivative);
+            _spline.Evaluate(1, interval, u, out fy, out ty, out secondDerivative);
+            tangentLength = Math.Sqrt(tx * tx + ty * ty);
+            nx = -ty / tangentLength;
+            ny = tx / tangentLength;
             d = (px - fx) * nx + (py - fy) * ny;
         }
 
