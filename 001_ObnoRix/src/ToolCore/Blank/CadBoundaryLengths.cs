@@ -70,9 +70,9 @@ public static class CadBoundaryLengths
             // propagates.
             if (measured) continue;
 
-            if (polylines != null && polylines.TryLength(pa, pb, out double polyline))
+            if (polylines != null && polylines.TryLength(pa, pb, out double polylineLength))
             {
-                lengths[key] = polyline;
+                lengths[key] = polylineLength;
                 report.CadPolyline++;
             }
             else
