@@ -226,16 +226,16 @@ namespace ToolCore.Blank
             }
 
             int n = points.Count;
-            // This is compared with TurnAngle, so it is an angle in radians, not a cosine. The
+            // This is compared with TurnAngle, so it is an angle in radians. The
             // default of 30° is about 0.524.
-            double cosLimit = cornerAngleDeg * Math.PI / 180.0;
+            double cornerAngle = cornerAngleDeg * Math.PI / 180.0;
             var knots = new List<int>();
             double maxTurn = -1; int maxTurnIndex = 0;
             for (int i = 0; i < n; i++)
             {
                 double turn = PlanarGeometry.TurnAngle(points[(i - 1 + n) % n], points[i], points[(i + 1) % n]);
                 if (turn > maxTurn) { maxTurn = turn; maxTurnIndex = i; }
-                if (turn > cosLimit) knots.Add(i);
+                if (turn > cornerAngle) knots.Add(i);
             }
             // Every loop gets at least one knot, so a smooth loop is still cut at one vertex and
             // fitted as a single open span.
