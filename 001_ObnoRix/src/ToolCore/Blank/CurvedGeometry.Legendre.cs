@@ -98,13 +98,13 @@ public static class CurvedGeometry
             double lab = arcLengths[ab], lbc = arcLengths[bc], lca = arcLengths[ca];
 
             // Triangle from the edge lengths: projection of C onto AB and the squared height.
-            double cosB = (lab * lab + lca * lca - lbc * lbc) / (2 * lab);
+            double cx = (lab * lab + lca * lca - lbc * lbc) / (2 * lab);
             // This is the squared y coordinate of C; a non-positive value means the lengths
             // violate the triangle inequality.
-            double sinB2 = lca * lca - cosB * cosB;
+            double cySquared = lca * lca - cx * cx;
             // A zero or NaN base length, or lengths that cannot form a triangle, leave the chord
             // triangle unchanged.
-            if (!(lab > 0) || !(sinB2 > 0))
+            if (!(lab > 0) || !(cySquared > 0))
             {
                 report.CorrectedAreaMm2 += chord;
                 continue;
@@ -135,7 +135,7 @@ public static class CurvedGeometry
             double scale = Math.Sqrt(boost);
             result[3 * t + 0] = new V2(0, 0);
             result[3 * t + 1] = new V2(scale * lab, 0);
-            result[3 * t + 2] = new V2(scale * cosB, scale * Math.Sqrt(sinB2));
+            result[3 * t + 2] = new V2(scale * cx, scale * Math.Sqrt(cySquared));
             report.CorrectedAreaMm2 += Cst.SignedArea(result[3 * t + 0], result[3 * t + 1], result[3 * t + 2]);
             report.CorrectedTriangles++;
             if (allArced) report.LegendreTriangles++;
