@@ -296,26 +296,26 @@ namespace JaldaTec.Kernel.Geometry
             var subOrigin = new List<int> ();
             // The cutter is copied into a new list, so RunCore's cast to List never aliases a list
             // the caller passed in.
-            var near1 = RunCore (sub, new List<Loop2> (cutter), RegionOp.Difference, tol, origin, subOrigin);
+            var swept = RunCore (sub, new List<Loop2> (cutter), RegionOp.Difference, tol, origin, subOrigin);
 
             // Swept holes and far rings share one origin ordering.
-            var all2 = new List<(int key, int serial, Loop2 hole)> ();
-            for (int h = 0; h < near1.Holes.Count; h++)
-                all2.Add ((SubKey (subOrigin[h]), h, near1.Holes[h]));
+            var keyedHoles = new List<(int key, int serial, Loop2 hole)> ();
+            for (int h = 0; h < swept.Holes.Count; h++)
+                keyedHoles.Add ((SubKey (subOrigin[h]), h, swept.Holes[h]));
             for (int h = 0; h < holes.Count; h++)
                 if (!near[h])
                     for (int k = 0; k < farCanon[h].Count; k++)
-                        all2.Add ((h + 1, k, farCanon[h][k]));
+                        keyedHoles.Add ((h + 1, k, farCanon[h][k]));
             // Far holes lie outside every cutter envelope, so the outer rings come from the sweep
             // alone.
-            var outer1 = new RegionResult ();
-            outer1.Outer.AddRange (near1.Outer);
-            outer1.Holes.AddRange (
+            var result = new RegionResult ();
+            result.Outer.AddRange (swept.Outer);
+            result.Holes.AddRange (
                 System.Linq.Enumerable.Select (
                     System.Linq.Enumerable.ThenBy (
-                        System.Linq.Enumerable.OrderBy (all2, t => t.key), t => t.serial),
+                        System.Linq.Enumerable.OrderBy (keyedHoles, t => t.key), t => t.serial),
                     t => t.hole));
-            return outer1;
+            return result;
             }
 
         private static RegionResult Chain (List<Piece> segs, double tol, List<int> outerOrigin, List<int> holeOrigin)
