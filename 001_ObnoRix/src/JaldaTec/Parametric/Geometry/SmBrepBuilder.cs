@@ -224,10 +224,10 @@ public static class SmBrepBuilder
             foreach (GussetSolid g in res.Gussets)
             {
                 Brep? gs = Gusset(g, toDoc, tol, thickness);
-                Brep[]? unio = gs == null ? null : Brep.CreateBooleanUnion(new[] { o.Breps[0], gs }, tol);
-                if (unio is { Length: 1 })
+                Brep[]? united = gs == null ? null : Brep.CreateBooleanUnion(new[] { o.Breps[0], gs }, tol);
+                if (united is { Length: 1 })
                 {
-                    o.Breps[0] = unio[0];
+                    o.Breps[0] = united[0];
                 }
                 else
                 {
@@ -445,14 +445,14 @@ public static class SmBrepBuilder
         {
             return b;
         }
-        Brep[]? fr4 = Brep.CreateFilletEdges(
+        Brep[]? filleted = Brep.CreateFilletEdges(
             b, edges, new[] { fr, fr }, new[] { fr, fr },
             BlendType.Fillet, RailType.RollingBall, tol);
-        if (fr4 == null || fr4.Length != 1)
+        if (filleted == null || filleted.Length != 1)
         {
             return b;
         }
-        return fr4[0];
+        return filleted[0];
     }
 
     public static Brep? WeldBead(WeldBead w, double toDoc, double tol)
@@ -495,25 +495,25 @@ public static class SmBrepBuilder
             isAttached.RemoveAt(isAttached.Count - 1);
         }
 
-        Brep? top3 = Brep.CreateTrimmedPlane(top, segs.Select(s => RhinoConvert.ToCurve(s, top, toDoc)));
-        if (top3 == null || top3.Faces.Count != 1)
+        Brep? topFace = Brep.CreateTrimmedPlane(top, segs.Select(s => RhinoConvert.ToCurve(s, top, toDoc)));
+        if (topFace == null || topFace.Faces.Count != 1)
         {
             return null;
         }
         foreach (Loop2 h in p.Holes)
         {
-            if (top3.Loops.AddPlanarFaceLoop(0, BrepLoopType.Inner,
+            if (topFace.Loops.AddPlanarFaceLoop(0, BrepLoopType.Inner,
                     h.Segments().Select(s => RhinoConvert.ToCurve(s, top, toDoc))) == null)
             {
                 return null;
             }
         }
-        if (!top3.IsValid)
+        if (!topFace.IsValid)
         {
             return null;
         }
 
-        Brep? shell = top3.Faces[0].CreateExtrusion(new LineCurve(top.Origin, top.Origin + down), true);
+        Brep? shell = topFace.Faces[0].CreateExtrusion(new LineCurve(top.Origin, top.Origin + down), true);
         if (shell == null || !shell.IsSolid)
         {
             return null;
