@@ -790,8 +790,7 @@ public static class SmBrepBuilder
                 box.Append(new LineCurve(jA, outer.PointAtStart));
                 box.Append(outer);
                 box.Append(new LineCurve(outer.PointAtEnd, jA));
-                Brep? panel = Brep.CreatePlanarBreps(box, tol)?.FirstOrDefault();
-                loft = panel;
+                loft = Brep.CreatePlanarBreps(box, tol)?.FirstOrDefault();
             }
             else
             {
