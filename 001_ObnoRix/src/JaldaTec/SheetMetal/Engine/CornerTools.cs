@@ -283,8 +283,8 @@ namespace JaldaTec.SheetMetal.Engine
 
                 // The corner point lies in panel A's flat coordinates and is mapped into 3D
                 // through that panel's folded frame.
-                var pLocal = frame.PointAt(corner.Point, 0);
-                double distance = Vec3.Distance(pLocal, point);
+                var worldCorner = frame.PointAt(corner.Point, 0);
+                double distance = Vec3.Distance(worldCorner, point);
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;

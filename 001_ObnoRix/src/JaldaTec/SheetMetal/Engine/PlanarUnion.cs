@@ -44,7 +44,7 @@ public static class PlanarUnion
     private static List<LoopSegment> SplitCollinear(List<LoopSegment> segs, double tol)
     {
         List<LoopSegment> lines = segs.Where(s => !s.IsArc).ToList();
-        List<LoopSegment> arcs = segs.Where(s => s.IsArc).ToList();
+        List<LoopSegment> result = segs.Where(s => s.IsArc).ToList();
         for (int i = 0; i < lines.Count; i++)
         {
             LoopSegment s = lines[i];
@@ -65,7 +65,7 @@ public static class PlanarUnion
                 }
             }
             // Unsplit lines go straight into the result list, which also holds the arcs.
-            if (t.Count == 0) { arcs.Add(s); continue; } // nguyên đoạn thẳng (mép chữ L...)
+            if (t.Count == 0) { result.Add(s); continue; } // nguyên đoạn thẳng (mép chữ L...)
             t.Sort();
             double prev = 0;
             foreach (double h in t.Concat(new[] { len }))
@@ -73,11 +73,11 @@ public static class PlanarUnion
                 // Duplicate or near-duplicate split positions are skipped so no piece is shorter
                 // than tol.
                 if (h - prev <= tol) continue;
-                arcs.Add(new LoopSegment(s.Start + u * prev, s.Start + u * h, 0, s.Tag));
+                result.Add(new LoopSegment(s.Start + u * prev, s.Start + u * h, 0, s.Tag));
                 prev = h;
             }
         }
-        return arcs;
+        return result;
     }
 
     /// <summary>Cạnh trùng đoạn (cùng đầu-cuối, bulge đảo chiều) từ hai mảnh ⇒ loại cả hai.</summary>

@@ -73,9 +73,9 @@ public static class ProjectedCut
             var loopsOut = new List<IReadOnlyList<Loop2>>();
             // The inner and outer surfaces of the bend are preimaged separately, and a radius at
             // or below tol (a sharp inside bend) adds no loops.
-            foreach (double arc in new[] { bp.InnerRadius, bp.OuterRadius })
-                if (arc > tol)
-                    loopsOut.AddRange(StripPreimage(bp, fa, arc, al, cn, tol));
+            foreach (double radius in new[] { bp.InnerRadius, bp.OuterRadius })
+                if (radius > tol)
+                    loopsOut.AddRange(StripPreimage(bp, fa, radius, al, cn, tol));
             var bz = UnionAll(loopsOut, tol);
             if (!bz.IsEmpty && cutStrip(bend, bz.Loops.ToList())) any = true;
         }
