@@ -136,16 +136,16 @@ internal static class BendSplitter
         ctx.State.Panels.Add(pB);
         // Bends that lay on side B now point to the moving panel.
         foreach (var (b, aIsP) in inherit) { if (aIsP) b.PanelA = movingId; else b.PanelB = movingId; }
-        var band = new Bend { Id = bendId, CreatedBy = featureId, PanelA = p.Id, PanelB = movingId, Kind = kind,
+        var bend = new Bend { Id = bendId, CreatedBy = featureId, PanelA = p.Id, PanelB = movingId, Kind = kind,
             AxisAStart = c + dir * ua0 + n * tA, AxisAEnd = c + dir * ua1 + n * tA, AxisBStart = c + dir * ua0 + n * tB, AxisBEnd = c + dir * ua1 + n * tB,
             AngleDeg = alphaDeg, InnerRadius = r, Direction = direction, AllowanceOverride = spec };
         // Area of a full rectangular strip; e.g. 100 mm long × 3.2 mm wide gives 320 mm².
         double stripArea = Math.Abs(ua1 - ua0) * (tB - tA);
         // An explicit strip region is stored only when the strip has holes or its area differs
         // from the full rectangle, i.e. the panel edge is not square to the line.
-        if (allow.Holes.Count > 0 || Math.Abs(allow.Area - stripArea) > Math.Max(tol, 1e-9 * stripArea)) band.StripRegion = allow.Loops.ToList();
-        ctx.State.Bends.Add(band);
+        if (allow.Holes.Count > 0 || Math.Abs(allow.Area - stripArea) > Math.Max(tol, 1e-9 * stripArea)) bend.StripRegion = allow.Loops.ToList();
+        ctx.State.Bends.Add(bend);
         ctx.MarkEdgeUsed(tanA); ctx.MarkEdgeUsed(tanB);
-        return new Split { Fixed = pA, Moving = pB, Bend = band };
+        return new Split { Fixed = pA, Moving = pB, Bend = bend };
     }
 }
