@@ -52,7 +52,7 @@ public sealed class HemFeature : SmFeature
             throw Error("SM-E212", "Hem mở cần khe > 0.");
         // An outside hem pulls the edge back by gap + t so the folded leg ends where the old edge
         // was. With t = 1 and a closed hem the edge moves in by 1 mm.
-        double hae = Position == HemPosition.Outside ? gap + t : 0.0;
+        double edgeShift = Position == HemPosition.Outside ? gap + t : 0.0;
         // The flat leg is Length minus gap + t. Length 10, Open with Gap 1, t = 1 gives 10 - 1.5 =
         // 8.5 mm.
         double flat = Length - (gap + t);
@@ -62,7 +62,7 @@ public sealed class HemFeature : SmFeature
 
         Vec2 dir = (seg.End - seg.Start).Unit();
         (Vec2 p0n, Vec2 p1n) = EdgeFlangeFeature.OffsetEdge(panel0.Outline, index,
-            dir.PerpLeft() * hae, ctx.Tol);
+            dir.PerpLeft() * edgeShift, ctx.Tol);
         var nv = new List<LoopVertex>(panel0.Outline.Vertices);
         int n = nv.Count;
         nv[index] = nv[index].WithPoint(p0n);
@@ -71,7 +71,7 @@ public sealed class HemFeature : SmFeature
         nv[(index + 1) % n] = nv[(index + 1) % n].WithPoint(p1n);
         panel0.Outline = new Loop2(nv);
 
-        double n00 = ClosedHemDisplayRadius;
+        double closedRadius = ClosedHemDisplayRadius;
         string newPanelId = NewPanelId;
         double width = Vec2.Distance(p0n, p1n);
 
@@ -97,7 +97,7 @@ public sealed class HemFeature : SmFeature
             AxisAStart = p0n, AxisAEnd = p1n,
             AxisBStart = side, AxisBEnd = tan,
             AngleDeg = 180, InnerRadius = gap,
-            GeometricRadius = Type == HemType.Open ? null : n00,
+            GeometricRadius = Type == HemType.Open ? null : closedRadius,
             Direction = Direction, Kind = BendKind.Hem,
         });
         ctx.MarkEdgeUsed(EdgeTag);
