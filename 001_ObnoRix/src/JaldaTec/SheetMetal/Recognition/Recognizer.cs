@@ -20,13 +20,13 @@ public static class Recognizer
     {
         // Only a successful recognition with a feature and a positive thickness can be snapped.
         if (rec is not {Ok: true, Feature: not null} || !(rec.Thickness > 0)) return false;
-        if (!ProfileStock.TrySnapThickness(profile, materialId, rec.Thickness, out double snapped, out string? why))
+        if (!ProfileStock.TrySnapThickness(profile, materialId, rec.Thickness, out double snapped, out string? rowId))
             return false;
         // A stock value within 1e-9 counts as the same thickness, so nothing is reported or
         // changed.
         if (System.Math.Abs(snapped - rec.Thickness) <= 1e-9) return false;                  // đã khớp kho
         rec.Info("SM-I307", $"Bề dày đo {rec.Thickness.ToString("0.####", Ci)} mm → bề dày kho "
-            + $"{snapped.ToString("0.###", Ci)} mm ({why})");
+            + $"{snapped.ToString("0.###", Ci)} mm ({rowId})");
         rec.Thickness = snapped;
         rec.Feature!.RecognizedThickness = snapped;
         return true;
