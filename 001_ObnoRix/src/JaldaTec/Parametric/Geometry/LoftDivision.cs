@@ -21,10 +21,10 @@ public static class LoftDivision
         var ssum = c1.PointAtStart.DistanceTo(r2.PointAtStart) + c1.PointAtEnd.DistanceTo(r2.PointAtEnd);
         if (dsum < ssum) r2.Reverse();
 
-        bool even1 = c1.TryGetPolyline(out var pl1), even2 = r2.TryGetPolyline(out var pl2);
+        bool isPolyline1 = c1.TryGetPolyline(out var pl1), isPolyline2 = r2.TryGetPolyline(out var pl2);
         List<Point3d> a, b;
         // Matching polylines keep their vertices only when no segment count is asked for.
-        if (even1 && even2 && pl1.Count == pl2.Count && segments <= 0)
+        if (isPolyline1 && isPolyline2 && pl1.Count == pl2.Count && segments <= 0)
         {
             a = pl1.ToList();
             b = pl2.ToList();
@@ -34,9 +34,9 @@ public static class LoftDivision
             // Without a count, the larger polyline segment count is used, with 12 for a rail that
             // is not a polyline.
             int n = Math.Max(1, segments > 0 ? segments
-                : Math.Max(even1 ? pl1.Count - 1 : 12, even2 ? pl2.Count - 1 : 12));
-            a = even1 && pl1.Count - 1 == n ? pl1.ToList() : Even(c1, n);
-            b = even2 && pl2.Count - 1 == n ? pl2.ToList() : Even(r2, n);
+                : Math.Max(isPolyline1 ? pl1.Count - 1 : 12, isPolyline2 ? pl2.Count - 1 : 12));
+            a = isPolyline1 && pl1.Count - 1 == n ? pl1.ToList() : Even(c1, n);
+            b = isPolyline2 && pl2.Count - 1 == n ? pl2.ToList() : Even(r2, n);
         }
 
         // Fewer than two points or unequal counts mean the division failed.

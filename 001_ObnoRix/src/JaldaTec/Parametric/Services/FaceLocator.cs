@@ -44,13 +44,13 @@ namespace JaldaTec.Parametric.Services
                 // back to mm for the panel transforms.
                 var plane = SmBrepBuilder.FlatPlane(res, 1.0 / toMm);
                 plane.ClosestParameter(point, out double u, out double v);
-                var docPoint = new Kx.Vec2(u * toMm, v * toMm);
+                var flatPoint = new Kx.Vec2(u * toMm, v * toMm);
                 foreach (var panel in res.State.Panels)
                     if (res.Flat.PanelToFlat.TryGetValue(panel.Id, out var xform))
                     {
                         // PanelToFlat maps panel-local to flat-pattern coordinates, so its inverse
                         // takes the flat point back to the panel frame.
-                        var local = xform.Inverse().Apply(docPoint);
+                        var local = xform.Inverse().Apply(flatPoint);
                         if (Kx.RegionBoolean.Contains(Region(panel), local)) return (panel.Id, local);
                     }
                 return null;
