@@ -168,7 +168,7 @@ internal static class Program
                 $"#{unknown.Key}; khong renvabex vi khong co IIfcProduct nguon.");
         }
 
-        var inventoryFailures = new Dictionary<int, bool>();
+        var shouldRecover = new Dictionary<int, bool>();
         var inventoryDetails = new Dictionary<int, string>();
         foreach (var product in products)
         {
@@ -177,11 +177,11 @@ internal static class Program
                 // The value is true when the product has representation items, which means it
                 // should be recovered. It is also true when inspection throws, so that product is
                 // still attempted rather than written as metadata only.
-                inventoryFailures[product.EntityLabel] = HasRepresentationItems(product);
+                shouldRecover[product.EntityLabel] = HasRepresentationItems(product);
             }
             catch (Exception error)
             {
-                inventoryFailures[product.EntityLabel] = true;
+                shouldRecover[product.EntityLabel] = true;
                 inventoryDetails[product.EntityLabel] =
                     "inventory: " + InnermostMessage(error);
             }
@@ -277,7 +277,7 @@ internal static class Program
                     {
                         // Here the flag means "has representation items", so false leads to a
                         // metadata-only placeholder.
-                        if (inventoryFailures[label])
+                        if (shouldRecover[label])
                         {
                             // No usable exact geometry: recover the product directly
                             // from its representation.
