@@ -383,7 +383,7 @@ internal static class Program
                 }
                 // A zero byte ends the record stream. The reader treats it as the end record, and
                 // VerifyOutput then requires that no bytes follow it.
-                writer.Write((byte)0);
+                writer.Write(IfcMeshFormat.EndRecord);
                 writer.Flush();
                 // Flush(true) writes through to disk before the file is reopened for verification
                 // and moved into place.
@@ -592,7 +592,7 @@ internal static class Program
         }
 
         // A 1 byte marks a product record, and a 0 byte marks the end of the stream.
-        writer.Write((byte)1);
+        writer.Write(IfcMeshFormat.MeshRecord);
         writer.Write(productLabel);
         IfcMeshFormat.WriteString(writer, ifcType);
         IfcMeshFormat.WriteString(writer, name);
