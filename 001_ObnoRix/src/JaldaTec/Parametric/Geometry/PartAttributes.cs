@@ -50,7 +50,7 @@ public static class PartAttributes
         {
             // Unit separator between key and value; Snapshot splits on its first occurrence, so a
             // key must not contain it while a value may.
-            return k + "\u001F" + Get(k);
+            return k + Us + Get(k);
         }
         internal KeyValuePair<string, string> Pair(string k)
         {
@@ -153,9 +153,9 @@ public static class PartAttributes
         }
 
         Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (string item in raw.Split(new[] { "\u001E" }, StringSplitOptions.None))
+        foreach (string item in raw.Split(new[] { Rs }, StringSplitOptions.None))
         {
-            int sep = item.IndexOf("\u001F", StringComparison.Ordinal);
+            int sep = item.IndexOf(Us, StringComparison.Ordinal);
             // sep > 0 skips records without a separator and records with an empty key; a duplicate
             // key keeps its last value.
             if (sep > 0)
