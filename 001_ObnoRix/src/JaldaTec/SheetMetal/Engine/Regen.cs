@@ -28,7 +28,7 @@ public static class Regen
             ctx.Log(MessageLevel.Warning, "SM-W024", "", $"Bề dày {BendMathFacade.Format(s.Thickness)} khác gauge {entry.Name} ({BendMathFacade.Format(entry.Thickness)} mm).");
         if (entry.Radii.Count == 0) return;
         foreach (Bend b in ctx.State.Bends.Where(b => b.Kind != BendKind.Hem))
-            if (!entry.Radii.Any(r => Math.Abs(r - b.InnerRadius) <= 1e-3))
+            if (!entry.Radii.Any(r => Math.Abs(r - b.InnerRadius) <= GaugeTable.RadiusTolerance))
                 ctx.Log(MessageLevel.Warning, "SM-W020", b.CreatedBy, $"Bán kính {BendMathFacade.Format(b.InnerRadius)} của {b.Id} không có trong gauge {entry.Name} ({string.Join("; ", entry.Radii.Select(BendMathFacade.Format))}).");
     }
 
@@ -155,7 +155,7 @@ public static class Regen
             BendAllowanceSpec spec = b.AllowanceOverride ?? s.Allowance;
             // Hems and bends of nearly 180° use the hem formula; the general resolver is not used
             // for them.
-            if (b.Kind == BendKind.Hem || b.AngleDeg > 179.999)
+            if (b.Kind == BendKind.Hem || b.AngleDeg > BendMathFacade.MaxResolvableBendAngleDeg)
             {
                 bool quick = spec.Quick == QuickAllowanceType.KFactor;
                 // A hem rule lookup happens only for the LookupYr quick type; K-factor uses the
