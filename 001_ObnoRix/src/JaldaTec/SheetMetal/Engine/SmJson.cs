@@ -49,9 +49,9 @@ public static class SmJson
             var part = (SmPart?)Serializer().ReadObject(ms) ?? throw new SerializationException("Không đọc được SmPart.");
             // Parts from a newer schema are refused rather than read with missing fields; older
             // ones are stamped as schema 1.
-            if (part.SchemaVersion > 1)
+            if (part.SchemaVersion > SmPart.CurrentSchemaVersion)
                 throw new SerializationException($"Dữ liệu được tạo bởi JaldaTec mới hơn (schema {part.SchemaVersion}) — hãy cập nhật JaldaTec.");
-            part.SchemaVersion = 1;
+            part.SchemaVersion = SmPart.CurrentSchemaVersion;
             return part;
         }
     }
