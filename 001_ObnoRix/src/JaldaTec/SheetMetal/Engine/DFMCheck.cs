@@ -133,7 +133,7 @@ public static class DfmCheck
                         continue;
                     // The larger die of the two bends sets the V/2 limit.
                     double V = DfmRules.DieV(t, Math.Max(Spec(real[i], s).DieVMm, Spec(real[j], s).DieVMm));
-                    double need = 0.5 * V;
+                    double need = DfmRules.CloseBendsFactor * V;
                     if (dist < need - 1e-9)
                         ctx.Log(MessageLevel.Warning, "SM-W402", p.CreatedBy,
                             "Panel " + p.Id + ": phần thẳng giữa bend " + real[i].Id + " và " + real[j].Id
