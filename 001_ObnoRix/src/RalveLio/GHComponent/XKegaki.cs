@@ -109,7 +109,7 @@ namespace RalveLio.GHComponent
             }
 
             if (doBake)
-                Bake(results.Cast<Brep>().Where(f => f != null).ToList());
+                Bake(results.Where(f => f != null).ToList());
 
             DA.SetDataList(0, results);
             DA.SetDataList(1, meta);
