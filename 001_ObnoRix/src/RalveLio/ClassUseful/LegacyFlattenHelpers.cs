@@ -145,8 +145,7 @@ namespace RalveLio.ClassUseful
 
 		public static double DegreesToRadians(double degrees)
 		{
-			var radians = (Math.PI / 180) * degrees;
-			return (radians);
+			return (Math.PI / 180) * degrees;
 		}
 		public static void BrepAngle(Brep brep, int material, out double angle, out string status, out double Kegaki, out List<Vector3d> vectorOmote, out Brep brepKegaki)
 		{
