@@ -94,8 +94,8 @@ namespace RalveLio.GHComponent
 
             // Because of the flip above, the domain start is the start of the rail in the chosen
             // direction.
-            double railMetric = railAxis.Domain.T0;
-            if (!railAxis.PerpendicularFrameAt(railMetric, out Plane railFrame) || !railFrame.IsValid)
+            double railStart = railAxis.Domain.T0;
+            if (!railAxis.PerpendicularFrameAt(railStart, out Plane railFrame) || !railFrame.IsValid)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                     "A stable perpendicular frame could not be created at the rail start.");
