@@ -36,8 +36,8 @@ namespace RalveLio.GHComponent
         protected override void SolveLicensedInstance(IGH_DataAccess DA)
         {
             List<Curve> shapes = new List<Curve>();
-            List<Transform> list = new List<Transform>();
-            List<Curve> list2 = new List<Curve>();
+            List<Transform> transforms = new List<Transform>();
+            List<Curve> placedShapes = new List<Curve>();
             Rectangle3d rect = new Rectangle3d();
             double gap = 0;
             int maxRotations = 0;
@@ -50,16 +50,16 @@ namespace RalveLio.GHComponent
             {
                 // Each placed curve is appended and checked against later shapes, so input
                 // order decides priority on the sheet.
-                if (TryPlaceShape(shape, sheetBoundary, gap, maxRotations, list2, out var transform))
+                if (TryPlaceShape(shape, sheetBoundary, gap, maxRotations, placedShapes, out var transform))
                 {
                     var c = shape.DuplicateCurve();
                     c.Transform(transform);
-                    list2.Add(c);
-                    list.Add(transform);
+                    placedShapes.Add(c);
+                    transforms.Add(transform);
                 }
             }
-            DA.SetDataList(0, list2);
-            DA.SetDataList(1, list);
+            DA.SetDataList(0, placedShapes);
+            DA.SetDataList(1, transforms);
         }
 
         private bool TryPlaceShape(Curve shape, Curve sheetBoundary, double gap, int maxRotations, List<Curve> placedShapes, out Transform bestTransform)
