@@ -146,16 +146,16 @@ internal static class FingerJointEngine
         Point3d UV(Point2d p) => frame.PointAt(p.X, p.Y);
 
         // Polyline ở đáy z0, đùn theo pháp tuyến phủ hết bề dày tấm.
-        var reaL = new Polyline(corners.Select(U));
+        var poly = new Polyline(corners.Select(U));
         // Collapsing removes the near-zero segments that Box teeth make when a1 == a2 and the two
         // corners share X.
-        reaL.CollapseShortSegments(tol * 0.1);
-        var cer = Surface.CreateExtrusion(new PolylineCurve(reaL), frame.Normal * zHeight);
-        if (cer is null)
+        poly.CollapseShortSegments(tol * 0.1);
+        var body = Surface.CreateExtrusion(new PolylineCurve(poly), frame.Normal * zHeight);
+        if (body is null)
             throw new ArgumentException("Không dựng được mặt cắt răng.");
-        var cea = cer.ToBrep();
+        var cutter = body.ToBrep();
 
-        var split = (Brep.CreateBooleanSplit(brep, cea, tol) ?? [])
+        var split = (Brep.CreateBooleanSplit(brep, cutter, tol) ?? [])
             .Where(static p => p is not null && p.IsValid).ToList();
         if (split.Count == 0)
             throw new ArgumentException("Rhino không tách được tấm bằng mặt cắt răng.");
