@@ -202,9 +202,9 @@ namespace BelbeVan.GH
             if (missing > 0)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, missing + " kích thước không dựng được (số đo lệch hình học) nên đã bỏ.");
 
-            var dimHolder = new GH_Structure<GH_Number>();
-            var cal = new List<GH_Number>();
-            var to = new List<GH_Transform>();
+            var angles = new GH_Structure<GH_Number>();
+            var lengths = new List<GH_Number>();
+            var xforms = new List<GH_Transform>();
             // One entry per input bar in every per-bar output, so index i always lines up with
             // Bars; a failed bar gets null values and an empty branch instead of being dropped.
             for (int i = 0; i < result.Bars.Count; i++)
@@ -213,13 +213,13 @@ namespace BelbeVan.GH
                 // The branch path also carries DA.Iteration, so repeated solves in one run write
                 // to separate branches.
                 var path = new GH_Path(DA.Iteration, i);
-                if (!b.Ok) { cal.Add(null); to.Add(null); dimHolder.EnsurePath(path); continue; }
-                cal.Add(new GH_Number(b.Length));
-                to.Add(new GH_Transform(result.ToDrawing[i]));
+                if (!b.Ok) { lengths.Add(null); xforms.Add(null); angles.EnsurePath(path); continue; }
+                lengths.Add(new GH_Number(b.Length));
+                xforms.Add(new GH_Transform(result.ToDrawing[i]));
                 // Fixed order: A miter, A bevel, B miter, B bevel. A NaN angle becomes a null item
                 // so each branch keeps four slots.
                 foreach (double d in new[] { b.A.MiterDeg, b.A.BevelDeg, b.B.MiterDeg, b.B.BevelDeg })
-                    dimHolder.Append(double.IsNaN(d) ? null : new GH_Number(d), path);
+                    angles.Append(double.IsNaN(d) ? null : new GH_Number(d), path);
             }
 
             DA.SetDataList(0, result.Grid);
@@ -229,10 +229,10 @@ namespace BelbeVan.GH
             DA.SetDataList(4, texts);
             DA.SetDataList(5, textPlanes);
             DA.SetDataList(6, result.Cells.Select(c => c.CutLine));
-            DA.SetDataList(7, cal);
-            DA.SetDataTree(8, dimHolder);
+            DA.SetDataList(7, lengths);
+            DA.SetDataTree(8, angles);
             DA.SetDataList(9, result.CellOf);
-            DA.SetDataList(10, to);
+            DA.SetDataList(10, xforms);
             DA.SetDataList(11, result.Report);
         }
 
