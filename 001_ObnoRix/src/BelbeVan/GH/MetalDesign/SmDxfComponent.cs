@@ -108,7 +108,7 @@ public class SmDxfComponent : LicensedGHComponent
             BendZones = bendZones, BoundingBox = boundingBox };
         var items = SmExporter.Run(parts, folder ?? "", export, acc, acceptWarnings, overwrite,
             settings, new SmLimits(), handle, SmGh.Generator);
-        var inv = CultureInfo.CurrentCulture;
+        var culture = CultureInfo.CurrentCulture;
 
         // The folder is checked again here only to choose the message level: an error when
         // writing, a warning during preview.
@@ -126,14 +126,14 @@ public class SmDxfComponent : LicensedGHComponent
         var r = new StringBuilder();
         // CurrentCulture formats numbers in the report for the user's locale; it is only display
         // text.
-        r.AppendLine(string.Format(inv, "{0} chi tiết · cấp kiểm {1} · {2}: {3} đã xuất, {4} không đổi, {5} sẵn sàng, {6} bị chặn, {7} lỗi",
+        r.AppendLine(string.Format(culture, "{0} chi tiết · cấp kiểm {1} · {2}: {3} đã xuất, {4} không đổi, {5} sẵn sàng, {6} bị chặn, {7} lỗi",
             items.Count, SmIssueMatrix.LevelName(acc), export ? "RENVABEX FILE" : "XEM TRƯỚC (Export = False)",
             CountOf(SmExportStatus.Exported), CountOf(SmExportStatus.Unchanged), CountOf(SmExportStatus.Ready), CountOf(SmExportStatus.Blocked), CountOf(SmExportStatus.Failed)));
         r.AppendLine("DXF R12 (AC1009), mm, gốc góc dưới-trái; kerf KHÔNG bù (việc của CAM). UP = cánh quay về +Z của DXF.");
         foreach (var item in items)
         {
             r.AppendLine(item.Line);
-            foreach (var c in item.Issues.Where(i => i.Severity >= SmSeverity.Error)) r.AppendLine("    " + c.Line(inv));
+            foreach (var c in item.Issues.Where(i => i.Severity >= SmSeverity.Error)) r.AppendLine("    " + c.Line(culture));
         }
 
         // All three lists keep the order of items, so the Files, Status and Hash outputs line up
