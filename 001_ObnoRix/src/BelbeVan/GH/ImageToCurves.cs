@@ -217,13 +217,13 @@ namespace BelbeVan.GH
             // Counter per level so each shape gets path {iteration; level; n}, with n counting
             // from 0 within its own level.
             var indexInLevel = new int[result.Levels.Count];
-            int solution = da.Iteration;
+            int iteration = da.Iteration;
 
             foreach (var shape in result.Shapes)
             {
                 // The solution iteration leads the path so outputs from several input iterations
                 // do not merge into the same branch.
-                GH_Path path = new GH_Path(solution, shape.LevelIndex,
+                GH_Path path = new GH_Path(iteration, shape.LevelIndex,
                                            indexInLevel[shape.LevelIndex]++);
                 var planar = new List<Curve>();
                 foreach (TracedContour contour in shape.AllContours())
