@@ -157,18 +157,18 @@ namespace BelbeVan.Utils
                         // each slot takes the half of the crossing that the other one leaves
                         // solid.
                         var openV = -openU;
-                        var wallClearance = Math.Max(5.0 * tol, options.Gap * 0.5);
+                        var halfClearance = Math.Max(5.0 * tol, options.Gap * 0.5);
 
                         var reliefU = new List<Brep>();
                         var reliefV = new List<Brep>();
                         // The slot clearance and the wall clearance are passed in the callee's
-                        // order. Here the overlap argument is the small wallClearance value, and
+                        // order. Here the overlap argument is the small halfClearance value, and
                         // the callee's wallClearance argument receives clearance.
                         var cutU1 = BuildCutter(midU, midV, joint, mid, normalU, openU,
-                            slotClear, clearance, sinTheta, t, reachU, wallClearance,
+                            slotClear, clearance, sinTheta, t, reachU, halfClearance,
                             options, tol, out double wU, reliefU, result.Log, $"U{iu}-V{iv} (U)");
                         var cutV1 = BuildCutter(midV, midU, joint, mid, normalV, openV,
-                            slotClear, clearance, sinTheta, t, reachV, wallClearance,
+                            slotClear, clearance, sinTheta, t, reachV, halfClearance,
                             options, tol, out double wV, reliefV, result.Log, $"U{iu}-V{iv} (V)");
                         // The reported width is the wider of the two slots, because non-planar
                         // wall traces can widen each side differently.
