@@ -151,10 +151,10 @@ namespace BelbeVan.GH
                 // → dùng giao của Poly với VLines biên để đo từ đầu đến cuối Poly (trong phạm vi bố cục).
                 if (!hasInterval)
                 {
-                    CurveIntersections safx = Intersection.CurveCurve(polyC, vaCrv, tol, tol);
-                    if (safx != null)
+                    CurveIntersections vax = Intersection.CurveCurve(polyC, vaCrv, tol, tol);
+                    if (vax != null)
                     {
-                        foreach (IntersectionEvent evt in safx)
+                        foreach (IntersectionEvent evt in vax)
                         {
                             if (!evt.IsPoint) continue;
                             Point3d p = evt.PointA;
@@ -163,10 +163,10 @@ namespace BelbeVan.GH
                         }
                     }
 
-                    CurveIntersections sbfx = Intersection.CurveCurve(polyC, vbCrv, tol, tol);
-                    if (sbfx != null)
+                    CurveIntersections vbx = Intersection.CurveCurve(polyC, vbCrv, tol, tol);
+                    if (vbx != null)
                     {
-                        foreach (IntersectionEvent evt in sbfx)
+                        foreach (IntersectionEvent evt in vbx)
                         {
                             if (!evt.IsPoint) continue;
                             Point3d p = evt.PointA;
