@@ -115,7 +115,7 @@ namespace BelbeVan.GH
             }
 
             // Heights là các CAO ĐỘ tuyệt đối (khoảng cách từ Y=0 kéo xuống từng hàng),
-            // tăng dần từ trên xuống dưới. Đến bản 1.5.31 tài liệu mơ hồ nên mã hiểu là
+            // tăng dần từ trên xuống dưới. Trước đây tài liệu mơ hồ nên mã hiểu là
             // khoảng cách từng tầng — file đã lưu theo cách đó bị đọc sai.
             for (int i = 1; i < heights.Count; i++)
             {
