@@ -323,8 +323,7 @@ public partial class Brep : GeometryBase
     public static Brep CreateFromBox(Box box)
     {
         if (!box.IsValid) return null;
-        var c = box.GetCorners();
-        return CreateFromBox(c);
+        return CreateFromBox(box.GetCorners());
     }
 
     // Corners in Rhino's order: bottom 0-1-2-3 counter-clockwise, top 4-5-6-7 above them.

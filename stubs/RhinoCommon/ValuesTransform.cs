@@ -134,8 +134,7 @@ public struct Transform : IEquatable<Transform>
 
   public static Transform Scale(Point3d anchor, double scaleFactor)
   {
-    var s = new Transform(scaleFactor);
-    return AboutCenter(s, anchor);
+    return AboutCenter(new Transform(scaleFactor), anchor);
   }
 
   /// <summary>Projects points straight onto a plane.</summary>
