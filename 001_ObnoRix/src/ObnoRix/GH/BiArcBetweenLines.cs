@@ -172,11 +172,11 @@ namespace ObnoRix.GH
                     // Biarc thật: hai cung tiếp tuyến nhau tại C — trơn G1 suốt
                     // từ Start(A) tới End(B).
                     if (TryBiarc(A.From, A.Direction, B.To, B.Direction,
-                                 out Arc bThick, out Arc bThin, out Point3d bJoint))
+                                 out Arc startArc, out Arc endArc, out Point3d joint))
                     {
-                        outArcs1.Add(bThick);
-                        outArcs2.Add(bThin);
-                        midPoints.Add(bJoint);
+                        outArcs1.Add(startArc);
+                        outArcs2.Add(endArc);
+                        midPoints.Add(joint);
                     }
                     else
                     {
