@@ -98,13 +98,13 @@ public static class CurvedGeometry
             double lab = arcLengths[ab], lbc = arcLengths[bc], lca = arcLengths[ca];
 
             // Triangle from the edge lengths: projection of C onto AB and the squared height.
-            double cosB = (lab * lab + lca * lca - lbc * lbc) / (2 * lab);
+            double cx = (lab * lab + lca * lca - lbc * lbc) / (2 * lab);
             // This is the squared y coordinate of C; a non-positive value means the lengths
             // violate the triangle inequality.
-            double sinB2 = lca * lca - cosB * cosB;
+            double cySquared = lca * lca - cx * cx;
             // A zero or NaN base length, or lengths that cannot form a triangle, leave the chord
             // triangle unchanged.
-            if (!(lab > 0) || !(sinB2 > 0))
+            if (!(lab > 0) || !(cySquared > 0))
             {
                 report.CorrectedAreaMm2 += chord;
                 continue;
@@ -135,7 +135,7 @@ public static class CurvedGeometry
             double scale = Math.Sqrt(boost);
             result[3 * t + 0] = new V2(0, 0);
             result[3 * t + 1] = new V2(scale * lab, 0);
-            result[3 * t + 2] = new V2(scale * cosB, scale * Math.Sqrt(sinB2));
+            result[3 * t + 2] = new V2(scale * cx, scale * Math.Sqrt(cySquared));
             report.CorrectedAreaMm2 += Cst.SignedArea(result[3 * t + 0], result[3 * t + 1], result[3 * t + 2]);
             report.CorrectedTriangles++;
             if (allArced) report.LegendreTriangles++;
@@ -162,26 +162,26 @@ public static class CurvedGeometry
                 .Cross(mesh.Final[tri.C] - mesh.Final[tri.A]).Unit();
             // Fans list, for each vertex, the triangles that touch it; a vertex no triangle uses
             // keeps a null fan.
-            foreach (int way in new[] { tri.A, tri.B, tri.C })
-                (fans[way] ??= new List<int>()).Add(t);
+            foreach (int vertex in new[] { tri.A, tri.B, tri.C })
+                (fans[vertex] ??= new List<int>()).Add(t);
         }
         double limit = Math.Cos(creaseDeg * Math.PI / 180.0);
         var result = new V3[3 * count];
         for (int t = 0; t < count; t++)
         {
             var tri = mesh.Triangles[t];
-            int[] ways = { tri.A, tri.B, tri.C };
+            int[] corners = { tri.A, tri.B, tri.C };
             for (int i = 0; i < 3; i++)
             {
-                int way = ways[i];
+                int vertex = corners[i];
                 var sum = new V3(0, 0, 0);
-                foreach (int u in fans[way])
+                foreach (int u in fans[vertex])
                 {
                     // The triangle itself always passes this test, so a non-degenerate triangle
                     // always contributes to its own corners.
                     if (triangleNormal[u].Dot(triangleNormal[t]) < limit)
                         continue;
-                    sum = sum + AngleAt(mesh, u, way) * triangleNormal[u];
+                    sum = sum + AngleAt(mesh, u, vertex) * triangleNormal[u];
                 }
                 // If all weights are zero, as with a degenerate fan, the corner uses its own facet
                 // normal.

@@ -212,11 +212,11 @@ namespace ObnoRix.GH.SheetMetalV2
                 if (kv.Value == null) attr.DeleteUserString(kv.Key);
                 else attr.SetUserString(kv.Key, kv.Value);
             }
-            bool hostData = Sm2.WriteHostData(attr, "JaldaTec.SmPart", json);
+            bool hostData = Sm2.WriteHostData(attr, Sm2.HostDataKey, json);
 
             // Replace and ModifyAttributes sit in one undo record so a single Undo restores both
             // geometry and data; the finally block closes the record even if either call throws.
-            uint uriSn = doc.BeginUndoRecord(host != null ? "Sheet Metal Update" : "Sheet Metal Bake");
+            uint undoSerial = doc.BeginUndoRecord(host != null ? "Sheet Metal Update" : "Sheet Metal Bake");
             try
             {
                 if (host != null)
@@ -233,7 +233,7 @@ namespace ObnoRix.GH.SheetMetalV2
             }
             finally
             {
-                doc.EndUndoRecord(uriSn);
+                doc.EndUndoRecord(undoSerial);
             }
             doc.Views.Redraw();
             da.SetData(0, target);
