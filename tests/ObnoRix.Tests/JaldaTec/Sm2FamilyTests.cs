@@ -51,6 +51,9 @@ public class Sm2FamilyTests
         var text = File.ReadAllText(path);
         Assert.Contains("CUT", text);
         Assert.Contains("BEND_UP", text);
+        // The same file saved with a UTF-8 byte order mark reads back without errors.
+        File.WriteAllText(path, text, new System.Text.UTF8Encoding(true));
+        Assert.Empty(JaldaTec.Kernel.Dxf.DxfCheck.ReadFile(path).Errors);
     }
 
     // Closed and open hem, 10 mm long, on the 100 mm edge.

@@ -21,9 +21,11 @@ public static class DxfCheck
     public static DxfSummary ReadFile(string path)
     {
         // Read raw bytes and decode as UTF-8; invalid bytes become replacement characters
-        // instead of throwing.
+        // instead of throwing. GetString keeps a byte order mark as a leading U+FEFF, which Trim
+        // does not remove, so it is dropped here.
         var bytes = File.ReadAllBytes(path);
-        return Read(new UTF8Encoding(false, throwOnInvalidBytes: false).GetString(bytes));
+        var text = new UTF8Encoding(false, throwOnInvalidBytes: false).GetString(bytes);
+        return Read(text.StartsWith('\uFEFF') ? text[1..] : text);
     }
 
     /// <summary>
