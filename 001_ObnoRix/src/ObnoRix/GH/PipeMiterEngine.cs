@@ -405,7 +405,18 @@ internal static class PipeMiterEngine
             }
 
             // Cuts are applied to the extended pipe, so each plane or cope cuts through the whole
-            // end and leaves no sliver of the original cap.
+            // end and leaves no sliver of the original cap. Without trimFreeEnds a free end is
+            // still cut square at the line's end, where the unextended pipe ends, so it does not
+            // keep the temporary extension.
+            if (!trimFreeEnds)
+            {
+                for (int end = 0; end < 2; end++)
+                {
+                    if (!completed[index][end])
+                        cutPlanes[index].Add((new Plane(EndPoint(curves[index]!, end), DirectionAwayFromJoint(curves[index]!, end)),
+                            DirectionAwayFromJoint(curves[index]!, end)));
+                }
+            }
             var cutSolid = extendedPipes[index]!.DuplicateBrep();
             bool operationFailed = false;
             foreach (var cutPlane in cutPlanes[index])
