@@ -249,5 +249,13 @@ public class FamilyComponentTests
         // Two circles, radius 1 and 2: one shape when only the shape counts.
         var circles = new List<Curve> { new Circle(Plane.WorldXY, 1).ToNurbsCurve(), new Circle(Plane.WorldXY, 2).ToNurbsCurve() };
         Assert.Equal(1, Host.SolveBehindLicence<ShapeClassifierComponent>(circles, true).Params.Output[1].VolatileData.PathCount);
+
+        // A 20 × 10 rectangle outline, an open L and a line of 20 each group with their copies
+        // turned 0.7 rad and moved.
+        Curve[] Outlines() => new Curve[] { new Rectangle3d(Plane.WorldXY, 20, 10).ToNurbsCurve(), new Polyline(new[] { new Point3d(0, 10, 0), Point3d.Origin, new Point3d(20, 0, 0) }).ToNurbsCurve(), new LineCurve(Point3d.Origin, new Point3d(20, 0, 0)) };
+        var turned = Outlines();
+        foreach (var c in turned) c.Transform(Transform.Translation(200, 0, 0) * Transform.Rotation(0.7, Point3d.Origin));
+        var curveGroups = Host.SolveBehindLicence<ShapeClassifierComponent>(Outlines().Concat(turned).ToList(), false).Params.Output[1].VolatileData;
+        Assert.Equal(new[] { "0,3", "1,4", "2,5" }, curveGroups.Paths.Select(p => string.Join(",", curveGroups.get_Branch(p).Cast<object>())));
     }
 }

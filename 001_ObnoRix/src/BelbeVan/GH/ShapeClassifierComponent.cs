@@ -288,9 +288,10 @@ namespace BelbeVan.GH
 
         /// <summary>
         /// Rotates a copy of the geometry so its principal inertia axes (smallest moment first) lie
-        /// on world X, Y, Z, with the centroid at the origin. The input is never transformed. Any
-        /// meshing or mass-property failure returns an untransformed duplicate, so such an object
-        /// is still classified, only without rotation invariance.
+        /// on world X, Y, Z, with the centroid at the origin; a curve's axes are those of a fan of
+        /// triangles over it. The input is never transformed. Any meshing or mass-property failure
+        /// returns an untransformed duplicate, so such an object is still classified, only without
+        /// rotation invariance.
         /// </summary>
         private GeometryBase CanonicalizeByPCA(GeometryBase geom, out bool mirrored)
         {
@@ -323,6 +324,27 @@ namespace BelbeVan.GH
                         mesh.Normals.ComputeNormals();
                         mesh.Compact();
                     }
+                }
+            }
+            else if (geom is Curve crv)
+            {
+                // A straight curve spans no area, so it is only laid along X, its midpoint at the origin.
+                if (crv.IsLinear())
+                {
+                    GeometryBase laid = geom.Duplicate();
+                    laid.Transform(Transform.PlaneToPlane(new Plane(crv.PointAtNormalizedLength(0.5), crv.PointAtEnd - crv.PointAtStart), Plane.WorldYZ));
+                    return laid;
+                }
+                // Any other curve gets a fan of triangles from the mean of 64 points spaced evenly
+                // along it to each neighbouring pair of them (and from the last to the first on a
+                // closed curve), so it has area axes that turn with it.
+                if (crv.DivideByCount(64, true, out Point3d[] pts) != null)
+                {
+                    mesh = new Mesh();
+                    mesh.Vertices.Add(new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z)));
+                    foreach (var p in pts) mesh.Vertices.Add(p);
+                    for (int i = 1; i < pts.Length; i++) mesh.Faces.AddFace(0, i, i + 1);
+                    if (crv.IsClosed) mesh.Faces.AddFace(0, pts.Length, 1);
                 }
             }
             else

@@ -225,16 +225,25 @@ namespace ObnoRix.GH
 
         /// <summary>
         /// Rotates a copy of the geometry so its principal inertia axes (smallest moment first) lie
-        /// on world X, Y, Z, with the centroid at the origin. The input is never transformed. Any
-        /// meshing or mass-property failure returns an untransformed duplicate, so such an object
-        /// is still classified, only without rotation invariance.
+        /// on world X, Y, Z, with the centroid at the origin; a curve's axes are those of its fan
+        /// (<see cref="FanOf"/>). The input is never transformed. Any meshing or mass-property
+        /// failure returns an untransformed duplicate, so such an object is still classified, only
+        /// without rotation invariance.
         /// </summary>
         private static GeometryBase CanonicalizeByPCA(GeometryBase geom, out bool mirrored)
         {
             mirrored = false;
             if (geom == null) return null;
 
-            var mesh = MeshOf(geom);
+            // A straight curve spans no area, so it is only laid along X, its midpoint at the origin.
+            if (geom is Curve line && line.IsLinear())
+            {
+                GeometryBase laid = geom.Duplicate();
+                laid.Transform(Transform.PlaneToPlane(new Plane(line.PointAtNormalizedLength(0.5), line.PointAtEnd - line.PointAtStart), Plane.WorldYZ));
+                return laid;
+            }
+
+            var mesh = MeshOf(geom) ?? FanOf(geom as Curve);
 
             if (mesh == null || mesh.Vertices.Count == 0)
                 return geom.Duplicate();
@@ -305,6 +314,22 @@ namespace ObnoRix.GH
             mesh.Normals.ComputeNormals();
             mesh.Compact();
             return mesh;
+        }
+
+        /// <summary>
+        /// A fan of triangles from the mean of 64 points spaced evenly along a curve to each
+        /// neighbouring pair of them (and from the last to the first on a closed curve), so a curve
+        /// has area axes that turn with it; null for no curve.
+        /// </summary>
+        private static Mesh FanOf(Curve curve)
+        {
+            if (curve == null || curve.DivideByCount(64, true, out Point3d[] pts) == null) return null;
+            var fan = new Mesh();
+            fan.Vertices.Add(new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z)));
+            foreach (var p in pts) fan.Vertices.Add(p);
+            for (int i = 1; i < pts.Length; i++) fan.Faces.AddFace(0, i, i + 1);
+            if (curve.IsClosed) fan.Faces.AddFace(0, pts.Length, 1);
+            return fan;
         }
 
         /// <summary>
