@@ -161,6 +161,19 @@ public class FamilyComponentTests
         Assert.Equal(new[] { "11", "13" }, c.Out(0).Select(g => g.ToString()));
     }
 
+    // An empty odd branch ({1}) keeps its line: branches {3} and {5} still pair with the second and third lines.
+    [Fact]
+    public void RectParallelEdgesKeepsLineOfEmptyOddBranch()
+    {
+        var points = new Grasshopper.Kernel.Data.GH_Structure<GH_Point>();
+        for (int i = 0; i < 6; i++) points.EnsurePath(i);
+        points.EnsurePath(3).Add(new GH_Point(new Point3d(-5, 10, 0)));
+        points.EnsurePath(5).Add(new GH_Point(new Point3d(-5, 20, 0)));
+        var lines = new List<Line> { new(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), new(new Point3d(0, 10, 0), new Point3d(10, 10, 0)), new(new Point3d(0, 20, 0), new Point3d(10, 20, 0)) };
+        var c = Host.SolveBehindLicence<RectParallelEdges>(points, lines);
+        Assert.Equal(new[] { 10.0, 20.0 }, c.Out(1).Select(g => ((GH_Line)g).Value.From.Y));
+    }
+
     // With a tolerance a straight polyline counts as a line; without one it stays in Others.
     [Fact]
     public void ClassifyArcLineSortsCurves()

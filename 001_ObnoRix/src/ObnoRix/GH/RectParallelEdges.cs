@@ -83,15 +83,23 @@ namespace ObnoRix.GH
 
                 GH_Path path = paths[i];
                 var branch = tree.get_Branch(path);
-                // Empty or non-point branches are dropped here, which shifts the pairing so later
-                // branches match earlier lines.
+                // Empty or non-point branches keep their place with an unset point, so later branches
+                // still match their own lines; that pair is skipped below.
                 if (branch == null || branch.Count == 0)
+                {
+                    oddStarts.Add(Point3d.Unset);
+                    oddEnds.Add(Point3d.Unset);
                     continue;
+                }
 
                 var firstGH = branch[0];
                 var lastGH  = branch[branch.Count - 1];
                 if (firstGH == null || lastGH == null)
+                {
+                    oddStarts.Add(Point3d.Unset);
+                    oddEnds.Add(Point3d.Unset);
                     continue;
+                }
 
                 oddStarts.Add(firstGH.Value);
                 oddEnds.Add(lastGH.Value);
@@ -103,7 +111,7 @@ namespace ObnoRix.GH
             if (oddStarts.Count != lines.Count)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                    $"{oddStarts.Count} nhánh lẻ có điểm nhưng {lines.Count} line — chỉ xử lý {pairCount} cặp đầu.");
+                    $"{oddStarts.Count} nhánh lẻ nhưng {lines.Count} line — chỉ xử lý {pairCount} cặp đầu.");
             }
 
             for (int i = 0; i < pairCount; i++)
@@ -112,7 +120,7 @@ namespace ObnoRix.GH
                 Point3d end   = oddEnds[i];
                 Line baseLine = lines[i];
 
-                if (!baseLine.IsValid)
+                if (!baseLine.IsValid || !start.IsValid)
                     continue;
 
                 // Vector hướng chung của 2 bộ song song.
