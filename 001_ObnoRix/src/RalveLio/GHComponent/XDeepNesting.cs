@@ -133,7 +133,11 @@ namespace RalveLio.GHComponent
         {
             // Containment is judged by the centroid of the shape's planar region only, not by its
             // whole outline.
-            var massProperties = AreaMassProperties.Compute(Brep.CreatePlanarBreps(shape, 0.001)[0]);
+            var region = Brep.CreatePlanarBreps(shape, 0.001)?.FirstOrDefault();
+            // An open or non-planar shape has no planar region, so it is not contained and is
+            // left unplaced.
+            if (region == null) return false;
+            var massProperties = AreaMassProperties.Compute(region);
             Point3d shapeCenter = default(Point3d);
             // If mass properties are null, the centre stays at the world origin and is tested
             // there.
