@@ -161,6 +161,19 @@ public class FamilyComponentTests
         Assert.Equal(new[] { "11", "13" }, c.Out(0).Select(g => g.ToString()));
     }
 
+    // An empty odd branch ({1}) keeps its line: branches {3} and {5} still pair with the second and third lines.
+    [Fact]
+    public void RectParallelEdgesKeepsLineOfEmptyOddBranch()
+    {
+        var points = new Grasshopper.Kernel.Data.GH_Structure<GH_Point>();
+        for (int i = 0; i < 6; i++) points.EnsurePath(i);
+        points.EnsurePath(3).Add(new GH_Point(new Point3d(-5, 10, 0)));
+        points.EnsurePath(5).Add(new GH_Point(new Point3d(-5, 20, 0)));
+        var lines = new List<Line> { new(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), new(new Point3d(0, 10, 0), new Point3d(10, 10, 0)), new(new Point3d(0, 20, 0), new Point3d(10, 20, 0)) };
+        var c = Host.SolveBehindLicence<RectParallelEdges>(points, lines);
+        Assert.Equal(new[] { 10.0, 20.0 }, c.Out(1).Select(g => ((GH_Line)g).Value.From.Y));
+    }
+
     // With a tolerance a straight polyline counts as a line; without one it stays in Others.
     [Fact]
     public void ClassifyArcLineSortsCurves()
@@ -249,5 +262,13 @@ public class FamilyComponentTests
         // Two circles, radius 1 and 2: one shape when only the shape counts.
         var circles = new List<Curve> { new Circle(Plane.WorldXY, 1).ToNurbsCurve(), new Circle(Plane.WorldXY, 2).ToNurbsCurve() };
         Assert.Equal(1, Host.SolveBehindLicence<ShapeClassifierComponent>(circles, true).Params.Output[1].VolatileData.PathCount);
+
+        // A 20 × 10 rectangle outline, an open L and a line of 20 each group with their copies
+        // turned 0.7 rad and moved.
+        Curve[] Outlines() => new Curve[] { new Rectangle3d(Plane.WorldXY, 20, 10).ToNurbsCurve(), new Polyline(new[] { new Point3d(0, 10, 0), Point3d.Origin, new Point3d(20, 0, 0) }).ToNurbsCurve(), new LineCurve(Point3d.Origin, new Point3d(20, 0, 0)) };
+        var turned = Outlines();
+        foreach (var c in turned) c.Transform(Transform.Translation(200, 0, 0) * Transform.Rotation(0.7, Point3d.Origin));
+        var curveGroups = Host.SolveBehindLicence<ShapeClassifierComponent>(Outlines().Concat(turned).ToList(), false).Params.Output[1].VolatileData;
+        Assert.Equal(new[] { "0,3", "1,4", "2,5" }, curveGroups.Paths.Select(p => string.Join(",", curveGroups.get_Branch(p).Cast<object>())));
     }
 }
