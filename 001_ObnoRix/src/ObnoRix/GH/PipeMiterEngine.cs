@@ -412,9 +412,10 @@ internal static class PipeMiterEngine
             {
                 for (int end = 0; end < 2; end++)
                 {
-                    if (!completed[index][end])
-                        cutPlanes[index].Add((new Plane(EndPoint(curves[index]!, end), DirectionAwayFromJoint(curves[index]!, end)),
-                            DirectionAwayFromJoint(curves[index]!, end)));
+                    if (completed[index][end])
+                        continue;
+                    var away = DirectionAwayFromJoint(curves[index]!, end);
+                    cutPlanes[index].Add((new Plane(EndPoint(curves[index]!, end), away), away));
                 }
             }
             var cutSolid = extendedPipes[index]!.DuplicateBrep();
